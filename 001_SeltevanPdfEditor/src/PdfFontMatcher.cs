@@ -88,7 +88,7 @@ namespace Seltevan.PdfEditor
                 ContentItem it = items[i];
                 // Clip paths and unpainted paths draw nothing visible, so they cannot be glyph
                 // shapes and are skipped.
-                if (it.Kind != ContentKind.Path || it.IsClip || it.Paint == PaintMode.None) continue;
+                if (it.Kind != ContentItemKind.Path || it.IsClip || it.Paint == PathPaint.None) continue;
                 // Bounds hold x0, y0, x1, y1; an item counts by its centre, e.g. bounds 10, 20,
                 // 30, 40 give a centre of 20, 30.
                 double cx = (it.Bounds[0] + it.Bounds[2]) * 0.5, cy = (it.Bounds[1] + it.Bounds[3]) * 0.5;

@@ -329,7 +329,7 @@ public static class PdfImageEditor
 
             // Scaling is skipped when nothing was replaced, so content streams are not rewritten
             // for a no-op.
-            if (scaleMode != ImageScaleMode.None && imagesReplaced > 0)
+            if (scaleMode != ImageScaleMode.MatchOriginalSize && imagesReplaced > 0)
             {
                 // The replacement's pixel size is read once and shared by every target, since all
                 // targets receive the same image.

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Threading;
-using Seltevan.PdfEditor.Internal;
 
 namespace Seltevan.PdfEditor;
 

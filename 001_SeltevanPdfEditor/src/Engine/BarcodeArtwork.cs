@@ -98,7 +98,7 @@ internal sealed class BarcodeArtwork
             string msg = $"{where}: the code is too small to scan reliably — modules would be " +
                 $"{art.ModuleMm.ToString("0.###", CultureInfo.InvariantCulture)} mm, the minimum is {minMm.ToString("0.###", CultureInfo.InvariantCulture)} mm. " +
                 $"Make it at least {MinimumSize(art, minMm).ToString("0.#", CultureInfo.InvariantCulture)} pt, shorten the content" +
-                (a.BarcodeType == BarcodeType.Qr ? ", or lower the error-correction level." : ".");
+                (a.BarcodeType == BarcodeType.QrCode ? ", or lower the error-correction level." : ".");
             // An undersized code throws unless AllowUndersized is set, in which case the same
             // message is only a warning.
             if (!a.AllowUndersized) throw new ArgumentException(msg);
@@ -386,7 +386,7 @@ internal sealed class BarcodeArtwork
             return r;
         }
         r.IsValid = true;
-        if (a.BarcodeType == BarcodeType.Qr && r.Version >= DenseVersion)
+        if (a.BarcodeType == BarcodeType.QrCode && r.Version >= DenseVersion)
             r.Warning = $"Dense QR code (version {r.Version}): harder for phone scanners. Shorten the content or print it larger.";
         return r;
     }

@@ -1,4 +1,3 @@
-using Seltevan.PdfEditor.Core;
 
 namespace Seltevan.PdfEditor.Engine
 {

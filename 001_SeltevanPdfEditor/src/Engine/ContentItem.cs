@@ -1,4 +1,3 @@
-using Seltevan.PdfEditor.Core;
 using System.Collections.Generic;
 
 namespace Seltevan.PdfEditor.Engine

@@ -121,7 +121,7 @@ internal class FontInfo
     public Dictionary<int, int> GlyphWidths { get; } = new Dictionary<int, int>();
 
     /// <summary>Parsed font program (TrueType subset if embedded).</summary>
-    public Seltevan.PdfEditor.Fonts.TrueTypeFontProgram? FontProgram { get; set; }
+    public TrueTypeFontProgram? FontProgram { get; set; }
     /// <summary>True if the font program has already been parsed.</summary>
     public bool FontProgramLoaded { get; set; }
     /// <summary>Cached glyph → Unicode map.</summary>

@@ -311,9 +311,9 @@ namespace Seltevan.PdfEditor.Engine
             {
                 ContentItem it = items[i];
                 if (it == null) continue;
-                if (it.Kind != PdfGraphicsKind.Fill) continue;
+                if (it.Kind != ContentItemKind.Path || it.Paint == PathPaint.Stroke) continue;
                 if (it.IsClip) continue;
-                if (it.Paint == PdfPaintKind.None) continue;
+                if (it.Paint == PathPaint.None) continue;
                 if (it.Contours == null || it.Contours.Count == 0) continue;
                 // Alleen een kader met echte hoogte en breedte is een glyph.
                 if (it.Bounds[2] <= it.Bounds[0]) continue;

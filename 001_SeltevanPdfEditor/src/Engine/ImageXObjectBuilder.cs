@@ -1,5 +1,4 @@
 using System;
-using Seltevan.PdfEditor.Encryption;
 namespace Seltevan.PdfEditor.Engine;
 internal class BuiltImageXObject
 {

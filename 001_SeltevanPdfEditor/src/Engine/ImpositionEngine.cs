@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
-using Seltevan.PdfEditor.Encryption;
-using Seltevan.PdfEditor.Signing;
 namespace Seltevan.PdfEditor.Engine;
 /// <summary>
 /// Places every source page as a form XObject onto sheets of Rows x Columns slots, in page order,

@@ -306,7 +306,7 @@ internal static class PageEditEngine
                     if (kvp.Key != "Producer")
                         info.Set(kvp.Key, kvp.Value);
                 }
-                info.Set("Producer", new PdfStr("Seltevan.PdfEditor", hexOrigin: false));
+                info.Set("Producer", new PdfStr("Seltevan.PdfEditor", isHex: false));
                 writer.WriteObject(infoNum, info);
             }
         }

@@ -298,7 +298,7 @@ namespace Seltevan.PdfEditor.Engine
         }
 
         /// <summary>
-        /// Rasterises every filled / stroked <see cref="ContentKind.Path"/> item onto a single
+        /// Rasterises every filled / stroked <see cref="ContentItemKind.Path"/> item onto a single
         /// bitmap, in order. <paramref name="bounds"/> is the user-space box (minX, minY, maxX, maxY)
         /// and <paramref name="scale"/> the user-unit -> pixel factor; the output bitmap is sized
         /// as by <see cref="CreateBitmap"/> (so pixel (0,0) is user-space (minX, maxY)).
@@ -330,7 +330,7 @@ namespace Seltevan.PdfEditor.Engine
 
             foreach (ContentItem it in items)
             {
-                if (it == null || it.Kind != ContentKind.Path) continue;
+                if (it == null || it.Kind != ContentItemKind.Path) continue;
                 if (it.IsClip) continue;
                 if (it.Paint == PathPaint.None) continue;
                 List<double[][]> contours = it.Contours;
@@ -361,7 +361,7 @@ namespace Seltevan.PdfEditor.Engine
         }
 
         /// <summary>
-        /// Renders every non-clip <see cref="ContentKind.Path"/> item onto a fresh RGB bitmap,
+        /// Renders every non-clip <see cref="ContentItemKind.Path"/> item onto a fresh RGB bitmap,
         /// in draw order, compositing each item's fill and stroke colour through its coverage.
         /// The output bitmap is <c>ceil((maxX - minX) * scale)</c> x
         /// <c>ceil((maxY - minY) * scale)</c>. Background (no item) is opaque white.
@@ -395,7 +395,7 @@ namespace Seltevan.PdfEditor.Engine
 
             foreach (ContentItem it in items)
             {
-                if (it == null || it.Kind != ContentKind.Path) continue;
+                if (it == null || it.Kind != ContentItemKind.Path) continue;
                 if (it.IsClip) continue;
                 // Fill and stroke both contribute to the RGB output.
                 if (it.Paint == PathPaint.None) continue;

@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.Collections.Generic;
 using System.Text;
+using Seltevan.PdfEditor.Compression;
 
 namespace Seltevan.PdfEditor.Engine
 {
@@ -510,7 +511,7 @@ namespace Seltevan.PdfEditor.Engine
     {
         public int ObjNum { get; }
         public int GenNum { get; }
-        public PdfRef(int objNum, int genNum) { ObjNum = objNum; GenNum = genNum; }
+        public PdfRef(int objNum, int genNum = 0) { ObjNum = objNum; GenNum = genNum; }
         public override string ToPdfString() => $"{ObjNum} {GenNum} R";
         public override string ToString() => $"{ObjNum} {GenNum} R";
         public override bool Equals(object? obj) => obj is PdfRef r && ObjNum == r.ObjNum && GenNum == r.GenNum;

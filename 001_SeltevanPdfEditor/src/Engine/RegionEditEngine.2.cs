@@ -363,9 +363,9 @@ namespace Seltevan.PdfEditor.Engine
             double x1 = region[0] - tol, y1 = region[1] - tol;
             double x2 = region[2] + tol, y2 = region[3] + tol;
 
-            // FullyContained skips the area-fraction guard. An item that lies entirely inside the
+            // Inside skips the area-fraction guard. An item that lies entirely inside the
             // region is taken whatever its size.
-            if (o.Match == RegionEditMatch.FullyContained)
+            if (o.Match == RegionMatchMode.Inside)
                 return it.Bounds[0] >= x1 && it.Bounds[1] >= y1 && it.Bounds[2] <= x2 && it.Bounds[3] <= y2;
 
             // A MaxItemAreaFraction of 0 or less turns this guard off.
@@ -1935,7 +1935,7 @@ namespace Seltevan.PdfEditor.Engine
             if (ps.Forms.Count == 0) return;
 
             var cloneTargets = new HashSet<int>();
-            if (ps.Policy == SharedFormPolicy.CloneForPage)
+            if (ps.Policy == SharedFormPolicy.Clone)
             {
                 foreach (KeyValuePair<int, FormState> kv in ps.Forms)
                 {

@@ -270,9 +270,9 @@ namespace Seltevan.PdfEditor.Engine
             {
                 string seg = segments[i];
                 // Wrapping needs Auto mode, a match that ends its line, a mode other than
-                // PreserveX, and a column at least MinWrapColumn sizes wide.
+                // None, and a column at least MinWrapColumn sizes wide.
                 bool wrapThis = mode == TextWrapMode.Auto && hit.EndsLine
-                    && s.Options.TextFitting != TextFittingMode.PreserveX
+                    && s.Options.TextFitting != TextFittingMode.None
                     && right >= MinWrapColumn * size
                     && measure(seg) > right / tzFloor;
 
@@ -344,11 +344,11 @@ namespace Seltevan.PdfEditor.Engine
             if (s.Options.MaxLines > 0 && b.MaxLines > s.Options.MaxLines)
                 b.MaxLines = s.Options.MaxLines;
 
-            // PreserveX keeps every line and ignores all room limits.
-            if (s.Options.TextFitting == TextFittingMode.PreserveX)
+            // None keeps every line and ignores all room limits.
+            if (s.Options.TextFitting == TextFittingMode.None)
                 b.MaxLines = lines.Count;
 
-            if (lines.Count > b.MaxLines && s.Options.TextFitting != TextFittingMode.PreserveX)
+            if (lines.Count > b.MaxLines && s.Options.TextFitting != TextFittingMode.None)
             {
                 if (s.Options.TextFitting == TextFittingMode.Adaptive)
                 {
@@ -839,7 +839,7 @@ namespace Seltevan.PdfEditor.Engine
             for (int i = 1; i < b.Lines.Count; i++)
                 tz = Math.Min(tz, LineScale(s, font, b.Lines[i], b));
 
-            if (s.Options.TextFitting == TextFittingMode.PreserveX)
+            if (s.Options.TextFitting == TextFittingMode.None)
                 return tz;
 
             int priorTz = -1;
@@ -996,7 +996,7 @@ namespace Seltevan.PdfEditor.Engine
 
         private static double LineScale(Session s, FontInfo font, string text, Block b)
         {
-            if (s.Options.TextFitting == TextFittingMode.PreserveX)
+            if (s.Options.TextFitting == TextFittingMode.None)
                 return 100;
 
             double need = Measurer(s, font, b.Size, b.AllFallback)(text);

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using Seltevan.PdfEditor.Core;
 using System.Globalization;
 
 namespace Seltevan.PdfEditor.Engine;

@@ -476,7 +476,7 @@ namespace Seltevan.PdfEditor.Engine
                                     }
                                 }
 
-                                if (!pushedViaPass1 && textFittingMode != TextFittingMode.Disabled && originalTjWidth > 0)
+                                if (!pushedViaPass1 && textFittingMode != TextFittingMode.None && originalTjWidth > 0)
                                 {
                                     fallbackWidth = 0;
                                     HashSet<int> onFontSet = new HashSet<int>(fallbackPositions);
@@ -790,7 +790,7 @@ namespace Seltevan.PdfEditor.Engine
                             double trFontSizeAll = currentTextMatrixA * currentCTM_a;
                             int newTjWidthF = FontDecoder.CalculateTextWidth(currentFont, tjStr);
                             int trFitExtra = 0;
-                            if (textFittingMode != TextFittingMode.Disabled)
+                            if (textFittingMode != TextFittingMode.None)
                             {
                                 // Also returns the left edge of the next text on the same
                                 // baseline. It limits how far this text may grow before squeezing
@@ -889,7 +889,7 @@ namespace Seltevan.PdfEditor.Engine
                                 int originalTjWidth = FontDecoder.CalculateTJWidth(currentFont, tjArr);
                                 double textMatrixA = currentTextMatrixA * currentCTM_a;
                                 int fitExtra = 0;
-                                if (textFittingMode != TextFittingMode.Disabled && originalTjWidth > 0)
+                                if (textFittingMode != TextFittingMode.None && originalTjWidth > 0)
                                 {
                                     // TJ growth is estimated from character counts. For example,
                                     // 1000 units for 10 chars becomes 1300 for 13 chars. Kerning
@@ -1166,7 +1166,7 @@ namespace Seltevan.PdfEditor.Engine
                             double trFontSizeAllTj = currentTextMatrixA * currentCTM_a;
                             int newTjWidthF = FontDecoder.CalculateTJWidth(currentFont, tjArr);
                             int trFitExtra = 0;
-                            if (textFittingMode != TextFittingMode.Disabled)
+                            if (textFittingMode != TextFittingMode.None)
                             {
                                 bool trFloatRight = HasSameBaselineTextAfter(operators, i, fonts, currentFont, out double nextLeft, out _, currentCTM_a, currentCTM_e);
                                 trFitExtra = ApplyTextFitting(operators, i, textFittingMode, options,

@@ -624,8 +624,8 @@ internal partial class TextReplacer
         {
             // Folding is always case-insensitive here, so caseSensitive only affects the later
             // comparison on already folded text.
-            input = EquivalentText.Fold(input, ignoreCase: true);
-            search = EquivalentText.Fold(search, ignoreCase: true);
+            input = EquivalentText.Fold(input, fold: true);
+            search = EquivalentText.Fold(search, fold: true);
         }
 
         if (useRegex)

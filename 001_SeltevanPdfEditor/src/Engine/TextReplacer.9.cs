@@ -250,7 +250,7 @@ internal partial class TextReplacer
         public int BtIdx;
         public int EtIdx;
         public bool HadDelta;
-        public List<(double, double)> Events = [];
+        public List<(double X, double Ox)> Events = [];
         public List<double> Baselines = [];
         public double Size = 12;
     }

@@ -179,7 +179,7 @@ namespace Seltevan.PdfEditor.Engine
                 double xu = pts[i].X, yu = pts[i].Y;
                 px[i] = a * xu + c * yu + e;
                 py[i] = b * xu + d * yu + f;
-                onC[i] = pts[i].OnCurve;
+                onC[i] = pts[i].On;
             }
 
             // First on-curve index; a contour without any on-curve point starts on
@@ -624,7 +624,7 @@ namespace Seltevan.PdfEditor.Engine
                         {
                             var t = new QuadContour();
                             foreach (var pt in contour.Points)
-                                t.Points.Add((m00 * pt.X + m10 * pt.Y + dx, m01 * pt.X + m11 * pt.Y + dy, pt.OnCurve));
+                                t.Points.Add((m00 * pt.X + m10 * pt.Y + dx, m01 * pt.X + m11 * pt.Y + dy, pt.On));
                             g.Contours.Add(t);
                         }
                     }

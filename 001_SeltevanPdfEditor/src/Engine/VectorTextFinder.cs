@@ -600,7 +600,7 @@ namespace Seltevan.PdfEditor.Engine
             byte[] png;
             try
             {
-                bmp = PathRasterizer.Render(cluster.Items, renderBounds, scale);
+                bmp = PathRasterizer.Render(cluster.Items, renderBounds, scale, false);
                 // Rotated pages render the bitmap once, then rotate the crop PNG once
                 // for recognition — per-word rotation would repeat for hundreds of words.
                 recognized = rotation == 0 ? bmp : bmp.RotateClockwise(rotation);

@@ -1255,7 +1255,7 @@ namespace Seltevan.PdfEditor.Engine
                         toReserve = columnRight;
                         break;
 
-                    // Auto and any other fit ask `PlanShift`. A result of 0 means "draw at natural
+                    // ShiftFollowingText asks `PlanShift`. A result of 0 means "draw at natural
                     // width and move the tail". Otherwise the result is the width to fit into.
                     default:
                         toReserve = PlanShift(doc, page, job, font, mode, size,
@@ -1266,7 +1266,7 @@ namespace Seltevan.PdfEditor.Engine
 
                 // When the sideways shift already makes room, `PlanLines` is told not to wrap
                 // automatically.
-                bool shiftFits = opts.Fit == VectorTextFit.Auto && toReserve == 0.0;
+                bool shiftFits = opts.Fit == VectorTextFit.ShiftFollowingText && toReserve == 0.0;
                 double room = RoomFor(opts.Fit, columnRight, hit.Bounds.Width);
                 HashSet<long> erasedOnPage;
                 erased.TryGetValue(job.PageNumber, out erasedOnPage);
@@ -2011,7 +2011,7 @@ namespace Seltevan.PdfEditor.Engine
 
             // Automatic wrapping needs a positive room and no sideways shift already chosen. It is
             // not used for PreserveWidth or None.
-            bool autoWrap = opts.Wrap == VectorTextWrap.Automatic && room > 0.0 && !shiftFits
+            bool autoWrap = opts.Wrap == VectorTextWrap.Auto && room > 0.0 && !shiftFits
                 && opts.Fit != VectorTextFit.PreserveWidth && opts.Fit != VectorTextFit.None;
             if (segments.Count <= 1)
             {
@@ -2099,9 +2099,9 @@ namespace Seltevan.PdfEditor.Engine
                 return new LinePlan { Lines = at.Lines, Leading = at.Leading, Size = at.Size };
             }
 
-            // Only the Auto fit may move content down. If the push is refused, its reason is
+            // Only the ShiftFollowingText fit may move content down. If the push is refused, its reason is
             // reported and the block falls back to shrinking.
-            if (opts.Fit == VectorTextFit.Auto)
+            if (opts.Fit == VectorTextFit.ShiftFollowingText)
             {
                 string pushReason;
                 // The push is the overflow in lines times the leading. For example, 2 extra lines
