@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("Seltevan.PdfEditor")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+1f781732d0c622919f8388925b82a34706201bbc")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+b42380325479dd52efc13057eb9f38f82a49177d")]
 [assembly: System.Reflection.AssemblyProductAttribute("Seltevan.PdfEditor")]
 [assembly: System.Reflection.AssemblyTitleAttribute("Seltevan.PdfEditor")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
