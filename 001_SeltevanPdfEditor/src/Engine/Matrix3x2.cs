@@ -132,6 +132,12 @@ namespace Seltevan.PdfEditor.Engine
         }
 
         /// <summary>
+        /// Transform the rectangle given by its corners (x0, y0) and (x1, y1); see <see cref="TransformRect(double[])"/>.
+        /// </summary>
+        public double[] TransformRect(double x0, double y0, double x1, double y1)
+            => TransformRect(new[] { x0, y0, x1, y1 });
+
+        /// <summary>
         /// Parse from cm operator operands starting at index (6 PdfInt/PdfReal values).
         /// </summary>
         public static Matrix3x2 FromOperands(List<PdfObj> operands, int start)

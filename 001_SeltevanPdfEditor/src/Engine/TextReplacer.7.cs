@@ -949,6 +949,47 @@ namespace Seltevan.PdfEditor.Engine
         }
 
         /// <summary>
+        /// Plans a same-line tail shift (pen-flow tails allowed) that moves the text after the
+        /// replaced operator right by excessUnits glyph units, and keeps it in state.plan.
+        /// tailShift is that shift and clamped the line's right end once shifted, both in text
+        /// space; spareRoom is the gap the planner found before positioned text that the flowing
+        /// text would reach (double.MaxValue when none). True when the shift carries the whole
+        /// excess: a plan exists, the shift stays within spareRoom (otherwise the plan is dropped)
+        /// and the shifted line ends within state.allowed. No excess needs no shift and is carried.
+        /// </summary>
+        private static bool TryCarryForExcess(int excessUnits, out double tailShift, out double clamped,
+            out double spareRoom, ref RegionFitState state)
+        {
+            if (excessUnits <= 0)
+            {
+                tailShift = clamped = 0d;
+                spareRoom = double.MaxValue;
+                state.plan = null;
+                return true;
+            }
+            state.plan = TryPlanSameLineTailShiftAt(state.operators, state.fonts, state.font, state.opIdx, state.opIdx,
+                state.origWidth, state.origWidth + excessUnits, out tailShift, out clamped, out spareRoom, true);
+            if (state.plan == null) return false;
+            // A shift past that gap is not carried; the caller then caps the fit to the gap.
+            if (tailShift > spareRoom)
+            {
+                state.plan = null;
+                return false;
+            }
+            return state.allowed <= 0d || ClampTailShiftToRoom(tailShift, clamped, state.allowed, out _) >= tailShift;
+        }
+
+        /// <summary>
+        /// Excess, in glyph units, of the width the fitted changed text will take over the
+        /// width of the original changed text; 0 when it is no wider.
+        /// </summary>
+        private static int TargetExceedsNatural(TextFittingResult fitting, ref RegionFitState state)
+        {
+            double estW = EstimateFittedWidthUser(fitting, state.chgNewW, state.changedNew, state.effSX);
+            return (int)Math.Round(Math.Max(0d, estW - state.origUserEff) / state.glyphToUserEff);
+        }
+
+        /// <summary>
         /// State of one region fit shared with the tail-shift carry and excess helpers.
         /// </summary>
         private struct RegionFitState
