@@ -200,7 +200,7 @@ namespace Seltevan.PdfEditor
             return this;
         }
 
-        static PdfImageFormat DetectImageFormat(byte[] data)
+        internal static PdfImageFormat DetectImageFormat(byte[] data)
         {
             // Checks the eight-byte PNG file signature.
             if (data.Length >= 8 && data[0] == 0x89 && data[1] == 0x50 && data[2] == 0x4E && data[3] == 0x47 &&
