@@ -46,8 +46,10 @@ internal static class PdfLayoutEngine
     /// <summary>Line height as a multiple of the font size; the baseline sits one font size below the line top.</summary>
     const double LineSpacing = 1.2;
 
-    /// <summary>Space above and below a horizontal rule, and around a header/footer line.</summary>
+    /// <summary>Space above and below a horizontal rule in the flow.</summary>
     const double RuleGap = 6;
+
+    /// <summary>Space above and below a header or footer line.</summary>
     const double HFLineGap = 3;
 
     /// <summary>
