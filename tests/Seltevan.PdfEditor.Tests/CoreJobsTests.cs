@@ -1,0 +1,98 @@
+using System.Text;
+using Seltevan.PdfEditor;
+using Seltevan.PdfEditor.Licensing;
+
+namespace Seltevan.PdfEditor.Tests;
+
+/// <summary>Create, read back, merge, split, extract, rotate and delete pages.</summary>
+public class CoreJobsTests
+{
+    public CoreJobsTests() => SeltevanLicense.Initialize();
+
+    internal static byte[] Pages(params string[] texts)
+    {
+        var b = PdfBuilder.Create();
+        foreach (var t in texts)
+            b.AddPage(p => p.Size(PdfPageSize.A4).AddText(t, 72, 700, 14));
+        return b.Build();
+    }
+
+    private static string Text(byte[] pdf) => PdfTextExtractor.ExtractText(new MemoryStream(pdf)).FullText;
+
+    [Fact]
+    public void Builder_writes_text_shapes_image_and_qr_that_read_back()
+    {
+        byte[] png = Convert.FromBase64String(
+            "iVBORw0KGgoAAAANSUhEUgAAAAIAAAACCAIAAAD91JpzAAAAFklEQVR4nGP4z8DAwMDAxMDAwMDAAAANHQEDasKb6QAAAABJRU5ErkJggg==");
+        byte[] pdf = PdfBuilder.Create()
+            .WithMetadata(m => m.Title("Report").Author("Ann"))
+            .AddPage(p => p.Size(PdfPageSize.Letter)
+                .AddText("Quarterly report", 72, 720, 18, o => o.Bold())
+                .AddLine(72, 710, 540, 710)
+                .AddRectangle(72, 600, 100, 50)
+                .AddImage(png, 200, 600, 40, 40)
+                .AddQrCode("https://example.test/1", 300, 600))
+            .Build();
+
+        var info = PdfInspector.Inspect(new MemoryStream(pdf));
+        Assert.Equal(1, info.PageCount);
+        Assert.Equal("Report", info.Title);
+        Assert.Equal("Ann", info.Author);
+        Assert.Equal(612, info.Pages[0].WidthInPoints, 0);
+        Assert.Contains("Quarterly report", Text(pdf));
+        Assert.Contains("/Subtype /Image", Encoding.Latin1.GetString(pdf).Replace("/Subtype/Image", "/Subtype /Image"));
+    }
+
+    [Fact]
+    public void Merge_keeps_every_page_in_order()
+    {
+        byte[] merged = PdfMerger.Merge(new[] { Pages("alpha", "beta"), Pages("gamma") });
+
+        Assert.Equal(3, PdfInspector.GetPageCount(merged));
+        string text = Text(merged);
+        Assert.True(text.IndexOf("alpha") < text.IndexOf("beta") && text.IndexOf("beta") < text.IndexOf("gamma"), text);
+    }
+
+    [Fact]
+    public void Split_and_extract_give_the_chosen_pages()
+    {
+        byte[] pdf = Pages("one", "two", "three");
+
+        var parts = PdfSplitter.Split(pdf);
+        Assert.Equal(3, parts.Count);
+        Assert.Contains("two", Text(parts[1]));
+
+        byte[] picked = PdfSplitter.ExtractPages(pdf, new[] { 3, 1 });
+        Assert.Equal(2, PdfInspector.GetPageCount(picked));
+        Assert.DoesNotContain("two", Text(picked));
+    }
+
+    [Fact]
+    public void Rotate_and_delete_pages()
+    {
+        byte[] pdf = Pages("one", "two", "three");
+
+        byte[] rotated = PdfPageEditor.Rotate(pdf, 90, new PdfPageEditOptions { PageRange = new[] { 2 } });
+        Assert.Single(System.Text.RegularExpressions.Regex.Matches(Encoding.Latin1.GetString(rotated), @"/Rotate\s+90"));
+
+        byte[] left = PdfPageEditor.DeletePages(pdf, new[] { 2 });
+        Assert.Equal(2, PdfInspector.GetPageCount(left));
+        Assert.DoesNotContain("two", Text(left));
+        Assert.Contains("three", Text(left));
+    }
+
+    [Fact]
+    public void Licence_gate_refuses_before_Initialize_and_over_the_evaluation_limit()
+    {
+        // A fresh copy of the library, never initialised, refuses even a call with bad arguments.
+        var fresh = new System.Runtime.Loader.AssemblyLoadContext("uninitialised", true);
+        var merge = fresh.LoadFromAssemblyPath(typeof(PdfMerger).Assembly.Location)
+            .GetType("Seltevan.PdfEditor.PdfMerger")!.GetMethod("Merge", new[] { typeof(string[]) })!;
+        var ex = Assert.Throws<System.Reflection.TargetInvocationException>(() => merge.Invoke(null, new object?[] { null }));
+        Assert.IsType<InvalidOperationException>(ex.InnerException);
+        fresh.Unload();
+
+        Assert.Throws<InvalidOperationException>(() => Pages(Enumerable.Range(1, 11).Select(i => "p" + i).ToArray()));
+        Assert.Equal(10, PdfInspector.GetPageCount(Pages(Enumerable.Range(1, 10).Select(i => "p" + i).ToArray())));
+    }
+}
