@@ -672,7 +672,7 @@ namespace Seltevan.PdfEditor
                 info.Producer = doc.GetInfoString(infoDict, "Producer");
                 info.Creator = doc.GetInfoString(infoDict, "Creator");
                 info.CreationDate = doc.GetInfoDate(infoDict, "CreationDate");
-                info.ModificationDate = doc.GetInfoDate(infoDict, "ModificationDate");
+                info.ModificationDate = doc.GetInfoDate(infoDict, "ModDate");
             }
 
             var fontSet = new HashSet<string>(StringComparer.Ordinal);
