@@ -728,8 +728,8 @@ public class OperationLogService
         writer.WriteLine($"Parameters,Mode,{mode}");
 
         // Only whether each password was set is recorded, never the password text. These rows
-        // appear only in AddPassword mode.
-        if (mode == SecurityMode.AddPassword)
+        // appear only in Encrypt mode.
+        if (mode == SecurityMode.Encrypt)
         {
             writer.WriteLine($"Parameters,User Password Set,{hasUserPassword}");
             writer.WriteLine($"Parameters,Owner Password Set,{hasOwnerPassword}");

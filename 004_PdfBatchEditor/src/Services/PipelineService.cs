@@ -500,7 +500,7 @@ public class PipelineService
 
                     // #31: in-place output must not leave the untouched original beside the
                     // rewritten file — Acrobat would otherwise open whichever sorts first.
-                    if (outputMode == OutputMode.AppendSuffix &&
+                    if (outputMode == OutputMode.Overwrite &&
                         !string.Equals(outputPath, file.FullPath, StringComparison.OrdinalIgnoreCase) &&
                         File.Exists(file.FullPath))
                     {
