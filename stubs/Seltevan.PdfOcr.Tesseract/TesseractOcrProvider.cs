@@ -29,6 +29,10 @@ public sealed class TesseractOcrProvider : IOcrProvider, IDisposable
             RedirectStandardError = true,
             UseShellExecute = false
         };
+        // One thread per process: parallel callers each run their own tesseract, and OpenMP's
+        // default of a thread per core makes several processes spin against each other (eight
+        // parallel reads take over 40 s instead of 0.2 s on four cores).
+        start.Environment["OMP_THREAD_LIMIT"] = "1";
         foreach (var arg in new[] { "stdin", "stdout", "-l", opts?.Language ?? "eng", "tsv" })
             start.ArgumentList.Add(arg);
 
