@@ -1,0 +1,244 @@
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using Seltevan.PdfEditor.Engine;
+using Seltevan.PdfEditor.Licensing;
+using static Seltevan.PdfEditor.Tests.CoreJobsTests;
+
+namespace Seltevan.PdfEditor.Tests;
+
+/// <summary>Watermark, Bates, QR, forms, signature image, signing, security, PDF/A, optimize, n-up.</summary>
+public class StampingJobsTests
+{
+    public StampingJobsTests() => SeltevanLicense.Initialize();
+
+    [Theory]
+    [InlineData(WatermarkPosition.Top, 700, 842)]
+    [InlineData(WatermarkPosition.Bottom, 0, 100)]
+    [InlineData(WatermarkPosition.Center, 400, 440)]
+    [InlineData(WatermarkPosition.Across, 300, 420)]
+    public async Task Watermark_lands_at_its_position_on_the_pages_in_range(WatermarkPosition pos, double minY, double maxY)
+    {
+        byte[] pdf = await PdfWatermark.AddTextAsync(Pages("one", "two", "three"), "DRAFT", new PdfWatermarkOptions
+        { Position = pos, Opacity = 0.5, TextColor = PdfColor.Red, PageRange = new[] { 2 } });
+
+        var pages = PdfTextExtractor.ExtractStructured(new MemoryStream(pdf)).Pages;
+        Assert.DoesNotContain("DRAFT", pages[0].Text + pages[2].Text);
+        var mark = Assert.Single(pages[1].TextBlocks, b => b.Text.Contains("DRAFT"));
+        Assert.InRange(mark.Y, minY, maxY);
+        Assert.Contains("/ca 0.5", Raw(pdf));
+        Assert.Contains("1 0 0 rg", Content(pdf, 1));
+    }
+
+    [Fact]
+    public async Task Bates_numbers_the_pages_in_range_and_pairs_a_qr_code()
+    {
+        var opts = new BatesStampOptions { Prefix = "DOC-", StartNumber = 7, Digits = 4, PageRange = new[] { 2, 3 } };
+        string text = Text(await PdfBatesStamp.ApplyBatesStampAsync(Pages("one", "two", "three"), opts));
+        Assert.DoesNotContain("DOC-0007", text);
+        Assert.Contains("DOC-0008", text);
+        Assert.Contains("DOC-0009", text);
+
+        opts.QrCode = new QrStampOptions();
+        var output = new MemoryStream();
+        var result = PdfBatesStamp.ApplyBatesStamp(new MemoryStream(Pages("one", "two", "three")), output, opts);
+        Assert.Equal((8, 9, 2), (result.FirstNumber, result.LastNumber, result.PagesStamped));
+        Assert.Contains("DOC-0009", Text(output.ToArray()));
+        // The QR modules are filled paths, on the numbered pages only.
+        int[] paths = Items(output.ToArray(), ContentItemKind.Path);
+        Assert.Equal(new[] { 0, 2, 2 }, paths);   // background square and the modules
+    }
+
+    [Fact]
+    public async Task Qr_stamp_draws_one_code_per_page_in_the_corner_and_validate_rejects_oversized_content()
+    {
+        var output = new MemoryStream();
+        var result = await PdfQrStamp.ApplyQrStampAsync(new MemoryStream(Pages("one", "two")), output,
+            new QrStampOptions { Content = "doc {Page}/{PageCount}", Position = QrPosition.BottomRight, MarginInches = 0.5 });
+
+        Assert.Equal(2, result.CodesDrawn);
+        Assert.Equal(new[] { "doc 1/2", "doc 2/2" }, result.Codes.Select(c => c.Content));
+        Assert.Equal(595.28 - 36, result.Codes[0].Bounds.X + result.Codes[0].Bounds.Width, 0);
+        Assert.Equal(36, result.Codes[0].Bounds.Y, 0);
+        Assert.Contains("two", Text(output.ToArray()));
+
+        Assert.True(PdfQrStamp.Validate("https://example.test/a").IsValid);
+        Assert.False(PdfQrStamp.Validate(new string('x', 5000)).IsValid);
+    }
+
+    [Fact]
+    public void Form_fields_are_listed_filled_and_flattened()
+    {
+        var fields = PdfFormFiller.GetFields(Form());
+        Assert.Equal(new[] { PdfFormFieldType.Text, PdfFormFieldType.Checkbox, PdfFormFieldType.Dropdown, PdfFormFieldType.Signature },
+            fields.Select(f => f.Type));
+        Assert.Equal(new[] { "Red", "Green" }, fields[2].Options);
+
+        var output = new MemoryStream();
+        var result = PdfFormFiller.Fill(new MemoryStream(Form()), output,
+            new Dictionary<string, string> { ["Name"] = "Ann Lee", ["Agree"] = "Yes", ["Colour"] = "Green", ["Nope"] = "x" });
+        Assert.Equal(3, result.FieldsFilled);
+        Assert.Equal("Nope", Assert.Single(result.NotFoundFieldNames));
+        var filled = PdfFormFiller.GetFields(output.ToArray()).ToDictionary(f => f.Name, f => f.Value);
+        Assert.Equal(("Ann Lee", "Yes", "Green"), (filled["Name"], filled["Agree"], filled["Colour"]));
+
+        byte[] flat = PdfFormFiller.Flatten(output.ToArray());
+        Assert.Empty(PdfFormFiller.GetFields(flat));
+        Assert.Contains("Ann Lee", Text(flat));
+    }
+
+    [Fact]
+    public void Signature_image_fills_the_named_signature_field()
+    {
+        var field = Assert.Single(PdfSignatureImage.GetSignatureFields(Form()));
+        Assert.Equal(("Sign", 1, 300.0, 200.0), (field.Name, field.PageNumber, field.Rect.X, field.Rect.Width));
+
+        byte[] jpeg = JpegEncoder.Encode(new byte[16 * 8 * 3], 16, 8, 3, 90);
+        byte[] signed = PdfSignatureImage.Fill(Form(), jpeg, new PdfSignatureImageOptions { FieldName = "Sign", FlattenAfterFill = true });
+        Assert.Equal(1, Items(signed, ContentItemKind.Image)[0]);
+        Assert.Throws<ArgumentException>(() => PdfSignatureImage.Fill(Form(), jpeg, new PdfSignatureImageOptions { FieldName = "Missing" }));
+    }
+
+    [Fact]
+    public void Signed_pdf_verifies_and_a_changed_byte_fails_verification()
+    {
+        using var rsa = RSA.Create(2048);
+        using var cert = new CertificateRequest("CN=Test Signer", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(30));
+        byte[] signed = PdfSigner.Sign(Pages("contract"), new PdfSignOptions { Certificate = cert, Reason = "Approval", Visible = true });
+
+        // The self-signed certificate is not trusted, so the file counts as not valid, but the
+        // signature itself checks out.
+        var info = PdfSigner.Verify(signed);
+        Assert.True(info.IsSigned);
+        Assert.StartsWith("Signature is cryptographically valid", info.ValidationMessage);
+        Assert.Equal("Approval", info.Reason);
+        Assert.Contains("CN=Test Signer", info.CertificateSubject);
+        Assert.Single(PdfSigner.VerifyAll(signed));
+        Assert.Contains("contract", Text(signed));
+
+        int at = Raw(signed).IndexOf("Approval");
+        signed[at] = (byte)'a';
+        Assert.StartsWith("Signature verification failed", PdfSigner.Verify(signed).ValidationMessage);
+    }
+
+    [Fact]
+    public void Encrypted_pdf_reports_its_encryption_opens_with_the_password_and_refuses_a_wrong_one()
+    {
+        byte[] enc = PdfSecurity.Encrypt(Pages("secret page"), new PdfEncryptOptions { UserPassword = "u", OwnerPassword = "o" });
+
+        var info = PdfSecurity.GetEncryptionInfo(enc);
+        Assert.True(info.IsEncrypted);
+        Assert.True(info.KeyLengthBits >= 128);
+        Assert.DoesNotContain("secret page", Raw(enc));
+        Assert.Contains("secret page", Text(PdfSecurity.Decrypt(enc, "u")));
+        Assert.Contains("secret page", Text(PdfSecurity.Decrypt(enc, "o")));
+        Assert.False(PdfSecurity.GetEncryptionInfo(PdfSecurity.Decrypt(enc, "u")).IsEncrypted);
+        Assert.Throws<InvalidOperationException>(() => PdfSecurity.Decrypt(enc, "wrong"));
+    }
+
+    [Fact]
+    public void PdfA_conversion_gives_a_file_that_validates()
+    {
+        // No fonts: PdfBuilder always lists Helvetica, which is not embedded.
+        byte[] pdf = Doc("<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Contents 4 0 R >>", "<< /Length 18 >>\nstream\n72 600 100 50 re f\nendstream");
+        Assert.Contains(PdfAConverter.Validate(pdf).Violations, v => v.Code == "NO_XMP");
+
+        byte[] pdfa = PdfAConverter.Convert(pdf);
+        var check = PdfAConverter.Validate(pdfa);
+        Assert.True(check.IsCompliant, string.Join("; ", check.Violations.Select(v => v.Code + " " + v.Message)));
+        Assert.Equal(612, PdfInspector.Inspect(new MemoryStream(pdfa)).Pages.Single().WidthInPoints);
+        // A font that is not embedded cannot be mended by conversion.
+        Assert.Contains(PdfAConverter.Validate(PdfAConverter.Convert(Pages("text"))).Violations, v => v.Code == "UNEMBEDDED_FONT");
+    }
+
+    [Fact]
+    public void Optimize_merges_duplicates_strips_metadata_and_downsamples_jpeg()
+    {
+        var px = new byte[600 * 600 * 3];
+        for (int i = 0; i < px.Length; i++) px[i] = (byte)(i * 7 % 251);
+        byte[] jpeg = JpegEncoder.Encode(px, 600, 600, 3, 90);
+        byte[] pdf = PdfBuilder.Create().WithMetadata(m => m.Title("Big"))
+            .AddPage(p => p.Size(PdfPageSize.A4).AddText("first", 72, 700, 14).AddImage(jpeg, 72, 500, 72, 72))
+            .AddPage(p => p.Size(PdfPageSize.A4).AddText("second", 72, 700, 14).AddImage(jpeg, 72, 500, 72, 72))
+            .Build();
+
+        byte[] small = PdfOptimizer.Optimize(pdf, new PdfOptimizeOptions
+        { RemoveMetadata = true, DownsampleImages = true, MaxImageDpi = 150 }, out var result);
+
+        Assert.True(result.DuplicatesRemoved >= 1);
+        Assert.Equal(1, result.ImagesDownsampled);
+        Assert.True(small.Length < pdf.Length / 2);
+        var info = PdfInspector.Inspect(new MemoryStream(small));
+        Assert.Null(info.Title);
+        Assert.Equal(2, info.PageCount);
+        Assert.Contains("second", Text(small));
+    }
+
+    [Fact]
+    public void NUp_puts_several_pages_on_each_sheet()
+    {
+        byte[] sheets = PdfImposer.NUp(new[] { Pages("a1", "a2", "a3"), Pages("b1") }, new ImpositionOptions { Rows = 2, Columns = 1 });
+        Assert.Equal(2, PdfInspector.GetPageCount(sheets));
+        string text = Text(sheets);
+        Assert.All(new[] { "a1", "a2", "a3", "b1" }, t => Assert.Contains(t, text));
+
+        string src = Path.GetTempFileName(), dst = Path.GetTempFileName();
+        File.WriteAllBytes(src, Pages("one", "two", "three", "four", "five"));
+        PdfImposer.NUpToFile(new[] { src }, dst, new ImpositionOptions { Rows = 2, Columns = 2, SheetSize = PdfPageSize.A4, Landscape = true });
+        var info = PdfInspector.Inspect(dst);
+        File.Delete(src); File.Delete(dst);
+        Assert.Equal(2, info.PageCount);
+        Assert.Equal((842, 595), ((int)Math.Round(info.Pages[0].WidthInPoints), (int)Math.Round(info.Pages[0].HeightInPoints)));
+    }
+
+    private static string Text(byte[] pdf) => PdfTextExtractor.ExtractText(new MemoryStream(pdf)).FullText;
+
+    private static string Raw(byte[] pdf) => Encoding.Latin1.GetString(pdf);
+
+    private static string Content(byte[] pdf, int pageIndex)
+    {
+        var doc = PdfDocument.Load(pdf);
+        return Encoding.Latin1.GetString(doc.GetPageContentStreamData(doc.Pages[pageIndex]));
+    }
+
+    /// <summary>Per page, the number of content items of the given kind (forms followed).</summary>
+    private static int[] Items(byte[] pdf, ContentItemKind kind)
+    {
+        var doc = PdfDocument.Load(pdf);
+        return doc.Pages.Select(p => ContentGeometry.Extract(doc, p).Count(i => i.Kind == kind)).ToArray();
+    }
+
+    /// <summary>One page with a text field, a checkbox, a choice field and a signature field.</summary>
+    private static byte[] Form()
+    {
+        const string w = "/Type /Annot /Subtype /Widget /P 3 0 R /DA (/Helv 10 Tf 0 g)";
+        return Doc(
+            "<< /Type /Catalog /Pages 2 0 R /AcroForm << /Fields [4 0 R 5 0 R 6 0 R 7 0 R] /DA (/Helv 10 Tf 0 g) /DR << /Font << /Helv 8 0 R >> >> >> >>",
+            "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Annots [4 0 R 5 0 R 6 0 R 7 0 R] /Resources << >> >>",
+            $"<< /FT /Tx /T (Name) /Rect [72 700 272 720] {w} >>",
+            $"<< /FT /Btn /T (Agree) /V /Off /AS /Off /Rect [72 660 86 674] {w} >>",
+            $"<< /FT /Ch /Ff 131072 /T (Colour) /Opt [(Red) (Green)] /Rect [72 620 272 640] {w} >>",
+            $"<< /FT /Sig /T (Sign) /Rect [300 100 500 160] {w} >>",
+            "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>");
+    }
+
+    /// <summary>A classic-xref PDF of the given objects, numbered from 1; object 1 is the catalog.</summary>
+    private static byte[] Doc(params string[] objs)
+    {
+        var sb = new StringBuilder("%PDF-1.7\n");
+        var offsets = new List<int>();
+        for (int i = 0; i < objs.Length; i++)
+        {
+            offsets.Add(sb.Length);
+            sb.Append($"{i + 1} 0 obj\n{objs[i]}\nendobj\n");
+        }
+        int xref = sb.Length;
+        sb.Append($"xref\n0 {objs.Length + 1}\n0000000000 65535 f \n");
+        foreach (int o in offsets) sb.Append($"{o:D10} 00000 n \n");
+        sb.Append($"trailer\n<< /Size {objs.Length + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
+        return Encoding.Latin1.GetBytes(sb.ToString());
+    }
+}
