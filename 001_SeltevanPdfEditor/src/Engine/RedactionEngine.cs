@@ -474,6 +474,7 @@ internal static class RedactionEngine
 
         // Black rectangles collected here and appended after all operators
         var rectOps = new List<ContentOperator>();
+        JoinAdjacentTj(operators);
 
         for (int i = 0; i < operators.Count; i++)
         {
@@ -661,18 +662,13 @@ internal static class RedactionEngine
                         int newWidth = FontDecoder.CalculateTextWidth(currentFont, newOperand);
                         if (originalWidth >= 0 && newWidth >= 0 && originalWidth != newWidth)
                         {
-                            // Glyph widths are in thousandths of text space units. Example:
-                            // original 2000, replacement 1500, font size 12 gives (2000 − 1500) /
-                            // 1000 × 12 = 6.
-                            double xCorrection = (double)(originalWidth - newWidth) / 1000.0 * currentFontSize;
-                            // The Td is inserted at i + 1, so the next iteration handles it
-                            // through the Td branch and the position estimate moves with it.
+                            // A TJ adjustment (not a Td, which moves from the line start) advances
+                            // by the width difference in thousandths of text space. It is inserted
+                            // at i + 1, so the next iteration moves the position estimate with it.
                             operators.Insert(i + 1, new ContentOperator
                             {
-                                Operator = "Td",
-                                Operands = new List<PdfObj> {
-                                    new PdfReal(Math.Round(xCorrection, 4)), new PdfReal(0)
-                                },
+                                Operator = "TJ",
+                                Operands = new List<PdfObj> { new PdfArray(new List<PdfObj> { new PdfReal(newWidth - originalWidth) }) },
                                 Modified = true
                             });
                         }
@@ -747,13 +743,10 @@ internal static class RedactionEngine
                         int newWidth = FontDecoder.CalculateTJWidth(currentFont, newArr);
                         if (originalWidth >= 0 && newWidth >= 0 && originalWidth != newWidth)
                         {
-                            double xCorrection = (double)(originalWidth - newWidth) / 1000.0 * currentFontSize;
                             operators.Insert(i + 1, new ContentOperator
                             {
-                                Operator = "Td",
-                                Operands = new List<PdfObj> {
-                                    new PdfReal(Math.Round(xCorrection, 4)), new PdfReal(0)
-                                },
+                                Operator = "TJ",
+                                Operands = new List<PdfObj> { new PdfArray(new List<PdfObj> { new PdfReal(newWidth - originalWidth) }) },
                                 Modified = true
                             });
                         }
@@ -782,6 +775,26 @@ internal static class RedactionEngine
             operators.AddRange(rectOps);
 
         return modified;
+    }
+
+    /// <summary>
+    /// Joins Tj operators that directly follow one another into one Tj, so a match split over
+    /// them, e.g. "(Account 98) Tj (76) Tj", is found. Showing the strings one after the other
+    /// draws the same as showing them joined.
+    /// </summary>
+    private static void JoinAdjacentTj(List<ContentOperator> ops)
+    {
+        for (int i = ops.Count - 1; i > 0; i--)
+        {
+            if (ops[i].Operator != "Tj" || ops[i - 1].Operator != "Tj" || ops[i].Operands.Count != 1
+                || ops[i - 1].Operands.Count != 1 || ops[i].Operands[0] is not PdfStr b
+                || ops[i - 1].Operands[0] is not PdfStr a) continue;
+            byte[] joined = [.. a.GetBytes(), .. b.GetBytes()];
+            ops[i - 1].Operands[0] = a.IsHex ? new PdfStr(Convert.ToHexString(joined), true)
+                : new PdfStr(System.Text.Encoding.Latin1.GetString(joined));
+            ops[i - 1].Modified = true;
+            ops.RemoveAt(i);
+        }
     }
 
     /// <summary>
@@ -1261,8 +1274,8 @@ internal static class RedactionEngine
 
     /// <summary>
     /// Emits the redacted form of the given byte range: with replacement text, a Tj
-    /// showing it followed by a Td for the width difference to the original range;
-    /// without replacement text, only a Td advancing by the original range's width.
+    /// showing it followed by a TJ adjustment for the width difference to the original range;
+    /// without replacement text, only a TJ adjustment advancing by the original range's width.
     /// </summary>
     private static void EmitRedactedSegment(List<ContentOperator> result, FontInfo? font,
         byte[] allBytes, int byteStart, int byteLen, int bytesPerCode,
@@ -1279,38 +1292,32 @@ internal static class RedactionEngine
                 Modified = true
             });
 
-            // The width is taken from the original bytes, so the Td makes the replacement take up
+            // The width is taken from the original bytes, so the TJ adjustment makes the replacement take up
             // the same advance.
             int originalWidth = CalculateByteRangeWidth(font, allBytes, byteStart, byteLen, bytesPerCode);
             int newWidth = FontDecoder.CalculateTextWidth(font, newOperand);
             if (originalWidth >= 0 && newWidth >= 0 && originalWidth != newWidth)
             {
-                double xCorrection = (double)(originalWidth - newWidth) / 1000.0 * currentFontSize;
                 result.Add(new ContentOperator
                 {
-                    Operator = "Td",
-                    Operands = new List<PdfObj> {
-                        new PdfReal(Math.Round(xCorrection, 4)), new PdfReal(0)
-                    },
+                    Operator = "TJ",
+                    Operands = new List<PdfObj> { new PdfArray(new List<PdfObj> { new PdfReal(newWidth - originalWidth) }) },
                     Modified = true
                 });
             }
         }
         else
         {
-            // Full removal: emit a Td in place of the dropped text.
+            // Full removal: emit a TJ adjustment in place of the dropped text.
             int originalWidth = CalculateByteRangeWidth(font, allBytes, byteStart, byteLen, bytesPerCode);
             // A width of zero, or −1 when there is no width data, emits nothing. Following text
             // then moves left into the removed space.
             if (originalWidth > 0)
             {
-                double xOffset = (double)originalWidth / 1000.0 * currentFontSize;
                 result.Add(new ContentOperator
                 {
-                    Operator = "Td",
-                    Operands = new List<PdfObj> {
-                        new PdfReal(Math.Round(xOffset, 4)), new PdfReal(0)
-                    },
+                    Operator = "TJ",
+                    Operands = new List<PdfObj> { new PdfArray(new List<PdfObj> { new PdfReal(-originalWidth) }) },
                     Modified = true
                 });
             }
@@ -1402,7 +1409,7 @@ internal static class RedactionEngine
     /// <summary>
     /// Sums glyph widths for a byte range in steps of `bytesPerChar` (1 for simple
     /// fonts, 2 for CID/Identity-H). Returns -1 if the font has no width data,
-    /// so callers can skip the Td adjustment.
+    /// so callers can skip the TJ adjustment.
     /// </summary>
     private static int CalculateByteRangeWidth(FontInfo? font, byte[] allBytes,
         int byteStart, int byteLen, int bytesPerChar)

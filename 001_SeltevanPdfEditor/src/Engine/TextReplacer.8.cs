@@ -812,37 +812,20 @@ internal partial class TextReplacer
         var sb = new StringBuilder(original.Length + 16);
         int origPos = 0; // next unconsumed original index
 
+        // mStart/mLength are folded indexes. The original text between the previous match and
+        // this one is copied, then the replacement; a match starting or ending inside an
+        // expansion keeps the unmatched part of it. originalEnd reports the folded index to
+        // resume at.
         void Emit(int mStart, int mLength, Func<string> makeReplacement, out int originalEnd)
         {
-            int fStart = et.ToFolded(mStart);
-            // Match indexes from the folded view are mapped through et so the text that is copied
-            // and spliced comes from the original string.
-            int fEnd = et.ToFolded(mStart + mLength); // end is EXCLUSIVE (folded index after match)
-
-            string matchedFolded = text.Length >= fEnd - fStart ? text.Substring(fStart, fEnd - fStart) : "";
-
-            // Copy only the text that hasn't already been emitted before this match
-            int copyFrom = Math.Max(origPos, et.ToOriginal(fStart));
-            originalEnd = copyFrom;
-            
-            if (matchedFolded.Length > 0)
-            {
-                int copyToIdx = et.ToOriginal(fStart + matchedFolded.Length);
-                int takeStart = copyFrom;
-                int takeCount = Math.Clamp(copyToIdx, 0, original.Length) - takeStart;
-                
-                if (takeCount > 0)
-                    sb.Append(original, takeStart, takeCount);
-                    
-                originalEnd = copyToIdx;
-                origPos = copyToIdx;
-            }
-
-            string sub = makeReplacement();
+            et.Map(mStart, mLength, out int oStart, out int oLength, out string before, out string after, out originalEnd);
+            if (oStart > origPos) sb.Append(original, origPos, oStart - origPos);
+            string sub = before + makeReplacement() + after;
             // The edit is recorded in original coordinates so ApplyReplacement can realign ranges
             // against the input.
-            edits?.Add((et.ToOriginal(fStart), et.ToOriginal(fEnd) - et.ToOriginal(fStart), sub.Length));
+            edits?.Add((oStart, oLength, sub.Length));
             sb.Append(sub);
+            origPos = Math.Max(origPos, oStart + oLength);
         }
 
         if (useRegex)
