@@ -13,6 +13,7 @@ using Seltevan.PdfOcr;
 using Seltevan.PdfOcr.Tesseract;
 using Seltevan.PdfOcr.Windows;
 using PdfBatchEditor.Models;
+using FindReplacePair = PdfBatchEditor.Models.FindReplacePair;
 
 namespace PdfBatchEditor.Services;
 

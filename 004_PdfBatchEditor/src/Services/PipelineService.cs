@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.IO;
 using Seltevan.PdfEditor;
 using PdfBatchEditor.Models;
+using FindReplacePair = PdfBatchEditor.Models.FindReplacePair;
 
 namespace PdfBatchEditor.Services;
 
