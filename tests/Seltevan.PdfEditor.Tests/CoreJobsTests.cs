@@ -44,6 +44,21 @@ public class CoreJobsTests
     }
 
     [Fact]
+    public void Text_extraction_gives_lines_and_positioned_blocks()
+    {
+        byte[] pdf = PdfBuilder.Create()
+            .AddPage(p => p.Size(PdfPageSize.A4).AddText("First line", 72, 700, 12).AddText("Second line", 72, 680, 12))
+            .Build();
+
+        Assert.Contains("First line\nSecond line", Text(pdf).Replace("\r", ""));
+        var blocks = PdfTextExtractor.ExtractStructured(new MemoryStream(pdf)).Pages[0].TextBlocks;
+        var second = Assert.Single(blocks, b => b.Text.Contains("Second"));
+        Assert.Equal(72, second.X, 0);
+        Assert.Equal(680, second.Y, 0);
+        Assert.Equal(12, second.FontSize, 0);
+    }
+
+    [Fact]
     public void Merge_keeps_every_page_in_order()
     {
         byte[] merged = PdfMerger.Merge(new[] { Pages("alpha", "beta"), Pages("gamma") });

@@ -516,8 +516,9 @@ internal partial class TextReplacer
     {
         FontInfo? currentFont = null;
         var operators = ContentStreamParser.Parse(data);
-        // NaN marks "not yet seen", so no newline is forced before the first text run.
-        double textRunY = double.NaN;       // y of the current text run (Tm operand 5)
+        // lastY NaN marks "no text yet", so no newline is forced before the first text run. A page
+        // without Tm keeps textRunY at 0, so its Td line moves are still compared.
+        double textRunY = 0;                // y of the current text run (Tm operand 5)
         double lineShiftY = double.NaN;     // vertical shift of the last Td/TD
         double lastY = double.NaN;
         double lastLineShiftY = double.NaN;
