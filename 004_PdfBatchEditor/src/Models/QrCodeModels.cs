@@ -19,7 +19,7 @@ public class QrCodeSettings
     public double SizePoints { get; set; } = 72;
     public double MarginInches { get; set; } = 0.5;
 
-    public QrErrorCorrection ErrorCorrection { get; set; } = QrErrorCorrection.Medium;
+    public QrErrorCorrection ErrorCorrection { get; set; } = QrErrorCorrection.M;
 
     // "" → every page. "3" / "1-3,5" otherwise.
     public QrPageSelection Pages { get; set; }

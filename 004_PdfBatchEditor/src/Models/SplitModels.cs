@@ -35,3 +35,11 @@ public class SplitResult
     public int OutputFilesCreated { get; set; }
     public TimeSpan Elapsed { get; set; }
 }
+
+public class SplitProgress
+{
+    public int CurrentFileIndex { get; set; }
+    public int TotalFiles { get; set; }
+    public string CurrentFileName { get; set; } = string.Empty;
+    public string StatusMessage { get; set; } = string.Empty;
+}

@@ -175,7 +175,7 @@ public class BatesService
         {
             FontSize = 10,
             Opacity = 0.3,
-            Position = Seltevan.PdfEditor.WatermarkPosition.Diagonal
+            Position = Seltevan.PdfEditor.WatermarkPosition.Across
         };
         // The watermark is written to a separate temp file and then copied over, because the same
         // path is both read and written. The GUID keeps concurrent runs from colliding.

@@ -456,12 +456,12 @@ public partial class FindReplaceService
 
     private static PdfVectorTextReplaceOptions BuildOutlinedTextOptions() => new()
     {
-        Mode = VectorTextReplacementMode.ExactMatch,
-        Fit = VectorTextFit.Fit,
+        Mode = VectorTextReplacementMode.Outlines,
+        Fit = VectorTextFit.ShiftFollowingText,
         MinConfidence = 0.3,
         MatchFont = true,   // "Match document font style" default on
         RenderScale = 4,    // higher resolution reads smaller outlined text
-        Wrap = VectorTextWrap.Wrap
+        Wrap = VectorTextWrap.Auto
     };
 
     // Line breaks in replacement text: regex-mode replacements keep their
@@ -598,12 +598,12 @@ public partial class FindReplaceService
     private static bool NeedsImagePath(IReadOnlyList<PageContentInfo> pages, bool forceOcr)
     {
         // Scanned or OCR-layer pages always force the image path, regardless of forceOcr.
-        if (pages.Any(p => p.Kind is PageContentKind.ScannedFullPage or PageContentKind.OcrTextLayer))
+        if (pages.Any(p => p.Kind is PageContentKind.Scanned or PageContentKind.AlreadyOcrd))
             return true;
         // With force OCR on, a page counts when more than 40% of it is image. Outlined-text pages
         // are excluded because the vector pass handles them.
         return forceOcr && pages.Any(p =>
-            p.Kind != PageContentKind.TextOutsideExtractionOrder && p.ImageCoverageRatio > 0.4);
+            p.Kind != PageContentKind.Outlined && p.ImageCoverageRatio > 0.4);
     }
 
     /// <summary>
@@ -620,7 +620,7 @@ public partial class FindReplaceService
         // A caller-supplied provider wins. Returning null here means nothing new is created, so
         // nothing needs disposing.
         if (existing is not null) return null;
-        var outlinedPages = inspection.Count(p => p.Kind == PageContentKind.TextOutsideExtractionOrder);
+        var outlinedPages = inspection.Count(p => p.Kind == PageContentKind.Outlined);
         if (outlinedPages == 0 || !HasOutlinedTextWork(pairs)) return null;
         _messages.AddInfo($"{fileName}: text drawn as vector shapes on {outlinedPages} page(s) — reading it with OCR");
         // The caller owns the returned provider and must dispose it.
@@ -681,7 +681,7 @@ public partial class FindReplaceService
                 if (autoOutlined is not null) outlinedTextProvider = autoOutlined;
                 if (handled)
                 {
-                    _messages.AddInfo(!forceOcr || inspection.Any(p => p.Kind is PageContentKind.ScannedFullPage or PageContentKind.OcrTextLayer)
+                    _messages.AddInfo(!forceOcr || inspection.Any(p => p.Kind is PageContentKind.Scanned or PageContentKind.AlreadyOcrd)
                         ? $"{fileName}: scanned or OCR'd page image detected — burning matched text out of the page image (redaction)"
                         : $"{fileName}: Force OCR — reading the page images for matched text (redaction)");
                     (currentInput, redactedOccurrences) = await RedactScannedPages(inputPath);
@@ -1151,10 +1151,10 @@ public partial class FindReplaceService
 
     private static VectorTextFit MapOutlinedFitting(TextFitting fitting) => fitting switch
     {
-        TextFitting.FitToPage => VectorTextFit.DownscaleToFit,
-        TextFitting.PreserveWidth => VectorTextFit.GrowAscenderWithCase,
-        TextFitting.None => VectorTextFit.DownscaleOnly,
-        _ => VectorTextFit.Fit
+        TextFitting.FitToPage => VectorTextFit.ShrinkToFit,
+        TextFitting.PreserveWidth => VectorTextFit.PreserveWidth,
+        TextFitting.None => VectorTextFit.None,
+        _ => VectorTextFit.ShiftFollowingText
     };
 
     /// <summary>
@@ -2180,10 +2180,10 @@ public partial class FindReplaceService
 
     private static ImageScaleMode MapFitMode(ImageFitMode fitMode) => fitMode switch
     {
-        ImageFitMode.KeepOriginalSize => ImageScaleMode.OriginalSize,
-        ImageFitMode.KeepReplacementSize => ImageScaleMode.NativeSize,
-        ImageFitMode.ScaleToFit => ImageScaleMode.FitToOriginal,
-        _ => ImageScaleMode.OriginalSize
+        ImageFitMode.KeepOriginalSize => ImageScaleMode.MatchOriginalSize,
+        ImageFitMode.KeepReplacementSize => ImageScaleMode.KeepReplacementSize,
+        ImageFitMode.ScaleToFit => ImageScaleMode.ScaleToFit,
+        _ => ImageScaleMode.MatchOriginalSize
     };
 
     /// <summary>
@@ -2194,7 +2194,7 @@ public partial class FindReplaceService
     private static async Task ApplyWatermarkToTempAsync(string filePath, string watermarkText)
     {
         // Size 10 at 30% opacity, centered at the bottom, is applied identically to every file.
-        var options = new PdfWatermarkOptions { FontSize = 10, Opacity = 0.3, Position = WatermarkPosition.BottomCenter };
+        var options = new PdfWatermarkOptions { FontSize = 10, Opacity = 0.3, Position = WatermarkPosition.Bottom };
         var temp = Path.Combine(Path.GetTempPath(), $"pbe_wm_{Guid.NewGuid():N}.pdf");
         try
         {

@@ -157,7 +157,7 @@ public class ImpositionService
     {
         ImpositionSheet.Legal => PdfPageSize.Legal,
         ImpositionSheet.A4 => PdfPageSize.A4,
-        _ => PdfPageSize.LetterPortrait
+        _ => PdfPageSize.Letter
     };
 
     private static async Task ApplyWatermarkAsync(string filePath, string watermarkText)
@@ -166,7 +166,7 @@ public class ImpositionService
         {
             FontSize = 10.0,
             Opacity = 0.3,
-            Position = WatermarkPosition.BottomCenter
+            Position = WatermarkPosition.Bottom
         };
 
         // The watermark is written to a unique temp file and then copied over the original,

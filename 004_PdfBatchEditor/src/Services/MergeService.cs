@@ -116,7 +116,7 @@ public class MergeService
         {
             FontSize = 10.0,
             Opacity = 0.3,
-            Position = WatermarkPosition.BottomCenter
+            Position = WatermarkPosition.Bottom
         };
 
         // A unique temp file keeps the watermark step from reading and writing the same path. The

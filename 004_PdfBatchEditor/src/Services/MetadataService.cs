@@ -480,7 +480,7 @@ public class MetadataService
         {
             FontSize = 10,
             Opacity = 0.30,   // translucent so the document text stays readable
-            Position = WatermarkPosition.Diagonal
+            Position = WatermarkPosition.Across
         };
 
         var temp = Path.Combine(Path.GetTempPath(), $"pbe_wm_{Guid.NewGuid():N}.pdf");

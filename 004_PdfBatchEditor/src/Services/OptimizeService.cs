@@ -168,7 +168,7 @@ public class OptimizeService
         {
             FontSize = 10,
             Opacity = 0.3,
-            Position = WatermarkPosition.BottomRight
+            Position = WatermarkPosition.Bottom
         };
 
         // Reading and writing the same path at once is avoided by stamping into a uniquely named

@@ -300,10 +300,10 @@ public class PipelineService
                                     // Levels not in this list become A2b.
                                     var level = pdfAConfig.Level switch
                                     {
-                                        Models.PdfALevel.PdfA1b => Seltevan.PdfEditor.PdfALevel.A1b,
-                                        Models.PdfALevel.PdfA2b => Seltevan.PdfEditor.PdfALevel.A2b,
-                                        Models.PdfALevel.PdfA3b => Seltevan.PdfEditor.PdfALevel.A3b,
-                                        _ => Seltevan.PdfEditor.PdfALevel.A2b
+                                        Models.PdfALevel.PdfA1b => Seltevan.PdfEditor.PdfALevel.PdfA1b,
+                                        Models.PdfALevel.PdfA2b => Seltevan.PdfEditor.PdfALevel.PdfA2b,
+                                        Models.PdfALevel.PdfA3b => Seltevan.PdfEditor.PdfALevel.PdfA3b,
+                                        _ => Seltevan.PdfEditor.PdfALevel.PdfA2b
                                     };
                                     var pdfABytes = Seltevan.PdfEditor.PdfAConverter.Convert(bytes, level);
                                     await File.WriteAllBytesAsync(tempOutput, pdfABytes, ct);
@@ -695,7 +695,7 @@ public class PipelineService
         WatermarkPlacement.Top => WatermarkPosition.Top,
         WatermarkPlacement.Bottom => WatermarkPosition.Bottom,
         WatermarkPlacement.Center => WatermarkPosition.Center,
-        _ => WatermarkPosition.Diagonal,
+        _ => WatermarkPosition.Across,
     };
 
     /// <summary>
@@ -752,10 +752,10 @@ public class PipelineService
     /// </summary>
     private static ImageScaleMode MapFitMode(ImageFitMode fitMode) => fitMode switch
     {
-        ImageFitMode.KeepOriginalSize => ImageScaleMode.KeepOriginal,
-        ImageFitMode.KeepReplacementSize => ImageScaleMode.OriginalCenter,
+        ImageFitMode.KeepOriginalSize => ImageScaleMode.MatchOriginalSize,
+        ImageFitMode.KeepReplacementSize => ImageScaleMode.KeepReplacementSize,
         ImageFitMode.ScaleToFit => ImageScaleMode.ScaleToFit,
-        _ => ImageScaleMode.KeepOriginal,
+        _ => ImageScaleMode.MatchOriginalSize,
     };
 
     /// <summary>
@@ -768,7 +768,7 @@ public class PipelineService
         {
             FontSize = 10,
             Opacity = 0.3,
-            Position = WatermarkPosition.Diagonal
+            Position = WatermarkPosition.Across
         };
 
         var tempOutput = Path.Combine(Path.GetTempPath(), $"pbe_wm_{Guid.NewGuid():N}.pdf");

@@ -22,7 +22,7 @@ internal static class TrialWatermark
         FontSize = FontSize,
         Opacity = Opacity,
         TextColor = Color,
-        Position = Seltevan.PdfEditor.WatermarkPosition.Diagonal,
+        Position = Seltevan.PdfEditor.WatermarkPosition.Across,
     };
 }
 

@@ -192,7 +192,7 @@ public class RedactService
         {
             FontSize = 10,
             Opacity = 0.3,
-            Position = WatermarkPosition.BottomCenter
+            Position = WatermarkPosition.Bottom
         };
 
         // The watermark is written to a uniquely named temp file and then copied back over the

@@ -150,10 +150,10 @@ public class WatermarkService
     public static WatermarkPosition MapPlacement(WatermarkPlacement placement) =>
         placement switch
         {
-            WatermarkPlacement.Top => WatermarkPosition.TopCenter,
-            WatermarkPlacement.Bottom => WatermarkPosition.BottomCenter,
+            WatermarkPlacement.Top => WatermarkPosition.Top,
+            WatermarkPlacement.Bottom => WatermarkPosition.Bottom,
             WatermarkPlacement.Center => WatermarkPosition.Center,
-            _ => WatermarkPosition.BottomRight
+            _ => WatermarkPosition.Bottom
         };
 
     private static PdfColor ParseHexColor(string? hex)
@@ -247,7 +247,7 @@ public class WatermarkService
         {
             FontSize = 10,
             Opacity = 0.30,
-            Position = WatermarkPosition.BottomRight
+            Position = WatermarkPosition.Bottom
         };
 
         // The trial stamp reads and writes the same file. It is written to a uniquely named temp

@@ -31,7 +31,7 @@ public partial class QrCodeViewModel : ObservableObject
     [ObservableProperty] private QrPosition _position = QrPosition.BottomRight;
     [ObservableProperty] private double _sizePoints = 72.0;
     [ObservableProperty] private double _marginInches = 0.5;
-    [ObservableProperty] private QrErrorCorrection _errorCorrection = QrErrorCorrection.Medium;
+    [ObservableProperty] private QrErrorCorrection _errorCorrection = QrErrorCorrection.M;
     [ObservableProperty] private QrPageSelection _pages;
     [ObservableProperty] private string _pageRange = string.Empty;
     [ObservableProperty] private string _caption = string.Empty;
