@@ -317,6 +317,11 @@ public partial class MainViewModel : ObservableObject
         QrCode.EnforceLicenseConstraints();
         Sign.EnforceLicenseConstraints();
         Watermark.EnforceLicenseConstraints();
+        // Pages of the find & replace and form fill files
+
+        // Pages of the redact, optimize, PDF/A, security and split files
+
+        // Pages of the rename, Bates, metadata and pipeline files
     }
 
     // ── Messages ───────────────────────────────────────────────────────
