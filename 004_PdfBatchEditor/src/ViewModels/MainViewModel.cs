@@ -135,6 +135,7 @@ public partial class MainViewModel : ObservableObject
             Messages.Add(m);
         messageService.MessageAdded += OnMessageAdded;
         Files.CollectionChanged += OnFilesChanged;
+        LoadBackupSettings();
     }
 
     /// <summary>The checked files, in list order: what every job runs on.</summary>
@@ -322,6 +323,10 @@ public partial class MainViewModel : ObservableObject
         // Pages of the redact, optimize, PDF/A, security and split files
 
         // Pages of the rename, Bates, metadata and pipeline files
+        if (!_licenseGuard.CanOverwrite && BatesOutputMode == OutputMode.Overwrite)
+            BatesOutputMode = OutputMode.AddSuffix;
+        if (!_licenseGuard.CanOverwrite && MetadataOutputMode == OutputMode.Overwrite)
+            MetadataOutputMode = OutputMode.AddSuffix;
     }
 
     // ── Messages ───────────────────────────────────────────────────────
