@@ -1,0 +1,127 @@
+using PdfBatchEditor.Models;
+using PdfBatchEditor.Services;
+using Seltevan.PdfEditor;
+using BatesPosition = PdfBatchEditor.Models.BatesPosition;
+
+namespace PdfBatchEditor.Tests;
+
+// The rename, Bates, metadata, backup settings and pipeline pages, through their services with the
+// arguments the pages pass.
+public class RenameBatesMetadataPipelineTests : IDisposable
+{
+    private const string Trial = "PDF Batch Editor trial mode: purchase at www.vendor-store.example";
+    private readonly string _dir = Directory.CreateTempSubdirectory("pbe_rbmp_").FullName;
+    private readonly MessageService _messages = new();
+
+    public RenameBatesMetadataPipelineTests() => Seltevan.PdfEditor.Licensing.SeltevanLicense.Initialize();
+
+    public void Dispose() => Directory.Delete(_dir, recursive: true);
+
+    private PdfFileItem Make(string name, int pages, string? title = null)
+    {
+        var builder = PdfBuilder.Create();
+        if (title != null)
+            builder.WithMetadata(m => m.Title(title).Author("Old Author"));
+        for (int i = 1; i <= pages; i++)
+        {
+            int n = i;
+            builder.AddPage(p => p.AddText($"{name} page {n}", 72, 720));
+        }
+        var path = Path.Combine(_dir, name);
+        builder.BuildToFile(path);
+        return new PdfFileItem { Name = name, FullPath = path, SourceRoot = _dir, Pages = pages };
+    }
+
+    private static Progress<T> NoProgress<T>() => new(_ => { });
+
+    private static string Text(string path) => PdfTextExtractor.ExtractText(path).FullText;
+
+    [Fact]
+    public async Task Rename_InPlaceByPattern_CollisionLeavesBothFiles_EmptyListSkips()
+    {
+        var a = Make("a_draft.pdf", 1);
+        var b = Make("b_draft.pdf", 1);
+        Make("b_final.pdf", 1);
+        var service = new RenameService(_messages);
+        var patterns = new List<RenamePattern> { new() { FindText = "_draft", ReplaceText = "_final" } };
+
+        var result = await service.ExecuteAsync([a, b], patterns, OutputMode.SaveToSource, "", true, NoProgress<RenameProgress>(), default);
+
+        Assert.Equal((1, 1), (result.FilesRenamed, result.FilesFailed));
+        Assert.False(File.Exists(a.FullPath));
+        Assert.Contains("a_draft.pdf page 1", Text(Path.Combine(_dir, "a_final.pdf")));
+        // The collision moves b back and leaves the existing file as it was.
+        Assert.Contains("b_draft.pdf page 1", Text(b.FullPath));
+        Assert.Contains("b_final.pdf page 1", Text(Path.Combine(_dir, "b_final.pdf")));
+
+        var none = await service.ExecuteAsync([b], [], OutputMode.SaveToSource, "", true, NoProgress<RenameProgress>(), default);
+        Assert.Equal(1, none.FilesSkipped);
+        // The preview keeps the extension a pattern removes.
+        Assert.Equal("b_draft.pdf", RenameService.ApplyPatterns("b_draft.pdf", [new() { FindText = ".pdf" }]));
+    }
+
+    [Fact]
+    public async Task Bates_NumbersRunOnAcrossTwoFiles()
+    {
+        var files = new List<PdfFileItem> { Make("one.pdf", 2), Make("two.pdf", 3) };
+
+        var result = await new BatesService(_messages).ExecuteAsync(
+            files, "ABC", "", 1, 6, BatesPosition.BottomRight, 10, 0.5, "", false, true, false,
+            OutputMode.AddSuffix, "_bates", "", true, false, Trial, NoProgress<BatesProgress>(), default);
+
+        Assert.Equal((2, 5), (result.FilesProcessed, result.TotalPagesStamped));
+        var pages = files.SelectMany(f => PdfTextExtractor.ExtractText(Path.ChangeExtension(f.FullPath, null) + "_bates.pdf").Pages)
+            .Select(p => p.Text).ToList();
+        for (int i = 0; i < 5; i++)
+            Assert.Contains($"ABC{i + 1:000000}", pages[i]);
+    }
+
+    [Fact]
+    public async Task Metadata_AppliedThenScrubbed()
+    {
+        var file = Make("meta.pdf", 1, "Old Title");
+        var service = new MetadataService(_messages);
+        var rows = await service.InspectAsync([file], default);
+        Assert.Equal("Old Title", rows[0].Title);
+        rows[0].Title = "New Title";
+        rows[0].Author = "";
+
+        var applied = await service.ApplyAsync([file], rows, OutputMode.AddSuffix, "_metadata", "", true, true,
+            false, Trial, NoProgress<MetadataProgress>(), default);
+        var edited = new PdfFileItem { Name = "meta_metadata.pdf", FullPath = Path.Combine(_dir, "meta_metadata.pdf") };
+        var read = (await service.InspectAsync([edited], default))[0];
+        Assert.Equal(1, applied.FilesProcessed);
+        Assert.Equal(("New Title", null), (read.Title, read.Author));
+        Assert.Contains("New Title", read.XmpXml);
+
+        var scrubbed = await service.ScrubAsync([edited], OutputMode.Overwrite, "_metadata", "", true,
+            false, Trial, NoProgress<MetadataProgress>(), default);
+        read = (await service.InspectAsync([edited], default))[0];
+        Assert.Equal(1, scrubbed.FilesProcessed);
+        Assert.Equal((null, false, null), (read.Title, read.HasInfoDict, read.XmpXml));
+        Assert.Contains("meta.pdf page 1", Text(edited.FullPath));
+    }
+
+    [Fact]
+    public async Task Backup_MadeInSettingsFolderBeforeOverwrite_NoneWhenOff()
+    {
+        var file = Make("orig.pdf", 1);
+        var backup = new BackupService(new SettingsService())
+        {
+            BackupEnabled = true, BackupRootFolder = Path.Combine(_dir, "backups"), RemovePriorRevisions = true
+        };
+
+        // As the Bates page runs in Overwrite mode: back up, then stamp over the original.
+        var backupDir = backup.BackupFiles([file]);
+        await new BatesService(_messages).ExecuteAsync(
+            [file], "X", "", 1, 6, BatesPosition.BottomRight, 10, 0.5, "", false, true, false,
+            OutputMode.Overwrite, "_bates", "", true, false, Trial, NoProgress<BatesProgress>(), default);
+
+        Assert.StartsWith(backup.BackupRootFolder, backupDir);
+        Assert.DoesNotContain("X000001", Text(Path.Combine(backupDir!, "orig.pdf")));
+        Assert.Contains("X000001", Text(file.FullPath));
+
+        backup.BackupEnabled = false;
+        Assert.Null(backup.BackupFiles([file]));
+    }
+}
