@@ -28,6 +28,9 @@ public partial class MainViewModel
     [ObservableProperty] private bool _batesCounterAdvancesOnSkippedPages = true;
     [ObservableProperty] private bool _batesAllowSignedInput;
 
+    /// <summary>The pipeline stamps these Bates numbers, running on across its files.</summary>
+    [ObservableProperty] private bool _batesIncludeInPipeline;
+
     [ObservableProperty] private OutputMode _batesOutputMode = OutputMode.AddSuffix;
     [ObservableProperty] private string _batesOutputSuffix = "_bates";
     [ObservableProperty] private string _batesOutputFolder = string.Empty;

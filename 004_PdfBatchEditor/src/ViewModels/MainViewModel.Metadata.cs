@@ -21,6 +21,9 @@ public partial class MainViewModel
 
     /// <summary>Also write the edits to the XMP packet (the only place for them when a file has no /Info).</summary>
     [ObservableProperty] private bool _metadataSyncXmp = true;
+
+    /// <summary>The pipeline scrubs all metadata (the pipeline has no edit step).</summary>
+    [ObservableProperty] private bool _metadataIncludeInPipeline;
     [ObservableProperty] private OutputMode _metadataOutputMode = OutputMode.AddSuffix;
     [ObservableProperty] private string _metadataOutputSuffix = "_metadata";
     [ObservableProperty] private string _metadataOutputFolder = string.Empty;

@@ -25,6 +25,9 @@ public partial class MainViewModel
     [ObservableProperty] private OutputMode _renameOutputMode = OutputMode.SaveToSource;
     [ObservableProperty] private string _renameOutputFolder = string.Empty;
     [ObservableProperty] private bool _renamePreserveSubfolders = true;
+
+    /// <summary>The pipeline renames its output files with these patterns.</summary>
+    [ObservableProperty] private bool _renameIncludeInPipeline;
     [ObservableProperty] private bool _renameIsProcessing;
     [ObservableProperty] private double _renameProgress;
     [ObservableProperty] private string _renameProgressText = string.Empty;
