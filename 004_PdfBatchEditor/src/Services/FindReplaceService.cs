@@ -1617,6 +1617,7 @@ public partial class FindReplaceService
         Dictionary<string, string>? inputPathRemap = null,
         string? sourceRoot = null)
     {
+        var sw = Stopwatch.StartNew();
         var result = new ImageReplaceResult();
 
         // Load replacement bytes once — all files reuse the same array.
@@ -1802,6 +1803,7 @@ public partial class FindReplaceService
             }
         }
 
+        result.Elapsed = sw.Elapsed;
         progress.Report(new FindReplaceProgress { CurrentFileIndex = fileList.Count, TotalFiles = fileList.Count, StatusMessage = "Done" });
         return result;
     }

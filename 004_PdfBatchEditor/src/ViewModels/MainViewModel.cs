@@ -318,6 +318,10 @@ public partial class MainViewModel : ObservableObject
         Sign.EnforceLicenseConstraints();
         Watermark.EnforceLicenseConstraints();
         // Pages of the find & replace and form fill files
+        if (!_licenseGuard.CanOverwrite && FindReplaceOutputMode == OutputMode.Overwrite)
+            FindReplaceOutputMode = OutputMode.AddSuffix;
+        if (!_licenseGuard.CanOverwrite && FormFillOutputMode == OutputMode.Overwrite)
+            FormFillOutputMode = OutputMode.AddSuffix;
 
         // Pages of the redact, optimize, PDF/A, security and split files
 
