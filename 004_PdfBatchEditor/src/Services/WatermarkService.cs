@@ -145,7 +145,7 @@ public class WatermarkService
     }
 
     /// <summary>
-    /// Any placement not listed here maps to BottomRight.
+    /// Any placement not listed here maps to Bottom.
     /// </summary>
     public static WatermarkPosition MapPlacement(WatermarkPlacement placement) =>
         placement switch
@@ -153,6 +153,7 @@ public class WatermarkService
             WatermarkPlacement.Top => WatermarkPosition.Top,
             WatermarkPlacement.Bottom => WatermarkPosition.Bottom,
             WatermarkPlacement.Center => WatermarkPosition.Center,
+            WatermarkPlacement.Across => WatermarkPosition.Across,
             _ => WatermarkPosition.Bottom
         };
 
