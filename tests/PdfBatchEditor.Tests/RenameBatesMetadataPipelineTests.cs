@@ -17,7 +17,7 @@ public class RenameBatesMetadataPipelineTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, recursive: true);
 
-    private PdfFileItem Make(string name, int pages, string? title = null)
+    private PdfFileItem Make(string name, int pages, string? title = null, string? text = null)
     {
         var builder = PdfBuilder.Create();
         if (title != null)
@@ -25,7 +25,7 @@ public class RenameBatesMetadataPipelineTests : IDisposable
         for (int i = 1; i <= pages; i++)
         {
             int n = i;
-            builder.AddPage(p => p.AddText($"{name} page {n}", 72, 720));
+            builder.AddPage(p => p.AddText(text ?? $"{name} page {n}", 72, 720));
         }
         var path = Path.Combine(_dir, name);
         builder.BuildToFile(path);
@@ -123,5 +123,40 @@ public class RenameBatesMetadataPipelineTests : IDisposable
 
         backup.BackupEnabled = false;
         Assert.Null(backup.BackupFiles([file]));
+    }
+
+    [Fact]
+    public async Task Pipeline_RedactWatermarkMerge_EachFileThenTheMergedOne()
+    {
+        var a = Make("a.pdf", 1, text: "Code SECRET42 here");
+        var b = Make("b.pdf", 1, text: "Code SECRET42 here");
+        var backup = new BackupService(new SettingsService());
+        var service = new PipelineService(_messages, new FindReplaceService(_messages, backup), new MergeService(_messages),
+            new ImpositionService(_messages), new RedactService(_messages), backup);
+        var merged = Path.Combine(_dir, "merged.pdf");
+
+        // As the pipeline page builds the steps from the redact, watermark and merge pages' defaults.
+        var result = await service.ExecuteAsync(
+            [a, b], [PipelineStepType.Redact, PipelineStepType.Watermark, PipelineStepType.Merge], [], [],
+            new PipelineRedactConfig { Patterns = [new RedactPattern { Pattern = @"SECRET\d+" }], RedactStyle = RedactStyle.BlackBox, ReplacementText = "[REDACTED]" },
+            null, null, null, null, null, null, null,
+            new PipelineWatermarkConfig { Text = "CONFIDENTIAL", Placement = WatermarkPlacement.Across, FontSize = 48, Opacity = 0.3, ColorHex = "#C0C0C0" },
+            new PipelineMergeConfig
+            {
+                Files = [new() { Id = 1, Name = "a.pdf", FullPath = a.FullPath, Pages = 1 }, new() { Id = 2, Name = "b.pdf", FullPath = b.FullPath, Pages = 1 }],
+                OutputPath = merged, AddBookmarks = true
+            },
+            null, OutputMode.AddSuffix, "_processed", "", true, false, Trial, NoProgress<PipelineProgress>(), default);
+
+        Assert.Equal((2, 0, true), (result.FilesProcessed, result.FilesFailed, result.MergeSuccess));
+        foreach (var path in new[] { Path.Combine(_dir, "a_processed.pdf"), merged })
+        {
+            var text = Text(path);
+            Assert.DoesNotContain("SECRET42", text);
+            Assert.Contains("Code", text);
+            Assert.Contains("CONFIDENTIAL", text);
+        }
+        Assert.Equal(2, PdfInspector.GetPageCount(merged));
+        Assert.Contains("SECRET42", Text(a.FullPath));
     }
 }
