@@ -320,6 +320,14 @@ public partial class MainViewModel : ObservableObject
         // Pages of the find & replace and form fill files
 
         // Pages of the redact, optimize, PDF/A, security and split files
+        if (!_licenseGuard.CanOverwrite && RedactOutputMode == OutputMode.Overwrite)
+            RedactOutputMode = OutputMode.AddSuffix;
+        if (!_licenseGuard.CanOverwrite && OptimizeOutputMode == OutputMode.Overwrite)
+            OptimizeOutputMode = OutputMode.AddSuffix;
+        if (!_licenseGuard.CanOverwrite && PdfAOutputMode == OutputMode.Overwrite)
+            PdfAOutputMode = OutputMode.AddSuffix;
+        if (!_licenseGuard.CanOverwrite && SecurityOutputMode == OutputMode.Overwrite)
+            SecurityOutputMode = OutputMode.AddSuffix;
 
         // Pages of the rename, Bates, metadata and pipeline files
     }
