@@ -104,6 +104,12 @@ public class RedactService
         // Enabled patterns are filtered once up front. Unlike the preview, pattern syntax is not
         // checked here, so a bad regex fails each file in the redactor call.
         var enabledPatterns = patterns.Where(p => p.IsEnabled && !string.IsNullOrEmpty(p.Pattern)).ToList();
+        // With no pattern the files would be copied unredacted under the redacted name.
+        if (enabledPatterns.Count == 0)
+        {
+            _messages.AddWarning("No enabled redaction pattern: no file was redacted.");
+            return result;
+        }
 
         // One shared root is used for every file so that the layout under the output folder is
         // mirrored. If no common root exists, each file falls back to its own SourceRoot.

@@ -76,17 +76,14 @@ public class SecurityService
                 // The source is read with ReadWrite sharing, so a file that another process has
                 // open for writing can still be read.
                 byte[] fileBytes = await ReadFileBytesSharedAsync(file.FullPath, ct);
+                // The watermark goes on before encryption: the library stamps no encrypted file.
+                if (applyWatermark && !string.IsNullOrEmpty(watermarkText))
+                    fileBytes = await PdfWatermark.AddTextAsync(fileBytes, watermarkText,
+                        new PdfWatermarkOptions { FontSize = 10, Opacity = 0.3, Position = WatermarkPosition.Bottom }, CancellationToken.None);
                 // Encryption runs entirely in memory. The output path can be the source path when
                 // the result is saved back in place.
                 byte[] encrypted = PdfSecurity.Encrypt(fileBytes, encryptOptions);
                 await File.WriteAllBytesAsync(outputPath, encrypted, ct);
-
-                if (applyWatermark && !string.IsNullOrEmpty(watermarkText))
-                {
-                    // The watermark is applied to the already-encrypted output, so it depends on
-                    // the library being able to open that file without a password.
-                    await ApplyWatermarkAsync(outputPath, watermarkText);
-                }
 
                 result.FilesProcessed++;
             }
