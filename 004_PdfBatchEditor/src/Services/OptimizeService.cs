@@ -154,6 +154,7 @@ public class OptimizeService
             OptimizeProfile.Custom => new PdfOptimizeOptions
             {
                 MaxImageDpi = imageDpi,
+                JpegQuality = jpegQuality,
                 DownsampleImages = imageDpi > 0,
                 CompressStreams = compressStreams,
                 RemoveMetadata = removeMetadata
