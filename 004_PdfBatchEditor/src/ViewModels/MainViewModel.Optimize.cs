@@ -102,7 +102,7 @@ public partial class MainViewModel
             return;
         }
 
-        _licenseGuard.TrackTrialUsage("Optimize", files.Count, OptimizeProfile.ToString());
+        _licenseGuard.TrackTrialUsage("Optimize", files.Count);
         if (!_licenseGuard.CanProcess())
             return;
 

@@ -91,7 +91,7 @@ public partial class MainViewModel
             return;
         }
 
-        _licenseGuard.TrackTrialUsage("PdfA", files.Count, PdfAMode.ToString());
+        _licenseGuard.TrackTrialUsage("PdfA", files.Count);
         if (!_licenseGuard.CanProcess())
             return;
 

@@ -132,7 +132,7 @@ public partial class MainViewModel
             return;
         }
 
-        _licenseGuard.TrackTrialUsage("Security", files.Count, SecurityMode.ToString());
+        _licenseGuard.TrackTrialUsage("Security", files.Count);
         if (!_licenseGuard.CanProcess())
             return;
 

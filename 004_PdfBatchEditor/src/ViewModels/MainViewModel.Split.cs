@@ -88,7 +88,7 @@ public partial class MainViewModel
             return;
         }
 
-        _licenseGuard.TrackTrialUsage("Split", files.Count, SplitMode.ToString());
+        _licenseGuard.TrackTrialUsage("Split", files.Count);
         if (!_licenseGuard.CanProcess())
             return;
 
