@@ -339,6 +339,8 @@ public partial class MainViewModel : ObservableObject
             BatesOutputMode = OutputMode.AddSuffix;
         if (!_licenseGuard.CanOverwrite && MetadataOutputMode == OutputMode.Overwrite)
             MetadataOutputMode = OutputMode.AddSuffix;
+        if (!_licenseGuard.CanOverwrite && PipelineOutputMode == OutputMode.Overwrite)
+            PipelineOutputMode = OutputMode.AddSuffix;
     }
 
     // ── Messages ───────────────────────────────────────────────────────

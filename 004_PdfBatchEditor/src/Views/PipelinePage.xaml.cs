@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace PdfBatchEditor.Views;
+
+public partial class PipelinePage : UserControl
+{
+    public PipelinePage()
+    {
+        InitializeComponent();
+    }
+}
