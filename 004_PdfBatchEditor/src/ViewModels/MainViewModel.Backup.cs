@@ -1,7 +1,6 @@
 using System;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Microsoft.Win32;
 using PdfBatchEditor.Services;
 
 namespace PdfBatchEditor.ViewModels;
@@ -77,10 +76,7 @@ public partial class MainViewModel
     [RelayCommand]
     private void BrowseBackupRootFolder()
     {
-        var dialog = new OpenFolderDialog { Title = "Select Backup Folder" };
-        if (Directory.Exists(BackupEffectiveRoot))
-            dialog.InitialDirectory = BackupEffectiveRoot;
-        if (dialog.ShowDialog() == true)
-            BackupRootFolder = dialog.FolderName;
+        if (PickOutputFolder(BackupEffectiveRoot, "Select Backup Folder") is { } folder)
+            BackupRootFolder = folder;
     }
 }

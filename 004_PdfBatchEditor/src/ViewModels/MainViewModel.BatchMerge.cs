@@ -4,7 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Microsoft.Win32;
 using PdfBatchEditor.Models;
 using PdfBatchEditor.Services;
 
@@ -35,7 +34,7 @@ public partial class MainViewModel
     [RelayCommand]
     private void BrowseBatchMergeTemplate()
     {
-        var path = AskBatchMergeFile("PDF Files (*.pdf)|*.pdf", "Choose the Template PDF");
+        var path = PickFile("PDF Files (*.pdf)|*.pdf", "Choose the Template PDF", "BatchMerge");
         if (path != null)
             BatchMergeTemplatePath = path;
     }
@@ -43,29 +42,16 @@ public partial class MainViewModel
     [RelayCommand]
     private void BrowseBatchMergeData()
     {
-        var path = AskBatchMergeFile("Data Files (*.csv;*.xlsx)|*.csv;*.xlsx|All Files (*.*)|*.*", "Choose the Data File");
+        var path = PickFile("Data Files (*.csv;*.xlsx)|*.csv;*.xlsx|All Files (*.*)|*.*", "Choose the Data File", "BatchMerge");
         if (path != null)
             BatchMergeDataPath = path;
-    }
-
-    private static string? AskBatchMergeFile(string filter, string title)
-    {
-        var dialog = new OpenFileDialog { Filter = filter, Title = title };
-        var dir = DialogMemory.GetDirectory("BatchMerge");
-        if (dir != null)
-            dialog.InitialDirectory = dir;
-        if (dialog.ShowDialog() != true)
-            return null;
-        DialogMemory.SetDirectory("BatchMerge", dialog.FileName);
-        return dialog.FileName;
     }
 
     [RelayCommand]
     private void BrowseBatchMergeOutputFolder()
     {
-        var dialog = new OpenFolderDialog { Title = "Select Output Folder" };
-        if (dialog.ShowDialog() == true)
-            BatchMergeOutputFolder = dialog.FolderName;
+        if (PickOutputFolder() is { } folder)
+            BatchMergeOutputFolder = folder;
     }
 
     [RelayCommand(IncludeCancelCommand = true)]

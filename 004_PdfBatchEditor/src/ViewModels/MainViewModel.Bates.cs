@@ -1,10 +1,8 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Microsoft.Win32;
 using PdfBatchEditor.Models;
 using PdfBatchEditor.Services;
 
@@ -43,12 +41,8 @@ public partial class MainViewModel
     [RelayCommand]
     private void TrySetBatesOverwrite()
     {
-        if (_licenseGuard.CanOverwrite)
+        if (AllowOverwrite())
             BatesOutputMode = OutputMode.Overwrite;
-        else
-            MessageBox.Show(
-                "Overwrite originals is only available with a paid license.\n\nPlease use \"Add suffix\" or \"Save to folder\" instead.",
-                "License Required", MessageBoxButton.OK, MessageBoxImage.Information);
     }
 
     [RelayCommand(IncludeCancelCommand = true)]
@@ -130,23 +124,16 @@ public partial class MainViewModel
     /// </summary>
     partial void OnBatesOutputModeChanged(OutputMode value)
     {
-        if (value == OutputMode.SaveToFolder && string.IsNullOrWhiteSpace(BatesOutputFolder))
-        {
-            BrowseBatesOutputFolder();
-            if (string.IsNullOrWhiteSpace(BatesOutputFolder))
-                BatesOutputMode = OutputMode.AddSuffix;
-        }
+        if (OutputFolderMissing(value == OutputMode.SaveToFolder, () => BatesOutputFolder, BrowseBatesOutputFolder))
+            BatesOutputMode = OutputMode.AddSuffix;
     }
 
     [RelayCommand]
     private void BrowseBatesOutputFolder()
     {
-        var dialog = new OpenFolderDialog { Title = "Select Output Folder" };
-        if (!string.IsNullOrEmpty(BatesOutputFolder) && Directory.Exists(BatesOutputFolder))
-            dialog.InitialDirectory = BatesOutputFolder;
-        if (dialog.ShowDialog() == true)
+        if (PickOutputFolder(BatesOutputFolder) is { } folder)
         {
-            BatesOutputFolder = dialog.FolderName;
+            BatesOutputFolder = folder;
             BatesOutputMode = OutputMode.SaveToFolder;
         }
     }

@@ -6,10 +6,8 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Microsoft.Win32;
 using PdfBatchEditor.Models;
 using PdfBatchEditor.Services;
 
@@ -189,18 +187,9 @@ public partial class MainViewModel
     {
         if (item == null)
             return;
-        var dialog = new OpenFileDialog
-        {
-            Filter = "Images (*.png;*.jpg;*.jpeg)|*.png;*.jpg;*.jpeg",
-            Title = "Choose the Replacement Image"
-        };
-        var dir = DialogMemory.GetDirectory("FindReplaceImage");
-        if (dir != null)
-            dialog.InitialDirectory = dir;
-        if (dialog.ShowDialog() != true)
-            return;
-        DialogMemory.SetDirectory("FindReplaceImage", dialog.FileName);
-        item.ReplacementImagePath = dialog.FileName;
+        var path = PickFile("Images (*.png;*.jpg;*.jpeg)|*.png;*.jpg;*.jpeg", "Choose the Replacement Image", "FindReplaceImage");
+        if (path != null)
+            item.ReplacementImagePath = path;
     }
 
     [RelayCommand]
@@ -220,7 +209,7 @@ public partial class MainViewModel
             _messageService.AddWarning("No files selected. Load PDF files from the Dashboard first.");
             return;
         }
-        var folder = AskFindReplaceExtractFolder();
+        var folder = PickOutputFolder(title: "Extract Images To");
         if (folder == null)
             return;
 
@@ -245,34 +234,21 @@ public partial class MainViewModel
         }
     }
 
-    private static string? AskFindReplaceExtractFolder()
-    {
-        var dialog = new OpenFolderDialog { Title = "Extract Images To" };
-        return dialog.ShowDialog() == true ? dialog.FolderName : null;
-    }
-
     // ── Run ────────────────────────────────────────────────────────────
 
     [RelayCommand]
     private void TrySetFindReplaceOverwrite()
     {
-        if (_licenseGuard.CanOverwrite)
+        if (AllowOverwrite())
             FindReplaceOutputMode = OutputMode.Overwrite;
-        else
-            MessageBox.Show(
-                "Overwrite originals is only available with a paid license.\n\nPlease use \"Add suffix\" or \"Save to folder\" instead.",
-                "License Required", MessageBoxButton.OK, MessageBoxImage.Information);
     }
 
     [RelayCommand]
     private void BrowseFindReplaceOutputFolder()
     {
-        var dialog = new OpenFolderDialog { Title = "Select Output Folder" };
-        if (!string.IsNullOrEmpty(FindReplaceOutputFolder) && Directory.Exists(FindReplaceOutputFolder))
-            dialog.InitialDirectory = FindReplaceOutputFolder;
-        if (dialog.ShowDialog() == true)
+        if (PickOutputFolder(FindReplaceOutputFolder) is { } folder)
         {
-            FindReplaceOutputFolder = dialog.FolderName;
+            FindReplaceOutputFolder = folder;
             FindReplaceOutputMode = OutputMode.SaveToFolder;
         }
     }
@@ -280,12 +256,8 @@ public partial class MainViewModel
     /// <summary>Save to folder without a folder asks for one, and falls back to a suffix if none is picked.</summary>
     partial void OnFindReplaceOutputModeChanged(OutputMode value)
     {
-        if (value == OutputMode.SaveToFolder && string.IsNullOrWhiteSpace(FindReplaceOutputFolder))
-        {
-            BrowseFindReplaceOutputFolder();
-            if (string.IsNullOrWhiteSpace(FindReplaceOutputFolder))
-                FindReplaceOutputMode = OutputMode.AddSuffix;
-        }
+        if (OutputFolderMissing(value == OutputMode.SaveToFolder, () => FindReplaceOutputFolder, BrowseFindReplaceOutputFolder))
+            FindReplaceOutputMode = OutputMode.AddSuffix;
     }
 
     /// <summary>

@@ -4,10 +4,8 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Microsoft.Win32;
 using PdfBatchEditor.Models;
 using PdfBatchEditor.Services;
 using Seltevan.PdfEditor;
@@ -83,52 +81,32 @@ public partial class MainViewModel
     [RelayCommand]
     private void BrowseFormFillData()
     {
-        var dialog = new OpenFileDialog
-        {
-            Filter = "Data Files (*.csv;*.xlsx)|*.csv;*.xlsx|All Files (*.*)|*.*",
-            Title = "Choose the Data File"
-        };
-        var dir = DialogMemory.GetDirectory("FormFillData");
-        if (dir != null)
-            dialog.InitialDirectory = dir;
-        if (dialog.ShowDialog() != true)
-            return;
-        DialogMemory.SetDirectory("FormFillData", dialog.FileName);
-        FormFillDataPath = dialog.FileName;
+        var path = PickFile("Data Files (*.csv;*.xlsx)|*.csv;*.xlsx|All Files (*.*)|*.*", "Choose the Data File", "FormFillData");
+        if (path != null)
+            FormFillDataPath = path;
     }
 
     [RelayCommand]
     private void BrowseFormFillOutputFolder()
     {
-        var dialog = new OpenFolderDialog { Title = "Select Output Folder" };
-        if (!string.IsNullOrEmpty(FormFillOutputFolder) && Directory.Exists(FormFillOutputFolder))
-            dialog.InitialDirectory = FormFillOutputFolder;
-        if (dialog.ShowDialog() == true)
+        if (PickOutputFolder(FormFillOutputFolder) is { } folder)
         {
-            FormFillOutputFolder = dialog.FolderName;
+            FormFillOutputFolder = folder;
             FormFillOutputMode = OutputMode.SaveToFolder;
         }
     }
 
     partial void OnFormFillOutputModeChanged(OutputMode value)
     {
-        if (value == OutputMode.SaveToFolder && string.IsNullOrWhiteSpace(FormFillOutputFolder))
-        {
-            BrowseFormFillOutputFolder();
-            if (string.IsNullOrWhiteSpace(FormFillOutputFolder))
-                FormFillOutputMode = OutputMode.AddSuffix;
-        }
+        if (OutputFolderMissing(value == OutputMode.SaveToFolder, () => FormFillOutputFolder, BrowseFormFillOutputFolder))
+            FormFillOutputMode = OutputMode.AddSuffix;
     }
 
     [RelayCommand]
     private void TrySetFormFillOverwrite()
     {
-        if (_licenseGuard.CanOverwrite)
+        if (AllowOverwrite())
             FormFillOutputMode = OutputMode.Overwrite;
-        else
-            MessageBox.Show(
-                "Overwrite originals is only available with a paid license.\n\nPlease use \"Add suffix\" or \"Save to folder\" instead.",
-                "License Required", MessageBoxButton.OK, MessageBoxImage.Information);
     }
 
     [RelayCommand(IncludeCancelCommand = true)]

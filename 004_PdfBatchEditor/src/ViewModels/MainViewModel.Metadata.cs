@@ -3,10 +3,8 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Microsoft.Win32;
 using PdfBatchEditor.Models;
 using PdfBatchEditor.Services;
 
@@ -36,12 +34,8 @@ public partial class MainViewModel
     [RelayCommand]
     private void TrySetMetadataOverwrite()
     {
-        if (_licenseGuard.CanOverwrite)
+        if (AllowOverwrite())
             MetadataOutputMode = OutputMode.Overwrite;
-        else
-            MessageBox.Show(
-                "Overwrite originals is only available with a paid license.\n\nPlease use \"Add suffix\" or \"Save to folder\" instead.",
-                "License Required", MessageBoxButton.OK, MessageBoxImage.Information);
     }
 
     [RelayCommand(IncludeCancelCommand = true)]
@@ -214,23 +208,16 @@ public partial class MainViewModel
     /// </summary>
     partial void OnMetadataOutputModeChanged(OutputMode value)
     {
-        if (value == OutputMode.SaveToFolder && string.IsNullOrWhiteSpace(MetadataOutputFolder))
-        {
-            BrowseMetadataOutputFolder();
-            if (string.IsNullOrWhiteSpace(MetadataOutputFolder))
-                MetadataOutputMode = OutputMode.AddSuffix;
-        }
+        if (OutputFolderMissing(value == OutputMode.SaveToFolder, () => MetadataOutputFolder, BrowseMetadataOutputFolder))
+            MetadataOutputMode = OutputMode.AddSuffix;
     }
 
     [RelayCommand]
     private void BrowseMetadataOutputFolder()
     {
-        var dialog = new OpenFolderDialog { Title = "Select Output Folder" };
-        if (!string.IsNullOrEmpty(MetadataOutputFolder) && Directory.Exists(MetadataOutputFolder))
-            dialog.InitialDirectory = MetadataOutputFolder;
-        if (dialog.ShowDialog() == true)
+        if (PickOutputFolder(MetadataOutputFolder) is { } folder)
         {
-            MetadataOutputFolder = dialog.FolderName;
+            MetadataOutputFolder = folder;
             MetadataOutputMode = OutputMode.SaveToFolder;
         }
     }

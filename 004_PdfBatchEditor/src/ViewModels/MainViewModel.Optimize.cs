@@ -2,10 +2,8 @@ using System;
 using System.Collections.ObjectModel;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Microsoft.Win32;
 using PdfBatchEditor.Models;
 
 namespace PdfBatchEditor.ViewModels;
@@ -62,32 +60,23 @@ public partial class MainViewModel
     [RelayCommand]
     private void TrySetOptimizeOverwrite()
     {
-        if (_licenseGuard.CanOverwrite)
+        if (AllowOverwrite())
             OptimizeOutputMode = OutputMode.Overwrite;
-        else
-            MessageBox.Show(
-                "Overwrite originals is only available with a paid license.\n\nPlease use \"Add suffix\" or \"Save to folder\" instead.",
-                "License Required", MessageBoxButton.OK, MessageBoxImage.Information);
     }
 
     /// <summary>SaveToFolder with no folder would write over the input, so it asks for one or falls back.</summary>
     partial void OnOptimizeOutputModeChanged(OutputMode value)
     {
-        if (value == OutputMode.SaveToFolder && string.IsNullOrWhiteSpace(OptimizeOutputFolder))
-        {
-            BrowseOptimizeOutputFolder();
-            if (string.IsNullOrWhiteSpace(OptimizeOutputFolder))
-                OptimizeOutputMode = OutputMode.AddSuffix;
-        }
+        if (OutputFolderMissing(value == OutputMode.SaveToFolder, () => OptimizeOutputFolder, BrowseOptimizeOutputFolder))
+            OptimizeOutputMode = OutputMode.AddSuffix;
     }
 
     [RelayCommand]
     private void BrowseOptimizeOutputFolder()
     {
-        var dialog = new OpenFolderDialog { Title = "Select Output Folder" };
-        if (dialog.ShowDialog() == true)
+        if (PickOutputFolder() is { } folder)
         {
-            OptimizeOutputFolder = dialog.FolderName;
+            OptimizeOutputFolder = folder;
             OptimizeOutputMode = OutputMode.SaveToFolder;
         }
     }

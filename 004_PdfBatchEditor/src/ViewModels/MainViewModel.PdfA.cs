@@ -3,10 +3,8 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Microsoft.Win32;
 using PdfBatchEditor.Models;
 
 namespace PdfBatchEditor.ViewModels;
@@ -51,32 +49,23 @@ public partial class MainViewModel
     [RelayCommand]
     private void TrySetPdfAOverwrite()
     {
-        if (_licenseGuard.CanOverwrite)
+        if (AllowOverwrite())
             PdfAOutputMode = OutputMode.Overwrite;
-        else
-            MessageBox.Show(
-                "Overwrite originals is only available with a paid license.\n\nPlease use \"Add suffix\" or \"Save to folder\" instead.",
-                "License Required", MessageBoxButton.OK, MessageBoxImage.Information);
     }
 
     /// <summary>SaveToFolder with no folder would write over the input, so it asks for one or falls back.</summary>
     partial void OnPdfAOutputModeChanged(OutputMode value)
     {
-        if (value == OutputMode.SaveToFolder && string.IsNullOrWhiteSpace(PdfAOutputFolder))
-        {
-            BrowsePdfAOutputFolder();
-            if (string.IsNullOrWhiteSpace(PdfAOutputFolder))
-                PdfAOutputMode = OutputMode.AddSuffix;
-        }
+        if (OutputFolderMissing(value == OutputMode.SaveToFolder, () => PdfAOutputFolder, BrowsePdfAOutputFolder))
+            PdfAOutputMode = OutputMode.AddSuffix;
     }
 
     [RelayCommand]
     private void BrowsePdfAOutputFolder()
     {
-        var dialog = new OpenFolderDialog { Title = "Select Output Folder" };
-        if (dialog.ShowDialog() == true)
+        if (PickOutputFolder() is { } folder)
         {
-            PdfAOutputFolder = dialog.FolderName;
+            PdfAOutputFolder = folder;
             PdfAOutputMode = OutputMode.SaveToFolder;
         }
     }

@@ -4,10 +4,8 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Microsoft.Win32;
 using PdfBatchEditor.Models;
 using PdfBatchEditor.Services;
 
@@ -90,12 +88,8 @@ public partial class MainViewModel
     [RelayCommand]
     private void TrySetPipelineOverwrite()
     {
-        if (_licenseGuard.CanOverwrite)
+        if (AllowOverwrite())
             PipelineOutputMode = OutputMode.Overwrite;
-        else
-            MessageBox.Show(
-                "Overwrite originals is only available with a paid license.\n\nPlease use \"Add suffix\" or \"Save to folder\" instead.",
-                "License Required", MessageBoxButton.OK, MessageBoxImage.Information);
     }
 
     [RelayCommand(IncludeCancelCommand = true)]
@@ -302,23 +296,16 @@ public partial class MainViewModel
     /// </summary>
     partial void OnPipelineOutputModeChanged(OutputMode value)
     {
-        if (value == OutputMode.SaveToFolder && string.IsNullOrWhiteSpace(PipelineOutputFolder))
-        {
-            BrowsePipelineOutputFolder();
-            if (string.IsNullOrWhiteSpace(PipelineOutputFolder))
-                PipelineOutputMode = OutputMode.AddSuffix;
-        }
+        if (OutputFolderMissing(value == OutputMode.SaveToFolder, () => PipelineOutputFolder, BrowsePipelineOutputFolder))
+            PipelineOutputMode = OutputMode.AddSuffix;
     }
 
     [RelayCommand]
     private void BrowsePipelineOutputFolder()
     {
-        var dialog = new OpenFolderDialog { Title = "Select Output Folder" };
-        if (!string.IsNullOrEmpty(PipelineOutputFolder) && Directory.Exists(PipelineOutputFolder))
-            dialog.InitialDirectory = PipelineOutputFolder;
-        if (dialog.ShowDialog() == true)
+        if (PickOutputFolder(PipelineOutputFolder) is { } folder)
         {
-            PipelineOutputFolder = dialog.FolderName;
+            PipelineOutputFolder = folder;
             PipelineOutputMode = OutputMode.SaveToFolder;
         }
     }

@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Microsoft.Win32;
 using PdfBatchEditor.Models;
 using PdfBatchEditor.Services;
 
@@ -142,23 +141,16 @@ public partial class MainViewModel
     /// </summary>
     partial void OnRenameOutputModeChanged(OutputMode value)
     {
-        if (value == OutputMode.SaveToFolder && string.IsNullOrWhiteSpace(RenameOutputFolder))
-        {
-            BrowseRenameOutputFolder();
-            if (string.IsNullOrWhiteSpace(RenameOutputFolder))
-                RenameOutputMode = OutputMode.SaveToSource;
-        }
+        if (OutputFolderMissing(value == OutputMode.SaveToFolder, () => RenameOutputFolder, BrowseRenameOutputFolder))
+            RenameOutputMode = OutputMode.SaveToSource;
     }
 
     [RelayCommand]
     private void BrowseRenameOutputFolder()
     {
-        var dialog = new OpenFolderDialog { Title = "Select Output Folder" };
-        if (!string.IsNullOrEmpty(RenameOutputFolder) && Directory.Exists(RenameOutputFolder))
-            dialog.InitialDirectory = RenameOutputFolder;
-        if (dialog.ShowDialog() == true)
+        if (PickOutputFolder(RenameOutputFolder) is { } folder)
         {
-            RenameOutputFolder = dialog.FolderName;
+            RenameOutputFolder = folder;
             RenameOutputMode = OutputMode.SaveToFolder;
         }
     }

@@ -1,10 +1,8 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Microsoft.Win32;
 using PdfBatchEditor.Models;
 
 namespace PdfBatchEditor.ViewModels;
@@ -92,32 +90,23 @@ public partial class MainViewModel
     [RelayCommand]
     private void TrySetSecurityOverwrite()
     {
-        if (_licenseGuard.CanOverwrite)
+        if (AllowOverwrite())
             SecurityOutputMode = OutputMode.Overwrite;
-        else
-            MessageBox.Show(
-                "Overwrite originals is only available with a paid license.\n\nPlease use \"Add suffix\" or \"Save to folder\" instead.",
-                "License Required", MessageBoxButton.OK, MessageBoxImage.Information);
     }
 
     /// <summary>SaveToFolder with no folder would write over the input, so it asks for one or falls back.</summary>
     partial void OnSecurityOutputModeChanged(OutputMode value)
     {
-        if (value == OutputMode.SaveToFolder && string.IsNullOrWhiteSpace(SecurityOutputFolder))
-        {
-            BrowseSecurityOutputFolder();
-            if (string.IsNullOrWhiteSpace(SecurityOutputFolder))
-                SecurityOutputMode = OutputMode.AddSuffix;
-        }
+        if (OutputFolderMissing(value == OutputMode.SaveToFolder, () => SecurityOutputFolder, BrowseSecurityOutputFolder))
+            SecurityOutputMode = OutputMode.AddSuffix;
     }
 
     [RelayCommand]
     private void BrowseSecurityOutputFolder()
     {
-        var dialog = new OpenFolderDialog { Title = "Select Output Folder" };
-        if (dialog.ShowDialog() == true)
+        if (PickOutputFolder() is { } folder)
         {
-            SecurityOutputFolder = dialog.FolderName;
+            SecurityOutputFolder = folder;
             SecurityOutputMode = OutputMode.SaveToFolder;
         }
     }

@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Microsoft.Win32;
 using PdfBatchEditor.Models;
 
 namespace PdfBatchEditor.ViewModels;
@@ -59,21 +58,16 @@ public partial class MainViewModel
     /// <summary>ChooseFolder with no folder has nowhere to write, so it asks for one or falls back.</summary>
     partial void OnSplitSaveToChanged(SplitSaveTo value)
     {
-        if (value == SplitSaveTo.ChooseFolder && string.IsNullOrWhiteSpace(SplitSaveToFolder))
-        {
-            BrowseSplitFolder();
-            if (string.IsNullOrWhiteSpace(SplitSaveToFolder))
-                SplitSaveTo = SplitSaveTo.SourceFolder;
-        }
+        if (OutputFolderMissing(value == SplitSaveTo.ChooseFolder, () => SplitSaveToFolder, BrowseSplitFolder))
+            SplitSaveTo = SplitSaveTo.SourceFolder;
     }
 
     [RelayCommand]
     private void BrowseSplitFolder()
     {
-        var dialog = new OpenFolderDialog { Title = "Select Output Folder" };
-        if (dialog.ShowDialog() == true)
+        if (PickOutputFolder() is { } folder)
         {
-            SplitSaveToFolder = dialog.FolderName;
+            SplitSaveToFolder = folder;
             SplitSaveTo = SplitSaveTo.ChooseFolder;
         }
     }

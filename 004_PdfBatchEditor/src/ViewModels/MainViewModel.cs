@@ -6,6 +6,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
@@ -341,6 +342,56 @@ public partial class MainViewModel : ObservableObject
             MetadataOutputMode = OutputMode.AddSuffix;
         if (!_licenseGuard.CanOverwrite && PipelineOutputMode == OutputMode.Overwrite)
             PipelineOutputMode = OutputMode.AddSuffix;
+    }
+
+    // ── Dialogs shared by the job pages ────────────────────────────────
+
+    /// <summary>True when the licence allows overwriting the originals; otherwise says so and returns false.</summary>
+    private bool AllowOverwrite()
+    {
+        if (_licenseGuard.CanOverwrite)
+            return true;
+        MessageBox.Show(
+            "Overwrite originals is only available with a paid license.\n\nPlease use \"Add suffix\" or \"Save to folder\" instead.",
+            "License Required", MessageBoxButton.OK, MessageBoxImage.Information);
+        return false;
+    }
+
+    /// <summary>Asks for a folder, opening in <paramref name="initial"/> when it exists; null when cancelled.</summary>
+    private static string? PickOutputFolder(string? initial = null, string title = "Select Output Folder")
+    {
+        var dialog = new OpenFolderDialog { Title = title };
+        if (!string.IsNullOrEmpty(initial) && Directory.Exists(initial))
+            dialog.InitialDirectory = initial;
+        return dialog.ShowDialog() == true ? dialog.FolderName : null;
+    }
+
+    /// <summary>
+    /// For a page's output-mode change: choosing the save-to-folder mode with no folder yet runs the
+    /// page's folder picker; true when still no folder is set, so the page falls back to another mode.
+    /// </summary>
+    private static bool OutputFolderMissing(bool savesToFolder, Func<string> folder, Action browse)
+    {
+        if (!savesToFolder || !string.IsNullOrWhiteSpace(folder()))
+            return false;
+        browse();
+        return string.IsNullOrWhiteSpace(folder());
+    }
+
+    /// <summary>
+    /// Asks for one file, opening in the folder last used under <paramref name="memoryKey"/>; null when
+    /// cancelled.
+    /// </summary>
+    private static string? PickFile(string filter, string title, string memoryKey)
+    {
+        var dialog = new OpenFileDialog { Filter = filter, Title = title };
+        var dir = DialogMemory.GetDirectory(memoryKey);
+        if (dir != null)
+            dialog.InitialDirectory = dir;
+        if (dialog.ShowDialog() != true)
+            return null;
+        DialogMemory.SetDirectory(memoryKey, dialog.FileName);
+        return dialog.FileName;
     }
 
     // ── Messages ───────────────────────────────────────────────────────
