@@ -83,17 +83,35 @@ public class CoreJobsTests
     }
 
     [Fact]
-    public void Rotate_and_delete_pages()
+    public void Page_editing_rotates_reorders_inserts_crops_and_deletes()
     {
         byte[] pdf = Pages("one", "two", "three");
 
         byte[] rotated = PdfPageEditor.Rotate(pdf, 90, new PdfPageEditOptions { PageRange = new[] { 2 } });
         Assert.Single(System.Text.RegularExpressions.Regex.Matches(Encoding.Latin1.GetString(rotated), @"/Rotate\s+90"));
 
+        string reordered = Text(PdfPageEditor.Reorder(pdf, new[] { 3, 1, 2 }));
+        Assert.True(reordered.IndexOf("three") < reordered.IndexOf("one"), reordered);
+        Assert.Equal(4, PdfInspector.GetPageCount(PdfPageEditor.InsertBlankPages(pdf,
+            new[] { new PdfBlankPageInsertion { AfterPage = 1, Size = PdfPageSize.A4 } })));
+        Assert.Contains("/CropBox", Encoding.Latin1.GetString(PdfPageEditor.Crop(pdf, new PdfRect(0, 0, 300, 300))));
+
         byte[] left = PdfPageEditor.DeletePages(pdf, new[] { 2 });
         Assert.Equal(2, PdfInspector.GetPageCount(left));
         Assert.DoesNotContain("two", Text(left));
         Assert.Contains("three", Text(left));
+    }
+
+    [Fact]
+    public void Bookmarks_are_read_and_a_split_at_the_top_level_keeps_nested_pages()
+    {
+        byte[] pdf = WithBookmarks();
+
+        Assert.Equal(new[] { "[L1 p1] Intro", "[L1 p2] Body", "[L2 p3] Detail" },
+            PdfSplitter.GetBookmarks(pdf).Select(b => b.ToString()));
+        var parts = PdfSplitter.SplitByBookmarks(pdf);
+        Assert.Equal(new[] { "Intro 1-1", "Body 2-3" }, parts.Select(p => $"{p.Title} {p.StartPage}-{p.EndPage}"));
+        Assert.Contains("three", Text(parts[1].Data));
     }
 
     [Fact]
@@ -109,5 +127,35 @@ public class CoreJobsTests
 
         Assert.Throws<InvalidOperationException>(() => Pages(Enumerable.Range(1, 11).Select(i => "p" + i).ToArray()));
         Assert.Equal(10, PdfInspector.GetPageCount(Pages(Enumerable.Range(1, 10).Select(i => "p" + i).ToArray())));
+    }
+
+    /// <summary>Three pages, each with a bookmark: "Intro" on 1, "Body" on 2 with "Detail" under it on 3.</summary>
+    private static byte[] WithBookmarks()
+    {
+        var objs = new List<string>
+        {
+            "<< /Type /Catalog /Pages 2 0 R /Outlines 3 0 R >>",
+            "<< /Type /Pages /Kids [7 0 R 8 0 R 9 0 R] /Count 3 >>",
+            "<< /Type /Outlines /First 4 0 R /Last 5 0 R /Count 3 >>",
+            "<< /Title (Intro) /Parent 3 0 R /Next 5 0 R /Dest [7 0 R /Fit] >>",
+            "<< /Title (Body) /Parent 3 0 R /Prev 4 0 R /First 6 0 R /Last 6 0 R /Count 1 /Dest [8 0 R /Fit] >>",
+            "<< /Title (Detail) /Parent 5 0 R /Dest [9 0 R /Fit] >>",
+        };
+        for (int i = 0; i < 3; i++)
+            objs.Add($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 200 200] /Contents {10 + i} 0 R /Resources << /Font << /F1 13 0 R >> >> >>");
+        foreach (var t in new[] { "one", "two", "three" })
+        {
+            string s = $"BT /F1 12 Tf 20 100 Td ({t}) Tj ET";
+            objs.Add($"<< /Length {s.Length} >>\nstream\n{s}\nendstream");
+        }
+        objs.Add("<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>");
+        var sb = new StringBuilder("%PDF-1.4\n");
+        var offsets = new List<int>();
+        for (int i = 0; i < objs.Count; i++) { offsets.Add(sb.Length); sb.Append($"{i + 1} 0 obj\n{objs[i]}\nendobj\n"); }
+        int xref = sb.Length;
+        sb.Append($"xref\n0 {objs.Count + 1}\n0000000000 65535 f \n");
+        foreach (var o in offsets) sb.Append($"{o:D10} 00000 n \n");
+        sb.Append($"trailer\n<< /Size {objs.Count + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
+        return Encoding.Latin1.GetBytes(sb.ToString());
     }
 }
