@@ -80,6 +80,38 @@ public class ProgramPagesTests : IDisposable
     }
 
     [Fact]
+    public void Log_page_lists_and_deletes_a_run_log_and_the_messages_panel_counts_and_clears()
+    {
+        var settings = new SettingsService();
+        var vm = NewMainViewModel(_messages, settings);
+        var logPath = new OperationLogService(settings).LogOperation("Test Run", new() { ["Mode"] = "test" },
+            [new OperationFileResult { FileName = "a.pdf" }], TimeSpan.FromSeconds(1));
+
+        vm.NavigateToCommand.Execute("logs");
+        Assert.Equal("logs", vm.CurrentPage);
+        var log = Assert.Single(vm.Logs, l => l.FullPath == logPath);
+        vm.DeleteLogsCommand.Execute(log);
+        Assert.False(File.Exists(logPath));
+        Assert.DoesNotContain(vm.Logs, l => l.FullPath == logPath);
+
+        _messages.AddWarning("check this");
+        Assert.Equal("check this", vm.Messages[^1].Message);
+        Assert.Equal(1, vm.WarningCount);
+        vm.ClearMessagesCommand.Execute(null);
+        Assert.Empty(vm.Messages);
+        Assert.Equal(0, vm.WarningCount);
+    }
+
+    [Fact]
+    public async Task Diagnostics_report_describes_the_file()
+    {
+        var file = Pdf("diag.pdf", "one", "two");
+        var report = await new PdfInspectorService().DumpStructureAsync(file.FullPath);
+        Assert.Contains("File:           diag.pdf", report);
+        Assert.Matches(@"Pages:\s+2", report);
+    }
+
+    [Fact]
     public async Task Merge_takes_the_page_range_of_a_file()
     {
         var a = Pdf("a.pdf", "alpha1", "alpha2", "alpha3");
