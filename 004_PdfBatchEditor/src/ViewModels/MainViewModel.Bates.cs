@@ -48,12 +48,9 @@ public partial class MainViewModel
     [RelayCommand(IncludeCancelCommand = true)]
     private async Task ExecuteBatesAsync(CancellationToken ct)
     {
-        var files = GetSelectedFiles();
-        if (files.Count == 0)
-        {
-            _messageService.AddWarning("No files selected. Load PDF files from the Dashboard first.");
+        var files = SelectedFilesOrWarn();
+        if (files == null)
             return;
-        }
 
         _licenseGuard.TrackTrialUsage("Bates", files.Count);
         if (!_licenseGuard.CanProcess())

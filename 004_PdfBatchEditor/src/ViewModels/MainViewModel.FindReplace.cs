@@ -118,12 +118,9 @@ public partial class MainViewModel
     [RelayCommand(IncludeCancelCommand = true)]
     private async Task PreviewFindReplaceAsync(CancellationToken ct)
     {
-        var files = GetSelectedFiles();
-        if (files.Count == 0)
-        {
-            _messageService.AddWarning("No files selected. Load PDF files from the Dashboard first.");
+        var files = SelectedFilesOrWarn();
+        if (files == null)
             return;
-        }
         var pairs = ActiveFindReplacePairs();
         if (pairs.Count == 0)
         {
@@ -155,12 +152,9 @@ public partial class MainViewModel
     [RelayCommand(IncludeCancelCommand = true)]
     private async Task ScanFindReplaceImagesAsync(CancellationToken ct)
     {
-        var files = GetSelectedFiles();
-        if (files.Count == 0)
-        {
-            _messageService.AddWarning("No files selected. Load PDF files from the Dashboard first.");
+        var files = SelectedFilesOrWarn();
+        if (files == null)
             return;
-        }
 
         BeginFindReplace("Scanning images...");
         try
@@ -203,12 +197,9 @@ public partial class MainViewModel
     [RelayCommand(IncludeCancelCommand = true)]
     private async Task ExtractFindReplaceImagesAsync(CancellationToken ct)
     {
-        var files = GetSelectedFiles();
-        if (files.Count == 0)
-        {
-            _messageService.AddWarning("No files selected. Load PDF files from the Dashboard first.");
+        var files = SelectedFilesOrWarn();
+        if (files == null)
             return;
-        }
         var folder = PickOutputFolder(title: "Extract Images To");
         if (folder == null)
             return;
@@ -267,12 +258,9 @@ public partial class MainViewModel
     [RelayCommand(IncludeCancelCommand = true)]
     private async Task ExecuteFindReplaceAsync(CancellationToken ct)
     {
-        var files = GetSelectedFiles();
-        if (files.Count == 0)
-        {
-            _messageService.AddWarning("No files selected. Load PDF files from the Dashboard first.");
+        var files = SelectedFilesOrWarn();
+        if (files == null)
             return;
-        }
         var pairs = ActiveFindReplacePairs();
         var images = FindReplaceImages.Where(i => !string.IsNullOrEmpty(i.ReplacementImagePath)).ToList();
         if (pairs.Count == 0 && images.Count == 0)

@@ -41,12 +41,9 @@ public partial class MainViewModel
     [RelayCommand(IncludeCancelCommand = true)]
     private async Task InspectMetadataAsync(CancellationToken ct)
     {
-        var files = GetSelectedFiles();
-        if (files.Count == 0)
-        {
-            _messageService.AddWarning("No files selected. Load PDF files from the Dashboard first.");
+        var files = SelectedFilesOrWarn();
+        if (files == null)
             return;
-        }
 
         MetadataIsProcessing = true;
         MetadataProgressText = $"Reading metadata of {files.Count} file(s)...";
@@ -73,12 +70,9 @@ public partial class MainViewModel
     [RelayCommand(IncludeCancelCommand = true)]
     private async Task ApplyMetadataAsync(CancellationToken ct)
     {
-        var files = GetSelectedFiles();
-        if (files.Count == 0)
-        {
-            _messageService.AddWarning("No files selected. Load PDF files from the Dashboard first.");
+        var files = SelectedFilesOrWarn();
+        if (files == null)
             return;
-        }
 
         _licenseGuard.TrackTrialUsage("Metadata", files.Count);
         if (!_licenseGuard.CanProcess())
@@ -136,12 +130,9 @@ public partial class MainViewModel
     [RelayCommand(IncludeCancelCommand = true)]
     private async Task ScrubMetadataAsync(CancellationToken ct)
     {
-        var files = GetSelectedFiles();
-        if (files.Count == 0)
-        {
-            _messageService.AddWarning("No files selected. Load PDF files from the Dashboard first.");
+        var files = SelectedFilesOrWarn();
+        if (files == null)
             return;
-        }
 
         _licenseGuard.TrackTrialUsage("Metadata", files.Count);
         if (!_licenseGuard.CanProcess())

@@ -95,12 +95,9 @@ public partial class MainViewModel
     [RelayCommand(IncludeCancelCommand = true)]
     private async Task ExecutePipelineAsync(CancellationToken ct)
     {
-        var files = GetSelectedFiles();
-        if (files.Count == 0)
-        {
-            _messageService.AddWarning("No files selected. Load PDF files from the Dashboard first.");
+        var files = SelectedFilesOrWarn();
+        if (files == null)
             return;
-        }
 
         var steps = ChosenPipelineSteps();
         if (steps.Count == 0)

@@ -56,12 +56,9 @@ public partial class MainViewModel
     [RelayCommand(IncludeCancelCommand = true)]
     private async Task ExecuteRenameAsync(CancellationToken ct)
     {
-        var files = GetSelectedFiles();
-        if (files.Count == 0)
-        {
-            _messageService.AddWarning("No files selected. Load PDF files from the Dashboard first.");
+        var files = SelectedFilesOrWarn();
+        if (files == null)
             return;
-        }
 
         _licenseGuard.TrackTrialUsage("Rename", files.Count);
         if (!_licenseGuard.CanProcess())

@@ -142,6 +142,16 @@ public partial class MainViewModel : ObservableObject
     /// <summary>The checked files, in list order: what every job runs on.</summary>
     public List<PdfFileItem> GetSelectedFiles() => Files.Where(f => f.IsSelected).ToList();
 
+    /// <summary>The checked files, or null after a warning when none is checked: a page's run stops there.</summary>
+    private List<PdfFileItem>? SelectedFilesOrWarn()
+    {
+        var files = GetSelectedFiles();
+        if (files.Count > 0)
+            return files;
+        _messageService.AddWarning("No files selected. Load PDF files from the Dashboard first.");
+        return null;
+    }
+
     // ── File list ──────────────────────────────────────────────────────
 
     /// <summary>
