@@ -136,9 +136,9 @@ public class RenameBatesMetadataPipelineTests : IDisposable
         var merged = Path.Combine(_dir, "merged.pdf");
 
         // As the pipeline page builds the steps from the redact, watermark and merge pages' defaults.
+        var redact = new PipelineRedactConfig { Patterns = [new RedactPattern { Pattern = @"SECRET\d+" }], RedactStyle = RedactStyle.BlackBox, ReplacementText = "[REDACTED]" };
         var result = await service.ExecuteAsync(
-            [a, b], [PipelineStepType.Redact, PipelineStepType.Watermark, PipelineStepType.Merge], [], [],
-            new PipelineRedactConfig { Patterns = [new RedactPattern { Pattern = @"SECRET\d+" }], RedactStyle = RedactStyle.BlackBox, ReplacementText = "[REDACTED]" },
+            [a, b], [PipelineStepType.Redact, PipelineStepType.Watermark, PipelineStepType.Merge], [], [], redact,
             null, null, null, null, null, null, null,
             new PipelineWatermarkConfig { Text = "CONFIDENTIAL", Placement = WatermarkPlacement.Across, FontSize = 48, Opacity = 0.3, ColorHex = "#C0C0C0" },
             new PipelineMergeConfig
@@ -158,5 +158,15 @@ public class RenameBatesMetadataPipelineTests : IDisposable
         }
         Assert.Equal(2, PdfInspector.GetPageCount(merged));
         Assert.Contains("SECRET42", Text(a.FullPath));
+
+        // In trial mode the trial text goes on before an encrypt step, so the encrypted file carries it.
+        var secured = await service.ExecuteAsync([a], [PipelineStepType.Redact, PipelineStepType.Security], [], [], redact,
+            null, null, null, new PipelineSecurityConfig { Mode = SecurityMode.Encrypt, UserPassword = "pw", OwnerPassword = "owner" },
+            null, null, null, null, null, null, OutputMode.AddSuffix, "_secured", "", true, true, Trial, NoProgress<PipelineProgress>(), default);
+        var opened = PdfSecurity.Decrypt(File.ReadAllBytes(Path.Combine(_dir, "a_secured.pdf")), "pw");
+        var securedText = PdfTextExtractor.ExtractText(new MemoryStream(opened)).FullText;
+        Assert.Equal((1, 0), (secured.FilesProcessed, secured.FilesFailed));
+        Assert.Contains("trial mode", securedText);
+        Assert.DoesNotContain("SECRET42", securedText);
     }
 }

@@ -216,6 +216,7 @@ public class PipelineService
                     var currentInput = file.FullPath;
                     string? previousTemp = null;
                     var stepIdx = 0;
+                    var stamped = false;
 
                     foreach (var step in perFileSteps)
                     {
@@ -231,6 +232,22 @@ public class PipelineService
                         progress.Report(stepProgress);
 
                         var tempOutput = (string?)null;
+
+                        // As SignService and SecurityService do, the trial text goes on before a
+                        // file is signed or encrypted: a later stamp would break the signature or
+                        // fail on the encrypted file.
+                        if (applyWatermark && !stamped && !string.IsNullOrEmpty(watermarkText)
+                            && ((step == PipelineStepType.Sign && signConfig is not null)
+                                || (step == PipelineStepType.Security && securityConfig?.Mode == SecurityMode.Encrypt)))
+                        {
+                            var stampedTemp = Path.Combine(Path.GetTempPath(), $"pbe_pipe_{Guid.NewGuid():N}.pdf");
+                            File.Copy(currentInput, stampedTemp);
+                            await ApplyWatermarkAsync(stampedTemp, watermarkText);
+                            if (previousTemp is not null && File.Exists(previousTemp))
+                                File.Delete(previousTemp);
+                            previousTemp = currentInput = stampedTemp;
+                            stamped = true;
+                        }
 
                         switch (step)
                         {
@@ -510,8 +527,8 @@ public class PipelineService
                     }
 
                     // Stamps the final output in place, after the original may already have been
-                    // deleted.
-                    if (applyWatermark && !string.IsNullOrEmpty(watermarkText))
+                    // deleted, unless a sign or encrypt step had it stamped before.
+                    if (applyWatermark && !stamped && !string.IsNullOrEmpty(watermarkText))
                         await ApplyWatermarkAsync(outputPath, watermarkText);
 
                     // Keyed by source path without regard to case, so merge and imposition can
