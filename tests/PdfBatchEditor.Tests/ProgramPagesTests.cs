@@ -87,8 +87,8 @@ public class ProgramPagesTests : IDisposable
         var logPath = new OperationLogService(settings).LogOperation("Test Run", new() { ["Mode"] = "test" },
             [new OperationFileResult { FileName = "a.pdf" }], TimeSpan.FromSeconds(1));
 
-        vm.NavigateToCommand.Execute("logs");
-        Assert.Equal("logs", vm.CurrentPage);
+        // As the log tab sets it through the tab control's binding.
+        vm.CurrentPage = "logs";
         var log = Assert.Single(vm.Logs, l => l.FullPath == logPath);
         vm.DeleteLogsCommand.Execute(log);
         Assert.False(File.Exists(logPath));

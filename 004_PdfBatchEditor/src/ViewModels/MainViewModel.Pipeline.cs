@@ -72,11 +72,13 @@ public partial class MainViewModel
         ? string.Join(" → ", steps)
         : "No step chosen: tick \"Include in pipeline\" on the job pages or below.";
 
-    /// <summary>The step list is read again whenever the pipeline page is shown.</summary>
+    /// <summary>The step list, and the log list, is read again whenever its page is shown.</summary>
     partial void OnCurrentPageChanged(string value)
     {
         if (value == "pipeline")
             RefreshPipelineSteps();
+        else if (value == "logs")
+            RefreshLogs();
     }
 
     [RelayCommand]
