@@ -65,9 +65,13 @@ public class ProgramPagesTests : IDisposable
         Assert.Equal(2, first.Files.Count);
         Assert.Equal(2, first.Files[1].Pages);
 
+        // The Merge page's button follows the checked files.
+        var mergeRequeried = 0;
+        first.Merge.ExecuteMergeCommand.CanExecuteChanged += (_, _) => mergeRequeried++;
         first.Files[0].IsSelected = false;
         Assert.Equal(["b.pdf"], first.GetSelectedFiles().Select(f => f.Name));
         Assert.Equal(1, first.Merge.ActiveFileCount);
+        Assert.True(mergeRequeried > 0);
 
         File.Delete(Path.Combine(_dir, "a.pdf"));
         var second = NewMainViewModel(_messages, settings);

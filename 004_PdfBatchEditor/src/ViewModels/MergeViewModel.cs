@@ -74,11 +74,12 @@ public partial class MergeViewModel : ObservableObject
             });
         OnPropertyChanged(nameof(ActiveFileCount));
         OnPropertyChanged(nameof(EnabledFileCount));
+        ExecuteMergeCommand.NotifyCanExecuteChanged();
     }
 
     /// <summary>
-    /// Merge needs two or more enabled files, a non-blank name and no run in progress. ToggleFile,
-    /// OnOutputFileNameChanged and OnIsProcessingChanged re-query this.
+    /// Merge needs two or more enabled files, a non-blank name and no run in progress. RefreshFiles,
+    /// ToggleFile, OnOutputFileNameChanged and OnIsProcessingChanged re-query this.
     /// </summary>
     private bool CanExecuteMerge() => !IsProcessing && EnabledFileCount >= 2 && !string.IsNullOrWhiteSpace(OutputFileName);
     [RelayCommand]
