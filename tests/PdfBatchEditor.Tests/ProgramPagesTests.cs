@@ -41,7 +41,7 @@ public class ProgramPagesTests : IDisposable
         var findReplace = new FindReplaceService(messages, backup);
         var merge = new MergeService(messages);
         var imposition = new ImpositionService(messages);
-        var redact = new RedactService(messages);
+        var redact = new RedactService(messages, backup);
         var client = new LicenseClientService();
         return new MainViewModel(settings, new FileService(messages), messages, client,
             new LicenseGuard(client, new TrialUsageCounter(settings), messages), findReplace, redact,

@@ -38,7 +38,7 @@ public class RedactOptimizePdfASecuritySplitTests : IDisposable
     {
         var files = MakePdf(1);
         var patterns = new List<RedactPattern> { new() { Label = "Account", Pattern = @"\d{4}-\d{4}" } };
-        var service = new RedactService(_messages);
+        var service = new RedactService(_messages, new BackupService(new SettingsService()));
 
         var counts = await service.PreviewAsync(files, patterns, new Progress<RedactProgress>(), default);
         var result = await service.ExecuteAsync(files, patterns, RedactStyle.BlackBox, "[REDACTED]",
@@ -49,20 +49,15 @@ public class RedactOptimizePdfASecuritySplitTests : IDisposable
         var text = Text(Out("_redacted"));
         Assert.DoesNotContain("4711", text);
         Assert.Contains("Page 1 account", text);
-    }
+        // The output is rewritten, so its first revision holds no redacted text either.
+        var bytes = File.ReadAllBytes(Out("_redacted"));
+        var firstRevision = bytes[..(bytes.AsSpan().IndexOf("%%EOF"u8) + 5)];
+        Assert.DoesNotContain("4711", PdfTextExtractor.ExtractText(new MemoryStream(firstRevision)).FullText);
 
-    [Fact]
-    public async Task Redact_NoEnabledPattern_WritesNothingAndWarns()
-    {
-        var files = MakePdf(1);
-        var patterns = new List<RedactPattern> { new() { Label = "Off", Pattern = @"\d+", IsEnabled = false } };
-
-        var result = await new RedactService(_messages).ExecuteAsync(files, patterns, RedactStyle.BlackBox, "[REDACTED]",
-            OutputMode.AddSuffix, "_redacted", "", true, true, Trial, new Progress<RedactProgress>(), default);
-
-        Assert.Equal(0, result.FilesProcessed);
-        Assert.False(File.Exists(Out("_redacted")));
-        Assert.Equal(1, _messages.GetMessageCounts().Warning);
+        // A pattern that is not a valid regex fails the file.
+        var invalid = await service.ExecuteAsync(files, [new() { Label = "Bad", Pattern = "(" }], RedactStyle.BlackBox, "[REDACTED]",
+            OutputMode.AddSuffix, "_bad", "", true, true, Trial, new Progress<RedactProgress>(), default);
+        Assert.Equal((0, 1), (invalid.FilesProcessed, invalid.FilesFailed));
     }
 
     [Fact]

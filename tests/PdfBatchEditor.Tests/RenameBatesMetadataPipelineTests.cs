@@ -132,7 +132,7 @@ public class RenameBatesMetadataPipelineTests : IDisposable
         var b = Make("b.pdf", 1, text: "Code SECRET42 here");
         var backup = new BackupService(new SettingsService());
         var service = new PipelineService(_messages, new FindReplaceService(_messages, backup), new MergeService(_messages),
-            new ImpositionService(_messages), new RedactService(_messages), backup);
+            new ImpositionService(_messages), new RedactService(_messages, backup), backup);
         var merged = Path.Combine(_dir, "merged.pdf");
 
         // As the pipeline page builds the steps from the redact, watermark and merge pages' defaults.

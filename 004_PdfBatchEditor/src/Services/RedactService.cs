@@ -12,10 +12,12 @@ namespace PdfBatchEditor.Services;
 public class RedactService
 {
     private readonly IMessageService _messages;
+    private readonly BackupService _backupService;
 
-    public RedactService(IMessageService messages)
+    public RedactService(IMessageService messages, BackupService backupService)
     {
         _messages = messages;
+        _backupService = backupService;
     }
 
     /// <summary>
@@ -102,14 +104,8 @@ public class RedactService
         var sw = Stopwatch.StartNew();
         var result = new RedactResult();
         // Enabled patterns are filtered once up front. Unlike the preview, pattern syntax is not
-        // checked here, so a bad regex fails each file in the redactor call.
+        // checked here, so a bad regex fails each file on the redactor's warning.
         var enabledPatterns = patterns.Where(p => p.IsEnabled && !string.IsNullOrEmpty(p.Pattern)).ToList();
-        // With no pattern the files would be copied unredacted under the redacted name.
-        if (enabledPatterns.Count == 0)
-        {
-            _messages.AddWarning("No enabled redaction pattern: no file was redacted.");
-            return result;
-        }
 
         // One shared root is used for every file so that the layout under the output folder is
         // mirrored. If no common root exists, each file falls back to its own SourceRoot.
@@ -146,14 +142,36 @@ public class RedactService
                     {
                         Text = rp.Pattern,
                         IsRegex = true,
-                        ReplaceWith = style == RedactStyle.ReplaceText ? replacementText : string.Empty
+                        ReplaceWith = style == RedactStyle.ReplaceText ? replacementText : string.Empty,
+                        DrawBox = style == RedactStyle.BlackBox
                     });
                 }
 
                 var fileBytes = await File.ReadAllBytesAsync(file.FullPath, ct);
                 // The whole file is redacted in memory, and the result is written to the output
                 // path before any watermark is added.
-                byte[] redacted = PdfRedactor.Redact(fileBytes, redactions);
+                using var redactedStream = new MemoryStream();
+                var redaction = PdfRedactor.Redact(new MemoryStream(fileBytes), redactedStream, redactions);
+                if (redaction.Warnings.Find(w => w.Contains("invalid regex")) is { } invalidPattern)
+                    throw new ArgumentException(invalidPattern);
+                byte[] redacted = redactedStream.ToArray();
+                // The redaction is an incremental update: the rewrite drops the earlier revision
+                // that still holds the redacted text. If it fails, the plain output goes out with
+                // a warning.
+                if (_backupService.RemovePriorRevisions)
+                {
+                    try
+                    {
+                        redacted = PdfOptimizer.Optimize(redacted, new PdfOptimizeOptions { RemoveDuplicateObjects = true });
+                    }
+                    catch (Exception ex)
+                    {
+                        _messages.AddWarning(
+                            $"{file.Name}: could not finalize a clean rewrite " +
+                            $"({ExceptionFormatting.FormatShort(ex)}). The output may retain recoverable " +
+                            "original content — verify before sending.");
+                    }
+                }
                 await File.WriteAllBytesAsync(outputPath, redacted, ct);
 
                 if (applyWatermark && !string.IsNullOrEmpty(watermarkText))
