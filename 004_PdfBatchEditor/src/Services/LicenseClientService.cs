@@ -34,12 +34,12 @@ public class LicenseClientService : ILicenseClientService
         => Task.FromResult(TrialStorageService.GetTrialExpiration(GetHardwareId()));
 
     /// <summary>
-    /// 32 hex characters of a SHA-256 over the machine name, the user name and the processor
-    /// count: stable on one computer and account, different on others.
+    /// 32 hex characters of a SHA-256 over the machine name and the user name: stable on one
+    /// computer and account, different on others.
     /// </summary>
     public string GetHardwareId()
     {
-        var source = $"{Environment.MachineName}|{Environment.UserName}|{Environment.ProcessorCount}";
+        var source = $"{Environment.MachineName}|{Environment.UserName}";
         return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(source)))[..32];
     }
 
