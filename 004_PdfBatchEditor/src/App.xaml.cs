@@ -38,7 +38,6 @@ public partial class App : Application
         services.AddSingleton<BatesService>();
         services.AddSingleton<WatermarkService>();
         services.AddSingleton<MetadataService>();
-        services.AddSingleton<QrCodeService>();
         services.AddSingleton<PipelineService>();
         services.AddSingleton<PdfInspectorService>();
 
