@@ -28,6 +28,11 @@ public class StampingJobsTests
         Assert.InRange(mark.Y, minY, maxY);
         Assert.Contains("/ca 0.5", Raw(pdf));
         Assert.Contains("1 0 0 rg", Content(pdf, 1));
+
+        // A second pass leaves the first one's opacity alone: page 2 then paints with both.
+        var doc = PdfDocument.Load(await PdfWatermark.AddTextAsync(pdf, "COPY", new PdfWatermarkOptions { Opacity = 0.3 }));
+        var gs = (PdfDict)doc.ResolveIfRef(((PdfDict)doc.GetInheritedAttribute(doc.Pages[1].PageDict, "Resources")).Get("ExtGState"));
+        Assert.Equal(new[] { 0.3, 0.5 }, gs.Entries.Values.Select(v => ((PdfReal)((PdfDict)doc.ResolveIfRef(v)).Get("ca")!).Value).Order());
     }
 
     [Fact]

@@ -130,7 +130,11 @@ internal static class WatermarkEngine
             int effectiveRotation = GetEffectiveRotation(doc, page);
             // Rotation must be known before the bytes are built, because it decides both the
             // swapped width and height and the extra cm.
-            var watermarkStream = BuildWatermarkBytes(text, options, page, finalCtm, effectiveRotation);
+            // Each pass takes resource names the page doesn't hold yet, so an earlier watermark
+            // keeps its own font and opacity.
+            string fontName = FreeResourceName(doc, page, "Font", "_WmF");
+            string gsName = FreeResourceName(doc, page, "ExtGState", "_WmGS");
+            var watermarkStream = BuildWatermarkBytes(text, options, page, finalCtm, effectiveRotation, fontName, gsName);
 
             // Compose: original + watermark appended.
             var combined = new byte[originalContent.Length + watermarkStream.Length];
@@ -140,7 +144,7 @@ internal static class WatermarkEngine
             Array.Copy(watermarkStream, 0, combined, originalContent.Length, watermarkStream.Length);
 
             // Build updated page dict with merged resources.
-            var updatedPageDict = BuildPageDictWithResources(doc, page, fontRef, gsRef);
+            var updatedPageDict = BuildPageDictWithResources(doc, page, fontRef, gsRef, fontName, gsName);
 
             result.StreamModifications.Add(new StreamModification
             {
@@ -163,7 +167,8 @@ internal static class WatermarkEngine
     // =====================================================================
 
     private static byte[] BuildWatermarkBytes(string text, PdfWatermarkOptions options,
-        PdfPage page, (double A, double B, double C, double D, double E, double F) finalCtm, int rotate)
+        PdfPage page, (double A, double B, double C, double D, double E, double F) finalCtm, int rotate,
+        string fontName, string gsName)
     {
         double fontSize = options.FontSize;
         double r = 0.75, g = 0.75, b = 0.75;
@@ -217,7 +222,7 @@ internal static class WatermarkEngine
                 break;
         }
         // Apply opacity via ExtGState.
-        sb.AppendFormat(CultureInfo.InvariantCulture, "/_WmGS gs\n");
+        sb.AppendFormat(CultureInfo.InvariantCulture, "/{0} gs\n", gsName);
 
         // Set non-stroking fill color (light gray default).
         sb.AppendFormat(CultureInfo.InvariantCulture, "{0} {1} {2} rg\n",
@@ -225,8 +230,8 @@ internal static class WatermarkEngine
 
         // Begin text.
         sb.Append("BT\n");
-        // _WmF and _WmGS must match the keys added in BuildPageDictWithResources.
-        sb.AppendFormat(CultureInfo.InvariantCulture, "/_WmF {0} Tf\n", Fmt(fontSize));
+        // fontName and gsName must match the keys added in BuildPageDictWithResources.
+        sb.AppendFormat(CultureInfo.InvariantCulture, "/{0} {1} Tf\n", fontName, Fmt(fontSize));
         sb.AppendFormat(CultureInfo.InvariantCulture, "{0} Tm\n", tm);
         // The text goes into a literal string with no transcoding, and Latin-1 encoding below
         // turns characters outside ISO-8859-1 into '?'.
@@ -408,13 +413,13 @@ internal static class WatermarkEngine
 
     /// <summary>
     /// Build a cloned page dictionary with merged resources. The entries of the page's own or
-    /// inherited resources are copied, and the watermark font entry ("_WmF") and ExtGState entry
-    /// ("_WmGS") are added to copies of the existing Font and ExtGState sub-dicts. If no
+    /// inherited resources are copied, and the watermark font entry (fontName) and ExtGState entry
+    /// (gsName) are added to copies of the existing Font and ExtGState sub-dicts. If no
     /// Resources dict is found, a new one is created with font/ExtGState sub-dicts containing
     /// only the watermark entries.
     /// </summary>
     private static PdfDict BuildPageDictWithResources(PdfDocument doc, PdfPage page,
-        PdfRef fontRef, PdfRef gsRef)
+        PdfRef fontRef, PdfRef gsRef, string fontName, string gsName)
     {
         var pageDict = new PdfDict();
         // Contents is dropped here; the stream modification is expected to supply the new content
@@ -456,9 +461,7 @@ internal static class WatermarkEngine
                     mergedFonts.Set(kv.Key, kv.Value);
             }
         }
-        // An existing _WmF or _WmGS entry is overwritten, so a second run points at the newest
-        // objects.
-        mergedFonts.Set("_WmF", fontRef);
+        mergedFonts.Set(fontName, fontRef);
         mergedResources.Set("Font", mergedFonts);
 
         // Merge ExtGState dict.
@@ -472,11 +475,24 @@ internal static class WatermarkEngine
                     mergedGs.Set(kv.Key, kv.Value);
             }
         }
-        mergedGs.Set("_WmGS", gsRef);
+        mergedGs.Set(gsName, gsRef);
         mergedResources.Set("ExtGState", mergedGs);
 
         pageDict.Set("Resources", mergedResources);
         return pageDict;
+    }
+
+    /// <summary>
+    /// The first of prefix, prefix1, prefix2, ... that the page's (inherited) <paramref name="kind"/>
+    /// resources don't hold.
+    /// </summary>
+    private static string FreeResourceName(PdfDocument doc, PdfPage page, string kind, string prefix)
+    {
+        var existing = doc.ResolveIfRef((doc.GetInheritedAttribute(page.PageDict, "Resources") as PdfDict)?.Get(kind)) as PdfDict;
+        var name = prefix;
+        for (int n = 1; existing?.Get(name) is not null; n++)
+            name = prefix + n;
+        return name;
     }
 
     // =====================================================================
