@@ -100,6 +100,12 @@ public class CoreJobsTests
         Assert.Equal(2, PdfInspector.GetPageCount(left));
         Assert.DoesNotContain("two", Text(left));
         Assert.Contains("three", Text(left));
+
+        // The document's title stays through reorder and delete, and through inserted pages.
+        byte[] titled = PdfBuilder.Create().WithMetadata(m => m.Title("Plan")).AddPage(p => p.AddText("a", 72, 700)).Build();
+        foreach (var edited in new[] { PdfPageEditor.Reorder(titled, new[] { 1 }),
+            PdfPageEditor.InsertBlankPages(titled, new[] { new PdfBlankPageInsertion { AfterPage = 1, Size = PdfPageSize.A4 } }) })
+            Assert.Equal("Plan", PdfInspector.Inspect(new MemoryStream(edited)).Title);
     }
 
     [Fact]

@@ -164,10 +164,11 @@ internal static class PageEditEngine
         writer.WriteObject(pagesNum, pages);
 
         // Copy document metadata from original
-        CopyMetadata(doc, writer);
+        var infoRef = CopyMetadata(doc, writer);
 
         var trailerDict = new PdfDict();
         trailerDict.Set("Root", new PdfRef(catalogNum, 0));
+        if (infoRef != null) trailerDict.Set("Info", infoRef);
 
         return writer.Finalize(trailerDict);
     }
@@ -259,10 +260,11 @@ internal static class PageEditEngine
         pages.Set("Count", new PdfInt(newKids.Count));
         writer.WriteObject(pagesNum, pages);
 
-        CopyMetadata(doc, writer);
+        var infoRef = CopyMetadata(doc, writer);
 
         var trailerDict = new PdfDict();
         trailerDict.Set("Root", new PdfRef(catalogNum, 0));
+        if (infoRef != null) trailerDict.Set("Info", infoRef);
 
         return writer.Finalize(trailerDict);
     }
@@ -288,10 +290,10 @@ internal static class PageEditEngine
         return new PdfRef(pageObjNum, 0);
     }
 
-    private static void CopyMetadata(PdfDocument doc, PdfDocumentWriter writer)
+    private static PdfRef? CopyMetadata(PdfDocument doc, PdfDocumentWriter writer)
     {
         // Info is optional; without it, or when it does not resolve to a dictionary, no metadata
-        // object is written.
+        // object is written and null is returned.
         var infoRaw = doc.Trailer.Get("Info");
         if (infoRaw != null)
         {
@@ -308,8 +310,10 @@ internal static class PageEditEngine
                 }
                 info.Set("Producer", new PdfStr("Seltevan.PdfEditor", isHex: false));
                 writer.WriteObject(infoNum, info);
+                return new PdfRef(infoNum, 0);
             }
         }
+        return null;
     }
 
     private static PdfDict CloneDict(PdfDict source)
