@@ -81,6 +81,7 @@ public class QrPlaceholderAndMetadataTests : IDisposable
         Assert.True(read.HasInfo);
         Assert.Equal("Quarterly", read.Info!.Title);
         Assert.Equal("Zoë Łukasz", read.Info.Author);
+        Assert.Equal("Zoë Łukasz", PdfInspector.Inspect(xmp).Author);
         Assert.Equal(created, read.Info.CreationDate);
         // The custom text entries are replaced; /Dept is gone.
         Assert.Equal("X1", Assert.Single(read.Info.Custom!).Value);

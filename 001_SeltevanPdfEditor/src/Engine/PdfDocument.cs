@@ -768,7 +768,7 @@ namespace Seltevan.PdfEditor.Engine
         public string GetInfoString(PdfDict info, string key)
         {
             var val = info.Get(key);
-            if (val is PdfStr s) return s.Value;
+            if (val is PdfStr s) return s.DecodeText();
             return null;
         }
         public DateTime? GetInfoDate(PdfDict info, string key)
