@@ -10,7 +10,7 @@ using global::Windows.Storage;
 using global::Windows.Storage.Streams;
 namespace Seltevan.PdfOcr.Windows
 {
-    [SupportedOSPlatform("windows10.0.10240.0")]
+    [SupportedOSPlatform("windows")]
     public sealed class WindowsPdfRasterizer : IPdfRasterizer
     {
         /// <summary>

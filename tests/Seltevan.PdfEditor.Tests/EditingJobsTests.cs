@@ -75,17 +75,6 @@ public class EditingJobsTests
     }
 
     [Fact]
-    public async Task RedactTextSplitAcrossTextOperators()
-    {
-        var input = Raw("BT /F1 12 Tf 72 700 Td (Account 98) Tj (76 closed) Tj ET");
-
-        var output = await PdfRedactor.RedactAsync(input, [new PdfRedaction { Text = "9876", ReplaceWith = "##" }]);
-
-        Assert.Equal("Account ## closed", Text(output));
-        Assert.Equal(145.38, X(output, " closed"), 3);   // 72 + (3891 + 2224) / 1000 x 12
-    }
-
-    [Fact]
     public void EncryptedInputIsRefused()
     {
         var enc = PdfSecurity.Encrypt(Doc(p => p.AddText("Hi", 72, 700)), new PdfEncryptOptions { OwnerPassword = "o" });

@@ -97,19 +97,6 @@ internal sealed class EquivalentText
     }
 
     /// <summary>
-    /// Inverse of <see cref="ToFolded"/>: the original index a folded index came from. An index
-    /// inside an expansion maps to its original char; the end of the folded text maps to the end
-    /// of the original.
-    /// </summary>
-    public int ToOriginal(int foldedIndex)
-    {
-        if (_orig == null) return foldedIndex;
-        if (foldedIndex <= 0) return 0;
-        if (foldedIndex >= Text.Length) return Original.Length;
-        return _orig[foldedIndex];
-    }
-
-    /// <summary>
     /// Maps a folded range back to the original text. Partial expansions at the
     /// edges are returned as the folded text before and after the range.
     /// </summary>

@@ -474,7 +474,6 @@ internal static class RedactionEngine
 
         // Black rectangles collected here and appended after all operators
         var rectOps = new List<ContentOperator>();
-        JoinAdjacentTj(operators);
 
         for (int i = 0; i < operators.Count; i++)
         {
@@ -662,9 +661,9 @@ internal static class RedactionEngine
                         int newWidth = FontDecoder.CalculateTextWidth(currentFont, newOperand);
                         if (originalWidth >= 0 && newWidth >= 0 && originalWidth != newWidth)
                         {
-                            // A TJ adjustment (not a Td, which moves from the line start) advances
-                            // by the width difference in thousandths of text space. It is inserted
-                            // at i + 1, so the next iteration moves the position estimate with it.
+                            // A TJ adjustment advances by the width difference in thousandths of
+                            // text space. It is inserted at i + 1, so the next iteration moves the
+                            // position estimate with it.
                             operators.Insert(i + 1, new ContentOperator
                             {
                                 Operator = "TJ",
@@ -775,26 +774,6 @@ internal static class RedactionEngine
             operators.AddRange(rectOps);
 
         return modified;
-    }
-
-    /// <summary>
-    /// Joins Tj operators that directly follow one another into one Tj, so a match split over
-    /// them, e.g. "(Account 98) Tj (76) Tj", is found. Showing the strings one after the other
-    /// draws the same as showing them joined.
-    /// </summary>
-    private static void JoinAdjacentTj(List<ContentOperator> ops)
-    {
-        for (int i = ops.Count - 1; i > 0; i--)
-        {
-            if (ops[i].Operator != "Tj" || ops[i - 1].Operator != "Tj" || ops[i].Operands.Count != 1
-                || ops[i - 1].Operands.Count != 1 || ops[i].Operands[0] is not PdfStr b
-                || ops[i - 1].Operands[0] is not PdfStr a) continue;
-            byte[] joined = [.. a.GetBytes(), .. b.GetBytes()];
-            ops[i - 1].Operands[0] = a.IsHex ? new PdfStr(Convert.ToHexString(joined), true)
-                : new PdfStr(System.Text.Encoding.Latin1.GetString(joined));
-            ops[i - 1].Modified = true;
-            ops.RemoveAt(i);
-        }
     }
 
     /// <summary>
