@@ -17,10 +17,15 @@ public class ProgramPagesTests : IDisposable
     private const string Trial = "PDF Batch Editor trial mode: purchase at www.vendor-store.example";
     private readonly string _dir = Directory.CreateTempSubdirectory("pbe_pages_").FullName;
     private readonly MessageService _messages = new();
+    private readonly UserSettingsKept _userSettings = new();
 
     public ProgramPagesTests() => Seltevan.PdfEditor.Licensing.SeltevanLicense.Initialize();
 
-    public void Dispose() => Directory.Delete(_dir, recursive: true);
+    public void Dispose()
+    {
+        _userSettings.Dispose();
+        Directory.Delete(_dir, recursive: true);
+    }
 
     private PdfFileItem Pdf(string name, params string[] pageTexts)
     {
@@ -187,5 +192,25 @@ public class ProgramPagesTests : IDisposable
         var drawn = PdfVectorGraphics.Find(Path.Combine(_dir, "qr", "x.pdf"));
         Assert.Equal([1, 2], drawn.SelectMany(g => g.PageNumbers).Distinct().Order());
         Assert.Contains("x2", Text(Path.Combine(_dir, "qr", "x.pdf")));
+    }
+}
+
+/// <summary>
+/// The user's settings.json (the saved file list) and trial usage counter, which the tests write
+/// through SettingsService: read when made, put back as they were (or removed) when disposed.
+/// </summary>
+internal sealed class UserSettingsKept : IDisposable
+{
+    private readonly Dictionary<string, byte[]?> _files = new[] { "settings.json", "trial-usage-counter.json" }
+        .Select(name => Path.Combine(new SettingsService().GetAppDataDirectory(), name))
+        .ToDictionary(path => path, path => File.Exists(path) ? File.ReadAllBytes(path) : null);
+
+    public void Dispose()
+    {
+        foreach (var (path, bytes) in _files)
+        {
+            if (bytes != null) File.WriteAllBytes(path, bytes);
+            else if (File.Exists(path)) File.Delete(path);
+        }
     }
 }

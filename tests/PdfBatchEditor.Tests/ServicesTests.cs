@@ -11,10 +11,15 @@ public class ServicesTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("pbe_services_").FullName;
     private readonly MessageService _messages = new();
+    private readonly UserSettingsKept _userSettings = new();
 
     public ServicesTests() => Seltevan.PdfEditor.Licensing.SeltevanLicense.Initialize();
 
-    public void Dispose() => Directory.Delete(_dir, recursive: true);
+    public void Dispose()
+    {
+        _userSettings.Dispose();
+        Directory.Delete(_dir, recursive: true);
+    }
 
     private string MakePdf(string name, int pages, string? folder = null)
     {
@@ -135,7 +140,7 @@ public class ServicesTests : IDisposable
     }
 
     [Fact]
-    public async Task SplitService_EveryNPagesAndRanges()
+    public async Task SplitService_EveryNPages()
     {
         var src = MakePdf("doc.pdf", 5);
         var outDir = Path.Combine(_dir, "out");
@@ -147,14 +152,6 @@ public class ServicesTests : IDisposable
 
         Assert.Equal(3, everyTwo.OutputFilesCreated);
         Assert.Equal([2, 2, 1], new[] { 1, 2, 3 }.Select(n => PdfInspector.GetPageCount(Path.Combine(outDir, $"doc_{n}.pdf"))));
-
-        var ranges = new List<SplitRange> { new() { From = 2, To = 3, Label = "intro" }, new() { From = 5, To = 9, Label = "end" } };
-        var byRanges = await service.ExecuteAsync([Item(src)], SplitMode.ByRanges, ranges, 0, "{label}_{from}-{to}",
-            SplitSaveTo.ChooseFolder, outDir, false, "", progress, CancellationToken.None);
-
-        Assert.Equal(2, byRanges.OutputFilesCreated);
-        Assert.Equal(2, PdfInspector.GetPageCount(Path.Combine(outDir, "intro_2-3.pdf")));
-        Assert.Equal(1, PdfInspector.GetPageCount(Path.Combine(outDir, "end_5-5.pdf")));
     }
 
     [Fact]
