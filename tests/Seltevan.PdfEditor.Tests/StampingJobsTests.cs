@@ -31,7 +31,7 @@ public class StampingJobsTests
 
         // A second pass leaves the first one's opacity alone: page 2 then paints with both.
         var doc = PdfDocument.Load(await PdfWatermark.AddTextAsync(pdf, "COPY", new PdfWatermarkOptions { Opacity = 0.3 }));
-        var gs = (PdfDict)doc.ResolveIfRef(((PdfDict)doc.GetInheritedAttribute(doc.Pages[1].PageDict, "Resources")).Get("ExtGState"));
+        var gs = (PdfDict)doc.ResolveIfRef(((PdfDict)doc.GetInheritedAttribute(doc.Pages[1].PageDict, "Resources")).Get("ExtGState")!);
         Assert.Equal(new[] { 0.3, 0.5 }, gs.Entries.Values.Select(v => ((PdfReal)((PdfDict)doc.ResolveIfRef(v)).Get("ca")!).Value).Order());
     }
 
