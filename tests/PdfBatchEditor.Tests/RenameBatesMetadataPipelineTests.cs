@@ -1,3 +1,5 @@
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using PdfBatchEditor.Models;
 using PdfBatchEditor.Services;
 using Seltevan.PdfEditor;
@@ -168,5 +170,25 @@ public class RenameBatesMetadataPipelineTests : IDisposable
         Assert.Equal((1, 0), (secured.FilesProcessed, secured.FilesFailed));
         Assert.Contains("trial mode", securedText);
         Assert.DoesNotContain("SECRET42", securedText);
+        Assert.DoesNotContain(_messages.GetMessages(), m => m.Message.Contains("clean rewrite"));
+
+        // The clean rewrite goes before the signature, so the signature still covers the file.
+        using var rsa = RSA.Create(2048);
+        using var cert = new CertificateRequest("CN=Pipeline Signer", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
+        var pfx = Path.Combine(_dir, "signer.pfx");
+        File.WriteAllBytes(pfx, cert.Export(X509ContentType.Pfx, "secret"));
+        var replace = new PipelineRedactConfig { Patterns = [new RedactPattern { Pattern = @"SECRET\d+" }], RedactStyle = RedactStyle.ReplaceText, ReplacementText = "[X]" };
+        await service.ExecuteAsync([a], [PipelineStepType.Redact, PipelineStepType.Sign], [], [], replace,
+            null, null, new PipelineSignConfig { CertificatePath = pfx, CertificatePassword = "secret" }, null,
+            null, null, null, null, null, null, OutputMode.AddSuffix, "_signed", "", true, true, Trial, NoProgress<PipelineProgress>(), default);
+        // The test certificate is self-signed, so its chain is not trusted.
+        Assert.StartsWith("Signature is cryptographically valid", PdfSigner.Verify(Path.Combine(_dir, "a_signed.pdf")).ValidationMessage);
+        Assert.Contains("Code [X] here", Text(Path.Combine(_dir, "a_signed.pdf")));
+
+        // An invalid pattern fails the file instead of writing it unredacted.
+        var invalid = await service.ExecuteAsync([a], [PipelineStepType.Redact], [], [], new PipelineRedactConfig { Patterns = [new RedactPattern { Pattern = "(unclosed" }] },
+            null, null, null, null, null, null, null, null, null, null, OutputMode.AddSuffix, "_invalid", "", true, false, Trial, NoProgress<PipelineProgress>(), default);
+        Assert.Equal((0, 1), (invalid.FilesProcessed, invalid.FilesFailed));
     }
 }

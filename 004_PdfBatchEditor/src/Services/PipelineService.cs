@@ -142,7 +142,8 @@ public class PipelineService
                 IsRegex = true,
                 ReplaceWith = redactConfig.RedactStyle == RedactStyle.ReplaceText
                     ? redactConfig.ReplacementText
-                    : string.Empty
+                    : string.Empty,
+                DrawBox = redactConfig.RedactStyle == RedactStyle.BlackBox
             })];
         }
 
@@ -217,6 +218,11 @@ public class PipelineService
                     string? previousTemp = null;
                     var stepIdx = 0;
                     var stamped = false;
+                    var rewritePending = _backupService.RemovePriorRevisions
+                        && !perFileSteps.Contains(PipelineStepType.Optimize)
+                        && (perFileSteps.Contains(PipelineStepType.FindReplace)
+                            || perFileSteps.Contains(PipelineStepType.ImageReplace)
+                            || perFileSteps.Contains(PipelineStepType.Redact));
 
                     foreach (var step in perFileSteps)
                     {
@@ -234,11 +240,11 @@ public class PipelineService
                         var tempOutput = (string?)null;
 
                         // As SignService and SecurityService do, the trial text goes on before a
-                        // file is signed or encrypted: a later stamp would break the signature or
-                        // fail on the encrypted file.
-                        if (applyWatermark && !stamped && !string.IsNullOrEmpty(watermarkText)
-                            && ((step == PipelineStepType.Sign && signConfig is not null)
-                                || (step == PipelineStepType.Security && securityConfig?.Mode == SecurityMode.Encrypt)))
+                        // file is signed or encrypted, and the clean rewrite after it: a later
+                        // stamp or rewrite would break the signature or fail on the encrypted file.
+                        var seals = (step == PipelineStepType.Sign && signConfig is not null)
+                            || (step == PipelineStepType.Security && securityConfig?.Mode == SecurityMode.Encrypt);
+                        if (seals && applyWatermark && !stamped && !string.IsNullOrEmpty(watermarkText))
                         {
                             var stampedTemp = Path.Combine(Path.GetTempPath(), $"pbe_pipe_{Guid.NewGuid():N}.pdf");
                             File.Copy(currentInput, stampedTemp);
@@ -248,6 +254,7 @@ public class PipelineService
                             previousTemp = currentInput = stampedTemp;
                             stamped = true;
                         }
+                        if (seals && rewritePending) RewriteClean();
 
                         switch (step)
                         {
@@ -294,8 +301,9 @@ public class PipelineService
                                 if (redactions is { Count: > 0 })
                                 {
                                     tempOutput = Path.Combine(Path.GetTempPath(), $"pbe_pipe_{Guid.NewGuid():N}.pdf");
-                                    var redacted = PdfRedactor.Redact(await File.ReadAllBytesAsync(currentInput, ct), redactions);
-                                    await File.WriteAllBytesAsync(tempOutput, redacted, ct);
+                                    var redaction = PdfRedactor.Redact(currentInput, tempOutput, redactions);
+                                    if (redaction.Warnings.Find(w => w.Contains("invalid regex")) is { } invalidPattern)
+                                        throw new ArgumentException(invalidPattern);
                                 }
                                 break;
 
@@ -448,13 +456,13 @@ public class PipelineService
 
                     // When prior revisions are to be removed and a text, image or redact step changed
                     // the document without an optimize step, a clean rewrite pass is injected so
-                    // alterations become unrecoverable in the saved file (#9).
-                    if (_backupService.RemovePriorRevisions && currentInput != file.FullPath
-                        && !perFileSteps.Contains(PipelineStepType.Optimize)
-                        && (perFileSteps.Contains(PipelineStepType.FindReplace)
-                            || perFileSteps.Contains(PipelineStepType.ImageReplace)
-                            || perFileSteps.Contains(PipelineStepType.Redact)))
+                    // alterations become unrecoverable in the saved file (#9). It runs here unless
+                    // it ran before the first sign or encrypt step.
+                    if (rewritePending) RewriteClean();
+                    void RewriteClean()
                     {
+                        rewritePending = false;
+                        if (currentInput == file.FullPath) return;
                         var finalized = Path.Combine(Path.GetTempPath(), $"pbe_pipe_finalize_{Guid.NewGuid():N}.pdf");
                         try
                         {
