@@ -589,9 +589,9 @@ namespace Seltevan.PdfEditor.Engine
                 newDict.Set(kvp.Key, kvp.Value);
             }
 
-            // Resources are read only from the page itself. A page that inherits Resources from
-            // its parent will get a dictionary containing only the fonts.
-            var existingResources = doc.ResolveIfRef(page.PageDict.Get("Resources")) as PdfDict;
+            // Resources are read from the page itself or, when absent there, from the nearest
+            // ancestor in the page tree that defines them.
+            var existingResources = doc.GetInheritedAttribute(page.PageDict, "Resources") as PdfDict;
             var newResources = new PdfDict();
             if (existingResources != null)
             {
