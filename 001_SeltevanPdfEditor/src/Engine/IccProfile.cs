@@ -26,12 +26,12 @@ internal static class IccProfile
 
     private static byte[] BuildSrgbProfile()
     {
-        // D65 white and the sRGB primary columns; the media white point below is the D50
-        // connection white.
+        // D65 white and the sRGB primary columns, Bradford-adapted to D50; the media white point
+        // below is the D50 connection white.
         const double wX = 0.9505, wY = 1.0000, wZ = 1.0890;
-        const double rX = 0.4124, rY = 0.2126, rZ = 0.0193;
-        const double gX = 0.3576, gY = 0.7152, gZ = 0.1192;
-        const double bX = 0.1805, bY = 0.0722, bZ = 0.9505;
+        const double rX = 0.4361, rY = 0.2225, rZ = 0.0139;
+        const double gX = 0.3851, gY = 0.7169, gZ = 0.0971;
+        const double bX = 0.1431, bY = 0.0606, bZ = 0.7141;
         const double mediaX = 0.9642, mediaY = 1.0000, mediaZ = 0.8249;
 
         var desc = BuildDescTag("sRGB IEC61966-2.1");
