@@ -594,9 +594,16 @@ namespace Seltevan.PdfEditor.Engine
             }
             if (resolved is PdfArray arr && arr.Count > 0 && arr[0] is PdfName first)
             {
-                // Every ICCBased space is labelled RGB regardless of its component count, and
-                // BuildBmpBytes then treats it as 3-channel.
-                if (first.Value == "ICCBased") return "RGB";
+                // ICCBased spaces are labelled by the /N component count of their profile stream,
+                // defaulting to RGB when it is missing.
+                if (first.Value == "ICCBased")
+                {
+                    var icc = arr.Count > 1 ? doc.ResolveIfRef(arr[1]) as PdfStream : null;
+                    var n = icc?.Dict.GetInt("N");
+                    if (n == 1) return "Gray";
+                    if (n == 4) return "CMYK";
+                    return "RGB";
+                }
                 if (first.Value == "Indexed") return "Indexed";
                 return first.Value;
             }
