@@ -267,7 +267,9 @@ internal static class ImageScalingEngine
                 continue;
             }
             int cmIndex = FindNearestCm(operators, i);
-            if (cmIndex < 0)
+            // A cm already rewritten for an earlier Do in this scope is not rewritten again, since
+            // that would compound the scale and offsets.
+            if (cmIndex < 0 || operators[cmIndex].Modified)
             {
                 continue;
             }
