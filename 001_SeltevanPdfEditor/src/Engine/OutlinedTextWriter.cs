@@ -75,7 +75,7 @@ namespace Seltevan.PdfEditor.Engine
                         continue; // Blank space needs no outline.
 
                     // Missing characters are recorded while the remaining glyphs are still drawn.
-                    emptyRun.MissingChars.Add(char.ConvertFromUtf32(cp));
+                    emptyRun.MissingChars.Add(cp <= 0xFFFF ? ((char)cp).ToString() : char.ConvertFromUtf32(cp));
                 }
                 else
                 {

@@ -3534,7 +3534,7 @@ namespace Seltevan.PdfEditor.Engine
                 }
                 else if (cp > 0xFFFF || !char.IsWhiteSpace((char)cp))
                 {
-                    missing.Add(char.ConvertFromUtf32(cp));
+                    missing.Add(cp <= 0xFFFF ? ((char)cp).ToString() : char.ConvertFromUtf32(cp));
                 }
             }
             if (gids.Count == 0)
