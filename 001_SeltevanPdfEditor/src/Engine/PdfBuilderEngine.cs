@@ -422,8 +422,8 @@ internal static class PdfBuilderEngine
         // Parse JPEG to get dimensions and component count
         ParseJpegDimensions(img.ImageData, out var width, out var height, out var components);
 
-        // Any component count other than 1, including 4, is declared as DeviceRGB.
-        string colorSpace = components == 1 ? "DeviceGray" : "DeviceRGB";
+        // One component is DeviceGray, four are DeviceCMYK, and any other count is DeviceRGB.
+        string colorSpace = components == 1 ? "DeviceGray" : components == 4 ? "DeviceCMYK" : "DeviceRGB";
 
         var dict = new PdfDict();
         dict.Set("Type", new PdfName("XObject"));
@@ -616,26 +616,84 @@ internal static class PdfBuilderEngine
         return c;
     }
 
+    /// <summary>Unfilters the seven Adam7 passes and places their pixels into full-size rows.</summary>
+    private static byte[] PngDeinterlace(byte[] data, int width, int height, int bitsPerPixel, int bytesPerPixel)
+    {
+        int[] xs = { 0, 4, 0, 2, 0, 1, 0 }, ys = { 0, 0, 4, 0, 2, 0, 1 };
+        int[] dx = { 8, 8, 4, 4, 2, 2, 1 }, dy = { 8, 8, 8, 4, 4, 2, 2 };
+        int rowBytes = (int)(((long)width * bitsPerPixel + 7) / 8);
+        var result = new byte[(long)height * rowBytes];
+        int offset = 0;
+        for (int pass = 0; pass < 7; pass++)
+        {
+            int pw = (width - xs[pass] + dx[pass] - 1) / dx[pass];
+            int ph = (height - ys[pass] + dy[pass] - 1) / dy[pass];
+            if (pw <= 0 || ph <= 0) continue;
+            int passRowBytes = (int)(((long)pw * bitsPerPixel + 7) / 8);
+            int passLength = ph * (passRowBytes + 1);
+            var passData = new byte[passLength];
+            if (offset < data.Length)
+                Array.Copy(data, offset, passData, 0, Math.Min(passLength, data.Length - offset));
+            offset += passLength;
+            byte[] pixels = PngUnfilter(passData, passRowBytes / bytesPerPixel, ph, bytesPerPixel);
+            for (int py = 0; py < ph; py++)
+            {
+                for (int px = 0; px < pw; px++)
+                {
+                    long srcBit = (long)py * passRowBytes * 8 + (long)px * bitsPerPixel;
+                    long dstBit = (long)(ys[pass] + py * dy[pass]) * rowBytes * 8 + (long)(xs[pass] + px * dx[pass]) * bitsPerPixel;
+                    for (int b = 0; b < bitsPerPixel; b++)
+                    {
+                        if ((pixels[(int)((srcBit + b) >> 3)] & (0x80 >> (int)((srcBit + b) & 7))) != 0)
+                            result[(int)((dstBit + b) >> 3)] |= (byte)(0x80 >> (int)((dstBit + b) & 7));
+                    }
+                }
+            }
+        }
+        return result;
+    }
+
+    /// <summary>Returns the PLTE chunk data, or an empty array when there is none.</summary>
+    private static byte[] ExtractPngPalette(byte[] data)
+    {
+        int offset = 8;
+        while (offset + 12 <= data.Length)
+        {
+            uint length = ReadPngUint32(data, offset);
+            if (length > data.Length - offset - 12L) break;
+            if (Encoding.ASCII.GetString(data, offset + 4, 4) == "PLTE")
+            {
+                var palette = new byte[(int)length];
+                Array.Copy(data, offset + 8, palette, 0, (int)length);
+                return palette;
+            }
+            offset += 12 + (int)length;
+        }
+        return Array.Empty<byte>();
+    }
+
     private static void WritePngImage(PdfDocumentWriter writer, int objNum, int sMaskObjNum, PdfImageItem img)
     {
         ParsePngIHDR(img.ImageData, out int width, out int height, out int bitDepth, out int colorType);
+        bool interlaced = img.ImageData.Length >= 29 && img.ImageData[28] == 1;
 
         byte[] rawIdat = ExtractPngIdatData(img.ImageData);
         byte[] decompressed = FlateCodec.Decompress(rawIdat);
 
         // Determine bytes per pixel based on color type
-        // 0=Gray, 2=RGB, 4=GrayAlpha, 6=RGBA
+        // 0=Gray, 2=RGB, 3=Palette, 4=GrayAlpha, 6=RGBA
         int channels = colorType switch
         {
             0 => 1,   // Grayscale
             2 => 3,   // RGB
+            3 => 1,   // Palette index
             4 => 2,   // Grayscale + Alpha
             6 => 4,   // RGBA
             _ => 3
         };
         // 16-bit samples take two bytes each. For example, RGBA at 16 bits gives 4 x 2 = 8 bytes
-        // per pixel.
-        int bytesPerPixel = channels * (bitDepth <= 8 ? 1 : 2);
+        // per pixel. Pixels under 8 bits count as one byte for filtering.
+        int bytesPerPixel = Math.Max(1, channels * bitDepth / 8);
 
         // The declared dimensions must be covered by the decompressed image data
         if (width <= 0 || height <= 0)
@@ -649,7 +707,17 @@ internal static class PdfBuilderEngine
             (long)width * height * bytesPerPixel > Array.MaxLength)
             throw new InvalidDataException("PNG image dimensions do not match its image data.");
 
-        byte[] pixelData = PngUnfilter(decompressed, width, height, bytesPerPixel);
+        byte[] pixelData = interlaced
+            ? PngDeinterlace(decompressed, width, height, channels * bitDepth, bytesPerPixel)
+            : PngUnfilter(decompressed, (int)(minRowBytes / bytesPerPixel), height, bytesPerPixel);
+        // 16-bit samples keep their high byte, so every image below is written at 8 bits
+        // (BitsPerComponent 16 needs PDF 1.5; the writer declares 1.4).
+        if (bitDepth == 16)
+        {
+            var high = new byte[pixelData.Length / 2];
+            for (int i = 0; i < high.Length; i++) high[i] = pixelData[i * 2];
+            pixelData = high;
+        }
 
         // PDF images cannot carry alpha inline. The alpha channel is split into a separate
         // DeviceGray image that the colour image references through SMask.
@@ -757,8 +825,24 @@ internal static class PdfBuilderEngine
         }
         else
         {
-            // RGB or other color type — write as DeviceRGB
+            // RGB or other color type — write as DeviceRGB. Palette indices are expanded to
+            // their RGB entries from the PLTE chunk.
             byte[] rgbData = pixelData;
+            if (colorType == 3)
+            {
+                byte[] palette = ExtractPngPalette(img.ImageData);
+                rgbData = new byte[width * height * 3];
+                for (int y = 0; y < height; y++)
+                {
+                    for (int x = 0; x < width; x++)
+                    {
+                        int bit = x * bitDepth;
+                        int index = (pixelData[y * (int)minRowBytes + (bit >> 3)] >> (8 - bitDepth - (bit & 7))) & ((1 << bitDepth) - 1);
+                        for (int k = 0; k < 3 && index * 3 + k < palette.Length; k++)
+                            rgbData[(y * width + x) * 3 + k] = palette[index * 3 + k];
+                    }
+                }
+            }
 
             var compressed = FlateCodec.Compress(rgbData);
             var dict = new PdfDict();
