@@ -122,9 +122,9 @@ namespace Seltevan.PdfEditor.Engine
                 // AES-128 (AESV2) or RC4 via CF dictionary
                 // CF maps filter name → Crypt filter dict containing CFM (cryptographic filter method)
                 var cf = doc.ResolveIfRef(encryptDict.Get("CF")) as PdfDict;
-                // StmF defaults to V2 and StrF to Identity when absent, so strings stay plaintext
-                // unless StrF is named.
-                var stmF = encryptDict.GetName("StmF") ?? "V2";
+                // StmF and StrF default to Identity when absent, so streams and strings stay
+                // plaintext unless their filter is named.
+                var stmF = encryptDict.GetName("StmF") ?? "Identity";
                 var strF = encryptDict.GetName("StrF") ?? "Identity";
 
                 _isAes = ResolveCryptFilterIsAes(doc, cf, stmF, out _stmIdentity);
