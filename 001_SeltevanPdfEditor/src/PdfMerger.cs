@@ -521,7 +521,7 @@ public static class PdfMerger
             // Get title
             var titleObj = itemDict.Get("Title") as PdfStr;
             if (titleObj != null)
-                outlineItem.Title = titleObj.Value;
+                outlineItem.Title = titleObj.DecodeText();
 
             // Copy Dest or Action raw object (will be remapped later in WriteOutlineChildren)
             outlineItem.Dest = itemDict.Get("Dest");
@@ -607,7 +607,7 @@ public static class PdfMerger
                 : new List<PdfRef>();
 
             var itemDict = new PdfDict();
-            itemDict.Set("Title", new PdfStr(item.Title, false));
+            itemDict.Set("Title", PdfStr.CreateText(item.Title));
             itemDict.Set("Parent", parentRef);
 
             if (i > 0)

@@ -59,7 +59,7 @@ internal static class OutlineReader
         while (itemRef != null && visited.Add(itemRef.ObjNum) && doc.ResolveObject(itemRef) is PdfDict item)
         {
             var entry = new OutlineEntry { Level = level };
-            if (item.Get("Title") is PdfStr title) entry.Title = title.Value;
+            if (item.Get("Title") is PdfStr title) entry.Title = title.DecodeText();
             entry.StartPageIndex = ResolvePage(doc, item, pageIndex, named);
             result.Add(entry);
 

@@ -70,8 +70,14 @@ namespace Seltevan.PdfEditor.Engine
             // left out of the decoded text.
             if (bytes.Length >= 2 && bytes[0] == 0xFE && bytes[1] == 0xFF)
                 return System.Text.Encoding.BigEndianUnicode.GetString(bytes, 2, bytes.Length - 2);
-            // Without the mark the stored chars are returned as they are, so hex strings without
-            // it come back as their hex digits, not decoded bytes.
+            // Without the mark, hex strings are decoded byte for byte as Latin-1; literal strings
+            // return their stored chars as they are.
+            if (IsHex)
+            {
+                var chars = new char[bytes.Length];
+                for (int i = 0; i < bytes.Length; i++) chars[i] = (char)bytes[i];
+                return new string(chars);
+            }
             return Value; // Latin-1 decoding by tokenizer
         }
 
