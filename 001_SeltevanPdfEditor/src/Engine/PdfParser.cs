@@ -228,9 +228,10 @@ namespace Seltevan.PdfEditor.Engine
 
                     if (followedByEndobj)
                     {
-                        // The end-of-line before endstream is trimmed; this can also remove CR or
-                        // LF bytes that belong to the data.
-                        while (end > start && (data[end - 1] == (byte)'\r' || data[end - 1] == (byte)'\n'))
+                        // A single end-of-line (CRLF, LF or CR) before endstream is trimmed.
+                        if (end > start && data[end - 1] == (byte)'\n')
+                            end--;
+                        if (end > start && data[end - 1] == (byte)'\r')
                             end--;
                         var result = new byte[end - start];
                         Buffer.BlockCopy(data, start, result, 0, result.Length);
