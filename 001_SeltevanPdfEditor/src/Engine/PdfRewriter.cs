@@ -240,11 +240,14 @@ internal class PdfRewriter
         }
 
         // Object modifications are written after the stream changes; an object that is also a page
-        // or stream target gets a second entry with the same number in this section.
+        // or stream target keeps the stream change, as in the full rewrite, and the object
+        // modification is not written.
         if (objectMods != null)
         {
             foreach (var om in objectMods)
             {
+                if (newObjectOffsets.Exists(e => e.objNum == om.ObjNum))
+                    continue;
                 long offset = ms.Position;
                 newObjectOffsets.Add((om.ObjNum, om.GenNum, offset));
                 if (om.ObjNum > maxObjNum) maxObjNum = om.ObjNum;
