@@ -66,6 +66,7 @@ namespace Seltevan.PdfEditor.Engine
             /// bytes plus the edited Ops, so edits never stack on already-rebuilt output.
             /// </summary>
             public byte[] BaseContent = new byte[0];
+            public bool BaseUnreadable;
             public List<ContentOperator> Ops;
             /// <summary>
             /// Operators inserted before the operator at a given index. Materialize expands them at
@@ -177,7 +178,7 @@ namespace Seltevan.PdfEditor.Engine
 
             ps = new PageState { Owner = session, Page = page };
             try { ps.BaseContent = doc.GetPageContentStreamData(page); }
-            catch { ps.BaseContent = new byte[0]; }
+            catch { ps.BaseContent = new byte[0]; ps.BaseUnreadable = true; }
             session.Pages[page.PageNumber] = ps;
             session.Order.Add(ps);
             return ps;
@@ -1819,6 +1820,11 @@ namespace Seltevan.PdfEditor.Engine
 
             // Tail bytes alone also count as a change, even when no operator was edited.
             bool contentChanged = ps.ContentEdited || ps.Tail.Count > 0;
+            if (contentChanged && ps.BaseUnreadable)
+            {
+                AddWarningOnce(warnings, "Page " + ps.Page.PageNumber + ": content could not be read; it was left unchanged.");
+                contentChanged = false;
+            }
             byte[] data = null;
             if (contentChanged)
             {
