@@ -209,16 +209,16 @@ internal static class SignatureEngine
             .Append(">\n");
 
         trailingSig
-            .Append("/Name (").Append(EscapePdfString(signerName)).Append(")\n")
+            .Append("/Name (").Append(EncodePdfTextString(signerName)).Append(")\n")
             .Append("/M (").Append(signDate).Append(")\n");
 
         if (!string.IsNullOrEmpty(signParams.Reason))
-            trailingSig.Append("/Reason (").Append(EscapePdfString(signParams.Reason)).Append(")\n");
+            trailingSig.Append("/Reason (").Append(EncodePdfTextString(signParams.Reason)).Append(")\n");
         if (!string.IsNullOrEmpty(signParams.Location))
-            trailingSig.Append("/Location (").Append(EscapePdfString(signParams.Location)).Append(")\n");
+            trailingSig.Append("/Location (").Append(EncodePdfTextString(signParams.Location)).Append(")\n");
 
         if (!string.IsNullOrEmpty(signParams.ContactInfo))
-            trailingSig.Append("/ContactInfo (").Append(EscapePdfString(signParams.ContactInfo)).Append(")\n");
+            trailingSig.Append("/ContactInfo (").Append(EncodePdfTextString(signParams.ContactInfo)).Append(")\n");
 
         trailingSig.Append(">>\n");
         trailingSig.Append("endobj\n");
@@ -688,10 +688,8 @@ internal static class SignatureEngine
     {
         try
         {
-            // Trim trailing zeros (padding after the actual PKCS#7 data)
-            int realLength = pkcs7Data.Length;
-            while (realLength > 0 && pkcs7Data[realLength - 1] == 0)
-                realLength--;
+            // Determine the length of the actual PKCS#7 data (padding follows it)
+            int realLength = TrimTrailingZeroes(pkcs7Data).Length;
 
             if (realLength == 0)
             {
@@ -1040,16 +1038,16 @@ internal static class SignatureEngine
     private static void ExtractSignerInfo(PdfDict sigDict, PdfDocument doc, SignatureVerificationResult result)
     {
         var nameObj = sigDict.Get("Name") as PdfStr;
-        if (nameObj is not null) result.SignerName = nameObj.Value;
+        if (nameObj is not null) result.SignerName = nameObj.DecodeText();
 
         var reasonObj = sigDict.Get("Reason") as PdfStr;
-        if (reasonObj is not null) result.Reason = reasonObj.Value;
+        if (reasonObj is not null) result.Reason = reasonObj.DecodeText();
 
         var locationObj = sigDict.Get("Location") as PdfStr;
-        if (locationObj is not null) result.Location = locationObj.Value;
+        if (locationObj is not null) result.Location = locationObj.DecodeText();
 
         var contactObj = sigDict.Get("ContactInfo") as PdfStr;
-        if (contactObj is not null) result.ContactInfo = contactObj.Value;
+        if (contactObj is not null) result.ContactInfo = contactObj.DecodeText();
 
         var mObj = sigDict.Get("M") as PdfStr;
         if (mObj is not null)
@@ -1098,6 +1096,30 @@ internal static class SignatureEngine
         return sb.ToString();
     }
 
+    private static string EncodePdfTextString(string s)
+    {
+        bool ascii = true;
+        foreach (char c in s)
+        {
+            if (c > 0x7F) { ascii = false; break; }
+        }
+        if (ascii) return EscapePdfString(s);
+
+        byte[] utf16 = Encoding.BigEndianUnicode.GetBytes(s);
+        var sb = new StringBuilder(utf16.Length + 8);
+        sb.Append((char)0xFE).Append((char)0xFF);
+        foreach (byte b in utf16)
+        {
+            if (b == (byte)'(' || b == (byte)')' || b == (byte)'\\')
+                sb.Append('\\').Append((char)b);
+            else if (b == 0x0D)
+                sb.Append("\\r");
+            else
+                sb.Append((char)b);
+        }
+        return sb.ToString();
+    }
+
     private static byte HexChar(int nibble)
     {
         return (byte)(nibble < 10 ? '0' + nibble : 'A' + (nibble - 10));
@@ -1110,11 +1132,32 @@ internal static class SignatureEngine
         return 0;
     }
 
+    private static int GetDerEncodedLength(byte[] data)
+    {
+        if (data.Length < 2 || data[0] != 0x30) return -1;
+        int lenByte = data[1];
+        // Indefinite length ends in 00 00; the padding is kept, as SignedCms ignores what follows.
+        if (lenByte == 0x80) return data.Length;
+        if (lenByte < 0x80)
+            return 2 + lenByte <= data.Length ? 2 + lenByte : -1;
+        int n = lenByte & 0x7F;
+        if (n == 0 || n > 4 || 2 + n > data.Length) return -1;
+        long contentLen = 0;
+        for (int k = 0; k < n; k++)
+            contentLen = (contentLen << 8) | data[2 + k];
+        long total = 2 + n + contentLen;
+        return total <= data.Length ? (int)total : -1;
+    }
+
     private static byte[] TrimTrailingZeroes(byte[] data)
     {
-        int len = data.Length;
-        while (len > 0 && data[len - 1] == 0)
-            len--;
+        int len = GetDerEncodedLength(data);
+        if (len < 0)
+        {
+            len = data.Length;
+            while (len > 0 && data[len - 1] == 0)
+                len--;
+        }
 
         if (len == data.Length) return data;
 
