@@ -3036,7 +3036,7 @@ namespace Seltevan.PdfEditor.Engine
                     {
                         PdfStr part = item as PdfStr;
                         if (part != null)
-                            sb.Append(Latin(part));
+                            sb.Append(font != null ? FontDecoder.Decode(font, part) : Latin(part));
                     }
                     return sb.ToString();
                 }
