@@ -1041,9 +1041,6 @@ namespace Seltevan.PdfEditor.Engine
                                 else
                                 {
                                     UpdateOperatorText(firstTextOp, newOpText, firstFont, doc, false);
-                                    // Set here so the styling pass below is skipped for this path
-                                    // as well.
-                                    crossLineRewrapHandled = true;
                                     if (options.TextFitting == TextFittingMode.Adaptive && !spansLines && singleOpOriginalWidth > 0)
                                     {
                                         int tailDstOpIndex = -1;
@@ -1092,6 +1089,11 @@ namespace Seltevan.PdfEditor.Engine
                                             firstTextOp.GapCloseEligible = false;
                                         }
                                     }
+
+                                    // The per-operator pass styles the first operator while it
+                                    // still carries CrossOpOrigWidth, so the styling pass below
+                                    // runs only when it no longer does.
+                                    crossLineRewrapHandled = firstTextOp.CrossOpOrigWidth > 0;
                                 }
 
                                 for (int k = firstOp + 1; k < lastOp; k++)
