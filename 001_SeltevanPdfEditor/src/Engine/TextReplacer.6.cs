@@ -160,6 +160,9 @@ internal partial class TextReplacer
         double hScale = 100;
         double charSpace = 0;
         double wordSpace = 0;
+        // The same state as set by the page's own operators only. Operators inserted by fitting
+        // (ByteLength 0) change how the new text is drawn, not how the original text was.
+        double pageSize = 12, pageHScale = 100, pageCharSpace = 0, pageWordSpace = 0;
         double curA = 1, curD = 1;
         double penX = 0, penY = 0;
         double correction = 0;
@@ -213,13 +216,23 @@ internal partial class TextReplacer
                     activeFallback = false;
                 }
                 fontSize = OperandToDouble(op.Operands[1], fontSize);
+                if (op.ByteLength > 0) pageSize = fontSize;
             }
             else if (name == "Tz" && op.Operands?.Count >= 1)
+            {
                 hScale = OperandToDouble(op.Operands[0], hScale);
+                if (op.ByteLength > 0) pageHScale = hScale;
+            }
             else if (name == "Tc" && op.Operands?.Count >= 1)
+            {
                 charSpace = OperandToDouble(op.Operands[0], charSpace);
+                if (op.ByteLength > 0) pageCharSpace = charSpace;
+            }
             else if (name == "Tw" && op.Operands?.Count >= 1)
+            {
                 wordSpace = OperandToDouble(op.Operands[0], wordSpace);
+                if (op.ByteLength > 0) pageWordSpace = wordSpace;
+            }
             else if (blk != null)
             {
                 // Text line positioning: a new line starts with no correction.
@@ -262,6 +275,7 @@ internal partial class TextReplacer
                         blk.Baselines.Add(penY);
 
                     double w = 0;
+                    double gw = 0;
                     var last = op.Operands[op.Operands.Count - 1];
                     if (activeFont != null)
                     {
@@ -282,6 +296,7 @@ internal partial class TextReplacer
                             // gives 25 user units. Two spaces with Tw 1.5 would add 3.
                             w = ((double)units / 1000.0 * fontSize + t.Length * charSpace + spaces * wordSpace)
                                 * (hScale / 100.0) * curA;
+                            gw = w - (t.Length * pageCharSpace + spaces * pageWordSpace) * (hScale / 100.0) * curA;
                         }
                     }
                     else if (activeFallback && last is PdfStr fs)
@@ -291,6 +306,7 @@ internal partial class TextReplacer
                         foreach (char c in t) { units += GetHelveticaWidth(c); if (c == ' ') spaces++; }
                         w = ((double)units / 1000.0 * fontSize + t.Length * charSpace + spaces * wordSpace)
                             * (hScale / 100.0) * curA;
+                        gw = w - (t.Length * pageCharSpace + spaces * pageWordSpace) * (hScale / 100.0) * curA;
                     }
 
                     // Open a decoration group at the first flagged text.
@@ -301,14 +317,15 @@ internal partial class TextReplacer
                         // corrections on this line. Event X values are therefore compared with
                         // unshifted rule coordinates.
                         groupStart = penX - correction;
-                        // The original width uses only the font size and a. Tc, Tw and Tz are not
-                        // included, whereas the new width in accum includes them.
-                        groupOrig = op.FlowOrigWidthUnits / 1000.0 * fontSize * curA;
+                        // The original width is measured in the page's own size and Tz. The page's
+                        // own Tc and Tw are left out of both widths (the original character count
+                        // is not known); spacing added by fitting stays in the new width.
+                        groupOrig = op.FlowOrigWidthUnits / 1000.0 * pageSize * (pageHScale / 100.0) * curA;
                         accum = 0;
                     }
                     if (inGroup)
                     {
-                        accum += w;
+                        accum += gw;
                         if (op.FlowGroupEnd)
                         {
                             // The correction accumulates across groups on one line. Example: group
