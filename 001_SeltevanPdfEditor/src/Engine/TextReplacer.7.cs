@@ -187,7 +187,7 @@ namespace Seltevan.PdfEditor.Engine
             // The earlier Tf now selects the fallback font for this run, and its size operand
             // stays as it was. The leading and trailing Tf operators in newOps become redundant
             // and are dropped.
-            if (prevTfOpIdx >= 0 && !textFollows)
+            if (prevTfOpIdx >= 0 && !textFollows && segments.Count > 0 && segments[0].UseFallback)
             {
                 // Trailing-restore Tf with no text after — repurpose to fallback, drop Tfs in between
                 var prevTf = operators[prevTfOpIdx];
