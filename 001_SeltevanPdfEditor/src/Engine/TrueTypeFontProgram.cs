@@ -265,7 +265,7 @@ internal class TrueTypeFontProgram
         if (tableOffset + 4 > data.Length) return null;
         int numSubtables = ReadU16(data, tableOffset + 2);
         int bestOffset = -1;
-        int bestRank = -1;
+        int bestRank = 0;
         for (int i = 0; i < numSubtables; i++)
         {
             int rec = tableOffset + 4 + i * 8;
