@@ -295,6 +295,11 @@ internal static class TrueTypeSubsetBuilder
                         advance = ReadU16(src, at);
                         lsb = ReadS16(src, at + 2);
                     }
+                    if (gid >= numberOfHMetrics)
+                    {
+                        int tail = hmtx.Offset + numberOfHMetrics * 4 + (gid - numberOfHMetrics) * 2;
+                        if (tail + 2 <= src.Length) lsb = ReadS16(src, tail);
+                    }
                 }
                 WriteU16(hmtxData, gid * 4, advance);
                 WriteU16(hmtxData, gid * 4 + 2, (ushort)(short)lsb);
