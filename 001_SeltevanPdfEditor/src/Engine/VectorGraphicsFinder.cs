@@ -200,7 +200,7 @@ internal static class VectorGraphicsFinder
 
         // Panel/background filler removal before clustering: left in, a page
         // background would fold the whole page into one cluster.
-        double panelFraction = opts.MaxPageFraction > 0.0
+        double panelFraction = opts.PanelAreaFraction > 0.0
             ? opts.PanelAreaFraction : 0.0;
         // Walked backwards so RemoveAt does not shift items not yet visited.
         for (int i = work.Count - 1; i >= 0; i--)
