@@ -1,3 +1,4 @@
+using System.Globalization;
 using Seltevan.PdfEditor.Engine;
 using Seltevan.PdfEditor.Licensing;
 
@@ -297,7 +298,7 @@ public static class PdfMerger
                 infoDict.Set(key, value);
             }
             infoDict.Set("Producer", new PdfStr("Seltevan.PdfEditor", false));
-            infoDict.Set("ModDate", new PdfStr($"D:{DateTime.UtcNow:yyyyMMddHHmmss}Z", false));
+            infoDict.Set("ModDate", new PdfStr(string.Format(CultureInfo.InvariantCulture, "D:{0:yyyyMMddHHmmss}Z", DateTime.UtcNow), false));
             writer.WriteObject(infoNum, infoDict);
         }
 
@@ -413,7 +414,7 @@ public static class PdfMerger
                 infoDict.Set(key, value);
             }
             infoDict.Set("Producer", new PdfStr("Seltevan.PdfEditor", false));
-            infoDict.Set("ModDate", new PdfStr($"D:{DateTime.UtcNow:yyyyMMddHHmmss}Z", false));
+            infoDict.Set("ModDate", new PdfStr(string.Format(CultureInfo.InvariantCulture, "D:{0:yyyyMMddHHmmss}Z", DateTime.UtcNow), false));
             writer.WriteObject(infoNum, infoDict);
         }
 

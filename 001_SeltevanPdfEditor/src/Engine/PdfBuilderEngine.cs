@@ -879,7 +879,7 @@ internal static class PdfBuilderEngine
         if (meta.Keywords != null) dict.Set("Keywords", new PdfStr(meta.Keywords));
         dict.Set("Producer", new PdfStr("Seltevan.PdfEditor"));
         // The PDF date form D:YYYYMMDDHHmmss is written in UTC, marked by the trailing Z.
-        dict.Set("CreationDate", new PdfStr($"D:{DateTime.UtcNow:yyyyMMddHHmmss}Z"));
+        dict.Set("CreationDate", new PdfStr(string.Format(CultureInfo.InvariantCulture, "D:{0:yyyyMMddHHmmss}Z", DateTime.UtcNow)));
         return dict;
     }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text;
 
 namespace Seltevan.PdfEditor.Engine;
@@ -30,7 +31,7 @@ internal static class XmpMetadata
 
         // CreateDate and ModifyDate share one UTC timestamp taken when the packet is built, so a
         // regenerated packet also resets CreateDate.
-        string now = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'+00:00'");
+        string now = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'+00:00'", CultureInfo.InvariantCulture);
 
         var sb = new StringBuilder();
         // The BOM character in begin is the marker XMP expects; the byte encoding at the end is

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Xml;
@@ -63,7 +64,7 @@ public static class XmpMetadataWriter
         if (value == null) return null;
         // Example output is 2024-03-05T14:07:09+01:00. The zzz offset comes from the local zone
         // even for UTC or unspecified values.
-        return value.Value.ToString("yyyy-MM-dd'T'HH:mm:sszzz");
+        return value.Value.ToString("yyyy-MM-dd'T'HH:mm:sszzz", CultureInfo.InvariantCulture);
     }
 
     private static XElement LoadOrCreate(string? existingXmp)
