@@ -586,7 +586,7 @@ namespace Seltevan.PdfEditor
         {
             // A page with no resolvable Resources dict is left unchanged, so fallback fonts used
             // there get no resource entry.
-            var resources = doc.ResolveIfRef(pageDict.Get("Resources")) as PdfDict;
+            var resources = doc.GetInheritedAttribute(pageDict, "Resources") as PdfDict;
             if (resources == null) return;
 
             // Clone Resources dict

@@ -11,7 +11,7 @@ internal static class FontDecoder
 {
     public static Dictionary<string, FontInfo> LoadPageFonts(PdfDocument doc, PdfPage page)
     {
-        PdfDict? resources = doc.ResolveIfRef(page.PageDict.Get("Resources")) as PdfDict;
+        PdfDict? resources = doc.GetInheritedAttribute(page.PageDict, "Resources") as PdfDict;
         return LoadFontsFromResources(doc, resources);
     }
 
