@@ -815,6 +815,37 @@ namespace Seltevan.PdfEditor
                 // the reader through NeedAppearances.
                 ApplyFieldValue(newFieldDict, fieldInfo.FieldType, newValue, doc);
 
+                if (fieldInfo.FieldType == "Btn")
+                {
+                    string btnState = newFieldDict.GetName("V");
+                    PdfArray btnKids = doc.ResolveIfRef(newFieldDict.Get("Kids")) as PdfArray;
+                    if (btnState != null && btnKids != null)
+                    {
+                        foreach (PdfObj btnKidObj in btnKids.Items)
+                        {
+                            PdfRef btnKidRef = btnKidObj as PdfRef;
+                            if (btnKidRef == null || modifiedObjects.Contains(btnKidRef.ObjNum))
+                                continue;
+                            PdfDict btnKidDict = doc.ResolveObject(btnKidRef) as PdfDict;
+                            if (btnKidDict == null)
+                                continue;
+                            HashSet<string> btnKidStates = new HashSet<string>(StringComparer.Ordinal);
+                            CollectApNKeys(doc, btnKidDict, btnKidStates);
+                            if (btnKidStates.Count == 0)
+                                continue;
+                            PdfDict newBtnKid = CloneDict(btnKidDict);
+                            newBtnKid.Set("AS", new PdfName(btnKidStates.Contains(btnState) ? btnState : "Off"));
+                            objectMods.Add(new ObjectModification
+                            {
+                                ObjNum = btnKidRef.ObjNum,
+                                GenNum = btnKidRef.GenNum,
+                                NewObject = newBtnKid,
+                            });
+                            modifiedObjects.Add(btnKidRef.ObjNum);
+                        }
+                    }
+                }
+
                 if ((fieldInfo.FieldType == "Tx" || fieldInfo.FieldType == "Ch") && !string.IsNullOrEmpty(newValue))
                 {
                     PdfArray rectArray = doc.ResolveIfRef(newFieldDict.Get("Rect")) as PdfArray;
@@ -1117,7 +1148,7 @@ namespace Seltevan.PdfEditor
                 if (widgets.Count == 0)
                     continue;
 
-                PdfDict resources = doc.ResolveIfRef(page.PageDict.Get("Resources")) as PdfDict;
+                PdfDict resources = doc.GetInheritedAttribute(page.PageDict, "Resources") as PdfDict;
                 PdfDict xObjectDict = resources != null
                     ? doc.ResolveIfRef(resources.Get("XObject")) as PdfDict
                     : null;
@@ -1568,12 +1599,11 @@ namespace Seltevan.PdfEditor
                 }
             }
 
-            // Each char becomes two hex digits of its UTF-16 code, so only codes up to 0xFF give
-            // exactly one byte per glyph. 'A' gives "41"; a char above 0xFF gives three or four
-            // digits and shifts every later byte.
+            // Each char becomes one WinAnsi byte written as two hex digits, so every glyph is
+            // exactly one byte. 'A' gives "41", '€' gives "80"; a char WinAnsi lacks becomes '?'.
             StringBuilder hexText = new StringBuilder(value.Length * 2);
-            foreach (char ch in value)
-                hexText.Append(((int)ch).ToString("X2"));
+            foreach (byte b in TextEncoder.EncodeWinAnsi(value))
+                hexText.Append(b.ToString("X2"));
 
             // The baseline sits a little below the vertical midpoint so the glyph body looks
             // centred. Example: h=20 and fontSize=10 give 10 - 3.5 = 6.5. It is never set below
