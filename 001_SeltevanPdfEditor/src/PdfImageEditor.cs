@@ -338,6 +338,9 @@ public static class PdfImageEditor
                 Dictionary<int, ImageScalingInfo> scalingInfos = new Dictionary<int, ImageScalingInfo>();
                 foreach (KeyValuePair<int, (int Width, int Height)> orig in origDimensions)
                 {
+                    if (!replacements.Exists(r => r.ObjNum == orig.Key))
+                        continue;
+
                     scalingInfos[orig.Key] = new ImageScalingInfo
                     {
                         ObjNum = orig.Key,
