@@ -259,6 +259,14 @@ public static class PdfMerger
             if (outlinesDict == null) continue;
 
             var items = CollectOutlineItems(doc, outlinesDict);
+            var pageFilter = docs.First(d => d.Doc == doc).PageFilter;
+            if (pageFilter != null)
+            {
+                var excludedPages = new HashSet<int>(doc.Pages
+                    .Where(p => !pageFilter.Contains(p.PageNumber))
+                    .Select(p => p.PageRef.ObjNum));
+                ClearExcludedDests(doc, items, excludedPages);
+            }
             if (items.Count > 0)
                 allOutlines.Add((doc, copier, items));
         }
@@ -537,6 +545,27 @@ public static class PdfMerger
 
             itemRef = itemDict.GetRef("Next");
         }
+    }
+
+    private static void ClearExcludedDests(PdfDocument doc, List<OutlineItem> items, HashSet<int> excludedPages)
+    {
+        foreach (var item in items)
+        {
+            if (TargetsExcludedPage(doc, item.Dest, excludedPages))
+                item.Dest = null;
+            PdfObj? action = item.Action is PdfRef actionRef ? doc.ResolveObject(actionRef) : item.Action;
+            if (action is PdfDict actionDict && TargetsExcludedPage(doc, actionDict.Get("D"), excludedPages))
+                item.Action = null;
+            ClearExcludedDests(doc, item.Children, excludedPages);
+        }
+    }
+
+    private static bool TargetsExcludedPage(PdfDocument doc, PdfObj? dest, HashSet<int> excludedPages)
+    {
+        if (dest is PdfRef destRef)
+            dest = doc.ResolveObject(destRef);
+        return dest is PdfArray arr && arr.Items.Count > 0
+            && arr.Items[0] is PdfRef pageRef && excludedPages.Contains(pageRef.ObjNum);
     }
 
     private static PdfRef? WriteOutlineTree(
