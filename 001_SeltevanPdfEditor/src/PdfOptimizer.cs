@@ -197,6 +197,9 @@ namespace Seltevan.PdfEditor
             Dictionary<int, ImagePlan> plans = opts.DownsampleImages && opts.MaxImageDpi > 0
                 ? PlanDownsampling(doc, opts.MaxImageDpi, opts.JpegQuality, reachable)
                 : null;
+            if (plans != null)
+                foreach (ImagePlan p in plans.Values)
+                    if (p.Dict != null) p.Dict = (PdfDict)RemapReferences(p.Dict, dupMap);
 
             // 4. Write every reachable object in a fresh pass.
             int maxNum = 0;
