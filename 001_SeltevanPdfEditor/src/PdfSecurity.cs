@@ -125,8 +125,8 @@ namespace Seltevan.PdfEditor
       if (options == null) throw new ArgumentNullException("options");
       int permFlags = ComputePermissionFlags(options.Permissions);
       // A null owner password falls back to the user password. The property defaults to "",
-      // though, and an empty string is passed through unchanged rather than replaced.
-      return PdfEncryptor.Encrypt(data, options.UserPassword ?? "", options.OwnerPassword ?? options.UserPassword ?? "", permFlags);
+      // so an empty owner password falls back to the user password as well.
+      return PdfEncryptor.Encrypt(data, options.UserPassword ?? "", string.IsNullOrEmpty(options.OwnerPassword) ? (options.UserPassword ?? "") : options.OwnerPassword, permFlags);
     }
 
     public static void Encrypt(Stream input, Stream output, PdfEncryptOptions options)
