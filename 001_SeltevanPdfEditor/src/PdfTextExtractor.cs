@@ -372,6 +372,7 @@ public static class PdfTextExtractor
         double currentFontSize = 12.0;
         double x = 0;
         double y = 0;
+        double leading = 0;
 
         foreach (var op in ops)
         {
@@ -410,7 +411,22 @@ public static class PdfTextExtractor
                     {
                         x += GetOperandNumber(op.Operands[0]);
                         y += GetOperandNumber(op.Operands[1]);
+                        if (op.Operator == "TD")
+                        {
+                            leading = -GetOperandNumber(op.Operands[1]);
+                        }
                     }
+                    break;
+
+                case "TL":
+                    if (op.Operands.Count >= 1)
+                    {
+                        leading = GetOperandNumber(op.Operands[0]);
+                    }
+                    break;
+
+                case "T*":
+                    y -= leading;
                     break;
 
                 case "BT":
@@ -422,6 +438,10 @@ public static class PdfTextExtractor
                 default:
                     if (op.Operator == "Tj" || op.Operator == "'" || op.Operator == "\"")
                     {
+                        if (op.Operator != "Tj")
+                        {
+                            y -= leading;
+                        }
                         PdfStr? str = null;
                         if (op.Operands.Count >= 1)
                         {

@@ -693,6 +693,7 @@ internal static class FieldLabelResolver
         double currentFontSize = 12;
         double tdx = 0, tdy = 0;
         double tmScaleX = 1, tmScaleY = 1;
+        double leading = 0;
 
         foreach (var op in ContentStreamParser.Parse(data))
         {
@@ -723,11 +724,16 @@ internal static class FieldLabelResolver
                     double dx = GetNum(op.Operands[0]);
                     double dy = GetNum(op.Operands[1]);
                     // Td offsets are scaled by the Tm scale, giving approximate user-space
-                    // positions. TD's leading side effect and T* are not tracked.
+                    // positions. TD also sets the leading that T* and the quote operators use.
                     tdx += dx * tmScaleX;
                     tdy += dy * tmScaleY;
+                    if (op.Operator == "TD") leading = -dy;
                 }
             }
+            else if (op.Operator == "TL" && op.Operands.Count >= 1)
+                leading = GetNum(op.Operands[0]);
+            else if (op.Operator == "T*")
+                tdy -= leading * tmScaleY;
             else if (op.Operator == "BT")
             {
                 // Each BT resets the text position, as the text matrix restarts at identity.
@@ -736,6 +742,7 @@ internal static class FieldLabelResolver
             }
             else if (op.Operator == "Tj" || op.Operator == "'" || op.Operator == "\"")
             {
+                if (op.Operator != "Tj") tdy -= leading * tmScaleY;
                 PdfStr? str = null;
                 // For the quote operators the string is the last operand, after any spacing
                 // operands.

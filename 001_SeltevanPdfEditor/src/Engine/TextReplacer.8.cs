@@ -533,6 +533,10 @@ internal partial class TextReplacer
                 continue;
             }
 
+            // The quote operators move to the next line before they show their text, as T* does.
+            if ((op.Operator == "'" || op.Operator == "\"") && sb.Length > 0 && sb[^1] != '\n')
+                sb.Append('\n');
+
             // Extract text
             string? text = null;
             if ((op.Operator == "Tj" || op.Operator == "'" || op.Operator == "\"") &&
