@@ -159,7 +159,10 @@ internal static class RedactionMatcher
 
         if (sorted.Count == 0) return lines;
 
-        var current = new List<OcrWord> { sorted[0] };
+        // First the words are banded by vertical centre; a word that starts a new band closes the
+        // one before.
+        var bands = new List<List<OcrWord>>();
+        var band = new List<OcrWord> { sorted[0] };
         double lineCenter = sorted[0].Y + sorted[0].Height / 2.0;
         double lineHeight = sorted[0].Height;
 
@@ -167,49 +170,61 @@ internal static class RedactionMatcher
         {
             var word = sorted[i];
             double center = word.Y + word.Height / 2.0;
-            // These are running means of the line's centres and heights. For example, centres 100
+            // These are running means of the band's centres and heights. For example, centres 100
             // and 104 give 102.
-            double curTop = lineCenter / current.Count;
-            double curHeight = lineHeight / current.Count;
+            double curTop = lineCenter / band.Count;
+            double curHeight = lineHeight / band.Count;
             // With a line height of 20 and a word height of 10, the tolerance is 12 px from the
             // mean centre.
             double tolerance = 0.6 * Math.Max(curHeight, word.Height);
 
-            bool sameLine = Math.Abs(center - curTop) <= tolerance;
-
-            // Also split on a large horizontal gap within a nominally matching
-            // line. Without this, column-separated OCR words read across lines
-            // would be concatenated into one bogus "line", which can produce
-            // false-positive term matches. The gap threshold is the same
-            // inter-word-space heuristic used by the mapper.
-            bool contiguous = false;
-            if (sameLine)
+            if (Math.Abs(center - curTop) <= tolerance)
             {
-                var prev = current[current.Count - 1];
-                double gap = word.X - (prev.X + prev.Width);
-                // With height 20, a gap over 36 px starts a new line even when the centres match.
-                contiguous = gap <= 1.8 * Math.Max(curHeight, word.Height);
-            }
-
-            if (sameLine && contiguous)
-            {
-                current.Add(word);
+                band.Add(word);
                 lineCenter += center;
                 lineHeight += word.Height;
             }
             else
             {
-                // Words are ordered by X so that the joined text reads left to right.
-                current.Sort((a, b) => a.X.CompareTo(b.X));
-                lines.Add(current);
-                current = new List<OcrWord> { word };
+                bands.Add(band);
+                band = new List<OcrWord> { word };
                 lineCenter = center;
                 lineHeight = word.Height;
             }
         }
+        bands.Add(band);
 
-        current.Sort((a, b) => a.X.CompareTo(b.X));
-        lines.Add(current);
+        // Then each band, read left to right, is split on a large horizontal gap. Without this,
+        // column-separated OCR words read across lines would be concatenated into one bogus
+        // "line", which can produce false-positive term matches. The gap threshold is the same
+        // inter-word-space heuristic used by the mapper.
+        foreach (var b in bands)
+        {
+            // Words are ordered by X so that the joined text reads left to right.
+            b.Sort((x, y) => x.X.CompareTo(y.X));
+            var current = new List<OcrWord> { b[0] };
+            double height = b[0].Height;
+            int right = b[0].X + b[0].Width;
+            for (int i = 1; i < b.Count; i++)
+            {
+                var word = b[i];
+                // With height 20, a gap over 36 px starts a new line.
+                if (word.X - right <= 1.8 * Math.Max(height / current.Count, word.Height))
+                {
+                    current.Add(word);
+                    height += word.Height;
+                    right = Math.Max(right, word.X + word.Width);
+                }
+                else
+                {
+                    lines.Add(current);
+                    current = new List<OcrWord> { word };
+                    height = word.Height;
+                    right = word.X + word.Width;
+                }
+            }
+            lines.Add(current);
+        }
         return lines;
     }
 
