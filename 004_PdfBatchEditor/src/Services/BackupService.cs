@@ -46,9 +46,27 @@ public class BackupService
         }
         catch
         {
-            // A folder that exists is returned even if only some files were copied, so the run can
-            // still log where they went.
-            return Directory.Exists(backupDir) ? backupDir : null;
+            // A partial copy is not a usable backup, so the error is passed on to the caller.
+            throw;
+        }
+    }
+
+    /// <summary>
+    /// Runs <see cref="BackupFiles"/> for a job about to overwrite the originals. A failed backup
+    /// is reported and gives false, so the job stops before any original is changed.
+    /// </summary>
+    public bool TryBackupFiles(List<PdfFileItem> files, IMessageService messages, out string? backupDir)
+    {
+        try
+        {
+            backupDir = BackupFiles(files);
+            return true;
+        }
+        catch (Exception ex)
+        {
+            backupDir = null;
+            messages.AddError("Backup failed, so no file was changed: " + ExceptionFormatting.FormatShort(ex));
+            return false;
         }
     }
 

@@ -57,8 +57,8 @@ public partial class MainViewModel
             return;
 
         string? backupDir = null;
-        if (BatesOutputMode == OutputMode.Overwrite)
-            backupDir = _backupService.BackupFiles(files);
+        if (BatesOutputMode == OutputMode.Overwrite && !_backupService.TryBackupFiles(files, _messageService, out backupDir))
+            return;
 
         BatesIsProcessing = true;
         BatesProgress = 0;

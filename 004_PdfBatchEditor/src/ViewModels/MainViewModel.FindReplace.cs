@@ -280,9 +280,10 @@ public partial class MainViewModel
         // The image pass writes the files its scan found them in, which may lie outside the
         // checked ones.
         string? backupDir = null;
-        if (FindReplaceOutputMode == OutputMode.Overwrite)
-            backupDir = _backupService.BackupFiles(Files.Where(f => f.IsSelected || images.Any(i =>
-                i.FileImageIndices.ContainsKey(f.FullPath) || i.FileGraphicPages.ContainsKey(f.FullPath))).ToList());
+        if (FindReplaceOutputMode == OutputMode.Overwrite && !_backupService.TryBackupFiles(Files.Where(f => f.IsSelected ||
+                images.Any(i => i.FileImageIndices.ContainsKey(f.FullPath) || i.FileGraphicPages.ContainsKey(f.FullPath))).ToList(),
+                _messageService, out backupDir))
+            return;
 
         BeginFindReplace("Starting find & replace...");
         var sw = Stopwatch.StartNew();

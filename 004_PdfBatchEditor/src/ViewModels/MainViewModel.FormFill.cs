@@ -139,8 +139,8 @@ public partial class MainViewModel
             return;
 
         string? backupDir = null;
-        if (!batch && FormFillOutputMode == OutputMode.Overwrite)
-            backupDir = _backupService.BackupFiles(files);
+        if (!batch && FormFillOutputMode == OutputMode.Overwrite && !_backupService.TryBackupFiles(files, _messageService, out backupDir))
+            return;
 
         FormFillIsProcessing = true;
         FormFillProgress = 0;

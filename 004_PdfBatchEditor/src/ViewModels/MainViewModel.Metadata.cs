@@ -79,8 +79,8 @@ public partial class MainViewModel
             return;
 
         string? backupDir = null;
-        if (MetadataOutputMode == OutputMode.Overwrite)
-            backupDir = _backupService.BackupFiles(files);
+        if (MetadataOutputMode == OutputMode.Overwrite && !_backupService.TryBackupFiles(files, _messageService, out backupDir))
+            return;
 
         MetadataIsProcessing = true;
         MetadataProgress = 0;
@@ -139,8 +139,8 @@ public partial class MainViewModel
             return;
 
         string? backupDir = null;
-        if (MetadataOutputMode == OutputMode.Overwrite)
-            backupDir = _backupService.BackupFiles(files);
+        if (MetadataOutputMode == OutputMode.Overwrite && !_backupService.TryBackupFiles(files, _messageService, out backupDir))
+            return;
 
         MetadataIsProcessing = true;
         MetadataProgress = 0;

@@ -93,8 +93,8 @@ public partial class MainViewModel
             return;
 
         string? backupDir = null;
-        if (OptimizeOutputMode == OutputMode.Overwrite)
-            backupDir = _backupService.BackupFiles(files);
+        if (OptimizeOutputMode == OutputMode.Overwrite && !_backupService.TryBackupFiles(files, _messageService, out backupDir))
+            return;
 
         OptimizeIsProcessing = true;
         OptimizeProgress = 0;

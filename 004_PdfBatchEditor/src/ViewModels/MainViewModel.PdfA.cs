@@ -83,8 +83,8 @@ public partial class MainViewModel
 
         // Validation writes nothing, so only a conversion over the originals needs a backup.
         string? backupDir = null;
-        if (PdfAMode == PdfAMode.Convert && PdfAOutputMode == OutputMode.Overwrite)
-            backupDir = _backupService.BackupFiles(files);
+        if (PdfAMode == PdfAMode.Convert && PdfAOutputMode == OutputMode.Overwrite && !_backupService.TryBackupFiles(files, _messageService, out backupDir))
+            return;
 
         PdfAIsProcessing = true;
         PdfAProgress = 0;

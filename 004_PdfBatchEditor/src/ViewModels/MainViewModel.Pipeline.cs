@@ -115,8 +115,8 @@ public partial class MainViewModel
             return;
 
         string? backupDir = null;
-        if (PipelineOutputMode == OutputMode.Overwrite)
-            backupDir = _backupService.BackupFiles(files);
+        if (PipelineOutputMode == OutputMode.Overwrite && !_backupService.TryBackupFiles(files, _messageService, out backupDir))
+            return;
 
         // Snapshots of the page settings, so the log reports what ran.
         var textPairs = steps.Contains(PipelineStepType.FindReplace)

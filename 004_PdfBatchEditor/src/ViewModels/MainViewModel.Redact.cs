@@ -128,8 +128,8 @@ public partial class MainViewModel
             return;
 
         string? backupDir = null;
-        if (RedactOutputMode == OutputMode.Overwrite)
-            backupDir = _backupService.BackupFiles(files);
+        if (RedactOutputMode == OutputMode.Overwrite && !_backupService.TryBackupFiles(files, _messageService, out backupDir))
+            return;
 
         RedactIsProcessing = true;
         RedactProgress = 0;

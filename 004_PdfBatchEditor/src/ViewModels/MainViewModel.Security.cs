@@ -123,8 +123,8 @@ public partial class MainViewModel
             return;
 
         string? backupDir = null;
-        if (SecurityOutputMode == OutputMode.Overwrite)
-            backupDir = _backupService.BackupFiles(files);
+        if (SecurityOutputMode == OutputMode.Overwrite && !_backupService.TryBackupFiles(files, _messageService, out backupDir))
+            return;
 
         SecurityIsProcessing = true;
         SecurityProgress = 0;

@@ -176,7 +176,8 @@ public partial class QrCodeViewModel : ObservableObject
         {
             // Originals are backed up before any file is overwritten; for other output modes
             // backupDir stays null and no backup is recorded in the log.
-            backupDir = _backupService.BackupFiles(files);
+            if (!_backupService.TryBackupFiles(files, _messageService, out backupDir))
+                return;
         }
 
         IsProcessing = true;

@@ -223,8 +223,8 @@ public partial class SignViewModel : ObservableObject
         string? backupDir = null;
         // The backup is taken before any file is signed. Its folder is added to the run log only
         // if non-empty.
-        if (OutputMode == OutputMode.Overwrite)
-            backupDir = _backupService.BackupFiles(files);
+        if (OutputMode == OutputMode.Overwrite && !_backupService.TryBackupFiles(files, _messageService, out backupDir))
+            return;
 
         IsProcessing = true;
         Progress = 0;

@@ -129,8 +129,8 @@ public partial class WatermarkViewModel : ObservableObject
         string? backupDir = null;
         // Only overwrite mode backs up, and it does so before any file is touched. backupDir stays
         // null when backups are disabled, and then no backup path is logged.
-        if (OutputMode == OutputMode.Overwrite)
-            backupDir = _backupService.BackupFiles(files);
+        if (OutputMode == OutputMode.Overwrite && !_backupService.TryBackupFiles(files, _messageService, out backupDir))
+            return;
 
         IsProcessing = true;
         Progress = 0;
