@@ -810,7 +810,7 @@ public partial class FindReplaceService
         {
             // Each redaction call creates its own OCR provider and redactor, separate from the
             // outlined one.
-            var provider = new TesseractOcrProvider();
+            using var provider = new TesseractOcrProvider();
             var redactor = new WindowsImageRedactor();
             var current = source;
             var unsafePages = false;
@@ -1901,7 +1901,7 @@ public partial class FindReplaceService
 
         async Task<(string Path, int Occurrences)> RedactScannedPages(string source)
         {
-            var provider = new TesseractOcrProvider();
+            using var provider = new TesseractOcrProvider();
             var redactor = new WindowsImageRedactor();
             var current = source;
             var unsafePages = false;
