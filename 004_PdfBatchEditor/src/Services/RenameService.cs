@@ -87,8 +87,8 @@ public class RenameService
                     var dir = Path.GetDirectoryName(file.FullPath) ?? ".";
                     destPath = Path.Combine(dir, newName);
 
-                    // Guard against case-insensitive filesystems where "Report.pdf" == "report.pdf"
-                    if (string.Equals(file.FullPath, destPath, StringComparison.OrdinalIgnoreCase))
+                    // Skip an identical path; a case-only change such as "Report.pdf" to "report.pdf" goes through the temporary name below
+                    if (string.Equals(file.FullPath, destPath, StringComparison.Ordinal))
                     {
                         result.FilesSkipped++;
                         continue;
