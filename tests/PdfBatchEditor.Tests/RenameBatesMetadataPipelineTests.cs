@@ -56,6 +56,13 @@ public class RenameBatesMetadataPipelineTests : IDisposable
         Assert.Contains("b_draft.pdf page 1", Text(b.FullPath));
         Assert.Contains("b_final.pdf page 1", Text(Path.Combine(_dir, "b_final.pdf")));
 
+        // A change of case only is applied, not skipped.
+        var report = Make("Report.pdf", 1);
+        var cased = await service.ExecuteAsync([report], [new() { FindText = "Report", ReplaceText = "report" }],
+            OutputMode.SaveToSource, "", true, NoProgress<RenameProgress>(), default);
+        Assert.Equal(1, cased.FilesRenamed);
+        Assert.Contains("report.pdf", Directory.GetFiles(_dir).Select(f => Path.GetFileName(f)));
+
         var none = await service.ExecuteAsync([b], [], OutputMode.SaveToSource, "", true, NoProgress<RenameProgress>(), default);
         Assert.Equal(1, none.FilesSkipped);
         // The preview keeps the extension a pattern removes.
@@ -122,6 +129,10 @@ public class RenameBatesMetadataPipelineTests : IDisposable
         Assert.StartsWith(backup.BackupRootFolder, backupDir);
         Assert.DoesNotContain("X000001", Text(Path.Combine(backupDir!, "orig.pdf")));
         Assert.Contains("X000001", Text(file.FullPath));
+
+        // A file that cannot be copied fails the backup; it is not passed off as made.
+        var gone = new PdfFileItem { Name = "gone.pdf", FullPath = Path.Combine(_dir, "gone.pdf"), SourceRoot = _dir };
+        Assert.ThrowsAny<IOException>(() => backup.BackupFiles([gone]));
 
         backup.BackupEnabled = false;
         Assert.Null(backup.BackupFiles([file]));

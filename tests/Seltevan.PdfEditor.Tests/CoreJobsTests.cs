@@ -41,6 +41,42 @@ public class CoreJobsTests
         Assert.Equal(612, info.Pages[0].WidthInPoints, 0);
         Assert.Contains("Quarterly report", Text(pdf));
         Assert.Contains("/Subtype /Image", Encoding.Latin1.GetString(pdf).Replace("/Subtype/Image", "/Subtype /Image"));
+
+        // Palette, 1-bit grey, Adam7-interlaced and 16-bit RGBA PNGs read back with their pixels.
+        byte[] pal = Png(2, 1, 8, 3, new byte[] { 0, 0, 1 }, plte: new byte[] { 255, 0, 0, 0, 0, 255 });
+        byte[] bits = Png(10, 2, 1, 0, new byte[] { 0, 0xFF, 0xC0, 0, 0xAA, 0x80 });
+        byte[] adam7 = Png(2, 2, 8, 0, new byte[] { 0, 10, 0, 20, 0, 30, 40 }, interlace: 1);
+        byte[] deep = Png(1, 1, 16, 6, new byte[] { 0, 0xC8, 0x11, 0x1E, 0x22, 0x1E, 0x33, 0xFF, 0xFF });
+        byte[] Shown(byte[] img) => PdfImageEditor.FindImages(new MemoryStream(PdfBuilder.Create()
+            .AddPage(p => p.AddImage(img, 0, 0, 20, 20)).Build())).Images.First(i => !i.IsMask).Data;
+        Assert.Equal(new byte[] { 0, 0, 255, 255, 0, 0 }, Shown(pal)[54..60]);             // BMP pixels are B,G,R: red, blue
+        Assert.Equal(new byte[] { 255, 0, 255, 0, 255, 255 }, new[] { 1078, 1079, 1080, 1081, 1090, 1099 }.Select(k => Shown(bits)[k]));
+        Assert.Equal(new byte[] { 30, 40, 0, 0, 10, 20 }, Shown(adam7)[1078..1084]);       // BMP rows bottom-up, 4-byte padded
+        Assert.Equal(new byte[] { 0x1E, 0x1E, 0xC8 }, Shown(deep)[54..57]);
+        Assert.Equal(new byte[] { 0x1E, 0x1E, 0xC8 }, Shown(Png(1, 1, 16, 2, new byte[] { 0, 0xC8, 0x11, 0x1E, 0x22, 0x1E, 0x33 }))[54..57]);
+        byte[] cmyk = PdfBuilder.Create().AddPage(p => p.AddImage(Engine.JpegEncoder.Encode(new byte[] { 0, 255, 255, 0 }, 1, 1, 4, 90), 0, 0, 9, 9)).Build();
+        Assert.Matches(@"/ColorSpace\s*/DeviceCMYK", Encoding.Latin1.GetString(cmyk));
+    }
+
+    /// <summary>A PNG from already-filtered scanlines (CRCs left zero).</summary>
+    private static byte[] Png(int w, int h, byte depth, byte type, byte[] rows, byte interlace = 0, byte[]? plte = null)
+    {
+        var idat = new MemoryStream();
+        using (var z = new System.IO.Compression.ZLibStream(idat, System.IO.Compression.CompressionLevel.Optimal, leaveOpen: true))
+            z.Write(rows);
+        var png = new List<byte> { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A };
+        void Chunk(string t, byte[] d)
+        {
+            png.AddRange(new[] { (byte)(d.Length >> 24), (byte)(d.Length >> 16), (byte)(d.Length >> 8), (byte)d.Length });
+            png.AddRange(Encoding.ASCII.GetBytes(t));
+            png.AddRange(d);
+            png.AddRange(new byte[4]);
+        }
+        Chunk("IHDR", new byte[] { 0, 0, 0, (byte)w, 0, 0, 0, (byte)h, depth, type, 0, 0, interlace });
+        if (plte != null) Chunk("PLTE", plte);
+        Chunk("IDAT", idat.ToArray());
+        Chunk("IEND", Array.Empty<byte>());
+        return png.ToArray();
     }
 
     [Fact]
@@ -56,6 +92,14 @@ public class CoreJobsTests
         Assert.Equal(72, second.X, 0);
         Assert.Equal(680, second.Y, 0);
         Assert.Equal(12, second.FontSize, 0);
+
+        // Lines moved on by T*, ' and " (0 -TL Td each) get their own Y.
+        var doc = Engine.PdfDocument.Load(pdf);
+        byte[] quoted = Engine.PdfRewriter.WriteIncremental(doc, [new Engine.StreamModification { ContentStreamRef = doc.GetPageContentStreamRef(doc.Pages[0])!,
+            NewStreamData = Encoding.Latin1.GetBytes("BT /F0 12 Tf 14 TL 72 700 Td (a) Tj T* (b) Tj (c) ' 0 0 (d) \" 0 -20 TD (e) ' ET") }]);
+        Assert.Equal(new double[] { 700, 686, 672, 658, 618 },
+            PdfTextExtractor.ExtractStructured(new MemoryStream(quoted)).Pages[0].TextBlocks.Select(b => b.Y));
+        Assert.Equal("a\nb\nc\nd\ne", PdfTextExtractor.ExtractText(new MemoryStream(quoted)).Pages[0].Text);
     }
 
     [Fact]
@@ -66,6 +110,10 @@ public class CoreJobsTests
         Assert.Equal(3, PdfInspector.GetPageCount(merged));
         string text = Text(merged);
         Assert.True(text.IndexOf("alpha") < text.IndexOf("beta") && text.IndexOf("beta") < text.IndexOf("gamma"), text);
+
+        // Bookmarks to pages left out of a ranged merge do not copy those pages in.
+        var one = Engine.PdfDocument.Load(PdfMerger.Merge(new[] { new PdfMergeInput(WithBookmarks(), new[] { 1 }) }));
+        Assert.Single(one.XrefTable.Keys, k => one.ResolveObject(new(k, 0)) is Engine.PdfDict d && d.GetName("Type") == "Page");
     }
 
     [Fact]

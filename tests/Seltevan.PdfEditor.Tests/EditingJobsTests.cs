@@ -39,6 +39,18 @@ public class EditingJobsTests
         Assert.Equal("Name: Bobby Jo", Text(output));
         // Squeezed to the old width: "Name: Bob" is 5002/1000 em in Helvetica, "Name: Bobby Jo" 7392.
         Assert.Equal("67.67", Regex.Match(Content(output), @"([\d.]+) Tz").Groups[1].Value);
+
+        // A rule after the text moves by the growth at the page's own 80% Tz, and stays put when
+        // the replacement is squeezed back into the old width.
+        var ruled = Raw("BT /F1 12 Tf 80 Tz 72 700 Td (Name: Bob) Tj ET 130 698 100 1 re f");
+        Assert.Contains("152.944 698 100 1 re", Content(Fr(ruled, "Bob", "Bobby Jo", null, out _)));
+        Assert.Contains("130 698 100 1 re", Content(Fr(ruled, "Bob", "Bobby Jo", new() { TextFitting = TextFittingMode.PreserveWidth }, out _)));
+
+        // A match split over two shows is underlined once, also when Adaptive pushes the next word on.
+        var split = Raw("BT /F1 12 Tf 72 700 Td (Hel) Tj (lo) Tj 40 0 Td (World) Tj ET");
+        Assert.Single(Regex.Matches(Content(Fr(split, "Hello", "Howdy", new() { ReplacementUnderline = true }, out _)), @"\sre\s"));
+        Assert.Single(Regex.Matches(Content(Fr(split, "Hello", "Hello there friend",
+            new() { ReplacementUnderline = true, TextFitting = TextFittingMode.Adaptive }, out _)), @"\sre\s"));
     }
 
     [Fact]
@@ -48,6 +60,10 @@ public class EditingJobsTests
 
         Assert.Equal("City: Łódź", Text(output));
         Assert.Contains(PdfInspector.Inspect(new MemoryStream(output)).FontsUsed, f => f.Contains("Arimo"));
+
+        // Same when the page inherits its /Resources from the page tree.
+        var inherited = Fr(Raw("BT /F1 12 Tf 72 700 Td (City: Lodz) Tj ET", inherit: true), "Lodz", "Łódź", null, out _);
+        Assert.Equal("City: Łódź", Text(inherited));
     }
 
     [Fact]
@@ -58,6 +74,11 @@ public class EditingJobsTests
         Assert.Equal("\ufb01ne X, \u201cquoted\u201d", Text(Fr(input, "fish", "X", null, out _)));
         Assert.Equal("\ufb01ne Xi, \u201cquoted\u201d", Text(Fr(input, "f(i)sh", "X$1", new() { UseRegex = true }, out _)));
         Assert.Equal("\ufb01ne \ufb01sh, Y", Text(Fr(input, "\"quoted\"", "Y", null, out _)));
+
+        // Line one of a two-line replacement drawn by TJ is found by its decoded bullet (byte 0x95),
+        // so line two is written too.
+        var list = Raw("BT /F1 12 Tf 72 700 Td [(Items here)] TJ ET");
+        Assert.Contains("\u2022 two item", Text(Fr(list, "Items here", "\u2022 one item\n\u2022 two item", null, out _)));
     }
 
     [Fact]
@@ -101,6 +122,16 @@ public class EditingJobsTests
             Replacement = new PdfRegionReplacement { ImageBytes = Png(8, 8) } }]);
         Assert.Equal("Keep this", Text(applied));
         Assert.Equal([(8, 8)], Images(applied));
+
+        // Content under a filter the library cannot decode (/Crypt) is kept, not replaced by the new text alone.
+        var doc = PdfDocument.Load(input);
+        var crypt = new PdfDict();
+        crypt.Set("Filter", new PdfName("Crypt"));
+        var unreadable = PdfRewriter.WriteIncremental(doc, [new StreamModification { ContentStreamRef = doc.GetPageContentStreamRef(doc.Pages[0])!,
+            NewStreamData = Encoding.Latin1.GetBytes("kept"), IsRawStream = true, OriginalStreamDict = crypt }]);
+        var kept = PdfDocument.Load(PdfRegionEditor.Replace(unreadable, 1, region,
+            new PdfRegionReplacement { Text = new PdfRegionText { Text = "New label", FontSize = 12 } }));
+        Assert.Equal("kept", Encoding.Latin1.GetString(kept.GetPageContentStream(kept.Pages[0]).RawData));
     }
 
     [Fact]
@@ -124,12 +155,18 @@ public class EditingJobsTests
     [InlineData(ImageScaleMode.ScaleToFit, new double[] { 100, 100, 150, 500 })]
     public void ImageScaleModeSetsTheDrawnBox(ImageScaleMode mode, double[] box)
     {
-        var output = new MemoryStream();
-        PdfImageEditor.Replace(new MemoryStream(Doc(p => p.AddImage(Jpeg(20, 10), 100, 500, 200, 100))), output,
-            Png(10, 10), new() { ScaleMode = mode });
+        var input = Doc(p => p.AddImage(Jpeg(20, 10), 100, 500, 200, 100));
+        var doc = PdfDocument.Load(input);   // and the image drawn twice under the one cm
+        var twice = PdfRewriter.WriteIncremental(doc, [new StreamModification { ContentStreamRef = doc.GetPageContentStreamRef(doc.Pages[0])!,
+            NewStreamData = Encoding.Latin1.GetBytes(Content(input).Replace("Do", "Do /Im0 Do")) }]);
+        foreach (var pdf in new[] { input, twice })
+        {
+            var output = new MemoryStream();
+            PdfImageEditor.Replace(new MemoryStream(pdf), output, Png(10, 10), new() { ScaleMode = mode });
 
-        var cm = Regex.Matches(Content(output.ToArray()), @"(\S+) (\S+) (\S+) (\S+) (\S+) (\S+) cm").Last();
-        Assert.Equal(box, new[] { 1, 4, 5, 6 }.Select(g => double.Parse(cm.Groups[g].Value)));
+            var cm = Regex.Matches(Content(output.ToArray()), @"(\S+) (\S+) (\S+) (\S+) (\S+) (\S+) cm").Last();
+            Assert.Equal(box, new[] { 1, 4, 5, 6 }.Select(g => double.Parse(cm.Groups[g].Value)));
+        }
     }
 
     [Fact]
@@ -139,6 +176,9 @@ public class EditingJobsTests
 
         var g = Assert.Single(PdfVectorGraphics.Find(input));
         Assert.Equal(2, g.OccurrenceBounds.Length);
+        // A page-wide background is still dropped as a panel when the size cap is off.
+        var onBackground = PdfVectorGraphics.Find(Raw("1 1 0.9 rg 0 0 612 792 re f " + Logo(100) + Logo(300)), new() { MaxPageFraction = 0 });
+        Assert.Equal(2, Assert.Single(onBackground).OccurrenceBounds.Length);
 
         var one = PdfVectorGraphics.Replace(input, [new PdfVectorGraphicReplacement(g.Index, Png(10, 10))], null, out var r);
         Assert.Equal(2, r.OccurrencesReplaced);
@@ -167,6 +207,10 @@ public class EditingJobsTests
     {
         var cousine = HostFontCatalog.EmbeddedOnly().First(c => c.FullName == "Cousine");
         var ops = Encoding.Latin1.GetString(OutlinedTextWriter.Emit(cousine, "Hamburg", 72, 700, 24, null, 0).Ops);
+        // A lone surrogate has no glyph: it is reported missing and the rest is still drawn.
+        var lone = OutlinedTextWriter.EmitDetailed(cousine, "Ham\uD800burg", 72, 700, 24, null, 0);
+        Assert.Equal(["\uD800"], lone.MissingChars);
+        Assert.Equal(7, lone.GlyphIds.Count);
 
         var best = PdfFontMatcher.Match(Raw(ops), 1, new PdfRect(60, 680, 300, 60), "Hamburg",
             options: new PdfFontMatchOptions { EmbeddedOnly = true })[0];
@@ -241,12 +285,13 @@ public class EditingJobsTests
     private static string Logo(int x) => $"0 0 1 rg {x} 600 m {x + 50} 600 l {x + 25} 640 l h f 1 0 0 rg {x + 5} 588 40 8 re f ";
 
     /// <summary>A one-page PDF with the given content and Helvetica as /F1 in the given encoding.</summary>
-    private static byte[] Raw(string content, string encoding = "/WinAnsiEncoding")
+    private static byte[] Raw(string content, string encoding = "/WinAnsiEncoding", bool inherit = false)
     {
+        string res = "/Resources << /Font << /F1 5 0 R >> >>";
         string[] objs =
         [
-            "<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
-            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Resources << /Font << /F1 5 0 R >> >> /Contents 4 0 R >>",
+            "<< /Type /Catalog /Pages 2 0 R >>", $"<< /Type /Pages /Kids [3 0 R] /Count 1 {(inherit ? res : "")} >>",
+            $"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] {(inherit ? "" : res)} /Contents 4 0 R >>",
             $"<< /Length {content.Length} >>\nstream\n{content}\nendstream",
             $"<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding {encoding} >>",
         ];

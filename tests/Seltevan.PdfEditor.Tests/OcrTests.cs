@@ -56,6 +56,18 @@ public class OcrTests : IDisposable
         Assert.Equal(boxes, redactor.Boxes.Count);
     }
 
+    [Theory]
+    [InlineData(29, 28, 30, "for ACME")]    // "for" comes first in centre order
+    [InlineData(28, 30, 29, "Invoice for")] // "for" comes last in centre order
+    public async Task RedactScanned_TermSpansWordsWhoseTopsDiffer(int invoiceTop, int forTop, int acmeTop, string term)
+    {
+        static OcrWord Word(string text, int x, int y, int width) => new() { Text = text, X = x, Y = y, Width = width, Height = 23, Confidence = 96 };
+        var result = await PdfRedaction.RedactScannedAsync(ScanPdf(), Temp(), new RedactionOptions { Terms = [term] }, null,
+            new FixedWordsProvider(Word("Invoice", 23, invoiceTop, 103), Word("for", 138, forTop, 40), Word("ACME", 188, acmeTop, 84)),
+            new FillingRedactor());
+        Assert.Equal(1, result.OccurrencesRedacted);
+    }
+
     [Fact]
     public void OutlinedText_IsFoundAndReplacedThroughTheProvider()
     {
@@ -152,6 +164,13 @@ public class OcrTests : IDisposable
                         image[x, y] = 0;
             return image.ToPng();
         }
+    }
+
+    /// <summary>Hands back the same words for any page.</summary>
+    private sealed class FixedWordsProvider(params OcrWord[] words) : IOcrProvider
+    {
+        public Task<OcrPageOutput> RecognizeAsync(Stream pageImage, OcrOptions? opts = null, CancellationToken ct = default)
+            => Task.FromResult(new OcrPageOutput { Words = words });
     }
 
     /// <summary>Tesseract's words with every confidence set to one value, on its 0-100 scale.</summary>

@@ -39,6 +39,7 @@ public class PdfTokenizerTests
         var str = (PdfStr)dict.Get("A B/")!;
         Assert.True(str.IsHex);
         Assert.Equal(new byte[] { 0x41, 0x42, 0x40 }, str.GetBytes());
+        Assert.Equal("AB@", str.DecodeText());
     }
 
     [Fact]
@@ -60,5 +61,8 @@ public class PdfTokenizerTests
         var tok = Tok("<</Length 3>> stream\r\nabc\r\nendstream endobj");
         var s = (PdfStream)new PdfParser(tok).ParseIndirectObjectBody();
         Assert.Equal("abc"u8.ToArray(), s.RawData);
+        // An indirect /Length makes the parser scan for endstream; only the one EOL before it is cut.
+        var scanned = (PdfStream)new PdfParser(Tok("<</Length 9 0 R>> stream\nab\n\n\r\nendstream endobj")).ParseIndirectObjectBody();
+        Assert.Equal("ab\n\n"u8.ToArray(), scanned.RawData);
     }
 }

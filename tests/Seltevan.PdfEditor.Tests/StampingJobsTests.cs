@@ -52,6 +52,16 @@ public class StampingJobsTests
         // The QR modules are filled paths, on the numbered pages only.
         int[] paths = Items(output.ToArray(), ContentItemKind.Path);
         Assert.Equal(new[] { 0, 2, 2 }, paths);   // background square and the modules
+
+        // A page that inherits /Resources from the page tree keeps its own font /F1 beside /_BatF.
+        var inh = PdfDocument.Load(await PdfBatesStamp.ApplyBatesStampAsync(Doc(
+            "<< /Type /Catalog /Pages 2 0 R >>",
+            "<< /Type /Pages /Kids [3 0 R] /Count 1 /Resources << /Font << /F1 5 0 R >> >> >>",
+            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Contents 4 0 R >>",
+            "<< /Length 33 >>\nstream\nBT /F1 12 Tf 72 600 Td (Hi) Tj ET\nendstream",
+            "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>"), new BatesStampOptions()));
+        var inhRes = (PdfDict)inh.GetInheritedAttribute(inh.Pages[0].PageDict, "Resources");
+        Assert.Equal(new[] { "F1", "_BatF" }, ((PdfDict)inh.ResolveIfRef(inhRes.Get("Font")!)!).Entries.Keys);
     }
 
     [Fact]
@@ -90,6 +100,28 @@ public class StampingJobsTests
         byte[] flat = PdfFormFiller.Flatten(output.ToArray());
         Assert.Empty(PdfFormFiller.GetFields(flat));
         Assert.Contains("Ann Lee", Text(flat));
+        // Each character of the value is one WinAnsi byte in the generated appearance.
+        Assert.Contains("Zoë €5", Text(PdfFormFiller.Flatten(PdfFormFiller.Fill(Form(), new Dictionary<string, string> { ["Name"] = "Zoë €5" }))));
+
+        // A radio group on a page that inherits its /Resources: picking B turns the kids' /AS to Off and B,
+        // and flattening keeps the inherited /F1 beside the painted widgets.
+        const string k = "/Type /Annot /Subtype /Widget /Parent 4 0 R /P 3 0 R";
+        byte[] radio = Doc(
+            "<< /Type /Catalog /Pages 2 0 R /AcroForm << /Fields [4 0 R] >> >>",
+            "<< /Type /Pages /Kids [3 0 R] /Count 1 /Resources << /Font << /F1 8 0 R >> >> >>",
+            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Annots [5 0 R 6 0 R] /Contents 9 0 R >>",
+            "<< /FT /Btn /Ff 49152 /T (Pick) /V /A /Kids [5 0 R 6 0 R] >>",
+            $"<< {k} /Rect [72 700 86 714] /AS /A /AP << /N << /A 7 0 R /Off 7 0 R >> >> >>",
+            $"<< {k} /Rect [72 680 86 694] /AS /Off /AP << /N << /B 7 0 R /Off 7 0 R >> >> >>",
+            "<< /Type /XObject /Subtype /Form /BBox [0 0 14 14] /Length 3 >>\nstream\n0 g\nendstream",
+            "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>",
+            "<< /Length 33 >>\nstream\nBT /F1 12 Tf 72 600 Td (Hi) Tj ET\nendstream");
+        byte[] picked = PdfFormFiller.Fill(radio, new Dictionary<string, string> { ["Pick"] = "B" });
+        var pd = PdfDocument.Load(picked);
+        Assert.Equal(new[] { "Off", "B" }, new[] { 5, 6 }.Select(n => ((PdfDict)pd.ResolveObject(new PdfRef(n, 0))).GetName("AS")));
+        var fd = PdfDocument.Load(PdfFormFiller.Flatten(picked));
+        var res = (PdfDict)fd.GetInheritedAttribute(fd.Pages[0].PageDict, "Resources");
+        Assert.Equal(new[] { "F1" }, ((PdfDict)fd.ResolveIfRef(res.Get("Font")!)!).Entries.Keys);
     }
 
     [Fact]
@@ -125,6 +157,26 @@ public class StampingJobsTests
         int at = Raw(signed).IndexOf("Approval");
         signed[at] = (byte)'a';
         Assert.StartsWith("Signature verification failed", PdfSigner.Verify(signed).ValidationMessage);
+
+        // A location in letters beyond Latin-1 is written as UTF-16 and reads back as given.
+        var located = PdfSigner.Sign(Pages("contract"), new PdfSignOptions { Certificate = cert, Location = "Lĩnh Łódź" });
+        Assert.Equal("Lĩnh Łódź", PdfSigner.Verify(located).Location);
+
+        // ECDSA signatures are random; about one in 256 DER encodings ends in a zero byte, and it must verify too.
+        using var ec = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        using var ecCert = new CertificateRequest("CN=EC", ec, HashAlgorithmName.SHA256).CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(30));
+        byte[] page = Pages("contract");
+        for (int n = 0; ; n++)
+        {
+            Assert.True(n < 5000);
+            byte[] s = PdfSigner.Sign(page, new PdfSignOptions { Certificate = ecCert });
+            string raw = Raw(s);
+            int hex = raw.IndexOf("/Contents <") + 11;
+            byte[] head = Convert.FromHexString(raw.Substring(hex, 8));   // 30 82 hi lo
+            if (raw.Substring(hex + 2 * (4 + (head[2] << 8 | head[3])) - 2, 2) != "00") continue;
+            Assert.StartsWith("Signature is cryptographically valid", PdfSigner.Verify(s).ValidationMessage);
+            break;
+        }
     }
 
     [Fact]
@@ -139,6 +191,9 @@ public class StampingJobsTests
         Assert.Contains("secret page", Text(PdfSecurity.Decrypt(enc, "o")));
         Assert.False(PdfSecurity.GetEncryptionInfo(PdfSecurity.Decrypt(enc, "u")).IsEncrypted);
         Assert.Throws<InvalidOperationException>(() => PdfSecurity.Decrypt(enc, "wrong"));
+        // Without an owner password the open password is needed all the same.
+        byte[] userOnly = PdfSecurity.Encrypt(Pages("secret page"), new PdfEncryptOptions { UserPassword = "u" });
+        Assert.Throws<InvalidOperationException>(() => PdfSecurity.Decrypt(userOnly, ""));
     }
 
     [Fact]
@@ -153,6 +208,11 @@ public class StampingJobsTests
         var check = PdfAConverter.Validate(pdfa);
         Assert.True(check.IsCompliant, string.Join("; ", check.Violations.Select(v => v.Code + " " + v.Message)));
         Assert.Equal(612, PdfInspector.Inspect(new MemoryStream(pdfa)).Pages.Single().WidthInPoints);
+        // Under a culture with another calendar the XMP dates keep the Gregorian year.
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("th-TH");
+        try { Assert.Contains($"<xmp:CreateDate>{DateTime.UtcNow.Year}-", Raw(PdfAConverter.Convert(pdf))); }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
         // A font that is not embedded cannot be mended by conversion.
         Assert.Contains(PdfAConverter.Validate(PdfAConverter.Convert(Pages("text"))).Violations, v => v.Code == "UNEMBEDDED_FONT");
     }
@@ -178,6 +238,17 @@ public class StampingJobsTests
         Assert.Null(info.Title);
         Assert.Equal(2, info.PageCount);
         Assert.Contains("second", Text(small));
+
+        // A downsampled image whose ICC colour space is a merged duplicate points at the kept copy.
+        const string icc = "<< /N 3 /Length 4 >>\nstream\nicc!\nendstream";
+        byte[] withIcc = Doc("<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Contents 7 0 R /Resources << /XObject << /Im1 4 0 R >> /ColorSpace << /C0 [/ICCBased 5 0 R] >> >> >>",
+            $"<< /Type /XObject /Subtype /Image /Width 600 /Height 600 /BitsPerComponent 8 /ColorSpace [/ICCBased 6 0 R] /Filter /DCTDecode /Length {jpeg.Length} >>\nstream\n{Encoding.Latin1.GetString(jpeg)}\nendstream",
+            icc, icc, "<< /Length 31 >>\nstream\nq 72 0 0 72 72 500 cm /Im1 Do Q\nendstream");
+        var opt = PdfDocument.Load(PdfOptimizer.Optimize(withIcc, new PdfOptimizeOptions { DownsampleImages = true, MaxImageDpi = 150 }, out result));
+        Assert.Equal(1, result.ImagesDownsampled);
+        var img = (PdfStream)opt.ResolveObject(new PdfRef(4, 0));
+        Assert.IsType<PdfStream>(opt.ResolveIfRef(((PdfArray)img.Dict.Get("ColorSpace")!)[1]));
     }
 
     [Fact]
