@@ -111,8 +111,8 @@ internal static class FallbackFontProvider
                 // Each code is decoded through WinAnsi to find its Unicode char, then looked up in
                 // the font.
                 string u = TextEncoder.DecodeWinAnsi(new[] { (byte)code });
-                if (u.Length == 1 && prog.TryGetGlyph(u[0], out _, out int gid))
-                    widths[code - 32] = gid;
+                if (u.Length == 1 && prog.TryGetGlyph(u[0], out _, out int pdfWidth))
+                    widths[code - 32] = pdfWidth;
             }
             return new FallbackFontData
             {
