@@ -61,20 +61,20 @@ internal sealed class BackdropRaster
         var xobjs = resources != null
             ? doc.ResolveIfRef(resources.Get("XObject")) as PdfDict
             : null;
-        if (xobjs == null || doc.ResolveIfRef(xobjs.Get(image.XObjectName)) is not PdfStream pdf)
+        if (xobjs == null || doc.ResolveIfRef(xobjs.Get(image.XObjectName)) is not PdfStream imageStream)
             return null;
 
         // An explicit /Mask is left to the rectangle path.
-        if (pdf.Dict.Get("Mask") != null)
+        if (imageStream.Dict.Get("Mask") != null)
             return null;
 
-        if (!TryDecodeGray(doc, pdf, out var gray, out var gw, out var gh))
+        if (!TryDecodeGray(doc, imageStream, out var gray, out var gw, out var gh))
             return null;
 
         var alpha = (byte[])null;
         var aw = 0;
         var ah = 0;
-        if (doc.ResolveIfRef(pdf.Dict.Get("SMask")) is PdfStream smask)
+        if (doc.ResolveIfRef(imageStream.Dict.Get("SMask")) is PdfStream smask)
         {
             if (!TryDecodeGray(doc, smask, out alpha, out aw, out ah))
                 return null;

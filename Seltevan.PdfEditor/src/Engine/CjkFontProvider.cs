@@ -105,11 +105,11 @@ namespace Seltevan.PdfEditor.Engine
                     if (!fc.IsEmbeddedFallback && !string.IsNullOrEmpty(fc.Path)) all.Add(fc);
 
                 // Try CJK-named fonts first (fast path) before falling through to the rest.
-                var named = new List<FontCandidate>(all.Count);
-                foreach (var fc in all) if (LooksCjk(fc)) named.Add(fc);
-                foreach (var fc in all) if (!LooksCjk(fc)) named.Add(fc);
+                var ordered = new List<FontCandidate>(all.Count);
+                foreach (var fc in all) if (LooksCjk(fc)) ordered.Add(fc);
+                foreach (var fc in all) if (!LooksCjk(fc)) ordered.Add(fc);
 
-                foreach (var fc in named)
+                foreach (var fc in ordered)
                 {
                     var font = Load(fc.Path, fc.FontIndex);
                     if (font != null && Covers(font.Program, script)) { found = font; break; }

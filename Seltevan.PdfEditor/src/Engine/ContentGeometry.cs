@@ -221,8 +221,8 @@ namespace Seltevan.PdfEditor.Engine
             bool clipEvenOdd = false;
 
             // Text matrix and text line matrix.
-            Matrix3x2 _tm = Matrix3x2.Identity;
-            Matrix3x2 _lcm = Matrix3x2.Identity;
+            Matrix3x2 tm = Matrix3x2.Identity;
+            Matrix3x2 tlm = Matrix3x2.Identity;
 
             for (int opIdx = 0; opIdx < ops.Count; opIdx++)
             {
@@ -603,8 +603,8 @@ namespace Seltevan.PdfEditor.Engine
                     // ── Text — Standard-14 metrics, decoded strings, render mode ──
                     case "BT":
                         // Text matrices reset; text state persists across BT.
-                        _tm = Matrix3x2.Identity;
-                        _lcm = Matrix3x2.Identity;
+                        tm = Matrix3x2.Identity;
+                        tlm = Matrix3x2.Identity;
                         break;
                     case "Tc":
                         if (operands.Count >= 1) gs.CharSpacing = Num(operands[operands.Count - 1]);
@@ -651,8 +651,8 @@ namespace Seltevan.PdfEditor.Engine
                         Matrix3x2 m = Matrix3x2.Translation(Num(operands[n]), Num(operands[n + 1]));
                         // Td moves the line matrix, and the text matrix is reset to the new line
                         // start.
-                        _lcm = m.Concat(_lcm);
-                        _tm = _lcm;
+                        tlm = m.Concat(tlm);
+                        tm = tlm;
                         break;
                     }
                     case "TD":
@@ -664,21 +664,21 @@ namespace Seltevan.PdfEditor.Engine
                         // repeats the same line step. Example: TD 0 -14 gives leading 14.
                         gs.Leading = -ty;
                         Matrix3x2 m = Matrix3x2.Translation(tx, ty);
-                        _lcm = m.Concat(_lcm);
-                        _tm = _lcm;
+                        tlm = m.Concat(tlm);
+                        tm = tlm;
                         break;
                     }
                     case "Tm":
                         if (operands.Count < 6) break;
-                        _lcm = Matrix3x2.FromOperands(operands, operands.Count - 6);
-                        _tm = _lcm;
+                        tlm = Matrix3x2.FromOperands(operands, operands.Count - 6);
+                        tm = tlm;
                         break;
                     case "T*":
                     {
                         // T* moves down by the leading in text space.
                         Matrix3x2 m = Matrix3x2.Translation(0, -gs.Leading);
-                        _lcm = m.Concat(_lcm);
-                        _tm = _lcm;
+                        tlm = m.Concat(tlm);
+                        tm = tlm;
                         break;
                     }
                     case "Tj":
@@ -690,8 +690,8 @@ namespace Seltevan.PdfEditor.Engine
                         if (op == "'")
                         {
                             Matrix3x2 m = Matrix3x2.Translation(0, -gs.Leading);
-                            _lcm = m.Concat(_lcm);
-                            _tm = _lcm;
+                            tlm = m.Concat(tlm);
+                            tm = tlm;
                         }
                         else if (op == "\"")
                         {
@@ -703,8 +703,8 @@ namespace Seltevan.PdfEditor.Engine
                                 gs.CharSpacing = Num(operands[operands.Count - 2]);
                             }
                             Matrix3x2 m = Matrix3x2.Translation(0, -gs.Leading);
-                            _lcm = m.Concat(_lcm);
-                            _tm = _lcm;
+                            tlm = m.Concat(tlm);
+                            tm = tlm;
                         }
 
                         PdfStr str = operands.Count >= 1 ? operands[operands.Count - 1] as PdfStr : null;
@@ -714,12 +714,12 @@ namespace Seltevan.PdfEditor.Engine
                         // The advance is measured before emission so the item's bounds span the
                         // string's width.
                         double adv = MeasureString(gs, baseFonts, str);
-                        EmitText(ctx, ref gs, _tm, adv, streamObjNum, formPath, formShared,
+                        EmitText(ctx, ref gs, tm, adv, streamObjNum, formPath, formShared,
                             opIdx, DecodeSafe(gs.Font, str));
                         // The text matrix is advanced by the measured width so a following Tj
                         // starts after this string.
                         Matrix3x2 adm = Matrix3x2.Translation(adv, 0);
-                        _tm = adm.Concat(_tm);
+                        tm = adm.Concat(tm);
                         break;
                     }
                     case "TJ":
@@ -729,10 +729,10 @@ namespace Seltevan.PdfEditor.Engine
                         EnsureFonts(ctx, resources, ref fonts, ref baseFonts);
                         // The TJ advance includes kerning, and one item covers the whole array.
                         double adv = MeasureTJ(gs, baseFonts, arr);
-                        EmitText(ctx, ref gs, _tm, adv, streamObjNum, formPath, formShared,
+                        EmitText(ctx, ref gs, tm, adv, streamObjNum, formPath, formShared,
                             opIdx, DecodeTJSafe(gs.Font, arr));
                         Matrix3x2 adm = Matrix3x2.Translation(adv, 0);
-                        _tm = adm.Concat(_tm);
+                        tm = adm.Concat(tm);
                         break;
                     }
 
@@ -1643,19 +1643,19 @@ namespace Seltevan.PdfEditor.Engine
                     if (arr.Count < 4) return null;
                     ColorSpaceInfo b = ResolveColorSpace(ctx, resources, arr[1], depth + 1);
                     int hi = (int)Num(ctx.Doc.ResolveIfRef(arr[2]));
-                    byte[] look = null;
-                    PdfObj lo = ctx.Doc.ResolveIfRef(arr[3]);
-                    if (lo is PdfStr ls)
+                    byte[] lookup = null;
+                    PdfObj lookupObj = ctx.Doc.ResolveIfRef(arr[3]);
+                    if (lookupObj is PdfStr ls)
                     {
-                        try { look = ls.GetBytes(); } catch { look = null; }
+                        try { lookup = ls.GetBytes(); } catch { lookup = null; }
                     }
-                    else if (lo is PdfStream lstream)
+                    else if (lookupObj is PdfStream lstream)
                     {
-                        try { look = lstream.GetDecodedData(); } catch { look = null; }
+                        try { lookup = lstream.GetDecodedData(); } catch { lookup = null; }
                     }
                     // The index limit and lookup table are kept so IndexedToRgb can bounds-check
                     // colour indices.
-                    return new ColorSpaceInfo { Family = "Indexed", Components = 1, Base = b, Lookup = look, HiVal = hi };
+                    return new ColorSpaceInfo { Family = "Indexed", Components = 1, Base = b, Lookup = lookup, HiVal = hi };
                 }
                 case "Separation":
                     return new ColorSpaceInfo { Family = "Separation", Components = 1 };

@@ -214,8 +214,8 @@ internal static class FieldLabelResolver
             {
                 // The first block's size stands in for the whole line. The gap limit scales with
                 // it: at 10pt, blocks more than 150pt apart start a new segment.
-                double avgFontSize = sorted[i].FontSize; // use first block's font size
-                double maxGap = avgFontSize * 15; // max gap between words on same line
+                double lineFontSize = sorted[i].FontSize; // use first block's font size
+                double maxGap = lineFontSize * 15; // max gap between words on same line
 
                 var sb = new System.Text.StringBuilder();
                 double startX = sorted[i].X;
@@ -255,7 +255,7 @@ internal static class FieldLabelResolver
                             Text = sb.ToString(),
                             X = startX,
                             Y = startY,
-                            FontSize = avgFontSize
+                            FontSize = lineFontSize
                         });
                         sb.Clear();
                         startX = sorted[k].X;
@@ -270,7 +270,7 @@ internal static class FieldLabelResolver
                     {
                         // Runs of single characters with small gaps, such as spaced-out letters,
                         // are joined without spaces.
-                        bool isContinuation = prevWasShort && !prevWasBlank && text.Length <= 1 && gap < avgFontSize;
+                        bool isContinuation = prevWasShort && !prevWasBlank && text.Length <= 1 && gap < lineFontSize;
                         if (!isContinuation)
                             sb.Append(' ');
                     }
@@ -280,7 +280,7 @@ internal static class FieldLabelResolver
                     prevWasBlank = false;
                     // The end position is estimated at 0.45 em per character, since real glyph
                     // widths are not used here.
-                    prevEndX = sorted[k].X + text.Length * avgFontSize * 0.45;
+                    prevEndX = sorted[k].X + text.Length * lineFontSize * 0.45;
 
                     // Stop if line is getting too long (avoid creating super-long merged strings)
                     if (sb.Length > 120) break;
@@ -294,7 +294,7 @@ internal static class FieldLabelResolver
                         Text = sb.ToString(),
                         X = startX,
                         Y = startY,
-                        FontSize = avgFontSize
+                        FontSize = lineFontSize
                     });
                 }
             }
@@ -485,8 +485,8 @@ internal static class FieldLabelResolver
                         // Text to the right is penalised on wide boxes (over 30pt). For example, a
                         // 200pt field adds 2 + 2 = 4, which favours left or above captions for
                         // text inputs while keeping right labels for small checkboxes.
-                        double proximityBonus = fieldWidth > 30 ? 2 + fieldWidth * 0.01 : 0;
-                        double score = gap + dy * 0.5 + proximityBonus + lengthPenalty;
+                        double wideFieldPenalty = fieldWidth > 30 ? 2 + fieldWidth * 0.01 : 0;
+                        double score = gap + dy * 0.5 + wideFieldPenalty + lengthPenalty;
                         if (score < bestScore) { bestScore = score; bestLabel = cleaned; }
                     }
                 }
@@ -532,10 +532,9 @@ internal static class FieldLabelResolver
                 double xDist = fx1 - blockEndX;
                 if (xDist < 0) xDist = 0;
                 double xScore = Math.Sqrt(xDist);
-                // Despite its name, this adds to the score, penalising short words: a 5-character
-                // caption adds 5.
-                double wordBonus = cleaned.Length < 15 ? (15 - cleaned.Length) * 0.5 : 0;
-                double score = xScore + yDist * 3 + 5 + wordBonus + lengthPenalty;
+                // Short words are penalised: a 5-character caption adds 5.
+                double shortWordPenalty = cleaned.Length < 15 ? (15 - cleaned.Length) * 0.5 : 0;
+                double score = xScore + yDist * 3 + 5 + shortWordPenalty + lengthPenalty;
                 if (score < bestScore) { bestScore = score; bestLabel = cleaned; }
             }
 
@@ -552,8 +551,8 @@ internal static class FieldLabelResolver
                     double xDiff = bx > fx1 ? bx - fx1 : 0;
                     // Captions under 10 characters below the field get an extra 8, so short words
                     // under a line are chosen less often.
-                    double wordBonus = cleaned.Length < 10 ? 8 : 0;
-                    double score = vGap + xDist * 0.5 + xDiff * 0.02 + 15 + wordBonus + lengthPenalty;
+                    double shortWordPenalty = cleaned.Length < 10 ? 8 : 0;
+                    double score = vGap + xDist * 0.5 + xDiff * 0.02 + 15 + shortWordPenalty + lengthPenalty;
                     if (score < bestScore) { bestScore = score; bestLabel = cleaned; }
                 }
             }

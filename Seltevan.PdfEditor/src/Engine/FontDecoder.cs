@@ -220,9 +220,9 @@ internal static class FontDecoder
 
     private static void BuildToUnicodeFromFontProgram(FontInfo font)
     {
-        var gidToUnicode = font.FontProgram?.UnicodeToGlyphId;
-        if (gidToUnicode == null || font.FontProgram == null) return;
-        foreach (var kv in gidToUnicode)
+        var unicodeToGid = font.FontProgram?.UnicodeToGlyphId;
+        if (unicodeToGid == null || font.FontProgram == null) return;
+        foreach (var kv in unicodeToGid)
         {
             int unicode = kv.Key;
             int gid = kv.Value;
@@ -518,26 +518,25 @@ internal static class FontDecoder
         int plus = baseFont.IndexOf('+');
         // The tag is stripped only when '+' sits at index 6, the six-letter subset prefix.
         if (plus == 6) baseFont = baseFont.Substring(plus + 1);
-        string lower = baseFont.ToUpperInvariant();
+        string upper = baseFont.ToUpperInvariant();
 
         int[] widthsTable;
-        bool isSymbol = false;
-        if (lower.StartsWith("COURIER", StringComparison.Ordinal))
+        bool isFixedPitch = false;
+        if (upper.StartsWith("COURIER", StringComparison.Ordinal))
         {
             widthsTable = PdfLayoutEngine.GetCourierWidths();
-            // isSymbol here only marks the fixed-pitch family. It turns off the bold factor and
-            // sets the default to 600.
-            isSymbol = true; // fixed-pitch 600 for every code
+            // Fixed pitch turns off the bold factor and sets the default to 600.
+            isFixedPitch = true; // fixed-pitch 600 for every code
         }
-        else if (lower.StartsWith("TIMES", StringComparison.Ordinal))
+        else if (upper.StartsWith("TIMES", StringComparison.Ordinal))
             widthsTable = PdfLayoutEngine.GetTimesWidths();
-        else if (lower.StartsWith("HELVETICA", StringComparison.Ordinal) || lower.StartsWith("ARIAL", StringComparison.Ordinal))
+        else if (upper.StartsWith("HELVETICA", StringComparison.Ordinal) || upper.StartsWith("ARIAL", StringComparison.Ordinal))
             widthsTable = PdfLayoutEngine.GetHelveticaWidths();
         else
             return; // symbol font or unknown → leave Widths absent
 
         // Bold faces are approximated as 5% wider. A 556 glyph becomes 584.
-        double boldMul = !isSymbol && lower.Contains("BOLD") ? 1.05 : 1.0;
+        double boldMul = !isFixedPitch && upper.Contains("BOLD") ? 1.05 : 1.0;
 
         // The tables are indexed from code 32, so entry 0 is the space. Codes outside 32 to 126
         // use DefaultWidth.
@@ -546,7 +545,7 @@ internal static class FontDecoder
             int w = (int)Math.Round(widthsTable[code - 32] * boldMul);
             info.GlyphWidths[code] = w;
         }
-        info.DefaultWidth = (int)Math.Round((isSymbol ? 600 : 556) * boldMul);
+        info.DefaultWidth = (int)Math.Round((isFixedPitch ? 600 : 556) * boldMul);
         info.HasWidthData = true;
     }
 
@@ -629,8 +628,8 @@ internal static class FontDecoder
     /// </summary>
     private static string DecodeWithFontProgram(FontInfo font, byte[] bytes)
     {
-        var gidToUnicode = font.FontProgram?.UnicodeToGlyphId;
-        if (gidToUnicode == null || gidToUnicode.Count == 0)
+        var unicodeToGid = font.FontProgram?.UnicodeToGlyphId;
+        if (unicodeToGid == null || unicodeToGid.Count == 0)
             return TextEncoder.DecodeWinAnsi(bytes);  // last resort
 
         // Build reverse map: glyphID → unicode codepoint
@@ -638,7 +637,7 @@ internal static class FontDecoder
         if (glyphToUnicode == null)
         {
             glyphToUnicode = new Dictionary<int, int>();
-            foreach (var (uni, gid) in gidToUnicode)
+            foreach (var (uni, gid) in unicodeToGid)
                 if (!glyphToUnicode.ContainsKey(gid)) glyphToUnicode[gid] = uni;
             font.GlyphToUnicodeCache = glyphToUnicode;
         }
@@ -1097,10 +1096,10 @@ internal static class FontDecoder
                 // only for the sub-runs where origIsland[k] != newIsland[k].
                 byte[] orgBytes = new byte[oldLen * charWidth];
                 int orgOff = 0;
-                foreach (var sb in origSegBytes)
+                foreach (var segBytes in origSegBytes)
                 {
-                    Array.Copy(sb, 0, orgBytes, orgOff, sb.Length);
-                    orgOff += sb.Length;
+                    Array.Copy(segBytes, 0, orgBytes, orgOff, segBytes.Length);
+                    orgOff += segBytes.Length;
                 }
                 var out_ = new List<byte>(newIsland.Length * charWidth);
                 int k = 0;
@@ -1158,7 +1157,7 @@ internal static class FontDecoder
             }
 
             var s = origSegs[segIdx];
-            var sb = origSegBytes[segIdx];
+            var segBytes = origSegBytes[segIdx];
             int segLen = origLens[segIdx];
             bool lastSeg = segIdx == origSegs.Count - 1;
             segIdx++;
@@ -1168,7 +1167,7 @@ internal static class FontDecoder
             // compensation can offset.
             bool islandInside = cum < orgIslandEnd && cum + segLen > orgIslandEnd;
             int insertedIdentical = 0; // compensation target (identical-prefix portion)
-            var m = new List<byte>(sb.Length);
+            var m = new List<byte>(segBytes.Length);
             for (int k = 0; k < segLen; k++)
             {
                 int pos = cum + k;
@@ -1180,14 +1179,14 @@ internal static class FontDecoder
                     // count items the same way.
                     diffLens.Add(k);
                     insertedIdentical = k;
-                    m = new List<byte>(sb.Length);
+                    m = new List<byte>(segBytes.Length);
                 }
 
                 // Characters before lcp are unchanged, so their original bytes are copied as they
                 // stand.
                 if (pos < lcp)
                 {
-                    for (int b = 0; b < charWidth; b++) m.Add(sb[k * charWidth + b]);
+                    for (int b = 0; b < charWidth; b++) m.Add(segBytes[k * charWidth + b]);
                 }
                 else if (pos < orgIslandEnd)
                 {
@@ -1207,7 +1206,7 @@ internal static class FontDecoder
                         m.AddRange(IslandBytes(s));
                         islandInserted = true;
                     }
-                    for (int b = 0; b < charWidth; b++) m.Add(sb[k * charWidth + b]);
+                    for (int b = 0; b < charWidth; b++) m.Add(segBytes[k * charWidth + b]);
                 }
             }
 
@@ -1401,15 +1400,15 @@ internal static class FontDecoder
             // The cut is measured from the end of the new piece, because suffix characters are the
             // same in old and new. A segment holding "cd" plus a suffix char 'e' that became "Xe"
             // is cut after index 1.
-            int cbIdx = piece.Length - splitOffsetInTargetSegment;
-            if (cbIdx < 0) cbIdx = 0;
-            string pre = piece.Substring(0, cbIdx);
-            string post = piece.Substring(cbIdx);
+            int cutIdx = piece.Length - splitOffsetInTargetSegment;
+            if (cutIdx < 0) cutIdx = 0;
+            string pre = piece.Substring(0, cutIdx);
+            string post = piece.Substring(cutIdx);
 
             int segOut = 0;
             for (int i = 0; i < newArray.Items.Count; i++)
             {
-                if (newArray.Items[i] is PdfStr origS)
+                if (newArray.Items[i] is PdfStr seg)
                 {
                     if (segOut == targetSegment)
                     {
@@ -1419,11 +1418,11 @@ internal static class FontDecoder
                         int ins = i;
                         if (pre.Length > 0)
                         {
-                            var preEnc = doc != null ? Encode(font, pre, origS.IsHex, doc) : Encode(font, pre, origS.IsHex);
+                            var preEnc = doc != null ? Encode(font, pre, seg.IsHex, doc) : Encode(font, pre, seg.IsHex);
                             newArray.Items.Insert(ins++, preEnc);
                         }
                         newArray.Items.Insert(ins++, new PdfReal(delta));
-                        var postEnc = doc != null ? Encode(font, post, origS.IsHex, doc) : Encode(font, post, origS.IsHex);
+                        var postEnc = doc != null ? Encode(font, post, seg.IsHex, doc) : Encode(font, post, seg.IsHex);
                         newArray.Items.Insert(ins, postEnc);
                         return;
                     }
@@ -1461,26 +1460,26 @@ internal static class FontDecoder
 
         try
         {
-            PdfDict? fontDict = null;
+            PdfDict? fontDescriptor = null;
 
             if (info.Subtype == "Type0" && info.CidFontRef != null)
             {
                 PdfDict? cidFont = doc.ResolveObject(info.CidFontRef) as PdfDict;
                 if (cidFont != null)
-                    fontDict = doc.ResolveIfRef(cidFont.Get("FontDescriptor")) as PdfDict;
+                    fontDescriptor = doc.ResolveIfRef(cidFont.Get("FontDescriptor")) as PdfDict;
             }
             else if (info.FontDictRef != null)
             {
                 PdfDict? fd = doc.ResolveObject(info.FontDictRef) as PdfDict;
                 if (fd != null)
-                    fontDict = doc.ResolveIfRef(fd.Get("FontDescriptor")) as PdfDict;
+                    fontDescriptor = doc.ResolveIfRef(fd.Get("FontDescriptor")) as PdfDict;
             }
 
-            if (fontDict == null) return false;
+            if (fontDescriptor == null) return false;
 
             // Only FontFile2 (TrueType) programs are loaded. Type 1 and CFF fonts leave
             // FontProgram null.
-            PdfStream? ff2 = doc.ResolveIfRef(fontDict.Get("FontFile2")) as PdfStream;
+            PdfStream? ff2 = doc.ResolveIfRef(fontDescriptor.Get("FontFile2")) as PdfStream;
             if (ff2 == null) return false;
 
             byte[] fontData = ff2.GetDecodedData();
@@ -1512,25 +1511,24 @@ internal static class FontDecoder
 
         // If the glyph is already in the forward map for some other char, honour
         // that first.
-        int gid2 = gid;
         // If another char already owns this glyph, the char is refused, so decoding stays the
         // same.
-        if (font.ToUnicodeForward.TryGetValue(gid2, out string? existing))
+        if (font.ToUnicodeForward.TryGetValue(gid, out string? existing))
         {
             if (existing.Length == 1 && existing[0] == c)
             {
-                font.ToUnicodeReverse[c] = gid2;
-                return gid2;
+                font.ToUnicodeReverse[c] = gid;
+                return gid;
             }
             return 0;
         }
 
-        font.ToUnicodeForward[gid2] = c.ToString();
-        font.ToUnicodeReverse[c]   = gid2;
+        font.ToUnicodeForward[gid] = c.ToString();
+        font.ToUnicodeReverse[c]   = gid;
         // The program's width is stored under the GID, which is also the CID in Identity-H, so
         // width sums include the new char.
-        font.GlyphWidths[gid2]     = glyphWidth;
-        font.AugmentedMappings[gid2] = c;
+        font.GlyphWidths[gid]     = glyphWidth;
+        font.AugmentedMappings[gid] = c;
         font.WasAugmented = true;
 
         return gid;

@@ -220,8 +220,8 @@ namespace Seltevan.PdfEditor.Engine
             // Glyphs and characters are paired by position, so only the shorter count is compared;
             // e.g. 9 glyphs and 10 characters give 9 pairs.
             int pairs = glyphs.Count < chars.Length ? glyphs.Count : chars.Length;
-            int sextras = Math.Abs(glyphs.Count - chars.Length);
-            int sdenom = glyphs.Count > chars.Length ? glyphs.Count : chars.Length;
+            int countDiff = Math.Abs(glyphs.Count - chars.Length);
+            int largerCount = glyphs.Count > chars.Length ? glyphs.Count : chars.Length;
 
             int limit = o.MaxGlyphsCompared > 0 ? o.MaxGlyphsCompared : pairs;
 
@@ -231,7 +231,7 @@ namespace Seltevan.PdfEditor.Engine
             var model = new SourceModel();
             // The count mismatch costs up to 0.15; e.g. 9 glyphs against 10 characters gives 0.15
             // * 1 / 10 = 0.015.
-            model.CountPenalty = sdenom == 0 ? 0 : 0.15 * sextras / sdenom;
+            model.CountPenalty = largerCount == 0 ? 0 : MaxCountMismatchPenalty * countDiff / largerCount;
             model.FineSize = o.RasterSize > 4 ? o.RasterSize : 4;
 
             int n = chosen.Count;

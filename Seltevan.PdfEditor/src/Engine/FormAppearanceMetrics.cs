@@ -66,11 +66,11 @@ namespace Seltevan.PdfEditor.Engine
             double size = fontSizeOverride > 0 ? fontSizeOverride : info.FontSize;
             if (size <= 0) return -1;
 
-            PdfDict frDr = drFontDict as PdfDict;
-            if (frDr == null) return -1;
+            PdfDict drFont = drFontDict as PdfDict;
+            if (drFont == null) return -1;
 
             // Without a document the lookup gives null and the measurement returns -1.
-            object fontObj = doc?.ResolveIfRef(frDr.Get(info.FontAlias));
+            object fontObj = doc?.ResolveIfRef(drFont.Get(info.FontAlias));
             PdfDict fontDict = fontObj as PdfDict;
             if (fontDict == null) return -1;
 
@@ -83,7 +83,7 @@ namespace Seltevan.PdfEditor.Engine
             try
             {
                 var resources = new PdfDict();
-                resources.Set("Font", frDr);
+                resources.Set("Font", drFont);
                 Dictionary<string, FontInfo> decoded = FontDecoder.LoadFontsFromResources(doc, resources);
                 if (decoded.TryGetValue(info.FontAlias, out FontInfo fi) && fi.HasWidthData)
                 {

@@ -98,20 +98,20 @@ namespace Seltevan.PdfEditor.Engine
 
             // A 2pt gap follows the rightmost block: a block ending at x=130 over a widget
             // starting at x=100 gives an inset of 32.
-            double origInsetX = absoluteLeftCeiling - rect_min_x + 2.0;
+            double inset = absoluteLeftCeiling - rect_min_x + 2.0;
             // Never exceed 50% of the width rect!
-            double structuralMax1 = Math.Max(defaultLeftInset, rect_w * 0.5);
+            double maxInset = Math.Max(defaultLeftInset, rect_w * 0.5);
             // The cap is half the width, or the default when that is larger: a 40pt wide widget
             // with default 2 is capped at 20.
-            if (origInsetX > structuralMax1)
-                origInsetX = structuralMax1;
+            if (inset > maxInset)
+                inset = maxInset;
 
 
             // The default is the floor even when the computed inset is smaller.
-            if (origInsetX < defaultLeftInset)
-                origInsetX = defaultLeftInset;
+            if (inset < defaultLeftInset)
+                inset = defaultLeftInset;
 
-            return origInsetX;
+            return inset;
         }
 
 

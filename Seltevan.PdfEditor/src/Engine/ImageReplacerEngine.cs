@@ -301,11 +301,10 @@ namespace Seltevan.PdfEditor.Engine
             // Resize pixels to include BottomPaddingRows at the bottom.
             // New height = h + BottomPaddingRows; the bottom BottomPaddingRows rows are white (fill border).
             // Pixel count per row: w * (1 for Gray, 3 for RGB)
-            int padRows = BottomPaddingRows;
             // DecodePngToRgb only yields DeviceGray or DeviceRGB, so 1 or 3 bytes per pixel covers
             // every case. Example: 100x50 RGB gives 300-byte rows and 52*300 = 15600 bytes.
             int bpp = colorSpace == "DeviceGray" ? 1 : 3;
-            int newH = h + padRows;
+            int newH = h + BottomPaddingRows;
             int rowBytes = w * bpp;
             var padded = new byte[newH * rowBytes];
             // Copy original pixels at top
@@ -412,36 +411,35 @@ namespace Seltevan.PdfEditor.Engine
                 throw new ArgumentException(
                     "PNG replacement image dimensions do not match its image data.");
 
-            // Despite the name, this holds unfiltered samples in the PNG's own layout (gray,
-            // gray+alpha, index, RGB or RGBA).
-            byte[] rgbPixels = PngUnfilter(rawData, width, height, bytesPerPixel);
+            // The samples stay in the PNG's own layout (gray, gray+alpha, index, RGB or RGBA).
+            byte[] unfiltered = PngUnfilter(rawData, width, height, bytesPerPixel);
 
             if (colorType == 6)
             {
-                pixels = FlattenAlpha(rgbPixels, width, height);
+                pixels = FlattenAlpha(unfiltered, width, height);
                 colorSpace = "DeviceRGB";
             }
             else if (colorType == 4)
             {
                 // Grayscale + alpha: flatten per pixel → 1-byte grayscale
-                pixels = FlattenGrayAlpha(rgbPixels, width, height);
+                pixels = FlattenGrayAlpha(unfiltered, width, height);
                 colorSpace = "DeviceGray";
             }
             else if (colorType == 3)
             {
                 // Indexed: expand palette indices to RGB
-                pixels = ExpandPaletteToRgb(pngData, rgbPixels, width, height);
+                pixels = ExpandPaletteToRgb(pngData, unfiltered, width, height);
                 colorSpace = "DeviceRGB";
             }
             else if (colorType == 0)
             {
                 // Grayscale: pass through as DeviceGray, no expansion needed
-                pixels = rgbPixels;
+                pixels = unfiltered;
                 colorSpace = "DeviceGray";
             }
             else
             {
-                pixels = rgbPixels;
+                pixels = unfiltered;
                 colorSpace = "DeviceRGB";
             }
         }
@@ -911,44 +909,43 @@ namespace Seltevan.PdfEditor.Engine
                     colorSpace = "Gray";
             }
 
-            byte[] bgrData;
+            byte[] rgbData;
             int channels;
 
             if (colorSpace == "CMYK")
             {
                 channels = 3;
-                // Naive CMYK to RGB with K added to each ink; no colour profile is applied. The
-                // bytes are written in R, G, B order.
+                // Naive CMYK to RGB with K added to each ink; no colour profile is applied.
                 if (pixelData.Length < (long)width * height * 4)
                     return pixelData;
                 int cmykPixels = width * height;
-                bgrData = new byte[cmykPixels * 3];
+                rgbData = new byte[cmykPixels * 3];
                 for (int i = 0; i < cmykPixels; i++)
                 {
                     int c = pixelData[i * 4], m = pixelData[i * 4 + 1], y = pixelData[i * 4 + 2], k = pixelData[i * 4 + 3];
-                    bgrData[i * 3]     = (byte)(255 - Math.Min(255, c + k));
-                    bgrData[i * 3 + 1] = (byte)(255 - Math.Min(255, m + k));
-                    bgrData[i * 3 + 2] = (byte)(255 - Math.Min(255, y + k));
+                    rgbData[i * 3]     = (byte)(255 - Math.Min(255, c + k));
+                    rgbData[i * 3 + 1] = (byte)(255 - Math.Min(255, m + k));
+                    rgbData[i * 3 + 2] = (byte)(255 - Math.Min(255, y + k));
                 }
             }
             else if (colorSpace == "Gray")
             {
                 channels = 1;
-                bgrData = pixelData;
+                rgbData = pixelData;
             }
             else
             {
                 channels = 3;
-                bgrData = pixelData;
+                rgbData = pixelData;
             }
 
             long expectedSize = (long)width * height * channels;
-            if (bgrData.Length < expectedSize)
+            if (rgbData.Length < expectedSize)
                 return pixelData;
 
             if (channels == 1)
-                return BuildBmp8bppGrayscale(bgrData, width, height);
-            return BuildBmp24bppRgb(bgrData, width, height);
+                return BuildBmp8bppGrayscale(rgbData, width, height);
+            return BuildBmp24bppRgb(rgbData, width, height);
         }
 
         private static byte[] BuildBmp24bppRgb(byte[] rgbData, int width, int height)

@@ -86,7 +86,7 @@ internal static class ImpositionEngine
                 double dispH = effH * scale;
                 double tx = rect[0] + (rw - dispW) / 2.0;
                 double ty = rect[1] + (rh - dispH) / 2.0;
-                double a, b, c, d, e, f2;
+                double a, b, c, d, e, f;
                 double llx = fi.Box[0];
                 double lly = fi.Box[1];
                 double urx = fi.Box[2];
@@ -101,7 +101,7 @@ internal static class ImpositionEngine
                         c = scale;
                         d = 0;
                         e = tx - scale * lly;
-                        f2 = ty + scale * urx;
+                        f = ty + scale * urx;
                         break;
                     case 180:
                         a = -scale;
@@ -109,7 +109,7 @@ internal static class ImpositionEngine
                         c = 0;
                         d = -scale;
                         e = tx + scale * urx;
-                        f2 = ty + scale * ury;
+                        f = ty + scale * ury;
                         break;
                     case 270:
                         a = 0;
@@ -117,7 +117,7 @@ internal static class ImpositionEngine
                         c = -scale;
                         d = 0;
                         e = tx + scale * ury;
-                        f2 = ty - scale * llx;
+                        f = ty - scale * llx;
                         break;
                     default:
                         a = scale;
@@ -125,7 +125,7 @@ internal static class ImpositionEngine
                         c = 0;
                         d = scale;
                         e = tx - scale * llx;
-                        f2 = ty - scale * lly;
+                        f = ty - scale * lly;
                         break;
                 }
                 // Names restart from the slot number on every sheet, which is fine because each
@@ -138,7 +138,7 @@ internal static class ImpositionEngine
                    .Append(F(c)).Append(' ')
                    .Append(F(d)).Append(' ')
                    .Append(F(e)).Append(' ')
-                   .Append(F(f2))
+                   .Append(F(f))
                    .Append(" cm /").Append(xn).Append(" Do Q\n");
             }
             if (layout.DrawCutLines)
@@ -272,12 +272,12 @@ internal static class ImpositionEngine
         }
         if (obj is PdfDict d)
         {
-            PdfDict r2 = new PdfDict();
+            PdfDict copy = new PdfDict();
             foreach (KeyValuePair<string, PdfObj> kvp in d.Entries)
             {
-                r2.Set(kvp.Key, CopyValue(kvp.Value, copier));
+                copy.Set(kvp.Key, CopyValue(kvp.Value, copier));
             }
-            return r2;
+            return copy;
         }
         if (obj is PdfArray a)
         {

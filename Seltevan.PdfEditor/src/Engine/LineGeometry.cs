@@ -279,9 +279,8 @@ namespace Seltevan.PdfEditor.Engine
             HashSet<long> own, List<ContentItem> texts = null)
         {
             if (leading <= 0) return 1;
-            double ceil = box[1] + 36.0;
             double under = baselineY - 0.25 * size;
-            double bottom = ceil;
+            double bottom = box[1] + 36.0;
             bottom = HighestObstacle(paths, own, hb, left, right, under, bottom);
             bottom = HighestObstacle(images, own, hb, left, right, under, bottom);
             bottom = HighestObstacle(texts, own, hb, left, right, under, bottom);

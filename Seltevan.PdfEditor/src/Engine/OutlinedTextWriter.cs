@@ -45,22 +45,21 @@ namespace Seltevan.PdfEditor.Engine
             double x, double baselineY, double fontSize, double[]? rgb,
             double maxWidth, double minHorizontalScale = 0.8)
         {
-            // This object becomes the final result. Its Size starts at the requested size so that
-            // early returns still report it.
-            var emptyRun = new OutlinedTextRun { Size = fontSize };
+            // Its Size starts at the requested size so that early returns still report it.
+            var run = new OutlinedTextRun { Size = fontSize };
 
-            if (font == null || string.IsNullOrEmpty(text)) return emptyRun;
+            if (font == null || string.IsNullOrEmpty(text)) return run;
             // !(fontSize > 0) also rejects NaN. Infinity needs its own check.
             if (!(fontSize > 0) || double.IsNaN(fontSize) || double.IsInfinity(fontSize))
-                return emptyRun;
+                return run;
 
             byte[] data = font.LoadData();
-            if (data == null || data.Length == 0) return emptyRun;
+            if (data == null || data.Length == 0) return run;
             if (TrueTypeGlyphOutlines.UnitsPerEm(data, font.FontIndex) <= 0)
-                return emptyRun;
+                return run;
 
             var program = font.LoadProgram();
-            if (program == null) return emptyRun;
+            if (program == null) return run;
 
             // Resolve every code point up front; characters without a glyph
             // are recorded as missing.
@@ -75,15 +74,15 @@ namespace Seltevan.PdfEditor.Engine
                         continue; // Blank space needs no outline.
 
                     // Missing characters are recorded while the remaining glyphs are still drawn.
-                    emptyRun.MissingChars.Add(cp <= 0xFFFF ? ((char)cp).ToString() : char.ConvertFromUtf32(cp));
+                    run.MissingChars.Add(cp <= 0xFFFF ? ((char)cp).ToString() : char.ConvertFromUtf32(cp));
                 }
                 else
                 {
-                    emptyRun.GlyphIds.Add(glyphId);
+                    run.GlyphIds.Add(glyphId);
                 }
             }
 
-            if (emptyRun.GlyphIds.Count == 0) return emptyRun;
+            if (run.GlyphIds.Count == 0) return run;
 
             double size = fontSize;
             double hScale = 1.0;
@@ -93,7 +92,7 @@ namespace Seltevan.PdfEditor.Engine
                 minHorizontalScale = 0.8;
 
             double naturalWidth = OutlinePathEmitter.MeasureRun(
-                data, font.FontIndex, emptyRun.GlyphIds, size, 0, 1.0);
+                data, font.FontIndex, run.GlyphIds, size, 0, 1.0);
             // Fitting happens only when maxWidth is positive and the natural width exceeds it.
             if (maxWidth > 0 && naturalWidth > maxWidth && naturalWidth > 0)
             {
@@ -114,15 +113,15 @@ namespace Seltevan.PdfEditor.Engine
                 hScale = ratio;
             }
 
-            emptyRun.HorizontalScale = hScale;
-            emptyRun.Size = size;
+            run.HorizontalScale = hScale;
+            run.Size = size;
             // The width is measured again at the final size and scale rather than derived.
-            emptyRun.Width = OutlinePathEmitter.MeasureRun(
-                data, font.FontIndex, emptyRun.GlyphIds, size, 0, hScale);
-            emptyRun.Ops = OutlinePathEmitter.EmitGlyphRun(
-                data, font.FontIndex, emptyRun.GlyphIds,
+            run.Width = OutlinePathEmitter.MeasureRun(
+                data, font.FontIndex, run.GlyphIds, size, 0, hScale);
+            run.Ops = OutlinePathEmitter.EmitGlyphRun(
+                data, font.FontIndex, run.GlyphIds,
                 x, baselineY, size, rgb, 0, hScale);
-            return emptyRun;
+            return run;
         }
 
         // Natural width of the text's supported glyphs at the given size.

@@ -220,10 +220,10 @@ internal static class PageContentAnalyzer
         if (tr == 3 || tr == 7) sawInvisibleText = true;
         double size = fontSize > 0 ? fontSize : 1.0;
         // 10 characters at size 12 give 10 * 0.5 * 144 = 720 square units before the CTM scale.
-        double chars = txt.Length * 0.5 * size * size;
+        double area = txt.Length * 0.5 * size * size;
         // The square root of |det| is the CTM's linear scale; the squared size above already
         // carries the area.
-        textArea += chars * Math.Sqrt(Math.Abs(ctm.Det));
+        textArea += area * Math.Sqrt(Math.Abs(ctm.Det));
     }
 
     private static string SafeDecode(FontInfo font, PdfStr s) { try { return FontDecoder.Decode(font, s); } catch { return null; } }

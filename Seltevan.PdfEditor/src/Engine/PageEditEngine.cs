@@ -6,7 +6,7 @@ namespace Seltevan.PdfEditor.Engine;
 /// <summary>
 /// Page-editing primitives that operate on a <see cref="PdfDocument"/> via raw
 /// object-level manipulation, returning <see cref="ObjectModification"/> records
-/// that can be fed to <see cref="PdfIncrementalWriter"/> for incremental saves,
+/// that can be fed to <see cref="PdfRewriter.WriteIncrementalWithObjectMods"/> for incremental saves,
 /// or used to rebuild the document from scratch.
 /// </summary>
 internal static class PageEditEngine
