@@ -108,8 +108,8 @@ internal static class PathClustering
         double gap = opts.GapFactor * medH;
         if (gap < opts.MinGap) gap = opts.MinGap;
         // Outside line mode the horizontal gap equals the vertical gap.
-        double lineHdrGap = opts.LineMode ? opts.LineGapFactor * medH : gap;
-        if (lineHdrGap < opts.MinGap) lineHdrGap = opts.MinGap;
+        double horizontalGap = opts.LineMode ? opts.LineGapFactor * medH : gap;
+        if (horizontalGap < opts.MinGap) horizontalGap = opts.MinGap;
 
         double[]? localGap = null;
         if (opts.LocalGap)
@@ -149,7 +149,7 @@ internal static class PathClustering
         {
             int i = order[k];
             double[] bi = sel[i].Bounds;
-            double gapX = localGap != null ? localGap[i] : lineHdrGap;
+            double gapX = localGap != null ? localGap[i] : horizontalGap;
             double gapY = localGap != null ? localGap[i] : gap;
             double leftLimit = bi[0] - gapX;
 

@@ -426,17 +426,17 @@ namespace Seltevan.PdfEditor.Engine
                 // hairlines visible.
                 if (it.Paint == PathPaint.Stroke || it.Paint == PathPaint.FillStroke)
                 {
-                    double lwPx = it.LineWidth;
+                    double lineWidth = it.LineWidth;
                     // This floors the stroke at one device pixel. The same floored value also pads
                     // the pixel box, since the stroke extends half its width beyond the path
                     // bounds.
-                    if (lwPx < oneDevPixel) lwPx = oneDevPixel;
+                    if (lineWidth < oneDevPixel) lineWidth = oneDevPixel;
                     if (strokeQuads == null) strokeQuads = new List<double[][]>();
                     else strokeQuads.Clear();
-                    BuildStrokeQuads(contours, it.ContoursClosed, lwPx, strokeQuads);
+                    BuildStrokeQuads(contours, it.ContoursClosed, lineWidth, strokeQuads);
                     if (strokeQuads.Count > 0)
                     {
-                        PixelBox(it.Bounds, bounds, scale, lwPx, w, h, out int sx, out int sy, out int sx1, out int sy1);
+                        PixelBox(it.Bounds, bounds, scale, lineWidth, w, h, out int sx, out int sy, out int sx1, out int sy1);
                         if (sx1 > sx && sy1 > sy)
                         {
                             ClearBox(mask, sx, sy, sx1, sy1);

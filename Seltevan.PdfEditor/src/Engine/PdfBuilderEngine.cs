@@ -120,14 +120,14 @@ internal static class PdfBuilderEngine
 
         // --- Build content streams and page objects ---
         // Map each image item to its resource name (/Im0, etc.)
-        var imageItemObjNums = new Dictionary<PdfImageItem, string>(); // item -> resource name (/Im0, etc.)
+        var imageResourceNames = new Dictionary<PdfImageItem, string>(); // item -> resource name (/Im0, etc.)
         imgIdx = 0;
         foreach (var img in imageList)
         {
             // Each image's resource name carries its position in imageList. That position is also
             // the key in imageObjNums and imageAlphaMaskObjNums, so all three must be built from
             // the same list in the same order.
-            imageItemObjNums[img] = $"Im{imgIdx}";
+            imageResourceNames[img] = $"Im{imgIdx}";
             imgIdx++;
         }
 
@@ -163,7 +163,7 @@ internal static class PdfBuilderEngine
                 var xobjDict = new PdfDict();
                 foreach (var img in pageImages)
                 {
-                    string resName = imageItemObjNums[img];
+                    string resName = imageResourceNames[img];
                     // The resource name is parsed back into the image index, so this depends on
                     // names having exactly the "Im{index}" form assigned above. Changing that
                     // prefix or its length breaks the Substring(2) offset.
@@ -174,7 +174,7 @@ internal static class PdfBuilderEngine
             }
 
             // Build content stream
-            var contentBytes = BuildContentStream(pageModel, fontObjNums, imageItemObjNums);
+            var contentBytes = BuildContentStream(pageModel, fontObjNums, imageResourceNames);
 
             var contentDict = new PdfDict();
             // Page content streams are written compressed. Image streams arrive already compressed

@@ -237,12 +237,13 @@ namespace Seltevan.PdfEditor.Engine
 
             // The owner hash also mixes in the first 48 bytes of U, so changing U invalidates the
             // owner check.
+            byte[] ownerHash;
             if (_revision == 6)
-                userHash = ComputeHashR6(pwdBytes, ownerValidationSalt, u);
+                ownerHash = ComputeHashR6(pwdBytes, ownerValidationSalt, u);
             else
-                userHash = ComputeSha256(Concat(pwdBytes, ownerValidationSalt, SubArray(u, 0, 48)));
+                ownerHash = ComputeSha256(Concat(pwdBytes, ownerValidationSalt, SubArray(u, 0, 48)));
 
-            if (ArrayEquals(userHash, o, 32))
+            if (ArrayEquals(ownerHash, o, 32))
             {
                 byte[] intKey;
                 if (_revision == 6)

@@ -760,8 +760,7 @@ namespace Seltevan.PdfEditor.Engine
             var infoRef = Trailer.GetRef("Info");
             if (infoRef == null)
             {
-                var info = Trailer.GetDict("Info");
-                return info;
+                return Trailer.GetDict("Info");
             }
             return ResolveObject(infoRef) as PdfDict;
         }

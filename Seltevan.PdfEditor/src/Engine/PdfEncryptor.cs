@@ -306,13 +306,13 @@ namespace Seltevan.PdfEditor.Engine
                 }
 
                 // Determine hash family from the sum of the first 16 encrypted bytes, modulo 3
-                long lsb = 0;
+                long byteSum = 0;
                 // The sum of the first 16 ciphertext bytes, mod 3, picks SHA-256, SHA-384 or
                 // SHA-512 for the next K.
                 for (int i = 0; i < 16 && i < encrypted.Length; i++)
-                    lsb += (long)encrypted[i];
+                    byteSum += (long)encrypted[i];
 
-                int mod = (int)(lsb % 3);
+                int mod = (int)(byteSum % 3);
                 HashAlgorithm hasher;
                 if (mod == 0)
                     hasher = SHA256.Create();
@@ -321,10 +321,9 @@ namespace Seltevan.PdfEditor.Engine
                 else
                     hasher = SHA512.Create();
 
-                byte[] sum = hasher.ComputeHash(encrypted);
+                K = hasher.ComputeHash(encrypted);
                 hasher.Dispose();
 
-                K = sum;
                 aesKey = SubArray(K, 0, 16);
                 aesIv = SubArray(K, 16, 16);
 

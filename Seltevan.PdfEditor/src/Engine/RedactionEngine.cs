@@ -614,8 +614,8 @@ internal static class RedactionEngine
                     double estimatedStartY = currentTextY;
 
                     // Calculate total text width and emit black boxes for matched portions
-                    double glyphHeight = Math.Abs(ctmScaleY * tmScaleY);
-                    double textHeight = currentFontSize * glyphHeight; // actual rendered height in PDF units
+                    double verticalScale = Math.Abs(ctmScaleY * tmScaleY);
+                    double textHeight = currentFontSize * verticalScale; // actual rendered height in PDF units
                     // The height is zero only when the font size is zero, so this fallback leaves
                     // it at the font size.
                     if (textHeight <= 0) textHeight = currentFontSize; // fallback for safety
@@ -630,14 +630,14 @@ internal static class RedactionEngine
                         {
                             double mStartX = EstimateStringWidth(currentFont, strOperand, decoded,
                                 0, mStart, currentFontSize, tmScaleX, ctmScaleX);
-                            double mEndX = EstimateStringWidth(currentFont, strOperand, decoded,
+                            double matchWidth = EstimateStringWidth(currentFont, strOperand, decoded,
                                 mStart, mLen, currentFontSize, tmScaleX, ctmScaleX);
                             double rectX = estimatedStartX + mStartX;
                             // The box starts 0.2 × height below the baseline and is 1.2 × height
                             // tall, to take in descenders. Example: height 10 gives y − 2 and a
                             // height of 12.
                             double rectY = estimatedStartY - textHeight * 0.2;
-                            double rectW = mEndX;
+                            double rectW = matchWidth;
                             double rectH = textHeight * 1.2;
                             AddRectangleOps(rectOps, rectX, rectY, rectW, rectH);
                         }
@@ -708,8 +708,8 @@ internal static class RedactionEngine
                     double estimatedStartY = currentTextY;
 
                     // Calculate total text width and emit black boxes for matched portions
-                    double glyphHeight = Math.Abs(ctmScaleY * tmScaleY);
-                    double textHeight = currentFontSize * glyphHeight;
+                    double verticalScale = Math.Abs(ctmScaleY * tmScaleY);
+                    double textHeight = currentFontSize * verticalScale;
                     if (textHeight <= 0) textHeight = currentFontSize;
 
                     bool renderInvisible = currentTextMode == 3 || currentTextMode == 7;
@@ -720,11 +720,11 @@ internal static class RedactionEngine
                         {
                             double mStartX = EstimateDecodedStringWidth(currentFont, decoded,
                                 0, mStart, currentFontSize, tmScaleX, ctmScaleX);
-                            double mEndX = EstimateDecodedStringWidth(currentFont, decoded,
+                            double matchWidth = EstimateDecodedStringWidth(currentFont, decoded,
                                 mStart, mLen, currentFontSize, tmScaleX, ctmScaleX);
                             double rectX = estimatedStartX + mStartX;
                             double rectY = estimatedStartY - textHeight * 0.2;
-                            double rectW = mEndX;
+                            double rectW = matchWidth;
                             double rectH = textHeight * 1.2;
                             AddRectangleOps(rectOps, rectX, rectY, rectW, rectH);
                         }
@@ -829,7 +829,7 @@ internal static class RedactionEngine
     private static double EstimateDecodedStringWidth(FontInfo? font, string text,
         int charStart, int charCount, double fontSize, double tmScaleX, double ctmScaleX)
     {
-        double total = Math.Abs(tmScaleX * ctmScaleX);
+        double scaleX = Math.Abs(tmScaleX * ctmScaleX);
         if (font != null && font.HasWidthData && charCount > 0)
         {
             int totalWidth = 0;
@@ -842,11 +842,11 @@ internal static class RedactionEngine
                 if (font.ToUnicodeReverse.TryGetValue(ch, out int cid)) code = cid;
                 totalWidth += font.GlyphWidths.TryGetValue(code, out int w) ? w : font.DefaultWidth;
             }
-            return totalWidth * fontSize * total / 1000.0;
+            return totalWidth * fontSize * scaleX / 1000.0;
         }
         // Without width data, each char is taken as half an em. Example: 4 chars at size 10 and
         // scale 1 give 20 units.
-        return charCount * fontSize * total * 0.5; // rough estimate of glyph advance per char
+        return charCount * fontSize * scaleX * 0.5; // rough estimate of glyph advance per char
     }
 
     /// <summary>
@@ -1201,13 +1201,13 @@ internal static class RedactionEngine
             // overlap the match. lastByteExclusive is the end byte of the last
             // overlapping code (multi-byte codes span multiple bytes).
             int firstByte = -1, lastByteExclusive = -1;
-            foreach (var (cS, cLB, cDecPos, cDecLen) in codeByteMap)
+            foreach (var (byteStart, bytesRead, decodedIdx, decodedLen) in codeByteMap)
             {
-                if (cDecLen == 0) continue;
-                if (cDecPos >= decodedEnd) break;
-                if (cDecPos + cDecLen <= mStartChar) continue;
-                if (firstByte < 0) firstByte = cS;
-                lastByteExclusive = cS + cLB;
+                if (decodedLen == 0) continue;
+                if (decodedIdx >= decodedEnd) break;
+                if (decodedIdx + decodedLen <= mStartChar) continue;
+                if (firstByte < 0) firstByte = byteStart;
+                lastByteExclusive = byteStart + bytesRead;
             }
 
             if (firstByte < 0) continue;            // no code overlaps the match
@@ -1412,14 +1412,14 @@ internal static class RedactionEngine
     /// </summary>
     private static PdfStr strOperandFromTJ(FontInfo? font, PdfArray arr)
     {
-        var allOps = new System.Collections.Generic.List<byte>();
+        var joinedBytes = new System.Collections.Generic.List<byte>();
         bool isHex = false;
         foreach (var item in arr.Items)
         {
             if (item is PdfStr s)
             {
                 var opBytes = s.GetBytes();
-                allOps.AddRange(opBytes);
+                joinedBytes.AddRange(opBytes);
                 if (s.IsHex) isHex = true;
             }
         }
@@ -1427,14 +1427,14 @@ internal static class RedactionEngine
         // literal.
         if (isHex)
         {
-            var sb = new System.Text.StringBuilder(allOps.Count * 2);
-            foreach (var b in allOps) sb.Append(b.ToString("X2"));
+            var sb = new System.Text.StringBuilder(joinedBytes.Count * 2);
+            foreach (var b in joinedBytes) sb.Append(b.ToString("X2"));
             return new PdfStr(sb.ToString(), isHex: true);
         }
         else
         {
-            var sb = new System.Text.StringBuilder(allOps.Count);
-            foreach (var b in allOps) sb.Append((char)b);
+            var sb = new System.Text.StringBuilder(joinedBytes.Count);
+            foreach (var b in joinedBytes) sb.Append((char)b);
             return new PdfStr(sb.ToString(), isHex: false);
         }
     }

@@ -1044,8 +1044,8 @@ namespace Seltevan.PdfEditor.Engine
                 foreach (KeyValuePair<int, ContentItem> g in groups)
                 {
                     // The matrix in force right after the group's opening q.
-                    Matrix3x2 inv = CtmAt(ops, g.Key, g.Value.Ctm);
-                    if (!inv.Invert(out Matrix3x2 inverted)) continue;
+                    Matrix3x2 groupCtm = CtmAt(ops, g.Key, g.Value.Ctm);
+                    if (!groupCtm.Invert(out Matrix3x2 inverted)) continue;
                     double sdx, sdy;
                     inverted.ApplyVector(dxPage, dyPage, out sdx, out sdy);
                     if (Math.Abs(sdx) < 1e-12 && Math.Abs(sdy) < 1e-12) continue;
@@ -1324,7 +1324,7 @@ namespace Seltevan.PdfEditor.Engine
             if (shape.Count == 0) return false;
             // A single `re` counts only if it has its four operands.
             if (shape.Count == 1) return shape[0].Operator == "re" && shape[0].Operands.Count >= 4;
-            int movetos = 0;
+            int pointOps = 0;
             for (int i = 0; i < shape.Count; i++)
             {
                 string o = shape[i].Operator;
@@ -1332,11 +1332,11 @@ namespace Seltevan.PdfEditor.Engine
                 if (o != "m" && o != "l") return false;
                 // A second `m` would start another subpath, so the shape is rejected.
                 if (i > 0 && o == "m") return false;
-                movetos++;
+                pointOps++;
             }
             // Counts the `m` and `l` ops. Five points allow a closed polygon that repeats its
             // first corner.
-            return movetos == 4 || movetos == 5;
+            return pointOps == 4 || pointOps == 5;
         }
 
         // Shifts by (sdx, sdy) (stream units) only the points of one operator that lie
@@ -1418,11 +1418,11 @@ namespace Seltevan.PdfEditor.Engine
 
         private static bool OffsetBelow(List<PdfObj> operands, Matrix3x2 ctm, double yThreshold, int i, double sdx, double sdy)
         {
-            double dx, dy;
+            double pageX, pageY;
             // Tested in page space, where the threshold is given; the shift itself is applied in
             // stream units.
-            ctm.Apply(Num(operands[i]), Num(operands[i + 1]), out dx, out dy);
-            if (dy >= yThreshold - 1e-6) return false;
+            ctm.Apply(Num(operands[i]), Num(operands[i + 1]), out pageX, out pageY);
+            if (pageY >= yThreshold - 1e-6) return false;
             Offset(operands, i, sdx, sdy);
             return true;
         }
@@ -2438,11 +2438,10 @@ namespace Seltevan.PdfEditor.Engine
         private static string ResolveStandardFont(string family, bool bold, bool italic)
         {
             string f = (family ?? "Helvetica").Trim();
-            // Matches anywhere in the name despite the helper's name. For example "NotoSerif"
-            // gives Times.
-            bool serif = StartsWithAny(f, "Times", "Tinos", "Serif", "Georgia", "Garamond", "Book");
+            // Matches anywhere in the name. For example "NotoSerif" gives Times.
+            bool serif = ContainsAny(f, "Times", "Tinos", "Serif", "Georgia", "Garamond", "Book");
             // Checked before serif, so a name matching both lists gives Courier.
-            if (StartsWithAny(f, "Courier", "Cousine", "Mono", "Consolas"))
+            if (ContainsAny(f, "Courier", "Cousine", "Mono", "Consolas"))
             {
                 if (bold && italic) return "Courier-BoldOblique";
                 if (bold) return "Courier-Bold";
@@ -2462,7 +2461,7 @@ namespace Seltevan.PdfEditor.Engine
             return "Helvetica";
         }
 
-        private static bool StartsWithAny(string value, params string[] prefixes)
+        private static bool ContainsAny(string value, params string[] prefixes)
         {
             for (int i = 0; i < prefixes.Length; i++)
                 if (value.IndexOf(prefixes[i], StringComparison.OrdinalIgnoreCase) >= 0) return true;

@@ -1302,9 +1302,9 @@ internal static class SignatureEngine
         var infoObj = doc.Trailer.Get("Info");
         if (infoObj is not null)
             WriteAscii(ms, "/Info " + infoObj.ToPdfString() + "\n");
-        var id2 = doc.Trailer.Get("ID");
-        if (id2 is not null)
-            WriteAscii(ms, "/ID " + id2.ToPdfString() + "\n");
+        var idObj = doc.Trailer.Get("ID");
+        if (idObj is not null)
+            WriteAscii(ms, "/ID " + idObj.ToPdfString() + "\n");
 
         WriteAscii(ms, $"/Length {compressed.Length}\n");
         WriteAscii(ms, "/Filter /FlateDecode\n");

@@ -31,9 +31,9 @@ internal class ByteRangeInfo
     /// The three Contents positions are offsets in the file, set around the hex signature
     /// placeholder: the '&lt;', the first hex digit, and the closing '&gt;'.
     /// </summary>
-    public int ContentsHexStart { get; set; }   // position of '<' before hex
-    public int ContentsPlaceholderStart { get; set; } // position after '<'
-    public int ContentsPlaceholderEnd { get; set; }   // position of '>'
+    public int ContentsHexStart { get; set; }   // position of the first hex digit, after '<'
+    public int ContentsPlaceholderStart { get; set; } // position of '<'
+    public int ContentsPlaceholderEnd { get; set; }   // position just after '>'
     public int ByteRangeStart { get; set; }
     public int ByteRangeEnd { get; set; }
     public int TotalFileLength { get; set; }

@@ -79,9 +79,9 @@ internal static class StampEngine
             // clip the stamp drawn after it; underlay draws the stamp first and relies on the
             // stamp already being isolated.
             if (overlay)
-                newContentData = ConcatWithSaveRestore(Isolated(currentTargetContent), shifted);
+                newContentData = ConcatWithNewline(Isolated(currentTargetContent), shifted);
             else
-                newContentData = ConcatWithSaveRestore(shifted, currentTargetContent);
+                newContentData = ConcatWithNewline(shifted, currentTargetContent);
 
             // Merge resources
             PdfDict newPageDict = MergePageResources(targetDoc, target, stampResourceDict);
@@ -187,7 +187,7 @@ internal static class StampEngine
     }
 
     /// <summary>Concatenates two content streams separated by a newline</summary>
-    private static byte[] ConcatWithSaveRestore(byte[] first, byte[] second)
+    private static byte[] ConcatWithNewline(byte[] first, byte[] second)
     {
         // Four spare bytes are allocated but only one separator is written, so the buffer is
         // trimmed to the bytes actually used.
