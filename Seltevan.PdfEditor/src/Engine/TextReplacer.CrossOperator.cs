@@ -133,8 +133,8 @@ namespace Seltevan.PdfEditor.Engine
                         int from = searchFromChar;
                         while (from < fullText.Length)
                         {
-                            int matchRawStart;
-                            int matchRawLength;
+                            int matchFoldedStart;
+                            int matchFoldedLength;
                             string replacementText;
                             // from is a position in the raw text. Search runs on the folded text,
                             // so the start must be converted first.
@@ -147,10 +147,10 @@ namespace Seltevan.PdfEditor.Engine
                                     break;
                                 }
 
-                                // These are positions in the folded text despite their names. Map
-                                // below converts them back to raw positions.
-                                matchRawStart = match.Index;
-                                matchRawLength = match.Length;
+                                // Map below converts these folded positions back to raw
+                                // positions.
+                                matchFoldedStart = match.Index;
+                                matchFoldedLength = match.Length;
                                 // Group references in the replacement are expanded against the
                                 // folded match and then mapped back to raw text.
                                 replacementText = foldedText.ExpandRegexReplacement(match, regex, pair.Replace);
@@ -196,8 +196,8 @@ namespace Seltevan.PdfEditor.Engine
                                     break;
                                 }
 
-                                matchRawStart = idx;
-                                matchRawLength = compareSearch.Length;
+                                matchFoldedStart = idx;
+                                matchFoldedLength = compareSearch.Length;
                                 // A null replacement means deletion.
                                 replacementText = pair.Replace ?? "";
                             }
@@ -206,7 +206,7 @@ namespace Seltevan.PdfEditor.Engine
                             // removedBefore and removedAfter hold raw text that was caught by the
                             // span but is not part of the match, and they are put back around the
                             // replacement.
-                            foldedText.Map(matchRawStart, matchRawLength, out var rawStart, out var rawLength, out var removedBefore, out var removedAfter, out var expectedLength);
+                            foldedText.Map(matchFoldedStart, matchFoldedLength, out var rawStart, out var rawLength, out var removedBefore, out var removedAfter, out var expectedLength);
                             // A mapped match that begins before the search start would touch text
                             // that was already replaced. The search steps forward at least one
                             // character so the loop cannot stall.
@@ -283,7 +283,7 @@ namespace Seltevan.PdfEditor.Engine
                             ContentOperator firstTextOp = operators[run.OperatorIndices[firstOp]];
                             // The summed widths, in glyph units (1/1000 em), of all operators the
                             // match touches. This is the width the replacement is fitted into.
-                            int singleOpOriginalWidth = 0;
+                            int spanOriginalWidth = 0;
                             int[] opWidths = new int[lastOp - firstOp + 1];
                             for (int idx2 = firstOp; idx2 <= lastOp; idx2++)
                             {
@@ -303,18 +303,18 @@ namespace Seltevan.PdfEditor.Engine
                                 if (w > 0)
                                 {
                                     opWidths[idx2 - firstOp] = w;
-                                    singleOpOriginalWidth += w;
+                                    spanOriginalWidth += w;
                                 }
                             }
                             // Recorded on the first operator so later fitting can size the merged
                             // text to the span's original width.
-                            if (singleOpOriginalWidth > 0) firstTextOp.CrossOpOrigWidth = singleOpOriginalWidth;
+                            if (spanOriginalWidth > 0) firstTextOp.CrossOpOrigWidth = spanOriginalWidth;
 
                             string combinedNewText = keptPrefix + replacementText;
                             // Text in the last operator that comes after the match stays in that
                             // operator or is moved onto the first one.
                             string trailingText = justTexts[lastOp].Substring(matchEnd - charOffsets[lastOp]);
-                            bool xRelevantOpBetween = false;
+                            bool clipOpBetween = false;
                             int betweenStart = run.OperatorIndices[firstOp] + 1;
                             int lastIdx = run.OperatorIndices[lastOp];
                             // A clip path (re, W, W*) between the spanned operators means their
@@ -325,31 +325,31 @@ namespace Seltevan.PdfEditor.Engine
                                 string opName = operators[j].Operator;
                                 if (opName == "re" || opName == "W" || opName == "W*")
                                 {
-                                    xRelevantOpBetween = true;
+                                    clipOpBetween = true;
                                     break;
                                 }
                             }
 
-                            int spanLineCount = lastOp - firstOp + 1;
-                            // Despite its name, this holds the horizontal scale percent chosen in
-                            // the fallback branch. Styling later reuses it.
-                            int crossLineRewrapUsesCjkFallbackFont = 100;
+                            int spanOpCount = lastOp - firstOp + 1;
+                            // The horizontal scale percent chosen in the fallback branch.
+                            // Styling later reuses it.
+                            int fallbackTzPercent = 100;
                             int fallbackSegmentWidth = 0;
                             bool crossLineRewrapHandled = false;
                             // A rewrap that handles the match is complete on its own. Both
                             // branches below are skipped, and so is styling.
-                            if (TryCrossLineRewrap(operators, run, firstOp, lastOp, charOffsets, justTexts, fullText, rawStart, matchEnd, keptPrefix, trailingText, replacementText, opWidths, options, doc, xRelevantOpBetween))
+                            if (TryCrossLineRewrap(operators, run, firstOp, lastOp, charOffsets, justTexts, fullText, rawStart, matchEnd, keptPrefix, trailingText, replacementText, opWidths, options, doc, clipOpBetween))
                             {
                                 crossLineRewrapHandled = true;
                             }
-                            else if (xRelevantOpBetween && spanLineCount > 1)
+                            else if (clipOpBetween && spanOpCount > 1)
                             {
                                 string fallbackName = GetFallbackFontResourceName(firstFont);
-                                int tfOpForFonts = run.OperatorIndices[firstOp];
+                                int spanFirstOpIdx = run.OperatorIndices[firstOp];
                                 // Defaults to 12 points when no Tf with a numeric size is found in
                                 // the 10 operators before the text.
                                 double cjkFontSize = 12d;
-                                for (int j = tfOpForFonts - 1; j >= Math.Max(0, tfOpForFonts - 10); j--)
+                                for (int j = spanFirstOpIdx - 1; j >= Math.Max(0, spanFirstOpIdx - 10); j--)
                                 {
                                     if (operators[j].Operator == "Tf")
                                     {
@@ -378,7 +378,7 @@ namespace Seltevan.PdfEditor.Engine
                                 double cjkLineX = 0d;
                                 double cjkLineY = 0d;
                                 double cjkMatrixXScale = 1d;
-                                for (int j = tfOpForFonts - 1; j >= Math.Max(0, tfOpForFonts - 10); j--)
+                                for (int j = spanFirstOpIdx - 1; j >= Math.Max(0, spanFirstOpIdx - 10); j--)
                                 {
                                     if (operators[j].Operator != "Tm" || operators[j].Operands == null || operators[j].Operands.Count < 6)
                                     {
@@ -422,10 +422,10 @@ namespace Seltevan.PdfEditor.Engine
                                 // double.MaxValue means no following text was found on the same
                                 // line.
                                 double nextTextX = double.MaxValue;
-                                int opIdxAfterOp3 = run.OperatorIndices[lastOp] + 1;
+                                int opIdxAfterSpan = run.OperatorIndices[lastOp] + 1;
                                 double tailSearchX = cjkLineX;
                                 double tailSearchY = cjkLineY;
-                                for (int j = opIdxAfterOp3; j < operators.Count; j++)
+                                for (int j = opIdxAfterSpan; j < operators.Count; j++)
                                 {
                                     ContentOperator aheadOp = operators[j];
                                     if (aheadOp.Operator == "Tm")
@@ -501,11 +501,11 @@ namespace Seltevan.PdfEditor.Engine
                                         // For a single line the width is at least the original
                                         // span width, converted from glyph units. For example,
                                         // width 3000 at em height 12 gives 36 units.
-                                        availableWidth = Math.Max((singleOpOriginalWidth / 1000d) * cjkTextMatrixFontHeight, pageRight - cjkLineX - 36d);
+                                        availableWidth = Math.Max((spanOriginalWidth / 1000d) * cjkTextMatrixFontHeight, pageRight - cjkLineX - 36d);
                                     }
                                 }
 
-                                List<ContentOperator> clipRects = ClipRectsBefore(operators, tfOpForFonts, out double cjkFirstClipRect);
+                                List<ContentOperator> clipRects = ClipRectsBefore(operators, spanFirstOpIdx, out double cjkFirstClipRect);
                                 ContentOperator cjkLastClipRect = clipRects.Count > 0 ? clipRects[0] : null;
                                 double cjkClipIntrusion = 0d;
                                 // A clip edge that falls inside the planned area either limits the
@@ -561,7 +561,7 @@ namespace Seltevan.PdfEditor.Engine
                                     }
                                 }
 
-                                crossLineRewrapUsesCjkFallbackFont = adaptiveHScale;
+                                fallbackTzPercent = adaptiveHScale;
                                 fallbackSegmentWidth = cjkNativeW;
                                 if (cjkLastClipRect != null && cjkClipIntrusion > 0d)
                                 {
@@ -583,8 +583,8 @@ namespace Seltevan.PdfEditor.Engine
                                     }
                                 }
 
-                                int cjkRawFontSizeStrIdx = -1;
-                                for (int j = tfOpForFonts - 1; j >= Math.Max(0, tfOpForFonts - 10); j--)
+                                int tfIdx = -1;
+                                for (int j = spanFirstOpIdx - 1; j >= Math.Max(0, spanFirstOpIdx - 10); j--)
                                 {
                                     if (operators[j].Operator == "Tf")
                                     {
@@ -594,14 +594,14 @@ namespace Seltevan.PdfEditor.Engine
                                             // font. Its size operand is kept.
                                             operators[j].Operands[0] = new PdfName(fallbackName);
                                             operators[j].Modified = true;
-                                            cjkRawFontSizeStrIdx = j;
+                                            tfIdx = j;
                                             break;
                                         }
                                     }
                                 }
 
                                 int cjkTzOpsInsertedCount = 0;
-                                if (adaptiveHScale < 100 && cjkRawFontSizeStrIdx >= 0)
+                                if (adaptiveHScale < 100 && tfIdx >= 0)
                                 {
                                     ContentOperator cjkTzOp = new ContentOperator();
                                     cjkTzOp.Operator = "Tz";
@@ -610,7 +610,7 @@ namespace Seltevan.PdfEditor.Engine
                                     // Tz is inserted before the first spanned operator. Every
                                     // index from firstOp on, and those of all later runs, moves by
                                     // one to stay aligned.
-                                    operators.Insert(tfOpForFonts, cjkTzOp);
+                                    operators.Insert(spanFirstOpIdx, cjkTzOp);
                                     cjkTzOpsInsertedCount = 1;
                                     for (int k = firstOp; k < run.OperatorIndices.Count; k++)
                                     {
@@ -618,14 +618,12 @@ namespace Seltevan.PdfEditor.Engine
                                     }
 
                                     ShiftSubsequentRuns(textRuns, runIdx, 1);
-                                    // tfOpForFonts now points at the first text operator again
+                                    // spanFirstOpIdx now points at the first text operator again
                                     // after the shift.
-                                    tfOpForFonts = run.OperatorIndices[firstOp];
+                                    spanFirstOpIdx = run.OperatorIndices[firstOp];
                                 }
 
-                                // The operator at this index is the first spanned text operator,
-                                // even though the variable name says Tf.
-                                ContentOperator firstCjkTextOp = operators[tfOpForFonts];
+                                ContentOperator firstCjkTextOp = operators[spanFirstOpIdx];
                                 if (firstCjkTextOp.Operator == "TJ" && firstCjkTextOp.Operands?.Count > 0)
                                 {
                                     PdfStr cjkFallbackStr = EncodeFallbackText(cjkCandidateText, fallbackName, result);
@@ -655,7 +653,7 @@ namespace Seltevan.PdfEditor.Engine
                                     // Tz 100 goes right after the first text operator, so the
                                     // scaling affects only that operator. Only the later indices
                                     // shift by one.
-                                    operators.Insert(tfOpForFonts + 1, cjkResetTz);
+                                    operators.Insert(spanFirstOpIdx + 1, cjkResetTz);
                                     cjkTzOpsInsertedCount++;
                                     for (int k = firstOp + 1; k < run.OperatorIndices.Count; k++)
                                     {
@@ -706,7 +704,7 @@ namespace Seltevan.PdfEditor.Engine
                                 result.FallbackFontVariants.Add(fallbackName);
                                 // A zero original width stops later width fitting from resizing
                                 // the fallback text.
-                                operators[tfOpForFonts].CrossOpOrigWidth = 0;
+                                operators[spanFirstOpIdx].CrossOpOrigWidth = 0;
                             }
                             else
                             {
@@ -718,7 +716,7 @@ namespace Seltevan.PdfEditor.Engine
                                 List<int> newLineOpWidths = new List<int>();
                                 // Only in adaptive mode is the span split into visual lines, by
                                 // tracking y through Tm, Td and TD.
-                                if (options.TextFitting == TextFittingMode.Adaptive && singleOpOriginalWidth > 0)
+                                if (options.TextFitting == TextFittingMode.Adaptive && spanOriginalWidth > 0)
                                 {
                                     int firstTextOpIdx = run.OperatorIndices[firstOp];
                                     double parentYScale = 1d;
@@ -768,8 +766,8 @@ namespace Seltevan.PdfEditor.Engine
                                         }
                                         else if (spanOp.Operator == "Tm" && spanOp.Operands?.Count >= 6)
                                         {
-                                            double cj = OperandToDouble(spanOp.Operands[3], 1d);
-                                            parentYScale = ((cj != 0d) ? cj : 1d);
+                                            double tmD = OperandToDouble(spanOp.Operands[3], 1d);
+                                            parentYScale = ((tmD != 0d) ? tmD : 1d);
                                             parentY = OperandToDouble(spanOp.Operands[5], 0d);
                                         }
                                         else if ((spanOp.Operator == "Td" || spanOp.Operator == "TD") && spanOp.Operands?.Count >= 2)
@@ -799,7 +797,7 @@ namespace Seltevan.PdfEditor.Engine
                                     spansLines = newLineOpIndices.Count > 1;
                                     // If no lines were found, the whole span width counts as the
                                     // first line.
-                                    firstLineTextWidth = ((newLineOpWidths.Count > 0) ? newLineOpWidths[0] : singleOpOriginalWidth);
+                                    firstLineTextWidth = ((newLineOpWidths.Count > 0) ? newLineOpWidths[0] : spanOriginalWidth);
                                 }
 
                                 // Trailing text joins the first operator only when the span is on
@@ -817,10 +815,9 @@ namespace Seltevan.PdfEditor.Engine
                                             opsBoundingBoxWidth += opWidths[k - firstOp];
                                         }
                                         int helveticaWidthOfReplacement = 0;
-                                        string replText = combinedNewText;
-                                        for (int k = 0; k < replText.Length; k++)
+                                        for (int k = 0; k < combinedNewText.Length; k++)
                                         {
-                                            char c = replText[k];
+                                            char c = combinedNewText[k];
                                             helveticaWidthOfReplacement += GetHelveticaWidth(c);
                                         }
                                         // Trailing text is moved only when the replacement,
@@ -895,11 +892,11 @@ namespace Seltevan.PdfEditor.Engine
 
                                     List<TailShiftTarget> fallbackTailTargets = null;
                                     double fallbackTailShiftPt = 0d;
-                                    int fallbackWriteWidth = singleOpOriginalWidth;
-                                    if (options.TextFitting == TextFittingMode.Adaptive && !spansLines && singleOpOriginalWidth > 0)
+                                    int fallbackWriteWidth = spanOriginalWidth;
+                                    if (options.TextFitting == TextFittingMode.Adaptive && !spansLines && spanOriginalWidth > 0)
                                     {
                                         int fallbackNewWidth = CalculateFallbackTextWidth(newOpText, firstFont);
-                                        fallbackTailTargets = TryPlanSameLineTailShift(operators, run, fonts, firstOp, lastOp, singleOpOriginalWidth, fallbackNewWidth, out fallbackTailShiftPt, out var fallbackTailOverflow);
+                                        fallbackTailTargets = TryPlanSameLineTailShift(operators, run, fonts, firstOp, lastOp, spanOriginalWidth, fallbackNewWidth, out fallbackTailShiftPt, out var fallbackTailOverflow);
                                         // Shifts of 0.25 points or less are ignored. The shift is
                                         // then clamped to the room left before the allowed right
                                         // edge.
@@ -915,29 +912,29 @@ namespace Seltevan.PdfEditor.Engine
                                             {
                                                 // When only part of the shift fits, the write width
                                                 // grows so fitting squeezes the rest.
-                                                fallbackWriteWidth = PartialPushTarget(singleOpOriginalWidth, fallbackNewWidth, fallbackTailShiftPt, fallbackClampedPt);
+                                                fallbackWriteWidth = PartialPushTarget(spanOriginalWidth, fallbackNewWidth, fallbackTailShiftPt, fallbackClampedPt);
                                                 fallbackTailShiftPt = fallbackClampedPt;
                                             }
                                         }
                                     }
 
-                                    int fallbackSplitNewWidth = 0;
-                                    int fallbackPostSplitGap = -1;
+                                    int fittingOpsAdded = 0;
+                                    int fallbackNewTextWidth = -1;
                                     // Width fitting runs only when no tail shift is planned or
                                     // when the write width grew. Default fitting mode disables it.
-                                    if (fallbackTailTargets == null || fallbackWriteWidth > singleOpOriginalWidth)
+                                    if (fallbackTailTargets == null || fallbackWriteWidth > spanOriginalWidth)
                                     {
-                                        if (options.TextFitting != default(TextFittingMode) && singleOpOriginalWidth > 0)
+                                        if (options.TextFitting != default(TextFittingMode) && spanOriginalWidth > 0)
                                         {
                                             HashSet<int> fallbackKnownPositions = new HashSet<int>(fallbackEligiblePositions);
                                             FontDecoder.TryLoadFontProgram(doc, firstFont);
                                             if (fallbackKnownPositions.Count >= newOpText.Length)
                                             {
-                                                fallbackPostSplitGap = CalculateFallbackTextWidth(newOpText, firstFont);
+                                                fallbackNewTextWidth = CalculateFallbackTextWidth(newOpText, firstFont);
                                             }
                                             else
                                             {
-                                                fallbackPostSplitGap = 0;
+                                                fallbackNewTextWidth = 0;
                                                 for (int k = 0; k < newOpText.Length; k++)
                                                 {
                                                     if (fallbackKnownPositions.Contains(k))
@@ -945,28 +942,28 @@ namespace Seltevan.PdfEditor.Engine
                                                         // Positions drawn by the fallback font are estimated
                                                         // at 550 units. Others use the glyph width, then
                                                         // DefaultWidth, then 500.
-                                                        fallbackPostSplitGap += 550;
+                                                        fallbackNewTextWidth += 550;
                                                         continue;
                                                     }
 
                                                     if (firstFont?.FontProgram != null)
                                                     {
-                                                        fallbackPostSplitGap += (firstFont.FontProgram.TryGetGlyph(newOpText[k], out var _, out var dw)) ? dw : 500;
+                                                        fallbackNewTextWidth += (firstFont.FontProgram.TryGetGlyph(newOpText[k], out var _, out var dw)) ? dw : 500;
                                                     }
                                                     else
                                                     {
-                                                        fallbackPostSplitGap += ((firstFont is { DefaultWidth: > 0 }) ? firstFont.DefaultWidth : 500);
+                                                        fallbackNewTextWidth += ((firstFont is { DefaultWidth: > 0 }) ? firstFont.DefaultWidth : 500);
                                                     }
                                                 }
                                             }
 
-                                            if (fallbackPostSplitGap > fallbackWriteWidth)
+                                            if (fallbackNewTextWidth > fallbackWriteWidth)
                                             {
-                                                int fallbackTfOp = run.OperatorIndices[firstOp];
-                                                double fallbackRowSx = TmScaleXAt(operators, fallbackTfOp);
-                                                HasSameBaselineTextAfter(operators, fallbackTfOp, fonts, firstFont, out _, out double fallbackStartX, 1d, 0d);
+                                                int fallbackFirstOpIdx = run.OperatorIndices[firstOp];
+                                                double fallbackRowSx = TmScaleXAt(operators, fallbackFirstOpIdx);
+                                                HasSameBaselineTextAfter(operators, fallbackFirstOpIdx, fonts, firstFont, out _, out double fallbackStartX, 1d, 0d);
                                                 bool fallbackHasNeighbour = HasSameBaselineTextAfter(operators, run.OperatorIndices[lastOp], fonts, run.FontAt(lastOp), out double fallbackNextTextX, out _, 1d, 0d);
-                                                ComputeCtmXAt(operators, fallbackTfOp, out var fallbackCmA, out var fallbackCmE, ctmXMemo);
+                                                ComputeCtmXAt(operators, fallbackFirstOpIdx, out var fallbackCmA, out var fallbackCmE, ctmXMemo);
                                                 // A CTM x scale outside 0.05 to 20 is treated as
                                                 // identity.
                                                 if (!(fallbackCmA > 0.05) || !(fallbackCmA < 20d))
@@ -976,12 +973,12 @@ namespace Seltevan.PdfEditor.Engine
                                                 }
 
                                                 double fallbackTfPageRight = ((doc != null && pageNumber >= 1 && pageNumber <= doc.Pages.Count) ? doc.Pages[pageNumber - 1].Width : 612d);
-                                                double fallbackNarrowedRight = TextLineBlock.NarrowedPageWidth(operators, fallbackTfOp, fallbackTfPageRight);
+                                                double fallbackNarrowedRight = TextLineBlock.NarrowedPageWidth(operators, fallbackFirstOpIdx, fallbackTfPageRight);
                                                 double fallbackEffectiveLocalX = fallbackStartX * fallbackCmA + fallbackCmE;
                                                 // The return value counts operators added by
                                                 // fitting. It is added to the split count when
                                                 // indices are shifted.
-                                                fallbackSplitNewWidth = ApplyTextFitting(operators, fallbackTfOp, options.TextFitting, options, fallbackWriteWidth, fallbackPostSplitGap, fullText.Substring(rawStart, rawLength), newOpText, 0d, 0d, 100d, fallbackSplitFontSize, fallbackEffectiveLocalX, fallbackNarrowedRight, fallbackRowSx * fallbackCmA, firstFont, fallbackSplitFontResource, options.TextFitting != TextFittingMode.Adaptive || fallbackHasNeighbour, RoomToNextText(fallbackNextTextX, fallbackStartX), result, null, pageNumber, fallbackWriteWidth > singleOpOriginalWidth);
+                                                fittingOpsAdded = ApplyTextFitting(operators, fallbackFirstOpIdx, options.TextFitting, options, fallbackWriteWidth, fallbackNewTextWidth, fullText.Substring(rawStart, rawLength), newOpText, 0d, 0d, 100d, fallbackSplitFontSize, fallbackEffectiveLocalX, fallbackNarrowedRight, fallbackRowSx * fallbackCmA, firstFont, fallbackSplitFontResource, options.TextFitting != TextFittingMode.Adaptive || fallbackHasNeighbour, RoomToNextText(fallbackNextTextX, fallbackStartX), result, null, pageNumber, fallbackWriteWidth > spanOriginalWidth);
                                             }
                                         }
                                     }
@@ -989,9 +986,9 @@ namespace Seltevan.PdfEditor.Engine
                                     UpdateOperatorText(firstTextOp, newOpText, firstFont, doc, false);
                                     // After fitting inserts operators, the first text operator is
                                     // found again by reference, because its index may have moved.
-                                    int fallbackSplitStart = ((fallbackSplitNewWidth > 0) ? IndexOfFrom(operators, firstTextOp, run.OperatorIndices[firstOp]) : run.OperatorIndices[firstOp]);
+                                    int fallbackSplitStart = ((fittingOpsAdded > 0) ? IndexOfFrom(operators, firstTextOp, run.OperatorIndices[firstOp]) : run.OperatorIndices[firstOp]);
                                     int fallbackSplitAdded = SplitWithFallbackFont(operators, fallbackSplitStart, newOpText, fallbackEligiblePositions, firstFont, fallbackSplitFontResource, fallbackIsHex, fallbackSplitFontSize, doc, result);
-                                    int fallbackTotalAdded = fallbackSplitAdded + fallbackSplitNewWidth;
+                                    int fallbackTotalAdded = fallbackSplitAdded + fittingOpsAdded;
                                     for (int k = firstOp + 1; k < run.OperatorIndices.Count; k++)
                                     {
                                         run.OperatorIndices[k] += fallbackTotalAdded;
@@ -1020,9 +1017,9 @@ namespace Seltevan.PdfEditor.Engine
 
                                     // When the new text is narrower and no tail shift is planned,
                                     // gap widths are recorded so following text can close up.
-                                    if (options.TextFitting == TextFittingMode.Adaptive && fallbackTailTargets == null && newTrailingText.Length == 0 && singleOpOriginalWidth > 0)
+                                    if (options.TextFitting == TextFittingMode.Adaptive && fallbackTailTargets == null && newTrailingText.Length == 0 && spanOriginalWidth > 0)
                                     {
-                                        int fallbackGapOrig = ((spansLines) ? firstLineTextWidth : singleOpOriginalWidth);
+                                        int fallbackGapOrig = ((spansLines) ? firstLineTextWidth : spanOriginalWidth);
                                         int fallbackGapNew = CalculateFallbackTextWidth(newOpText, firstFont);
                                         if (fallbackGapOrig > 0 && fallbackGapNew < fallbackGapOrig)
                                         {
@@ -1041,27 +1038,27 @@ namespace Seltevan.PdfEditor.Engine
                                 else
                                 {
                                     UpdateOperatorText(firstTextOp, newOpText, firstFont, doc, false);
-                                    if (options.TextFitting == TextFittingMode.Adaptive && !spansLines && singleOpOriginalWidth > 0)
+                                    if (options.TextFitting == TextFittingMode.Adaptive && !spansLines && spanOriginalWidth > 0)
                                     {
-                                        int tailDstOpIndex = -1;
+                                        int newTextWidth = -1;
                                         PdfObj tailDstOperand = firstTextOp.Operands != null && firstTextOp.Operands.Count > 0 ? firstTextOp.Operands[firstTextOp.Operands.Count - 1] : null;
                                         PdfStr tailDstStr = tailDstOperand as PdfStr;
                                         if (tailDstStr != null)
                                         {
-                                            // Despite its name, this holds the new text width, and
-                                            // -1 when the operand cannot be measured.
-                                            tailDstOpIndex = FontDecoder.CalculateTextWidth(firstFont, tailDstStr);
+                                            // The new text width stays -1 when the operand
+                                            // cannot be measured.
+                                            newTextWidth = FontDecoder.CalculateTextWidth(firstFont, tailDstStr);
                                         }
                                         else
                                         {
                                             PdfArray tailDstArr = tailDstOperand as PdfArray;
                                             if (tailDstArr != null)
                                             {
-                                                tailDstOpIndex = FontDecoder.CalculateTJWidth(firstFont, tailDstArr);
+                                                newTextWidth = FontDecoder.CalculateTJWidth(firstFont, tailDstArr);
                                             }
                                         }
 
-                                        List<TailShiftTarget> tailTargets = TryPlanSameLineTailShift(operators, run, fonts, firstOp, lastOp, singleOpOriginalWidth, tailDstOpIndex, out double tailShiftPt, out var tailOverflow);
+                                        List<TailShiftTarget> tailTargets = TryPlanSameLineTailShift(operators, run, fonts, firstOp, lastOp, spanOriginalWidth, newTextWidth, out double tailShiftPt, out var tailOverflow);
                                         int tailWriteWidth = 0;
                                         if (tailTargets != null && tailShiftPt > 0.25)
                                         {
@@ -1073,7 +1070,7 @@ namespace Seltevan.PdfEditor.Engine
                                             }
                                             else if (tailClampedPt < tailShiftPt)
                                             {
-                                                tailWriteWidth = PartialPushTarget(singleOpOriginalWidth, tailDstOpIndex, tailShiftPt, tailClampedPt);
+                                                tailWriteWidth = PartialPushTarget(spanOriginalWidth, newTextWidth, tailShiftPt, tailClampedPt);
                                                 tailShiftPt = tailClampedPt;
                                             }
                                         }
@@ -1084,8 +1081,8 @@ namespace Seltevan.PdfEditor.Engine
                                             // The write width is stored as an exact target only
                                             // for a partial push. Gap closing is turned off
                                             // because the tail already moved.
-                                            firstTextOp.CrossOpOrigWidth = ((tailWriteWidth > singleOpOriginalWidth) ? tailWriteWidth : 0);
-                                            firstTextOp.CrossOpTargetIsExact = tailWriteWidth > singleOpOriginalWidth;
+                                            firstTextOp.CrossOpOrigWidth = ((tailWriteWidth > spanOriginalWidth) ? tailWriteWidth : 0);
+                                            firstTextOp.CrossOpTargetIsExact = tailWriteWidth > spanOriginalWidth;
                                             firstTextOp.GapCloseEligible = false;
                                         }
                                     }
@@ -1104,57 +1101,57 @@ namespace Seltevan.PdfEditor.Engine
                                 // The last operator keeps the trailing text, or becomes empty if
                                 // that text moved.
                                 UpdateOperatorText(operators[run.OperatorIndices[lastOp]], newTrailingText, run.FontAt(lastOp), doc, false);
-                                int leastContainsOp = run.OperatorIndices[firstOp];
-                                int leastRunOpIdx = run.OperatorIndices[lastOp];
-                                double[] leastMatrixOperands = null;
+                                int spanFirstIdx = run.OperatorIndices[firstOp];
+                                int spanLastIdx = run.OperatorIndices[lastOp];
+                                double[] refTm = null;
                                 // The Tm in effect at the first operator is taken as the reference
                                 // matrix for collapsing the following moves.
-                                for (int leastS = leastContainsOp; leastS >= Math.Max(0, leastContainsOp - 5); leastS--)
+                                for (int j = spanFirstIdx; j >= Math.Max(0, spanFirstIdx - 5); j--)
                                 {
-                                    if (operators[leastS].Operator == "Tm")
+                                    if (operators[j].Operator == "Tm")
                                     {
-                                        if (operators[leastS].Operands?.Count >= 6)
+                                        if (operators[j].Operands?.Count >= 6)
                                         {
-                                            leastMatrixOperands = new double[6];
+                                            refTm = new double[6];
                                             for (int m = 0; m < 6; m++)
                                             {
-                                                if (operators[leastS].Operands[m] is PdfReal matrixReal)
+                                                if (operators[j].Operands[m] is PdfReal matrixReal)
                                                 {
-                                                    leastMatrixOperands[m] = matrixReal.Value;
+                                                    refTm[m] = matrixReal.Value;
                                                     continue;
                                                 }
-                                                if (!(operators[leastS].Operands[m] is PdfInt matrixInt))
+                                                if (!(operators[j].Operands[m] is PdfInt matrixInt))
                                                 {
                                                     continue;
                                                 }
-                                                leastMatrixOperands[m] = matrixInt.Value;
+                                                refTm[m] = matrixInt.Value;
                                             }
                                             break;
                                         }
                                     }
                                 }
-                                int leastCombinedTdEnd = leastRunOpIdx;
+                                int collapseEnd = spanLastIdx;
                                 if (newTrailingText.Length > 0)
                                 {
                                     // When trailing text stays in the last operator, the move just
                                     // before it is excluded so that text keeps its own position.
-                                    for (int m = leastRunOpIdx - 1; m > leastContainsOp; m--)
+                                    for (int m = spanLastIdx - 1; m > spanFirstIdx; m--)
                                     {
-                                        string opName3 = operators[m].Operator;
-                                        if (opName3 == "Tm" || opName3 == "Td" || opName3 == "TD")
+                                        string opName = operators[m].Operator;
+                                        if (opName == "Tm" || opName == "Td" || opName == "TD")
                                         {
-                                            leastCombinedTdEnd = m - 1;
+                                            collapseEnd = m - 1;
                                             break;
                                         }
                                     }
                                 }
 
-                                double leastCombinedTranslationShift = 0d;
-                                bool leastCombinedTranslationContainsTm = false;
+                                double pendingShiftX = 0d;
+                                bool baselineChanged = false;
                                 // Same-line Td moves between the merged operators are zeroed and
                                 // their x summed. A baseline change carries that sum into the next
                                 // line's move so later lines keep their place.
-                                for (int m = leastContainsOp + 1; m <= leastCombinedTdEnd; m++)
+                                for (int m = spanFirstIdx + 1; m <= collapseEnd; m++)
                                 {
                                     ContentOperator combOp = operators[m];
                                     if (combOp.Operator == "Td" || combOp.Operator == "TD")
@@ -1176,17 +1173,17 @@ namespace Seltevan.PdfEditor.Engine
 
                                         if (Math.Abs(tdDY) >= 0.5)
                                         {
-                                            if (!leastCombinedTranslationContainsTm && leastCombinedTranslationShift != 0d)
+                                            if (!baselineChanged && pendingShiftX != 0d)
                                             {
-                                                double tdOriginalX2 = OperandToDouble(combOp.Operands[0], 0d);
-                                                combOp.Operands[0] = new PdfReal(Math.Round(tdOriginalX2 + leastCombinedTranslationShift, 4));
+                                                double tdX = OperandToDouble(combOp.Operands[0], 0d);
+                                                combOp.Operands[0] = new PdfReal(Math.Round(tdX + pendingShiftX, 4));
                                                 combOp.Modified = true;
-                                                leastCombinedTranslationShift = 0d;
+                                                pendingShiftX = 0d;
                                             }
 
-                                            leastCombinedTranslationContainsTm = true;
+                                            baselineChanged = true;
                                         }
-                                        else if (!leastCombinedTranslationContainsTm)
+                                        else if (!baselineChanged)
                                         {
                                             double tdShiftAmount = 0d;
                                             if (combOp.Operands[0] is PdfInt tdXInt)
@@ -1198,7 +1195,7 @@ namespace Seltevan.PdfEditor.Engine
                                                 tdShiftAmount = tdXReal.Value;
                                             }
 
-                                            leastCombinedTranslationShift += tdShiftAmount;
+                                            pendingShiftX += tdShiftAmount;
                                             combOp.Operands[0] = new PdfInt(0L);
                                             combOp.Operands[1] = new PdfInt(0L);
                                             combOp.Modified = true;
@@ -1206,37 +1203,37 @@ namespace Seltevan.PdfEditor.Engine
                                     }
                                     else if (combOp.Operator == "Tm" && combOp.Operands != null && combOp.Operands.Count >= 6)
                                     {
-                                        double tmOriginalF = OperandToDouble(combOp.Operands[4], 0d);
-                                        double tmOriginalG = OperandToDouble(combOp.Operands[5], 0d);
-                                        leastCombinedTranslationShift = 0d;
-                                        if (leastMatrixOperands != null)
+                                        double tmE = OperandToDouble(combOp.Operands[4], 0d);
+                                        double tmF = OperandToDouble(combOp.Operands[5], 0d);
+                                        pendingShiftX = 0d;
+                                        if (refTm != null)
                                         {
-                                            if (Math.Abs(tmOriginalG - leastMatrixOperands[5]) >= 0.5)
+                                            if (Math.Abs(tmF - refTm[5]) >= 0.5)
                                             {
-                                                leastCombinedTranslationContainsTm = true;
+                                                baselineChanged = true;
                                             }
-                                            else if (!leastCombinedTranslationContainsTm)
+                                            else if (!baselineChanged)
                                             {
                                                 // A same-baseline Tm is reset to the reference
                                                 // matrix. Its x offset is kept as a text-space shift
                                                 // by dividing by the reference a. Example: e 150
                                                 // against 100 with a 2 gives 25.
-                                                double originalH = ((Math.Abs(leastMatrixOperands[0]) > 1E-09d) ? leastMatrixOperands[0] : 1d);
-                                                leastCombinedTranslationShift = (tmOriginalF - leastMatrixOperands[4]) / originalH;
+                                                double refA = ((Math.Abs(refTm[0]) > 1E-09d) ? refTm[0] : 1d);
+                                                pendingShiftX = (tmE - refTm[4]) / refA;
                                                 for (int q = 0; q < 6; q++)
                                                 {
-                                                    combOp.Operands[q] = new PdfReal(Math.Round(leastMatrixOperands[q], 4));
+                                                    combOp.Operands[q] = new PdfReal(Math.Round(refTm[q], 4));
                                                 }
                                                 combOp.Modified = true;
                                             }
                                         }
                                     }
                                 }
-                                if (leastCombinedTranslationShift != 0d)
+                                if (pendingShiftX != 0d)
                                 {
                                     // A remaining shift is added to the next Td before any Tm or
                                     // ET, so later text does not jump left.
-                                    for (int m = leastCombinedTdEnd + 1; m < operators.Count; m++)
+                                    for (int m = collapseEnd + 1; m < operators.Count; m++)
                                     {
                                         ContentOperator follOp = operators[m];
                                         if (follOp.Operator == "Tm" || follOp.Operator == "ET")
@@ -1256,7 +1253,7 @@ namespace Seltevan.PdfEditor.Engine
                                                 tdOriginalX = tdXReal2.Value;
                                             }
 
-                                            follOp.Operands[0] = new PdfReal(Math.Round(tdOriginalX + leastCombinedTranslationShift, 4));
+                                            follOp.Operands[0] = new PdfReal(Math.Round(tdOriginalX + pendingShiftX, 4));
                                             follOp.Modified = true;
                                             break;
                                         }
@@ -1305,7 +1302,7 @@ namespace Seltevan.PdfEditor.Engine
                                 }
                             }
 
-                            int origFontNameOp = run.OperatorIndices[firstOp];
+                            int stylingAnchorIdx = run.OperatorIndices[firstOp];
                             double stylingFontSize = 12d;
                             double stylingScaleX = 1d;
                             double stylingScaleY = 1d;
@@ -1318,7 +1315,7 @@ namespace Seltevan.PdfEditor.Engine
                             int stylingBaseOpIndex = 0;
                             // Nine operators back are scanned for the font size. Fill colour is
                             // searched back to BT, and the matrix five back.
-                            for (int i = origFontNameOp - 1; i >= 0 && i > origFontNameOp - 10; i--)
+                            for (int i = stylingAnchorIdx - 1; i >= 0 && i > stylingAnchorIdx - 10; i--)
                             {
                                 if (operators[i].Operator == "Tf")
                                 {
@@ -1339,7 +1336,7 @@ namespace Seltevan.PdfEditor.Engine
                                 }
                             }
                             // Black is used when no rg or g is found before BT.
-                            for (int i = origFontNameOp - 1; i >= 0; i--)
+                            for (int i = stylingAnchorIdx - 1; i >= 0; i--)
                             {
                                 var fillOp = operators[i];
                                 if (fillOp.Operator == "rg" && fillOp.Operands?.Count >= 3)
@@ -1363,7 +1360,7 @@ namespace Seltevan.PdfEditor.Engine
                                 }
 
                             }
-                            for (int i = Math.Max(0, origFontNameOp - 5); i <= origFontNameOp; i++)
+                            for (int i = Math.Max(0, stylingAnchorIdx - 5); i <= stylingAnchorIdx; i++)
                             {
                                 ContentOperator matrixOp = operators[i];
                                 if (matrixOp.Operator == "Tm")
@@ -1396,36 +1393,36 @@ namespace Seltevan.PdfEditor.Engine
                                             }
                                         }
 
-                                        double posXZ = 0d;
-                                        double posYZ = 0d;
+                                        double posX = 0d;
+                                        double posY = 0d;
                                         if (matrixOp.Operands[4] is PdfReal posXReal)
                                         {
-                                            posXZ = posXReal.Value;
+                                            posX = posXReal.Value;
                                         }
                                         else
                                         {
-                                            PdfInt posXInt2 = matrixOp.Operands[4] as PdfInt;
-                                            if (posXInt2 != null)
+                                            PdfInt posXInt = matrixOp.Operands[4] as PdfInt;
+                                            if (posXInt != null)
                                             {
-                                                posXZ = posXInt2.Value;
+                                                posX = posXInt.Value;
                                             }
                                         }
 
                                         if (matrixOp.Operands[5] is PdfReal posYReal)
                                         {
-                                            posYZ = posYReal.Value;
+                                            posY = posYReal.Value;
                                         }
                                         else
                                         {
                                             PdfInt posYInt = matrixOp.Operands[5] as PdfInt;
                                             if (posYInt != null)
                                             {
-                                                posYZ = posYInt.Value;
+                                                posY = posYInt.Value;
                                             }
                                         }
 
-                                        stylingX = posXZ;
-                                        stylingY = posYZ;
+                                        stylingX = posX;
+                                        stylingY = posY;
                                         continue;
                                     }
                                 }
@@ -1477,18 +1474,17 @@ namespace Seltevan.PdfEditor.Engine
                                 string testReplChars = keptPrefix + replacementText;
                                 // After a fallback-font rewrite, the styling width and horizontal
                                 // scale come from the fallback text.
-                                if (xRelevantOpBetween && fallbackSegmentWidth > 0)
+                                if (clipOpBetween && fallbackSegmentWidth > 0)
                                 {
                                     styleExtraTextWidth = fallbackSegmentWidth;
-                                    styleExtraHScale = crossLineRewrapUsesCjkFallbackFont;
+                                    styleExtraHScale = fallbackTzPercent;
                                 }
                                 else if (firstFont?.FontProgram != null)
                                 {
                                     styleExtraTextWidth = 0;
-                                    string replChars = testReplChars;
-                                    for (int i = 0; i < replChars.Length; i++)
+                                    for (int i = 0; i < testReplChars.Length; i++)
                                     {
-                                        char c = replChars[i];
+                                        char c = testReplChars[i];
                                         if (firstFont.FontProgram.TryGetGlyph(c, out var _, out var widthVal))
                                         {
                                             styleExtraTextWidth += widthVal;
@@ -1503,10 +1499,9 @@ namespace Seltevan.PdfEditor.Engine
                                 else
                                 {
                                     styleExtraTextWidth = 0;
-                                    string replChars = testReplChars;
-                                    for (int i = 0; i < replChars.Length; i++)
+                                    for (int i = 0; i < testReplChars.Length; i++)
                                     {
-                                        char c = replChars[i];
+                                        char c = testReplChars[i];
                                         styleExtraTextWidth += GetHelveticaWidth(c);
                                     }
                                 }

@@ -573,7 +573,7 @@ internal partial class TextReplacer
         double curA = 1, curD = 1;
         double X = 0, Y = 0, penX = 0;
         bool lineOk = true;
-        int asgBtIdx = -1;
+        int posOpIdx = -1;
         double tmA = 1;
         int ctmGen = 0, ctmCounter = 0;
         double ctmProd = 1;
@@ -621,7 +621,7 @@ internal partial class TextReplacer
             }
             else if (name == "q") ctmStack.Push((ctmGen, ctmProd));
             else if (name == "Q") { if (ctmStack.Count > 0) { (int g, double p) = ctmStack.Pop(); ctmGen = g; ctmProd = p; } }
-            else if (name == "BT") { CommitBlock(); curA = 1; curD = 1; X = 0; Y = 0; penX = 0; lineOk = true; asgBtIdx = -1; }
+            else if (name == "BT") { CommitBlock(); curA = 1; curD = 1; X = 0; Y = 0; penX = 0; lineOk = true; posOpIdx = -1; }
             else if (name == "ET") CommitBlock();
             else if (name == "Tm" && op.Operands.Count >= 6)
             {
@@ -637,7 +637,7 @@ internal partial class TextReplacer
                 X = OperandToDouble(op.Operands[4], 0);
                 Y = OperandToDouble(op.Operands[5], 0);
                 penX = X;
-                asgBtIdx = i;
+                posOpIdx = i;
                 tmA = curA;
             }
             else if (name == "Td" || name == "TD")
@@ -647,7 +647,7 @@ internal partial class TextReplacer
                     X += OperandToDouble(op.Operands[0], 0) * curA;
                     Y += OperandToDouble(op.Operands[1], 0) * curD;
                     penX = X;
-                    asgBtIdx = i;
+                    posOpIdx = i;
                     tmA = curA;
                 }
             }
@@ -682,7 +682,7 @@ internal partial class TextReplacer
                 }
                 if (!blockHasText)
                 {
-                    blockHasText = true; blockAnchorIdx = asgBtIdx; blockAnchorTmA = tmA;
+                    blockHasText = true; blockAnchorIdx = posOpIdx; blockAnchorTmA = tmA;
                     blockY = Y; blockGen = ctmGen;
                 }
                 else if (Math.Abs(Y - blockY) >= 0.5)
@@ -715,7 +715,7 @@ internal partial class TextReplacer
         double minSpan = 20.0 / s;
 
         double gl = line.Left, gr = line.Right;
-        int countL = 0, countR = 0, countSameRight = 0, countSameLeft = 0;
+        int countOthers = 0, countR = 0, countSameRight = 0, countSameLeft = 0;
 
         for (int i = 0; i < lines.Count; i++)
         {
@@ -725,7 +725,7 @@ internal partial class TextReplacer
             // Lines narrower than minSpan neither vote nor widen the group span.
             if (other.Right - other.Left < minSpan)
                 continue;
-            countL++;
+            countOthers++;
             if (other.Left < gl) gl = other.Left;
             if (other.Right > gr) gr = other.Right;
             if (Math.Abs(other.Right - line.Right) <= centerTol) countSameRight++;
@@ -734,7 +734,7 @@ internal partial class TextReplacer
 
         // At least two other qualifying lines in the same generation are needed before anything
         // but Left is inferred.
-        if (countL < 2)
+        if (countOthers < 2)
             return GapLineAlign.Left;
 
         double ownC = (line.Left + line.Right) * 0.5;
@@ -910,8 +910,8 @@ internal partial class TextReplacer
                 if (hasGap)
                 {
                     double origWidth = op.GapCloseOrigWidth * lineFactor;
-                    double newGap = op.GapCloseNewWidth * lineFactor;
-                    double groupFd = origWidth - newGap;
+                    double newWidth = op.GapCloseNewWidth * lineFactor;
+                    double groupFd = origWidth - newWidth;
 
                     // Changes of 0.75 or less are not recorded. Growth above that threshold is
                     // recorded as a negative delta.

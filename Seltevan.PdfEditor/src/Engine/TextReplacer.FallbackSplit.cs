@@ -319,10 +319,10 @@ namespace Seltevan.PdfEditor.Engine
                 int nCh = raw.Length / bpc;
                 // Empty strings are dropped from the result arrays.
                 if (nCh == 0) continue;
-                var folded = font != null ? FontDecoder.Decode(font, s) : null;
+                var decoded = font != null ? FontDecoder.Decode(font, s) : null;
                 // The split relies on a one-to-one mapping from decoded characters to byte groups.
                 // A decode of a different length would misplace the cut.
-                if (folded == null || folded.Length != nCh)
+                if (decoded == null || decoded.Length != nCh)
                     return false;   // decode lost/expanded a character - no split
                 // A string value shorter than its byte count implies (an odd or short hex
                 // digit run) cannot be cut by the substrings below - reject the split.
@@ -332,10 +332,10 @@ namespace Seltevan.PdfEditor.Engine
                 int j = 0;
                 while (j < nCh)
                 {
-                    int cid = idx + j;
+                    int charIdx = idx + j;
                     // Example: with a=2, b=4, and a one-byte string "abcdef" at idx 0, the result
                     // is head "ab", mid "cd" and tail "ef".
-                    int k = cid < a ? 0 : cid < b ? 1 : 2;
+                    int k = charIdx < a ? 0 : charIdx < b ? 1 : 2;
                     int nextBound = k == 0 ? a : k == 1 ? b : int.MaxValue;
                     // The next boundary is clamped to the end of this string, so a range that
                     // continues into the next string element ends here. The long arithmetic covers
@@ -385,18 +385,18 @@ namespace Seltevan.PdfEditor.Engine
             var (changedStart, suffixLen) = FindReplacementBoundaries(text, newText);
             if (replacedRanges != null && replacedRanges.Count > 0)
             {
-                int tfmMin2 = int.MaxValue, tfmMax2 = 0;
+                int replacedMin = int.MaxValue, replacedMax = 0;
                 foreach (var r in replacedRanges)
                 {
-                    if (r.Start < tfmMin2) tfmMin2 = r.Start;
-                    if ((r.Start + r.Len) > tfmMax2) tfmMax2 = r.Start + r.Len;
+                    if (r.Start < replacedMin) replacedMin = r.Start;
+                    if ((r.Start + r.Len) > replacedMax) replacedMax = r.Start + r.Len;
                 }
                 // The replaced ranges are clamped into newText, then used to widen the changed
                 // span so that every replaced range lies inside it.
-                tfmMin2 = Math.Max(0, Math.Min(tfmMin2, newText.Length));
-                tfmMax2 = Math.Max(tfmMin2, Math.Min(tfmMax2, newText.Length));
-                if (tfmMin2 < changedStart) changedStart = tfmMin2;
-                if ((newText.Length - tfmMax2) < suffixLen) suffixLen = newText.Length - tfmMax2;
+                replacedMin = Math.Max(0, Math.Min(replacedMin, newText.Length));
+                replacedMax = Math.Max(replacedMin, Math.Min(replacedMax, newText.Length));
+                if (replacedMin < changedStart) changedStart = replacedMin;
+                if ((newText.Length - replacedMax) < suffixLen) suffixLen = newText.Length - replacedMax;
             }
             // With no stable prefix or suffix the whole operator is the change, and this region
             // fit does not apply.
@@ -417,7 +417,7 @@ namespace Seltevan.PdfEditor.Engine
             string stableNewR = suffixLen > 0 ? newText.Substring(newText.Length - suffixLen) : "";
             int changedOrigW = MeasureTextWidth(state.font, changedOrig, isHex, doc);
             state.chgNewW = MeasureTextWidth(state.font, state.changedNew, isHex, doc);
-            int stableWLen = changedStart > 0 ? MeasureTextWidth(state.font, stableNewL, isHex, doc) : 0;
+            int stablePrefixW = changedStart > 0 ? MeasureTextWidth(state.font, stableNewL, isHex, doc) : 0;
 
             // This path handles only growth. A changed part that is no wider than the original
             // returns -1.
@@ -461,7 +461,7 @@ namespace Seltevan.PdfEditor.Engine
                 changedOrigW + excessChoice, state.chgNewW,
                 changedOrig, state.changedNew,
                 currentTc, currentTw, currentTz, currentFontSize,
-                options, pageWidth, currentX + stableWLen * state.glyphToUserEff, state.effSX,
+                options, pageWidth, currentX + stablePrefixW * state.glyphToUserEff, state.effSX,
                 true, 0d, 0d, excessChoice > 0, false);
 
             // Excess of the fitted width over the original width, in glyph units,
@@ -499,7 +499,7 @@ namespace Seltevan.PdfEditor.Engine
                             changedOrig.Length > 0 ? changedOrig : state.changedNew,
                             state.changedNew,
                             currentTc, currentTw, currentTz, currentFontSize,
-                            options, pageWidth, currentX + stableWLen * state.glyphToUserEff, state.effSX,
+                            options, pageWidth, currentX + stablePrefixW * state.glyphToUserEff, state.effSX,
                             true, 0d, 0d, false, false);
                         // The wider fit is adopted only if it uses more of the room than the
                         // current fit.
@@ -558,7 +558,7 @@ namespace Seltevan.PdfEditor.Engine
                             changedOrig.Length > 0 ? changedOrig : state.changedNew,
                             state.changedNew,
                             currentTc, currentTw, currentTz, currentFontSize,
-                            options, pageWidth, currentX + stableWLen * state.glyphToUserEff, state.effSX,
+                            options, pageWidth, currentX + stablePrefixW * state.glyphToUserEff, state.effSX,
                             true, 0d, 0d, false, false);
                         int cappedExcess = TargetExceedsNatural(cappedFitting, ref state);
                         // The capped fit replaces the current one only if it leaves a smaller
@@ -583,7 +583,7 @@ namespace Seltevan.PdfEditor.Engine
                         changedOrig.Length > 0 ? changedOrig : state.changedNew,
                         state.changedNew,
                         currentTc, currentTw, currentTz, currentFontSize,
-                        options, pageWidth, currentX + stableWLen * state.glyphToUserEff, state.effSX,
+                        options, pageWidth, currentX + stablePrefixW * state.glyphToUserEff, state.effSX,
                         true, RegionFitFloorTz, 0d, false, false);
                     int floorExcess = TargetExceedsNatural(floorFitting, ref state);
                     if (floorExcess < excessUnits)
@@ -608,10 +608,10 @@ namespace Seltevan.PdfEditor.Engine
 
             // Splice the edit into up to three sibling operators: the unchanged head
             // stays in the original operator, the changed core and the unchanged tail
-            // follow as new operators. Empty siblings are not emitted. tfDuringSplitOp
+            // follow as new operators. Empty siblings are not emitted. coreOp
             // tracks the operator that shows the changed core.
-            ContentOperator tfDuringSplitOp = op;
-            List<ContentOperator> splitTmp = new List<ContentOperator>();
+            ContentOperator coreOp = op;
+            List<ContentOperator> siblings = new List<ContentOperator>();
             if (rebuiltArr != null)
             {
                 // The split bounds are the character indexes of the changed core within newText.
@@ -623,24 +623,24 @@ namespace Seltevan.PdfEditor.Engine
                 }
 
                 // An empty head means the original operator shows the changed core itself, so
-                // tfDuringSplitOp stays as op.
+                // coreOp stays as op.
                 op.Operands[op.Operands.Count - 1] = head.Items.Count > 0 ? head : mid;
                 op.Modified = true;
 
                 if (head.Items.Count > 0)
                 {
-                    tfDuringSplitOp = new ContentOperator
+                    coreOp = new ContentOperator
                     {
                         Operator = "TJ",
                         Operands = new List<PdfObj> { mid },
                         Modified = true,
                     };
-                    splitTmp.Add(tfDuringSplitOp);
+                    siblings.Add(coreOp);
                 }
 
                 if (tail.Items.Count > 0)
                 {
-                    splitTmp.Add(new ContentOperator
+                    siblings.Add(new ContentOperator
                     {
                         Operator = "TJ",
                         Operands = new List<PdfObj> { tail },
@@ -669,14 +669,14 @@ namespace Seltevan.PdfEditor.Engine
                         Operands = new List<PdfObj> { doc != null ? (PdfObj)FontDecoder.Encode(state.font, tokens[ti], isHex, doc) : (PdfObj)FontDecoder.Encode(state.font, tokens[ti], isHex) },
                         Modified = true
                     };
-                    if (changedStart > 0 && ti == 1) tfDuringSplitOp = extra;
-                    splitTmp.Add(extra);
+                    if (changedStart > 0 && ti == 1) coreOp = extra;
+                    siblings.Add(extra);
                 }
             }
 
             // Siblings go directly after the original operator, in head, core, tail order.
-            state.operators.InsertRange(state.opIdx + 1, splitTmp);
-            int injectedCount = splitTmp.Count;   // split siblings
+            state.operators.InsertRange(state.opIdx + 1, siblings);
+            int injectedCount = siblings.Count;   // split siblings
 
             // Clear the stale flow flags on the replacement operator; the flow delta is
             // recorded only when the fit leaves an excess, and the group end moves to
@@ -696,10 +696,10 @@ namespace Seltevan.PdfEditor.Engine
 
             // The index is looked up again because the insertion may have shifted the core
             // operator.
-            int tfDuringOpT = state.operators.IndexOf(tfDuringSplitOp);
+            int coreOpIdx = state.operators.IndexOf(coreOp);
             // Fitting operators are injected around the core operator only, so the stable head and
             // tail keep their original spacing.
-            int fittingInserted = InjectFittingOperators(state.operators, tfDuringOpT, fitting, currentTc, currentTw, currentTz, currentFontSize, fontName);
+            int fittingInserted = InjectFittingOperators(state.operators, coreOpIdx, fitting, currentTc, currentTw, currentTz, currentFontSize, fontName);
 
             // The tail shift is applied after all insertions so that it acts on the final operator
             // list.
@@ -720,10 +720,10 @@ namespace Seltevan.PdfEditor.Engine
                     : changedOrigW;
                 // The highlight starts after the stable prefix, so it covers only the changed
                 // glyphs.
-                double stableWUser = stableWLen / 1000.0 * currentFontSize * effectiveScaleX * tzMult;
+                double stableWUser = stablePrefixW / 1000.0 * currentFontSize * effectiveScaleX * tzMult;
 
                 stylingInserted = InjectStylingOperators(
-                    state.operators, tfDuringOpT, fittingInserted, options, fillR, fillG, fillB, highlightX + stableWUser, highlightY,
+                    state.operators, coreOpIdx, fittingInserted, options, fillR, fillG, fillB, highlightX + stableWUser, highlightY,
                     currentFontSize, tmScaleX, tmScaleY, currentTz, state.changedNew.Length, estimatedWidthUnscaled, currentTr);
             }
 
@@ -799,8 +799,8 @@ namespace Seltevan.PdfEditor.Engine
             int transferDelta   = src.FlowWidthDeltaUnits;
             int transferOrigW   = src.FlowOrigWidthUnits;
             bool transferEnd    = src.FlowGroupEnd;
-            int transferNewW    = src.GapCloseOrigWidth;
-            int transferNewNew  = src.GapCloseNewWidth;
+            int transferGapOrigW = src.GapCloseOrigWidth;
+            int transferGapNewW  = src.GapCloseNewWidth;
 
             var fontInfo = GetFallbackMetricsFont();
             int oldCount = operators.Count;
@@ -827,10 +827,10 @@ namespace Seltevan.PdfEditor.Engine
                     operators[first].FlowOrigWidthUnits = transferOrigW;
                 }
                 // GapCloseOrigWidth/NewWidth -- same transfer as FlowWidthDeltaUnits.
-                if (transferNewW > 0)
+                if (transferGapOrigW > 0)
                 {
-                    operators[first].GapCloseOrigWidth = transferNewW;
-                    operators[first].GapCloseNewWidth = transferNewNew;
+                    operators[first].GapCloseOrigWidth = transferGapOrigW;
+                    operators[first].GapCloseNewWidth = transferGapNewW;
                 }
                 if (transferEnd)
                     operators[last].FlowGroupEnd = true;
@@ -893,7 +893,7 @@ namespace Seltevan.PdfEditor.Engine
                 if (isMatch)
                 {
                     // The styling operators wrap the Tj: prefix before it, postfix after it.
-                    int trInsertPos = newOps.Count;
+                    int tjInsertPos = newOps.Count;
                     newOps.Add(new ContentOperator { Operator = "Tj", Operands = new List<PdfObj> { encoded }, Modified = true });
                     var (prefix, postfix) = BuildStylingOperators(options,
                         currentFillR, currentFillG, currentFillB,
@@ -901,8 +901,8 @@ namespace Seltevan.PdfEditor.Engine
                         currentFontSize, tmScaleX, tmScaleY, currentTz, segText.Length, rawWidth, currentTr,
                         strokeR, strokeG, strokeB);
                     for (int pi = 0; pi < prefix.Count; pi++)
-                        newOps.Insert(trInsertPos + pi, prefix[pi]);
-                    int tjInNewOps = trInsertPos + prefix.Count;
+                        newOps.Insert(tjInsertPos + pi, prefix[pi]);
+                    int tjInNewOps = tjInsertPos + prefix.Count;
                     for (int pi = 0; pi < postfix.Count; pi++)
                         newOps.Insert(tjInNewOps + 1 + pi, postfix[pi]);
                 }

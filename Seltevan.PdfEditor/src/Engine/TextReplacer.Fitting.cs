@@ -422,17 +422,16 @@ internal partial class TextReplacer
 		int minHorizontalScale, double tmScaleX = 1)
 	{
 		if (tmScaleX == 0) tmScaleX = 1;
-		double textWidth; // in text space (unscaled)
+		double textWidthUser; // in user space
 		if (newWidth > 0 && fontSize > 0)
 		{
-			// This value is in user space despite the variable name: it is scaled by Tz and Tm and
-			// compared with page units.
-			textWidth = (newWidth * fontSize) / 1000.0 * (currentTz / 100.0) * tmScaleX;
+			// Scaled by Tz and Tm, so it can be compared with page units.
+			textWidthUser = (newWidth * fontSize) / 1000.0 * (currentTz / 100.0) * tmScaleX;
 		}
 		else if (replacementText.Length > 0 && fontSize > 0)
 		{
 			double estimatedAvg = 500; // AFM 1000-unit metric; the fallback stays theoretical
-			textWidth = replacementText.Length * (estimatedAvg / 1000.0) * fontSize * (currentTz / 100.0) * tmScaleX;
+			textWidthUser = replacementText.Length * (estimatedAvg / 1000.0) * fontSize * (currentTz / 100.0) * tmScaleX;
 		}
 		else
 		{
@@ -441,10 +440,10 @@ internal partial class TextReplacer
 
 		double margin = 36;
 		double availWidth = pageWidth - margin - currentX;
-		if (availWidth <= 0 || textWidth <= availWidth)
+		if (availWidth <= 0 || textWidthUser <= availWidth)
 			return currentTz;
 
-		double scaleFactor = (availWidth / textWidth) * currentTz;
+		double scaleFactor = (availWidth / textWidthUser) * currentTz;
 
 		// Like the adaptive path, the floor never goes below 50%.
 		double minTz = System.Math.Max(minHorizontalScale, 50);

@@ -58,7 +58,7 @@ internal partial class TextReplacer
             // original `BI … ID … EI` source, so use it as-is; terminate with a newline when
             // the source had none before EI, because the generic `..EI` origin op that
             // RawBytes embeds redundantly would otherwise butt against the preceding operator
-            // (e.g. "…Q/P27 gs1 0 0 1 264.03 257.47 cmBI…" — Cm1).
+            // (e.g. "…Q/P27 gs1 0 0 1 264.03 257.47 cmBI…").
             if (op.Operator == "BI")
             {
                 // A BI without RawBytes is dropped from the output, because its Operands hold
@@ -77,7 +77,7 @@ internal partial class TextReplacer
                 continue;
             }
 
-            // M2 — byte-identity preservation. Unchanged ops (Modified == false) are
+            // Byte-identity preservation. Unchanged ops (Modified == false) are
             // written back VERBATIM from the original buffer instead of being transcoded.
             // PDF strings are raw bytes 1:1 with Latin-1 chars, so decode → re-encode
             // through the ISO-8859-1 Encoding is lossless for normal operands, but once an

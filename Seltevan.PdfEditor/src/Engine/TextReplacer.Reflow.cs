@@ -150,6 +150,6 @@ internal partial class TextReplacer {
             result,
             0d,
             0d,
-            (PdfDocument)null);
+            null);
     }
 }

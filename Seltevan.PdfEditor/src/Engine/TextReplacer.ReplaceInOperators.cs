@@ -435,13 +435,13 @@ namespace Seltevan.PdfEditor.Engine
                                 if (fallbackPositions.Count < text.Length)
                                 {
                                     fallbackPositions = new List<int>(text.Length);
-                                    for (int all = 0; all < text.Length; all++) fallbackPositions.Add(all);
+                                    for (int pos = 0; pos < text.Length; pos++) fallbackPositions.Add(pos);
                                 }
 
                                 int originalTjWidth = FontDecoder.CalculateTextWidth(currentFont, tjStr);
                                 int fitExtra = 0;
                                 int fallbackWidth = -1;
-                                bool pushedViaPass1 = false;
+                                bool tailFullyPushed = false;
                                 int injectedWidth = originalTjWidth;
 
                                 // Adaptive mode first tries to push the text that follows on the
@@ -461,7 +461,7 @@ namespace Seltevan.PdfEditor.Engine
                                             double preFinal = ClampTailShiftToRoom(preRightGap, preTailRoom, preAllowed, out double preReq);
                                             if (preFinal >= preRightGap)
                                             {
-                                                pushedViaPass1 = true;
+                                                tailFullyPushed = true;
                                                 ApplyTailShift(prePlan, preRightGap);
                                             }
                                             else if (preFinal > 0)
@@ -476,25 +476,25 @@ namespace Seltevan.PdfEditor.Engine
                                     }
                                 }
 
-                                if (!pushedViaPass1 && textFittingMode != TextFittingMode.None && originalTjWidth > 0)
+                                if (!tailFullyPushed && textFittingMode != TextFittingMode.None && originalTjWidth > 0)
                                 {
                                     fallbackWidth = 0;
-                                    HashSet<int> onFontSet = new HashSet<int>(fallbackPositions);
+                                    HashSet<int> fallbackSet = new HashSet<int>(fallbackPositions);
                                     // Since every position was made a fallback position above, the
                                     // estimate below is only reached when the fallback set holds
                                     // duplicates. It charges 550 per fallback character and uses
                                     // the font's own glyph width, or 500, for the rest.
-                                    if (onFontSet.Count >= text.Length)
+                                    if (fallbackSet.Count >= text.Length)
                                         fallbackWidth = CalculateFallbackTextWidth(text, currentFont);
                                     else
                                     {
-                                        for (int all = 0; all < text.Length; all++)
+                                        for (int pos = 0; pos < text.Length; pos++)
                                         {
-                                            if (onFontSet.Contains(all)) fallbackWidth += 550;
+                                            if (fallbackSet.Contains(pos)) fallbackWidth += 550;
                                             else if (currentFont?.FontProgram != null)
                                             {
-                                                if (currentFont.FontProgram.TryGetGlyph(text[all], out int _, out int _gw))
-                                                    fallbackWidth += _gw;
+                                                if (currentFont.FontProgram.TryGetGlyph(text[pos], out int _, out int glyphWidth))
+                                                    fallbackWidth += glyphWidth;
                                                 else fallbackWidth += 500;
                                             }
                                             else fallbackWidth += currentFont?.DefaultWidth > 0 ? currentFont.DefaultWidth : 500;
@@ -524,40 +524,40 @@ namespace Seltevan.PdfEditor.Engine
                                 // operator of the split slice, and the group end is marked on the
                                 // last. ShiftFlowedDecorations uses this to move later path
                                 // decorations.
-                                int fallbackNewWidthForB = CalculateFallbackTextWidth(text, currentFont);
-                                if (originalTjWidth > 0 && fallbackNewWidthForB >= 0 && fallbackNewWidthForB != originalTjWidth)
+                                int flowNewWidth = CalculateFallbackTextWidth(text, currentFont);
+                                if (originalTjWidth > 0 && flowNewWidth >= 0 && flowNewWidth != originalTjWidth)
                                 {
-                                    int a3 = -1, b3 = -1;
-                                    for (int k3 = opIdx; k3 <= opIdx + sliceExtra && k3 < operators.Count; k3++)
+                                    int firstText = -1, lastText = -1;
+                                    for (int k = opIdx; k <= opIdx + sliceExtra && k < operators.Count; k++)
                                     {
-                                        if (IsTextOperator(operators[k3].Operator)) { if (a3 < 0) a3 = k3; b3 = k3; }
+                                        if (IsTextOperator(operators[k].Operator)) { if (firstText < 0) firstText = k; lastText = k; }
                                     }
-                                    if (a3 >= 0)
+                                    if (firstText >= 0)
                                     {
                                         // Delta is new minus old. For example, an original 2000
                                         // and a new 2400 give +400, so later decorations shift
                                         // right.
-                                        operators[a3].FlowWidthDeltaUnits = fallbackNewWidthForB - originalTjWidth;
-                                        operators[a3].FlowOrigWidthUnits = originalTjWidth;
-                                        operators[b3].FlowGroupEnd = true;
+                                        operators[firstText].FlowWidthDeltaUnits = flowNewWidth - originalTjWidth;
+                                        operators[firstText].FlowOrigWidthUnits = originalTjWidth;
+                                        operators[lastText].FlowGroupEnd = true;
                                     }
                                 }
 
                                 // Adaptive: register the shrink on the first Tj of the slice.
                                 if (textFittingMode == TextFittingMode.Adaptive && originalTjWidth > 0)
                                 {
-                                    int fbNewWidthC = CalculateFallbackTextWidth(text, currentFont);
-                                    if (fbNewWidthC < originalTjWidth)
+                                    int shrinkNewWidth = CalculateFallbackTextWidth(text, currentFont);
+                                    if (shrinkNewWidth < originalTjWidth)
                                     {
-                                        for (int k2 = opIdx; k2 <= opIdx + sliceExtra && k2 < operators.Count; k2++)
+                                        for (int k = opIdx; k <= opIdx + sliceExtra && k < operators.Count; k++)
                                         {
-                                            if (operators[k2].Operator == "Tj")
+                                            if (operators[k].Operator == "Tj")
                                             {
                                                 // Only the first Tj of the slice carries the shrink
                                                 // widths, so CloseGapsAfterShrink closes the gap
                                                 // once per replaced string.
-                                                operators[k2].GapCloseOrigWidth = originalTjWidth;
-                                                operators[k2].GapCloseNewWidth = fbNewWidthC;
+                                                operators[k].GapCloseOrigWidth = originalTjWidth;
+                                                operators[k].GapCloseNewWidth = shrinkNewWidth;
                                                 break;
                                             }
                                         }
@@ -578,15 +578,14 @@ namespace Seltevan.PdfEditor.Engine
                                     // and new text are styled.
                                     normalizedFbRanges = NormalizeStyledRanges(styledRanges, text.Length) ?? ComputeChangedStylePositions(rawText, text);
                                 }
-                                var matchRanges = normalizedFbRanges;
                                 int fallbackNewWidth = CalculateFallbackTextWidth(text, currentFont);
                                 // Ratio of the width after fitting to the natural width. It scales
                                 // the styled runs so underline and strike lines match squeezed
                                 // text; it is 1 when nothing was fitted.
                                 double fallbackMatchWidthRatio = fallbackNewWidth > 0 ? (double)StyledWidthMetric(textFittingMode, fitExtra, fallbackNewWidth, injectedWidth) / fallbackNewWidth : 1.0;
-                                if (matchRanges != null)
+                                if (normalizedFbRanges != null)
                                 {
-                                    extraOps = StyleFallbackRun(operators, opIdx, sliceExtra, text, matchRanges,
+                                    extraOps = StyleFallbackRun(operators, opIdx, sliceExtra, text, normalizedFbRanges,
                                         options, currentFillColorR, currentFillColorG, currentFillColorB, lineMatrixE, lineMatrixF, currentFontSize,
                                         currentTextMatrixA, currentTextMatrixD, currentHorizontalScaling, currentTextRenderingMode,
                                         currentStrokeColorR, currentStrokeColorG, currentStrokeColorB, fallbackMatchWidthRatio);
@@ -596,12 +595,12 @@ namespace Seltevan.PdfEditor.Engine
                                 // instead.
                                 if (extraOps < 0)
                                 {
-                                    HashSet<int> onFontSet = new HashSet<int>(fallbackPositions);
+                                    HashSet<int> fallbackSet = new HashSet<int>(fallbackPositions);
                                     int glyphFallbackWidth = 0;
                                     for (int ci = 0; ci < text.Length; ci++)
                                     {
                                         char c = text[ci];
-                                        if (onFontSet.Contains(ci))
+                                        if (fallbackSet.Contains(ci))
                                         {
                                             // Fallback glyphs are measured with the standard
                                             // Helvetica widths. Base-font glyphs use the width
@@ -648,7 +647,7 @@ namespace Seltevan.PdfEditor.Engine
                                     op.FlowOrigWidthUnits = originalWidth;
                                     op.FlowGroupEnd = true;
                                 }
-                                bool pushedViaPass = false;
+                                bool tailFullyPushed = false;
                                 List<TailShiftTarget> partialPlan = null;
                                 double partialFinal = 0;
                                 int injectedWidth = originalWidth;
@@ -659,22 +658,22 @@ namespace Seltevan.PdfEditor.Engine
                                 if (textFittingMode == TextFittingMode.Adaptive && originalWidth > 0
                                     && newWidth > originalWidth)
                                 {
-                                    var wplan = TryPlanSameLineTailShiftAt(operators, fonts, currentFont, i, i,
-                                        originalWidth, newWidth, out double wrg, out double wroom, out _, true);
-                                    if (wplan != null)
+                                    var tailPlan = TryPlanSameLineTailShiftAt(operators, fonts, currentFont, i, i,
+                                        originalWidth, newWidth, out double tailShift, out double lineEnd, out _, true);
+                                    if (tailPlan != null)
                                     {
                                         double allowed = ComputeAllowedRightExtent(operators, null, fonts, i, doc, pageNumber, null, currentCTM_a, currentCTM_e);
-                                        double finalRg = ClampTailShiftToRoom(wrg, wroom, allowed, out _);
-                                        if (finalRg >= wrg)
+                                        double clampedShift = ClampTailShiftToRoom(tailShift, lineEnd, allowed, out _);
+                                        if (clampedShift >= tailShift)
                                         {
-                                            pushedViaPass = true;
-                                            ApplyTailShift(wplan, wrg);
+                                            tailFullyPushed = true;
+                                            ApplyTailShift(tailPlan, tailShift);
                                         }
-                                        else if (finalRg > 0)
+                                        else if (clampedShift > 0)
                                         {
-                                            partialPlan = wplan;
-                                            partialFinal = finalRg;
-                                            injectedWidth = PartialPushTarget(originalWidth, newWidth, wrg, finalRg);
+                                            partialPlan = tailPlan;
+                                            partialFinal = clampedShift;
+                                            injectedWidth = PartialPushTarget(originalWidth, newWidth, tailShift, clampedShift);
                                         }
                                     }
                                 }
@@ -684,7 +683,7 @@ namespace Seltevan.PdfEditor.Engine
                                 // Moving the whole region runs before squeezing. A result of 0 or
                                 // more means it handled the operator and inserted that many
                                 // operators.
-                                if (!pushedViaPass && textFittingMode == TextFittingMode.Adaptive
+                                if (!tailFullyPushed && textFittingMode == TextFittingMode.Adaptive
                                     && originalWidth > 0 && newWidth > originalWidth)
                                 {
                                     twoDExtra = TryRegionFitAndShift(operators, i, op, null, tjStr.IsHex,
@@ -705,7 +704,7 @@ namespace Seltevan.PdfEditor.Engine
                                 else
                                 {
                                 int fitExtra = 0;
-                                if (!pushedViaPass)
+                                if (!tailFullyPushed)
                                 {
                                     // The postponed partial push is applied here, right before
                                     // squeezing to the reduced target.
@@ -785,22 +784,21 @@ namespace Seltevan.PdfEditor.Engine
                         {
                             // Fitting injected only because of a cross-operator match: finish the fit here
                             pageWidth = TextLineBlock.NarrowedPageWidth(operators, i, contentPageWidth);
-                            // Despite its name, this is the combined matrix x-scale passed as the
-                            // fitter's scale argument.
-                            double trFontSizeAll = currentTextMatrixA * currentCTM_a;
+                            // The combined matrix x-scale, passed as the fitter's scale argument.
+                            double combinedScaleX = currentTextMatrixA * currentCTM_a;
                             int newTjWidthF = FontDecoder.CalculateTextWidth(currentFont, tjStr);
-                            int trFitExtra = 0;
+                            int fitExtra = 0;
                             if (textFittingMode != TextFittingMode.None)
                             {
                                 // Also returns the left edge of the next text on the same
                                 // baseline. It limits how far this text may grow before squeezing
                                 // starts.
-                                bool trFloatRight = HasSameBaselineTextAfter(operators, i, fonts, currentFont, out double nextLeft, out _, currentCTM_a, currentCTM_e);
-                                trFitExtra = ApplyTextFitting(operators, i, textFittingMode, options,
+                                bool hasTextAfter = HasSameBaselineTextAfter(operators, i, fonts, currentFont, out double nextLeft, out _, currentCTM_a, currentCTM_e);
+                                fitExtra = ApplyTextFitting(operators, i, textFittingMode, options,
                                     op.CrossOpOrigWidth, newTjWidthF, text, text,
                                     currentCharSpacing, currentWordSpacing, currentHorizontalScaling, currentFontSize,
-                                    textMatrixE, pageWidth, trFontSizeAll, currentFont, currentFontName,
-                                    (textFittingMode != TextFittingMode.Adaptive) | trFloatRight,
+                                    textMatrixE, pageWidth, combinedScaleX, currentFont, currentFontName,
+                                    (textFittingMode != TextFittingMode.Adaptive) | hasTextAfter,
                                     RoomToNextText(nextLeft, textMatrixE), result, details, pageNumber, op.CrossOpTargetIsExact);
                             }
                             // Gap closing is only registered when the cross-operator pass marked
@@ -812,11 +810,11 @@ namespace Seltevan.PdfEditor.Engine
                                 op.GapCloseOrigWidth = op.CrossOpOrigWidth;
                                 op.GapCloseNewWidth = newTjWidthF;
                             }
-                            int crossNormalExtra = InjectStylingOperators(operators, i, trFitExtra, options,
+                            int crossNormalExtra = InjectStylingOperators(operators, i, fitExtra, options,
                                 currentFillColorR, currentFillColorG, currentFillColorB, lineMatrixE, lineMatrixF, currentFontSize,
                                 currentTextMatrixA, currentTextMatrixD, currentHorizontalScaling,
                                 text.Length, newTjWidthF, currentTextRenderingMode);
-                            i += trFitExtra + crossNormalExtra;
+                            i += fitExtra + crossNormalExtra;
                         }
                     }
                 }
@@ -883,7 +881,7 @@ namespace Seltevan.PdfEditor.Engine
                                 if (fallbackPositions.Count < text.Length)
                                 {
                                     fallbackPositions = new List<int>(text.Length);
-                                    for (int all = 0; all < text.Length; all++) fallbackPositions.Add(all);
+                                    for (int pos = 0; pos < text.Length; pos++) fallbackPositions.Add(pos);
                                 }
 
                                 int originalTjWidth = FontDecoder.CalculateTJWidth(currentFont, tjArr);
@@ -918,8 +916,8 @@ namespace Seltevan.PdfEditor.Engine
                                 int sliceExtra = SplitWithFallbackFont(operators, opIdx, text, fallbackPositions,
                                     currentFont, currentFontName, tjStrIsHex, currentFontSize, doc, result);
 
-                                int tjFbNewWidthB = CalculateFallbackTextWidth(text, currentFont);
-                                if (originalTjWidth > 0 && tjFbNewWidthB >= 0 && tjFbNewWidthB != originalTjWidth)
+                                int flowNewWidth = CalculateFallbackTextWidth(text, currentFont);
+                                if (originalTjWidth > 0 && flowNewWidth >= 0 && flowNewWidth != originalTjWidth)
                                 {
                                     int a = -1, b = -1;
                                     for (int k = opIdx; k <= opIdx + sliceExtra && k < operators.Count; k++)
@@ -928,7 +926,7 @@ namespace Seltevan.PdfEditor.Engine
                                     }
                                     if (a >= 0)
                                     {
-                                        operators[a].FlowWidthDeltaUnits = tjFbNewWidthB - originalTjWidth;
+                                        operators[a].FlowWidthDeltaUnits = flowNewWidth - originalTjWidth;
                                         operators[a].FlowOrigWidthUnits = originalTjWidth;
                                         operators[b].FlowGroupEnd = true;
                                     }
@@ -937,15 +935,15 @@ namespace Seltevan.PdfEditor.Engine
                                 // Adaptive: register the shrink on the first Tj of the slice.
                                 if (textFittingMode == TextFittingMode.Adaptive && originalTjWidth > 0)
                                 {
-                                    int fbNewWidthC = CalculateFallbackTextWidth(text, currentFont);
-                                    if (fbNewWidthC < originalTjWidth)
+                                    int shrinkNewWidth = CalculateFallbackTextWidth(text, currentFont);
+                                    if (shrinkNewWidth < originalTjWidth)
                                     {
                                         for (int k = opIdx; k <= opIdx + sliceExtra && k < operators.Count; k++)
                                         {
                                             if (operators[k].Operator == "Tj")
                                             {
                                                 operators[k].GapCloseOrigWidth = originalTjWidth;
-                                                operators[k].GapCloseNewWidth = fbNewWidthC;
+                                                operators[k].GapCloseNewWidth = shrinkNewWidth;
                                                 break;
                                             }
                                         }
@@ -963,24 +961,23 @@ namespace Seltevan.PdfEditor.Engine
                                 {
                                     normalizedFbRanges = NormalizeStyledRanges(styledRanges, text.Length) ?? ComputeChangedStylePositions(rawText, text);
                                 }
-                                var matchRanges = normalizedFbRanges;
                                 int fallbackNewWidth = CalculateFallbackTextWidth(text, currentFont);
                                 double fallbackMatchWidthRatio = fallbackNewWidth > 0 ? (double)StyledWidthMetric(textFittingMode, fitExtra, fallbackNewWidth, originalTjWidth) / fallbackNewWidth : 1.0;
-                                if (matchRanges != null)
+                                if (normalizedFbRanges != null)
                                 {
-                                    extraOps = StyleFallbackRun(operators, opIdx, sliceExtra, text, matchRanges,
+                                    extraOps = StyleFallbackRun(operators, opIdx, sliceExtra, text, normalizedFbRanges,
                                         options, currentFillColorR, currentFillColorG, currentFillColorB, lineMatrixE, lineMatrixF, currentFontSize,
                                         currentTextMatrixA, currentTextMatrixD, currentHorizontalScaling, currentTextRenderingMode,
                                         currentStrokeColorR, currentStrokeColorG, currentStrokeColorB, fallbackMatchWidthRatio);
                                 }
                                 if (extraOps < 0)
                                 {
-                                    HashSet<int> onFontSet = new HashSet<int>(fallbackPositions);
+                                    HashSet<int> fallbackSet = new HashSet<int>(fallbackPositions);
                                     int glyphFallbackWidth = 0;
                                     for (int ci = 0; ci < text.Length; ci++)
                                     {
                                         char c = text[ci];
-                                        if (onFontSet.Contains(ci))
+                                        if (fallbackSet.Contains(ci))
                                         {
                                             glyphFallbackWidth += GetHelveticaWidth(c);
                                         }
@@ -1027,7 +1024,7 @@ namespace Seltevan.PdfEditor.Engine
                                 // Same order as the Tj path: tail push, then the 2D region fit,
                                 // then squeeze. Only the width comes from the rebuilt array.
                                 double textMatrixA = currentTextMatrixA * currentCTM_a;
-                                bool pushedViaPassTj = false;
+                                bool tailFullyPushed = false;
                                 List<TailShiftTarget> partialPlanTj = null;
                                 double partialFinalTj = 0;
                                 int injectedWidthTj = originalWidth;
@@ -1035,28 +1032,28 @@ namespace Seltevan.PdfEditor.Engine
                                     && newTJWidth > originalWidth)
                                 {
                                     var tjPlan = TryPlanSameLineTailShiftAt(operators, fonts, currentFont, i, i,
-                                        originalWidth, newTJWidth, out double tjRg, out double tjRoom, out _, true);
+                                        originalWidth, newTJWidth, out double tailShift, out double tjRoom, out _, true);
                                     if (tjPlan != null)
                                     {
                                         double allowed = ComputeAllowedRightExtent(operators, null, fonts, i, doc, pageNumber, null, currentCTM_a, currentCTM_e);
-                                        double finalRgTj = ClampTailShiftToRoom(tjRg, tjRoom, allowed, out _);
-                                        if (finalRgTj >= tjRg)
+                                        double clampedShift = ClampTailShiftToRoom(tailShift, tjRoom, allowed, out _);
+                                        if (clampedShift >= tailShift)
                                         {
-                                            pushedViaPassTj = true;
-                                            ApplyTailShift(tjPlan, tjRg);
+                                            tailFullyPushed = true;
+                                            ApplyTailShift(tjPlan, tailShift);
                                         }
-                                        else if (finalRgTj > 0)
+                                        else if (clampedShift > 0)
                                         {
                                             partialPlanTj = tjPlan;
-                                            partialFinalTj = finalRgTj;
-                                            injectedWidthTj = PartialPushTarget(originalWidth, newTJWidth, tjRg, finalRgTj);
+                                            partialFinalTj = clampedShift;
+                                            injectedWidthTj = PartialPushTarget(originalWidth, newTJWidth, tailShift, clampedShift);
                                         }
                                     }
                                 }
                                 // Deterministic 2D first (before the squeeze /
                                 // balanced-tail fallbacks).
                                 int twoDTj = -1;
-                                if (!pushedViaPassTj && textFittingMode == TextFittingMode.Adaptive
+                                if (!tailFullyPushed && textFittingMode == TextFittingMode.Adaptive
                                     && originalWidth > 0 && newTJWidth > originalWidth)
                                 {
                                     // The form of the first string in the rebuilt array is used
@@ -1083,7 +1080,7 @@ namespace Seltevan.PdfEditor.Engine
                                 else
                                 {
                                 int fitExtra = 0;
-                                if (!pushedViaPassTj)
+                                if (!tailFullyPushed)
                                 {
                                     if (partialPlanTj != null) ApplyTailShift(partialPlanTj, partialFinalTj);
                                     fitExtra = ApplyTextFitting(operators, i, textFittingMode, options,
@@ -1163,17 +1160,17 @@ namespace Seltevan.PdfEditor.Engine
                         {
                             // Fitting injected only because of a cross-operator match: finish the fit here
                             pageWidth = TextLineBlock.NarrowedPageWidth(operators, i, contentPageWidth);
-                            double trFontSizeAllTj = currentTextMatrixA * currentCTM_a;
+                            double combinedScaleX = currentTextMatrixA * currentCTM_a;
                             int newTjWidthF = FontDecoder.CalculateTJWidth(currentFont, tjArr);
-                            int trFitExtra = 0;
+                            int fitExtra = 0;
                             if (textFittingMode != TextFittingMode.None)
                             {
-                                bool trFloatRight = HasSameBaselineTextAfter(operators, i, fonts, currentFont, out double nextLeft, out _, currentCTM_a, currentCTM_e);
-                                trFitExtra = ApplyTextFitting(operators, i, textFittingMode, options,
+                                bool hasTextAfter = HasSameBaselineTextAfter(operators, i, fonts, currentFont, out double nextLeft, out _, currentCTM_a, currentCTM_e);
+                                fitExtra = ApplyTextFitting(operators, i, textFittingMode, options,
                                     op.CrossOpOrigWidth, newTjWidthF, rawText, rawText,
                                     currentCharSpacing, currentWordSpacing, currentHorizontalScaling, currentFontSize,
-                                    textMatrixE, pageWidth, trFontSizeAllTj, currentFont, currentFontName,
-                                    (textFittingMode != TextFittingMode.Adaptive) | trFloatRight,
+                                    textMatrixE, pageWidth, combinedScaleX, currentFont, currentFontName,
+                                    (textFittingMode != TextFittingMode.Adaptive) | hasTextAfter,
                                     RoomToNextText(nextLeft, textMatrixE), result, details, pageNumber, op.CrossOpTargetIsExact);
                             }
                             if (textFittingMode == TextFittingMode.Adaptive && op.GapCloseEligible
@@ -1182,11 +1179,11 @@ namespace Seltevan.PdfEditor.Engine
                                 op.GapCloseOrigWidth = op.CrossOpOrigWidth;
                                 op.GapCloseNewWidth = newTjWidthF;
                             }
-                            int crossNormalExtra = InjectStylingOperators(operators, i, trFitExtra, options,
+                            int crossNormalExtra = InjectStylingOperators(operators, i, fitExtra, options,
                                 currentFillColorR, currentFillColorG, currentFillColorB, lineMatrixE, lineMatrixF, currentFontSize,
                                 currentTextMatrixA, currentTextMatrixD, currentHorizontalScaling,
-                                rawText.Length, StyledWidthMetric(textFittingMode, trFitExtra, newTjWidthF, op.CrossOpOrigWidth), currentTextRenderingMode);
-                            i += trFitExtra + crossNormalExtra;
+                                rawText.Length, StyledWidthMetric(textFittingMode, fitExtra, newTjWidthF, op.CrossOpOrigWidth), currentTextRenderingMode);
+                            i += fitExtra + crossNormalExtra;
                         }
                     }
                 }

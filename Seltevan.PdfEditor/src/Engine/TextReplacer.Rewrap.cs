@@ -33,14 +33,14 @@ internal partial class TextReplacer
         if (runFont == null || !runFont.HasWidthData) return false;
 
         // Which visual line each matched segment sits on, plus each line's original geometry.
-        int newLineCount;
+        int lineCount;
         int[] matchedSegLines = ComputeMatchedSegLines(operators, run, firstSeg, lastSeg,
-            out newLineCount, out List<MatchedLineGeom> origGeoms);
-        if (matchedSegLines == null || newLineCount < 2)
+            out lineCount, out List<MatchedLineGeom> origGeoms);
+        if (matchedSegLines == null || lineCount < 2)
             return false;
 
-        int[] lineFirstSeg = new int[newLineCount];
-        for (int k = 0; k < newLineCount; k++) lineFirstSeg[k] = -1;
+        int[] lineFirstSeg = new int[lineCount];
+        for (int k = 0; k < lineCount; k++) lineFirstSeg[k] = -1;
         // Segments are scanned in order, so each line records its lowest segment index.
         for (int s = firstSeg; s <= lastSeg; s++)
             if (lineFirstSeg[matchedSegLines[s - firstSeg]] < 0)
@@ -49,7 +49,7 @@ internal partial class TextReplacer
         // The prefix must sit on the first line untouched. If the match's own last visual
         // line isn't made of the last segment alone, the suffix would have nowhere to go,
         // so fall back.
-        if (suffix.Length > 0 && lineFirstSeg[newLineCount - 1] != lastSeg)
+        if (suffix.Length > 0 && lineFirstSeg[lineCount - 1] != lastSeg)
             return false;
 
         // A Symbol/Dingbats-style font carries glyphs that no Unicode code point reaches. If the
@@ -61,7 +61,7 @@ internal partial class TextReplacer
         bool isTwoByte = runFont.IsTwoByte;
 
         // Width each visual line currently carries from the match.
-        int[] matchedPerLine = new int[newLineCount];
+        int[] matchedPerLine = new int[lineCount];
         for (int s = firstSeg; s <= lastSeg; s++)
         {
             int segStart = segStarts[s];
@@ -78,7 +78,7 @@ internal partial class TextReplacer
         }
         // Every line must have carried part of the match, or the widths that drive the fill would
         // be zero.
-        for (int k = 0; k < newLineCount; k++)
+        for (int k = 0; k < lineCount; k++)
             if (matchedPerLine[k] <= 0)
                 return false; // can't tell which words each line carried; fall back
 
@@ -112,11 +112,11 @@ internal partial class TextReplacer
 
         // Greedy fill of every line but the last against the width that line carried; whatever
         // is left goes onto the last line.
-        string[] parts = new string[newLineCount];
+        string[] parts = new string[lineCount];
         int wi = 0;
         // Greedy fill. A word wider than line k leaves that line empty and is tried again on the
         // next one. Whatever remains goes to the last line, even if it is wider than that line.
-        for (int k = 0; k < newLineCount - 1 && wi < words.Length; k++)
+        for (int k = 0; k < lineCount - 1 && wi < words.Length; k++)
         {
             var sb = new StringBuilder();
             while (wi < words.Length)
@@ -130,20 +130,19 @@ internal partial class TextReplacer
             }
             parts[k] = sb.ToString();
         }
-        parts[newLineCount - 1] = wi < words.Length ? string.Join(" ", words, wi, words.Length - wi) : "";
-        for (int k = 0; k < newLineCount; k++) if (parts[k] == null) parts[k] = "";
+        parts[lineCount - 1] = wi < words.Length ? string.Join(" ", words, wi, words.Length - wi) : "";
+        for (int k = 0; k < lineCount; k++) if (parts[k] == null) parts[k] = "";
 
         // A non-empty line followed by more words keeps the separating space at its end.
-        for (int k = 0; k < newLineCount - 1; k++)
+        for (int k = 0; k < lineCount - 1; k++)
         {
             if (parts[k].Length == 0) continue;
             bool anyBelow = false;
-            for (int j = k + 1; j < newLineCount; j++)
+            for (int j = k + 1; j < lineCount; j++)
                 if (parts[j].Length > 0) { anyBelow = true; break; }
             if (anyBelow) parts[k] += " ";
         }
 
-        bool adaptive_ = options.TextFitting == TextFittingMode.Adaptive;
         for (int s = firstSeg; s <= lastSeg; s++)
         {
             int k = matchedSegLines[s - firstSeg];
@@ -152,7 +151,7 @@ internal partial class TextReplacer
             string text = s == lineFirstSeg[k] ? (k == 0 ? prefix + parts[k] : parts[k]) : "";
             // Trailing blanks and an unreflowed suffix always end up on the last segment.
             if (s == lastSeg) text += layTrailing + (suffixInReflow ? "" : suffix);
-            UpdateOperatorText(operators[run.OperatorIndices[s]], text, runFont, doc, adaptive_);
+            UpdateOperatorText(operators[run.OperatorIndices[s]], text, runFont, doc, adaptive);
         }
 
         // The run's first operator absorbed the reflowed text, so its original cached width is
@@ -160,14 +159,14 @@ internal partial class TextReplacer
         operators[run.OperatorIndices[firstSeg]].CrossOpOrigWidth = 0;
 
         // What each replaced line carried, originally.
-        int[] matchedWidthPerLine = new int[newLineCount];
+        int[] matchedWidthPerLine = new int[lineCount];
         for (int s = firstSeg; s <= lastSeg; s++)
             matchedWidthPerLine[matchedSegLines[s - firstSeg]] += segWidths[s - firstSeg];
 
         // The farthest right edge the original lines reached.
-        bool geomReady = origGeoms.Count == newLineCount;
+        bool geomReady = origGeoms.Count == lineCount;
         double farthest = 0;
-        for (int k = 0; k < newLineCount && geomReady; k++)
+        for (int k = 0; k < lineCount && geomReady; k++)
         {
             if (origGeoms[k].ScaleA <= 0 || origGeoms[k].FontSize <= 0)
             {
@@ -181,7 +180,7 @@ internal partial class TextReplacer
             if (right > farthest) farthest = right;
         }
 
-        for (int k = 0; k < newLineCount; k++)
+        for (int k = 0; k < lineCount; k++)
         {
             int origW = matchedWidthPerLine[k];
             if (origW <= 0) continue;
@@ -202,7 +201,7 @@ internal partial class TextReplacer
                 double barrierX = farthest;
                 // Only the last line's tail follows the replacement on the same line, so only that
                 // line is held back by the text after it.
-                if (k == newLineCount - 1 && origGeoms[k].NextTextXAfterLast < barrierX)
+                if (k == lineCount - 1 && origGeoms[k].NextTextXAfterLast < barrierX)
                     barrierX = origGeoms[k].NextTextXAfterLast;
 
                 // Converts the barrier back to glyph-width units. For example, barrier 300, StartX

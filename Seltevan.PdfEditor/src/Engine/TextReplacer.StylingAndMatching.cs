@@ -916,7 +916,7 @@ internal partial class TextReplacer
         int lastEnd = 0;
         
         // Offset of the search text inside the replacement, when the replacement contains it ("cascade")
-        int foldOffset = (replace != null && replace.Length > search.Length)
+        int cascadeOffset = (replace != null && replace.Length > search.Length)
             ? replace.IndexOf(search, comparison)
             : -1;
 
@@ -933,9 +933,9 @@ internal partial class TextReplacer
             // replacement text, leave it as is, so replacing again does not grow the text.
             // E.g. replacing "ANCIENT" with "ANCIENT-SURGICAL" a second time would otherwise
             // produce "ANCIENT-SURGICAL-SURGICAL".
-            if (foldOffset >= 0)
+            if (cascadeOffset >= 0)
             {
-                int chk = idx - foldOffset;
+                int chk = idx - cascadeOffset;
                 // chk is where the full replacement would start if this match were part of it.
                 // Example: replace "ANCIENT-SURGICAL" contains "ANCIENT" at offset 0.
                 if (chk >= 0 && chk + replace.Length <= input.Length &&
@@ -966,7 +966,7 @@ internal partial class TextReplacer
         int lastEnd = 0;
 
         // Offset of the search text inside the replacement, when the replacement contains it ("cascade")
-        int foldOffset = (replace != null && replace.Length > search.Length)
+        int cascadeOffset = (replace != null && replace.Length > search.Length)
             ? replace.IndexOf(search, comparison)
             : -1;
 
@@ -987,9 +987,9 @@ internal partial class TextReplacer
             if (leftOk && rightOk)
             {
                 // ANTI-CASCADE PROTECTION
-                if (foldOffset >= 0)
+                if (cascadeOffset >= 0)
                 {
-                    int chk = idx - foldOffset;
+                    int chk = idx - cascadeOffset;
                     if (chk >= 0 && chk + replace.Length <= input.Length &&
                         string.Compare(input, chk, replace, 0, replace.Length, comparison) == 0)
                     {
