@@ -1,6 +1,6 @@
 namespace Seltevan.PdfEditor
 {
-    /// <summary>One search/replace pair for the batch <see cref="PdfFindReplaceProcessor.FindAndReplaceMany"/>.</summary>
+    /// <summary>One search/replace pair for the batch <see cref="PdfFindReplace.Execute(string, string, IEnumerable{FindReplacePair}, PdfFindReplaceOptions)"/>.</summary>
     public sealed class FindReplacePair
     {
         /// <summary>

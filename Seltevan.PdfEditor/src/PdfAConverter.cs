@@ -708,10 +708,10 @@ namespace Seltevan.PdfEditor
                 }
 
                 // Default: write the object as-is
-                var obj2 = obj as PdfStream;
-                if (obj2 != null)
+                var stream = obj as PdfStream;
+                if (stream != null)
                 {
-                    WriteStreamToWriter(writer, objNum, obj2);
+                    WriteStreamToWriter(writer, objNum, stream);
                 }
                 else
                 {

@@ -55,8 +55,7 @@ namespace Seltevan.PdfEditor
             if (PageModels.Count == 0)
                 throw new InvalidOperationException("At least one page must be added before building.");
             LicenseGuard.EnforcePageLimit(PageModels.Count);
-            var result = PdfBuilderEngine.Build(this);
-            return result;
+            return PdfBuilderEngine.Build(this);
         }
 
         /// <summary>

@@ -371,10 +371,10 @@ namespace Seltevan.PdfEditor
                         // RegisterCjkFallbackFont returns the counter unchanged on failure, so an
                         // unmoved counter is the only failure signal. fontObjNum is still reserved
                         // and is filled by a later branch.
-                        int descendantsBefore = maxObjNum;
+                        int maxObjNumBefore = maxObjNum;
                         maxObjNum = RegisterCjkFallbackFont(
                             fontObjMods, fontObjNum, maxObjNum, cjkUsage, variantResName);
-                        if (maxObjNum > descendantsBefore)
+                        if (maxObjNum > maxObjNumBefore)
                             continue; // CJK path succeeded
                         // CJK subsetting failed — fall through to the remaining paths.
                     }
@@ -858,7 +858,6 @@ namespace Seltevan.PdfEditor
             var wArr = new PdfArray();
             foreach (int cid in sortedCids)
             {
-                int gid;
                 int pdfWidth;
                 // The provider's advance is used as-is only when the character's glyph is this
                 // same CID; otherwise the font's raw advance is scaled to 1/1000 em, and 500 is
@@ -878,8 +877,7 @@ namespace Seltevan.PdfEditor
                 }
                 // Under Identity mapping the CID written is the original GID, which is why the
                 // subset below has to preserve GIDs.
-                gid = cid;
-                wArr.Items.Add(new PdfInt(gid));
+                wArr.Items.Add(new PdfInt(cid));
                 var widthArr = new PdfArray();
                 widthArr.Items.Add(new PdfInt(pdfWidth));
                 wArr.Items.Add(widthArr);

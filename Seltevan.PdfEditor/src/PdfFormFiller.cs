@@ -938,7 +938,7 @@ namespace Seltevan.PdfEditor
                                 PdfFormFieldAlignment kidResolved = ResolveAlignment(kidAlignment ?? newFieldDict.GetInt("Q"), defaultAlignment);
 
                                 // Kid appearances use the same 2pt left inset as merged fields.
-                                double kidFontSize = 2.0;
+                                double kidLeftInset = 2.0;
                                 PdfArray kidRectToUse = kidRect;
                                 bool kidNeedsExtended = false;
                                 if (kidResolved == PdfFormFieldAlignment.Left)
@@ -961,7 +961,7 @@ namespace Seltevan.PdfEditor
                                 }
                                 // A kid with no usable rect or appearance is left unchanged. The
                                 // parent's /V still holds the new value.
-                                PdfStream apStream = BuildTextAppearance(kidRectToUse, newValue, kidDA, drFontDict, kidResolved, doc, kidFontSize);
+                                PdfStream apStream = BuildTextAppearance(kidRectToUse, newValue, kidDA, drFontDict, kidResolved, doc, kidLeftInset);
                                 if (apStream == null)
                                     continue;
 

@@ -154,10 +154,10 @@ namespace Seltevan.PdfEditor
                 {
                     // The /Metadata object is no longer referenced from the (rebuilt) catalog, so
                     // marking it for removal only requires dropping the catalog's /Metadata entry.
-                    var cat2 = new PdfDict();
+                    var catalogWithoutMetadata = new PdfDict();
                     foreach (var kv in cat.Entries)
-                        if (kv.Key != "Metadata") cat2.Set(kv.Key, kv.Value);
-                    overrides[rootCanon] = cat2;
+                        if (kv.Key != "Metadata") catalogWithoutMetadata.Set(kv.Key, kv.Value);
+                    overrides[rootCanon] = catalogWithoutMetadata;
                 }
             }
 
@@ -470,7 +470,7 @@ namespace Seltevan.PdfEditor
                 // (or a /Matte entry) must follow the parent's target exactly so transparency
                 // edges stay aligned; any other mask is scaled by the same factor.
                 var maskPlans = new List<KeyValuePair<int, ImagePlan>>();
-                bool alwaysOk = true;
+                bool masksOk = true;
                 foreach (string key in new[] { "SMask", "Mask" })
                 {
                     if (!(kv.Value.Dict.Get(key) is PdfRef mRef) || !reachable.Contains(mRef.ObjNum)) continue;
@@ -486,7 +486,7 @@ namespace Seltevan.PdfEditor
                     if (plans.TryGetValue(mRef.ObjNum, out ImagePlan mp))
                     {
                         if (sameGeom && (mp.TargetWidth != plan.TargetWidth || mp.TargetHeight != plan.TargetHeight))
-                            alwaysOk = false;
+                            masksOk = false;
                         continue;
                     }
                     ImagePlan mplan;
@@ -509,12 +509,12 @@ namespace Seltevan.PdfEditor
                     // A same-geometry mask is encoded without the size guard, because it must
                     // match the parent. If it cannot be encoded at all, the parent is skipped too,
                     // so parent and mask never diverge.
-                    if (mplan == null || !PrepareDownsample(maskStream, mplan, enforceSizeGuard: false)) { alwaysOk = false; break; }
+                    if (mplan == null || !PrepareDownsample(maskStream, mplan, enforceSizeGuard: false)) { masksOk = false; break; }
                     maskPlans.Add(new KeyValuePair<int, ImagePlan>(mRef.ObjNum, mplan));
                 }
                 // Plans are committed only after every required mask succeeded. A failed mask
                 // therefore leaves both the image and its masks untouched.
-                if (!alwaysOk) continue;
+                if (!masksOk) continue;
 
                 plans[objNum] = plan;
                 foreach (var mk in maskPlans) plans[mk.Key] = mk.Value;

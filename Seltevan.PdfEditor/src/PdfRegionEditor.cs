@@ -122,8 +122,8 @@ namespace Seltevan.PdfEditor
       }
 
       PdfRegionEditResult result;
-      byte[] output2 = ApplyCore(data, edits, options, out result);
-      output.Write(output2, 0, output2.Length);
+      byte[] outputData = ApplyCore(data, edits, options, out result);
+      output.Write(outputData, 0, outputData.Length);
       return result;
     }
 
@@ -220,13 +220,13 @@ namespace Seltevan.PdfEditor
 
       // Null options mean the defaults: erase text, images and paths, tolerance 0.5, and at most
       // half the page area per item.
-      RegionEditEngineResult engine = RegionEditEngine.Apply(doc, editList, options ?? new PdfRegionEditOptions());
+      RegionEditEngineResult engineResult = RegionEditEngine.Apply(doc, editList, options ?? new PdfRegionEditOptions());
 
       byte[] output;
       // When the engine changes nothing, the caller gets back the same input array, not a copy.
       // Otherwise the output holds the changes written through the incremental writer.
-      if (engine.StreamModifications.Count > 0 || engine.ObjectModifications.Count > 0)
-        output = PdfRewriter.WriteIncrementalWithObjectMods(doc, engine.StreamModifications, engine.ObjectModifications);
+      if (engineResult.StreamModifications.Count > 0 || engineResult.ObjectModifications.Count > 0)
+        output = PdfRewriter.WriteIncrementalWithObjectMods(doc, engineResult.StreamModifications, engineResult.ObjectModifications);
       else
         output = data;
 
@@ -234,13 +234,13 @@ namespace Seltevan.PdfEditor
       // caller.
       result = new PdfRegionEditResult
       {
-        ItemsErased = engine.ItemsErased,
-        PathsErased = engine.PathsErased,
-        TextItemsErased = engine.TextItemsErased,
-        ImagesErased = engine.ImagesErased,
-        ImagePlaced = engine.ImagePlaced,
-        TextPlaced = engine.TextPlaced,
-        Warnings = new List<string>(engine.Warnings),
+        ItemsErased = engineResult.ItemsErased,
+        PathsErased = engineResult.PathsErased,
+        TextItemsErased = engineResult.TextItemsErased,
+        ImagesErased = engineResult.ImagesErased,
+        ImagePlaced = engineResult.ImagePlaced,
+        TextPlaced = engineResult.TextPlaced,
+        Warnings = new List<string>(engineResult.Warnings),
       };
       return output;
     }

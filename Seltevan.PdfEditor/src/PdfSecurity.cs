@@ -60,8 +60,8 @@ namespace Seltevan.PdfEditor
       var newKidRefs = new List<PdfRef>();
       foreach (var srcPage in doc.Pages)
       {
-        var ref2 = PdfMerger.CopyPageDict(doc, srcPage, copier, writer, pagesNum);
-        newKidRefs.Add(ref2);
+        var newPageRef = PdfMerger.CopyPageDict(doc, srcPage, copier, writer, pagesNum);
+        newKidRefs.Add(newPageRef);
       }
 
       var catDict = new PdfDict();

@@ -156,15 +156,15 @@ namespace Seltevan.PdfEditor
             if (output == null) throw new ArgumentNullException("output");
             if (imageBytes == null) throw new ArgumentNullException("imageBytes");
 
-            byte[] data, result;
+            byte[] data, outputData;
             using (var ms = new MemoryStream())
             {
                 input.CopyTo(ms);
                 data = ms.ToArray();
             }
-            var info = FillCore(data, imageBytes, options, out result);
-            output.Write(result, 0, result.Length);
-            return info;
+            var result = FillCore(data, imageBytes, options, out outputData);
+            output.Write(outputData, 0, outputData.Length);
+            return result;
         }
 
         /// <summary>Fills a signature field with the image and returns the result as a byte array.</summary>

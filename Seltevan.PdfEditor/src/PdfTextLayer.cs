@@ -266,13 +266,13 @@ namespace Seltevan.PdfEditor
 
                 // The page dictionary is rebuilt with its own resources, so inherited /Resources
                 // objects are never modified.
-                var origPageDict = BuildPageDictWithFont(doc, page, fontRef);
+                var pageDictWithFont = BuildPageDictWithFont(doc, page, fontRef);
 
                 streamMods.Add(new StreamModification
                 {
                     PageNumber = page.PageNumber,
                     PageDictRef = page.PageRef,
-                    OriginalPageDict = origPageDict,
+                    OriginalPageDict = pageDictWithFont,
                     NewStreamData = combined,
                     ReplacementCount = 0,
                 });

@@ -500,10 +500,10 @@ public static class PdfVectorGraphics
 		}
 		else
 		{
-			var toReplace = options ?? new PdfVectorGraphicReplaceOptions();
+			var effectiveOptions = options ?? new PdfVectorGraphicReplaceOptions();
 			// Searching with the same FindOptions the caller used to list the graphics keeps these
 			// indices aligned with that list; the document is parsed again inside ReplaceCore.
-			var found = FindCore(data, toReplace.FindOptions, false, cancellationToken);
+			var found = FindCore(data, effectiveOptions.FindOptions, false, cancellationToken);
 
 			for (var i = 0; i < found.Count; i++)
 			{

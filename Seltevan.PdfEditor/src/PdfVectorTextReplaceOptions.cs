@@ -57,7 +57,7 @@ public sealed class PdfVectorTextReplaceOptions : PdfVectorTextOptions
     /// <summary>Wrap the replacement within its slot — see <see cref="VectorTextWrap"/>.</summary>
     public VectorTextWrap Wrap { get; set; }
 
-    /// <summary>With <see cref="Wrap"/> = <see cref="VectorTextWrap.Word"/>: lines beyond this are dropped; 0 (default) = unlimited.</summary>
+    /// <summary>With <see cref="Wrap"/> other than <see cref="VectorTextWrap.Off"/>: lines beyond this are dropped; 0 (default) = unlimited.</summary>
     public int MaxLines { get; set; }
 
     /// <summary>With <see cref="Wrap"/>: wrapped-line pitch as a multiple of the run's own size; 0 (default) = the family's own spacing.</summary>

@@ -31,7 +31,7 @@ public enum VectorTextFit
 {
     /// <summary>Use glyph artwork outside the replacement text run and shift following text right as needed.</summary>
     ShiftFollowingText,
-    /// <summary>Shrink the text-run scale only if needed, bounded by MinScaleRatio.</summary>
+    /// <summary>Shrink the text-run scale only if needed, bounded by MinHorizontalScale.</summary>
     ShrinkToFit,
     /// <summary>Draw at the original scale. The caller is responsible for length fit.</summary>
     None,

@@ -40,14 +40,14 @@ namespace Seltevan.PdfEditor.Engine
                 return null;
 
             TextWrapMode wrap = options.Wrap;
-            bool anyFits = false, anyGrows = false;
+            bool anyHasBreaks = false, anyGrows = false;
             for (int i = 0; i < pairs.Count; i++)
             {
                 FindReplacePair p = pairs[i];
                 if (p == null || string.IsNullOrEmpty(p.Search) || p.IsRegex || options.UseRegex)
                     continue;
                 if (LineGeometry.SplitExplicitLines(p.Replace).Count > 1)
-                    anyFits = true;
+                    anyHasBreaks = true;
                 else if ((p.Replace ?? string.Empty).Length > p.Search.Length)
                     anyGrows = true;
             }
@@ -60,7 +60,7 @@ namespace Seltevan.PdfEditor.Engine
 
             if (doc == null || pageNumber < 1 || pageNumber > doc.Pages.Count || rotated)
             {
-                if (!anyFits)
+                if (!anyHasBreaks)
                     return null;
 
                 var flat = new Session
@@ -76,9 +76,9 @@ namespace Seltevan.PdfEditor.Engine
             // Block layout is on unless wrap is Off, or no replacement has breaks and Auto wrap
             // has no longer replacement to wrap.
             bool activated = !(wrap == TextWrapMode.Off
-                || (!anyFits && !(wrap == TextWrapMode.Auto && anyGrows)));
+                || (!anyHasBreaks && !(wrap == TextWrapMode.Auto && anyGrows)));
             // Nothing needs layout, so the pairs are used unchanged.
-            if (!anyFits && !activated)
+            if (!anyHasBreaks && !activated)
             {
                 var plain = new Session
                 {
@@ -685,9 +685,9 @@ namespace Seltevan.PdfEditor.Engine
                 if (!split)
                     continue;
 
-                int v = Current(operators, s.OriginalOps[open]);
-                int q = Current(operators, s.OriginalOps[close]);
-                if (v < 0 || q <= v)
+                int openIdx = Current(operators, s.OriginalOps[open]);
+                int closeIdx = Current(operators, s.OriginalOps[close]);
+                if (openIdx < 0 || closeIdx <= openIdx)
                     continue;
 
                 Matrix3x2 toCm = CtmScaleMatrix(s, open);
@@ -695,7 +695,7 @@ namespace Seltevan.PdfEditor.Engine
                 if (!toCm.Invert(out fromCm))
                     continue;
 
-                var draws = operators.GetRange(v, q - v + 1);
+                var draws = operators.GetRange(openIdx, closeIdx - openIdx + 1);
                 var emitted = new List<ContentOperator>();
                 for (int i = 0; i < pieces.Count; i++)
                 {
@@ -731,8 +731,8 @@ namespace Seltevan.PdfEditor.Engine
                 }
 
                 // The original group is replaced in place by one clipped q..Q copy per piece.
-                operators.RemoveRange(v, q - v + 1);
-                operators.InsertRange(v, emitted);
+                operators.RemoveRange(openIdx, closeIdx - openIdx + 1);
+                operators.InsertRange(openIdx, emitted);
                 changed = true;
             }
             return changed;
@@ -845,11 +845,11 @@ namespace Seltevan.PdfEditor.Engine
             int priorTz = -1;
             for (int i = showIdx - 1; i > btIdx; i--)
             {
-                ContentOperator off = operators[i];
-                if (Shows(off))
+                ContentOperator prev = operators[i];
+                if (Shows(prev))
                     break;
 
-                if (off.Operator == "Tz" && off.Modified && off.Operands.Count >= 1)
+                if (prev.Operator == "Tz" && prev.Modified && prev.Operands.Count >= 1)
                 {
                     priorTz = i;
                     break;
@@ -945,8 +945,8 @@ namespace Seltevan.PdfEditor.Engine
                         if (depth > 0)
                             break;
 
-                        string paintOp = operators[i - 1].Operator;
-                        if (paintOp != "W" && paintOp != "W*")
+                        string clipOp = operators[i - 1].Operator;
+                        if (clipOp != "W" && clipOp != "W*")
                             break;
 
                         ContentOperator path = operators[i - 2];
@@ -977,12 +977,12 @@ namespace Seltevan.PdfEditor.Engine
                             Math.Max(px, px + pw), Math.Max(py, py + ph));
                         // The clip is only ever widened, right to the widest line plus one and
                         // down past the last line's descent, never made smaller.
-                        double nr = Math.Max(page[2], reach);
-                        double nb = Math.Min(page[1], needBottom);
-                        if (nr <= page[2] + 1e-6 && nb >= page[1] - 1e-6)
+                        double newRight = Math.Max(page[2], reach);
+                        double newBottom = Math.Min(page[1], needBottom);
+                        if (newRight <= page[2] + 1e-6 && newBottom >= page[1] - 1e-6)
                             break;
 
-                        double[] back = fromCm.TransformRect(page[0], nb, nr, page[3]);
+                        double[] back = fromCm.TransformRect(page[0], newBottom, newRight, page[3]);
                         o[n - 4] = Real(back[0]);
                         o[n - 3] = Real(back[1]);
                         o[n - 2] = Real(back[2] - back[0]);
@@ -1277,13 +1277,13 @@ namespace Seltevan.PdfEditor.Engine
 
             // The advance is the glyph widths in thousandths times the size, plus Tc per character
             // and Tw per space, all scaled by Tz/100.
-            double path = Glyphs(s, font, text) / 1000.0 * size;
+            double glyphAdvance = Glyphs(s, font, text) / 1000.0 * size;
             int spaces = 0;
             for (int i = 0; i < text.Length; i++)
                 if (text[i] == ' ')
                     spaces++;
 
-            return (path + text.Length * tc + spaces * tw) * (tz / 100.0);
+            return (glyphAdvance + text.Length * tc + spaces * tw) * (tz / 100.0);
         }
 
         private static int PlanPush(
@@ -2069,11 +2069,11 @@ namespace Seltevan.PdfEditor.Engine
             else
             {
                 int anchor = mover >= 0 ? mover : own ? fromIdx : bt;
-                int at2 = Current(operators, s.OriginalOps[anchor]);
-                if (at2 < 0)
+                int anchorIdx = Current(operators, s.OriginalOps[anchor]);
+                if (anchorIdx < 0)
                     return false;
 
-                int after = own ? at2 : at2 + 1;
+                int after = own ? anchorIdx : anchorIdx + 1;
                 double td = dyText / TextScaleY(s, bt, anchor + 1);
                 operators.Insert(after, Op("Td", new PdfInt(0), Real(td)));
                 changed = true;
@@ -2712,11 +2712,11 @@ namespace Seltevan.PdfEditor.Engine
                         continue;
 
                     var consumed = new HashSet<long>();
-                    int next = 0;
+                    int rowsTaken = 0;
                     bool complete = false;
                     // At most MaxJoinedRows - 1 rows are taken below the first, each no more than
                     // 2.5 sizes lower and within 4 sizes of the first row's left edge.
-                    for (int n = r + 1; n < texts.Count && next < MaxJoinedRows - 1; n++)
+                    for (int n = r + 1; n < texts.Count && rowsTaken < MaxJoinedRows - 1; n++)
                     {
                         RowText nxt = texts[n];
                         double descent = texts[n - 1].Row.Baseline - nxt.Row.Baseline;
@@ -2728,7 +2728,7 @@ namespace Seltevan.PdfEditor.Engine
                         if (t.Length == 0)
                             break;
 
-                        next++;
+                        rowsTaken++;
                         if (string.Compare(t.TrimEnd(), remaining.TrimEnd(), cmp) == 0)
                         {
                             ConsumeRow(consumed, nxt.Row);
@@ -2749,7 +2749,7 @@ namespace Seltevan.PdfEditor.Engine
                     if (!complete)
                         continue;
 
-                    hits.Add(MakeHit(rt, start, inRow, consumed, next));
+                    hits.Add(MakeHit(rt, start, inRow, consumed, rowsTaken));
                     // After a match across rows, the scan resumes at this match's end, so its
                     // characters are not matched again.
                     start = end - 1;

@@ -166,8 +166,7 @@ internal static class TrueTypeSubsetBuilder
             WriteU32(headOut, 8, 0);
 
             // maxp: keep the source version; only numGlyphs changes.
-            TrueTypeTable maxpSrc = dir.Get("maxp");
-            byte[] maxpOut = CopyOf(src, maxpSrc);
+            byte[] maxpOut = CopyOf(src, maxp);
             WriteU16(maxpOut, 4, keep.Count);
 
             // post: header only (version 3.0, maxMemType42 0) — no name table needed.
@@ -176,7 +175,7 @@ internal static class TrueTypeSubsetBuilder
             // renumbering. The other header fields stay zero.
             WriteU32(postOut, 0, 0x00030000);
 
-            List<KeyValuePair<string, byte[]>> out2 = new List<KeyValuePair<string, byte[]>>
+            List<KeyValuePair<string, byte[]>> tables = new List<KeyValuePair<string, byte[]>>
             {
                 new KeyValuePair<string, byte[]>("head", headOut),
                 new KeyValuePair<string, byte[]>("hhea", hheaOut),
@@ -189,10 +188,10 @@ internal static class TrueTypeSubsetBuilder
             foreach (string tag in CopyTables)
             {
                 if (!dir.Has(tag)) continue;
-                out2.Add(new KeyValuePair<string, byte[]>(tag, CopyOf(src, dir.Get(tag))));
+                tables.Add(new KeyValuePair<string, byte[]>(tag, CopyOf(src, dir.Get(tag))));
             }
 
-            byte[] subset = Assemble(out2);
+            byte[] subset = Assemble(tables);
             // unitsPerEm is read from head offset 18 of the source.
             return new TrueTypeSubsetResult(subset, oldToNew, ReadU16(src, head.Offset + 18));
         }
@@ -320,7 +319,7 @@ internal static class TrueTypeSubsetBuilder
             byte[] postOut = new byte[32];
             WriteU32(postOut, 0, 0x00030000);
 
-            List<KeyValuePair<string, byte[]>> out2 = new List<KeyValuePair<string, byte[]>>
+            List<KeyValuePair<string, byte[]>> tables = new List<KeyValuePair<string, byte[]>>
             {
                 new KeyValuePair<string, byte[]>("head", headOut),
                 new KeyValuePair<string, byte[]>("hhea", hheaOut),
@@ -333,9 +332,9 @@ internal static class TrueTypeSubsetBuilder
             foreach (string tag in CopyTables)
             {
                 if (!dir.Has(tag)) continue;
-                out2.Add(new KeyValuePair<string, byte[]>(tag, CopyOf(src, dir.Get(tag))));
+                tables.Add(new KeyValuePair<string, byte[]>(tag, CopyOf(src, dir.Get(tag))));
             }
-            return Assemble(out2);
+            return Assemble(tables);
         }
         catch
         {
@@ -436,7 +435,7 @@ internal static class TrueTypeSubsetBuilder
         WriteU16(output, 8, log);        // entrySelector
         WriteU16(output, 10, tableCount * 16 - pow * 16); // rangeShift
 
-        int data = headerSize;
+        int dataOffset = headerSize;
         int headTableOffset = -1;
         for (int i = 0; i < tableCount; i++)
         {
@@ -446,12 +445,12 @@ internal static class TrueTypeSubsetBuilder
             // Padding bytes are zero, so checksumming the unpadded data gives the same value as
             // the padded table.
             WriteU32(output, rec + 4, Checksum(t.Value));
-            WriteU32(output, rec + 8, (uint)data);
+            WriteU32(output, rec + 8, (uint)dataOffset);
             WriteU32(output, rec + 12, (uint)t.Value.Length);
             // Record where head lands so the whole-file adjustment can be written into it.
-            if (t.Key == "head") headTableOffset = data;
-            Buffer.BlockCopy(t.Value, 0, output, data, t.Value.Length);
-            data += Pad4(t.Value.Length);
+            if (t.Key == "head") headTableOffset = dataOffset;
+            Buffer.BlockCopy(t.Value, 0, output, dataOffset, t.Value.Length);
+            dataOffset += Pad4(t.Value.Length);
         }
 
         if (headTableOffset >= 0)

@@ -477,7 +477,7 @@ internal static class VectorGraphicsFinder
         if (item == null || item.Kind != ContentItemKind.Path) return false;
         var contours = item.Contours;
         // Fewer than four contours cannot make the MinGlyphGroups groups required later.
-        if (contours == null || contours.Count < 4) return false;
+        if (contours == null || contours.Count < MinGlyphGroups) return false;
 
         int n = 0;
         var x0 = new double[contours.Count];
@@ -508,7 +508,7 @@ internal static class VectorGraphicsFinder
             x0[n] = minX; y0[n] = minY; x1[n] = maxX; y1[n] = maxY;
             n++;
         }
-        if (n < 4) return false;
+        if (n < MinGlyphGroups) return false;
 
         return IsGlyphGroupTextLike(GlyphGroupHeights(x0, y0, x1, y1, n));
     }
@@ -530,7 +530,7 @@ internal static class VectorGraphicsFinder
 
         // Running group: its right edge and the vertical extent of the
         // contours merged into it.
-        double gx0 = double.NegativeInfinity;
+        double groupRight = double.NegativeInfinity;
         double gy0 = 0.0, gy1 = 0.0;
         bool open = false;
         for (int k = 0; k < n; k++)
@@ -538,16 +538,16 @@ internal static class VectorGraphicsFinder
             int j = order[k];
             // Touching or overlapping boxes (left edge <= current right edge) merge, so a letter
             // and its accent or dot form one group.
-            if (open && bx0[j] <= gx0)
+            if (open && bx0[j] <= groupRight)
             {
-                if (bx1[j] > gx0) gx0 = bx1[j];
+                if (bx1[j] > groupRight) groupRight = bx1[j];
                 if (by0[j] < gy0) gy0 = by0[j];
                 if (by1[j] > gy1) gy1 = by1[j];
             }
             else
             {
                 if (open) heights.Add(gy1 - gy0);
-                gx0 = bx1[j]; gy0 = by0[j]; gy1 = by1[j];
+                groupRight = bx1[j]; gy0 = by0[j]; gy1 = by1[j];
                 open = true;
             }
         }
@@ -578,10 +578,10 @@ internal static class VectorGraphicsFinder
         int limit = (int)Math.Ceiling(0.75 * k);
         // Never fewer than four normal-height groups, even when 75% of k would be fewer.
         if (limit < MinGlyphGroups) limit = MinGlyphGroups;
-        int underTall = 0;
+        int normalHeight = 0;
         for (int i = 0; i < k; i++)
-            if (groupHeights[i] >= 0.3 * median) underTall++;
-        if (underTall < limit) return false;
+            if (groupHeights[i] >= 0.3 * median) normalHeight++;
+        if (normalHeight < limit) return false;
         return true;
     }
 

@@ -404,8 +404,8 @@ namespace Seltevan.PdfEditor.Engine
                 // A 0.05 pt pad counts contents that touch the panel's edge, allowing for rounding
                 // in the bounds.
                 double padX = 0.05, padY = 0.05;
-                double ol = item.Bounds[0] - padX, ot = item.Bounds[1] - padY;
-                double orr = item.Bounds[2] + padX, ob = item.Bounds[3] + padY;
+                double panelX0 = item.Bounds[0] - padX, panelY0 = item.Bounds[1] - padY;
+                double panelX1 = item.Bounds[2] + padX, panelY1 = item.Bounds[3] + padY;
                 int inner = 0;
                 // Counting stops at MinPanelContents, because more contents do not change the
                 // decision.
@@ -413,7 +413,7 @@ namespace Seltevan.PdfEditor.Engine
                 {
                     if (j == i) continue;
                     double[] bb = paths[j].Bounds;
-                    if (bb[0] >= ol && bb[1] >= ot && bb[2] <= orr && bb[3] <= ob)
+                    if (bb[0] >= panelX0 && bb[1] >= panelY0 && bb[2] <= panelX1 && bb[3] <= panelY1)
                         inner++;
                 }
                 if (inner < MinPanelContents) continue;
@@ -677,12 +677,12 @@ namespace Seltevan.PdfEditor.Engine
                 // A small page-space skirt keeps true discretization in one word
                 // while far-away side bearings and neighbour letters stay out. Vertical
                 // expansion still covers diacritics in floor-clamped narrow word boxes.
-                double x0q = Math.Min((x1 - x0) * 0.15, (y1 - y0) * 0.25);
-                double yq = (y1 - y0) * 0.15;
-                double qx0 = x0 - x0q;
-                double qx1 = x1 + x0q;
-                double qy0 = y0 - yq;
-                double qy1 = y1 + yq;
+                double padX = Math.Min((x1 - x0) * 0.15, (y1 - y0) * 0.25);
+                double padY = (y1 - y0) * 0.15;
+                double qx0 = x0 - padX;
+                double qx1 = x1 + padX;
+                double qy0 = y0 - padY;
+                double qy1 = y1 + padY;
 
             var contributing = new List<ContentItem>();
             // Items are sorted by centre x, so the scan starts at the first centre inside the
@@ -691,9 +691,9 @@ namespace Seltevan.PdfEditor.Engine
             for (int si = lowerIndex; si < itemCount; si++)
             {
                 if (sortedCenters[si] > qx1) break;
-                int item = order[si];
-                ContentItem it = cluster.Items[item];
-                double[] ib = it.Bounds;
+                int itemIdx = order[si];
+                ContentItem item = cluster.Items[itemIdx];
+                double[] ib = item.Bounds;
                 double icy = (ib[1] + ib[3]) * 0.5;
                 if (icy < qy0 || icy > qy1) continue;
                 double iwx = ib[2] - ib[0];
@@ -703,7 +703,7 @@ namespace Seltevan.PdfEditor.Engine
                 // bullets) — even when its centre sits inside the word box.
                 if (iwx > (x1 - x0) + (y1 - y0)) continue;
                 if (iwy > 2.5 * (y1 - y0)) continue;
-                contributing.Add(it);
+                contributing.Add(item);
             }
 
             // If no item sits behind the recognized word, it has no artwork to replace, so it is
@@ -1086,12 +1086,12 @@ namespace Seltevan.PdfEditor.Engine
                         // line, so the pair is refused.
                         var ma = members[ra];
                         var mb = members[rb];
-                        bool gone = false;
+                        bool sharesCluster = false;
                         foreach (int m in mb)
                         {
-                            if (ma.Contains(m)) { gone = true; break; }
+                            if (ma.Contains(m)) { sharesCluster = true; break; }
                         }
-                        if (gone) continue;
+                        if (sharesCluster) continue;
                         Union(parent, a, b);
                         int root = Find(parent, a);
                         var acc = members[root];

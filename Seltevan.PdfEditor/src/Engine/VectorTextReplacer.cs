@@ -1705,10 +1705,10 @@ namespace Seltevan.PdfEditor.Engine
 
             // Items already in the tail are skipped in the path scan below, which looks for other
             // obstacles on the line.
-            HashSet<long> from = new HashSet<long>();
+            HashSet<long> tailKeys = new HashSet<long>();
             for (int i = 0; i < tail.Count; i++)
             {
-                from.Add(ItemKey(tail[i]));
+                tailKeys.Add(ItemKey(tail[i]));
                 double left = tail[i].Bounds[0] + anchorShift - gap;
                 if (left < limit)
                 {
@@ -1716,7 +1716,7 @@ namespace Seltevan.PdfEditor.Engine
                 }
             }
 
-            double from0 = hit.Bounds.X + hit.Bounds.Width + anchorShift;
+            double searchFromX = hit.Bounds.X + hit.Bounds.Width + anchorShift;
             List<ContentItem> paths = shifts.Paths(doc, page);
             if (paths != null && paths.Count > 0)
             {
@@ -1725,7 +1725,7 @@ namespace Seltevan.PdfEditor.Engine
                 HashSet<long> own = OwnItemKeys(hit);
                 for (int i = 0; i < paths.Count; i++)
                 {
-                    if (paths[i].Bounds[0] < from0 - 0.01)
+                    if (paths[i].Bounds[0] < searchFromX - 0.01)
                     {
                         continue;
                     }
@@ -1734,7 +1734,7 @@ namespace Seltevan.PdfEditor.Engine
                         break;   // sorted by left edge: nothing further right can lower it
                     }
                     long key = ItemKey(paths[i]);
-                    if (own.Contains(key) || from.Contains(key))
+                    if (own.Contains(key) || tailKeys.Contains(key))
                     {
                         continue;
                     }
@@ -1749,7 +1749,7 @@ namespace Seltevan.PdfEditor.Engine
                 }
             }
 
-            double image = FirstImageEdge(doc, page, hit, line, from0, shifts);
+            double image = FirstImageEdge(doc, page, hit, line, searchFromX, shifts);
             if (image - gap < limit)
             {
                 limit = image - gap;
@@ -2552,9 +2552,8 @@ namespace Seltevan.PdfEditor.Engine
             }
             if (push.Images.Count > 0)
             {
-                ContentItem _image;
                 int images = RegionEditEngine.TranslateImages(doc, page, push.Images, 0.0, -dy, false, streamMods,
-                    objectMods, sink, warnings, out _image);
+                    objectMods, sink, warnings, out _);
                 if (images > 0)
                 {
                     moved += images;
@@ -2982,7 +2981,7 @@ namespace Seltevan.PdfEditor.Engine
                 // not matched.
                 family = FamilyOf(cjk.Path);
                 score = 0.0;
-                return Wrap(cjk, family);
+                return CjkCandidate(cjk, family);
             }
 
             // Without a CJK font, outline drawing is switched to the embedded mode. The caller
@@ -3045,7 +3044,7 @@ namespace Seltevan.PdfEditor.Engine
         /// Wraps a CJK font as a regular, non-bold, non-italic candidate whose data and program are
         /// the ones already loaded.
         /// </summary>
-        private static FontCandidate Wrap(CjkFont cjk, string family)
+        private static FontCandidate CjkCandidate(CjkFont cjk, string family)
         {
             return new FontCandidate
             {

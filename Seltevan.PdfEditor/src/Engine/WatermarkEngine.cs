@@ -295,8 +295,7 @@ internal static class WatermarkEngine
                 // current matrix.
                 if (stack.Count > 0)
                 {
-                    var prev = stack.Pop();
-                    (a, b, c, d, e, f) = prev;
+                    (a, b, c, d, e, f) = stack.Pop();
                 }
             }
             else if (op.Operator == "cm" && op.Operands is not null && op.Operands.Count == 6)
@@ -468,8 +467,8 @@ internal static class WatermarkEngine
         var mergedGs = new PdfDict();
         if (resources is not null)
         {
-            var gsObj2 = doc.ResolveIfRef(resources.Get("ExtGState"));
-            if (gsObj2 is PdfDict existingGs)
+            var gsObj = doc.ResolveIfRef(resources.Get("ExtGState"));
+            if (gsObj is PdfDict existingGs)
             {
                 foreach (var kv in existingGs.Entries)
                     mergedGs.Set(kv.Key, kv.Value);

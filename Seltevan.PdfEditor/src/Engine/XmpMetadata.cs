@@ -82,9 +82,9 @@ internal static class XmpMetadata
             // Keywords split on commas and semicolons into bag items; blanks are dropped.
             // pdf:Keywords below keeps the raw unsplit string.
             string[] parts = keywords.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
-            foreach (string part2 in parts)
+            foreach (string keyword in parts)
             {
-                string t = part2.Trim();
+                string t = keyword.Trim();
                 if (t.Length > 0)
                 {
                     sb.Append("      <rdf:li>").Append(EscapeXml(t)).Append("</rdf:li>\n");
