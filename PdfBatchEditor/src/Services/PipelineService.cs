@@ -56,7 +56,7 @@ public class PipelineService
         var sw = Stopwatch.StartNew();
         var result = new PipelineResult();
 
-        // OCR cannot match regex replacements — surface the limitation once per run (#19).
+        // OCR cannot match regex replacements — surface the limitation once per run.
         if (includeOutlinedText && stepOrder.Contains(PipelineStepType.FindReplace)
             && FindReplaceService.HasOutlinedTextWorkFor(textPairs)
             && textPairs.Any(p => !string.IsNullOrEmpty(p.FindText) && (p.IsRegex || p.IsReplaceRegex)))
@@ -68,7 +68,7 @@ public class PipelineService
         if (stepOrder.Contains(PipelineStepType.FindReplace)
             && FindReplaceService.AnyLineBreakToFlatten(textPairs))
         {
-            _messages.AddInfo("Line breaks in a replacement apply to text drawn as outlines; for regular text they were treated as spaces.");
+            _messages.AddInfo(FindReplaceService.LineBreakNotice);
         }
 
         // Steps that run per-file (all but merge and imposition)
@@ -85,7 +85,7 @@ public class PipelineService
 
         // Pre-load replacement image data for image replace step
         var imageFilePlan = new Dictionary<string, List<(byte[] data, int[] indices, ImageScaleMode fit)>>();
-        // Pre-plan vector page content replacements (EX-47): FileGraphicPages is keyed by
+        // Pre-plan vector page content replacements: FileGraphicPages is keyed by
         // source path, so each file's targets are exactly that file's scan hits.
         var vectorFilePlan = new Dictionary<string, List<FindReplaceService.VectorReplacementPlanItem>>();
         // Replacement images are read once for the whole batch. An image that fails to read is
@@ -301,9 +301,9 @@ public class PipelineService
                                 if (redactions is { Count: > 0 })
                                 {
                                     tempOutput = Path.Combine(Path.GetTempPath(), $"pbe_pipe_{Guid.NewGuid():N}.pdf");
-                                    var redaction = PdfRedactor.Redact(currentInput, tempOutput, redactions);
-                                    if (redaction.Warnings.Find(w => w.Contains("invalid regex")) is { } invalidPattern)
-                                        throw new ArgumentException(invalidPattern);
+                                    var redactionResult = PdfRedactor.Redact(currentInput, tempOutput, redactions);
+                                    if (redactionResult.Warnings.Find(w => w.Contains("invalid regex")) is { } invalidRegexWarning)
+                                        throw new ArgumentException(invalidRegexWarning);
                                 }
                                 break;
 
@@ -456,7 +456,7 @@ public class PipelineService
 
                     // When prior revisions are to be removed and a text, image or redact step changed
                     // the document without an optimize step, a clean rewrite pass is injected so
-                    // alterations become unrecoverable in the saved file (#9). It runs here unless
+                    // alterations become unrecoverable in the saved file. It runs here unless
                     // it ran before the first sign or encrypt step.
                     if (rewritePending) RewriteClean();
                     void RewriteClean()
@@ -524,7 +524,7 @@ public class PipelineService
                         File.Copy(file.FullPath, outputPath, true);
                     }
 
-                    // #31: in-place output must not leave the untouched original beside the
+                    // In-place output must not leave the untouched original beside the
                     // rewritten file — Acrobat would otherwise open whichever sorts first.
                     if (outputMode == OutputMode.Overwrite &&
                         !string.Equals(outputPath, file.FullPath, StringComparison.OrdinalIgnoreCase) &&
@@ -566,7 +566,7 @@ public class PipelineService
         }
 
         // Snapshot sources whose per-file actions failed, so the merge/imposition passes
-        // below can keep them out (EX-24).
+        // below can keep them out.
         var failedSources = new HashSet<string>(
             result.FileResults.Where(r => !r.Success).Select(r => r.SourcePath),
             StringComparer.OrdinalIgnoreCase);
@@ -588,7 +588,7 @@ public class PipelineService
             try
             {
                 // For merge, use output paths from per-file processing where available,
-                // but skip sources whose per-file processing failed (EX-24).
+                // but skip sources whose per-file processing failed.
                 var mergeItems = new List<MergeFileItem>();
                 // Merge follows its own file list and enabled flags, not the batch order. Each
                 // entry uses the processed output where one exists and the source path otherwise.
