@@ -163,33 +163,31 @@ internal static class RedactionMatcher
         // one before.
         var bands = new List<List<OcrWord>>();
         var band = new List<OcrWord> { sorted[0] };
-        double lineCenter = sorted[0].Y + sorted[0].Height / 2.0;
-        double lineHeight = sorted[0].Height;
+        double centerSum = sorted[0].Y + sorted[0].Height / 2.0;
+        double heightSum = sorted[0].Height;
 
         for (int i = 1; i < sorted.Count; i++)
         {
             var word = sorted[i];
             double center = word.Y + word.Height / 2.0;
-            // These are running means of the band's centres and heights. For example, centres 100
-            // and 104 give 102.
-            double curTop = lineCenter / band.Count;
-            double curHeight = lineHeight / band.Count;
+            double meanCenter = centerSum / band.Count;
+            double meanHeight = heightSum / band.Count;
             // With a line height of 20 and a word height of 10, the tolerance is 12 px from the
             // mean centre.
-            double tolerance = 0.6 * Math.Max(curHeight, word.Height);
+            double tolerance = 0.6 * Math.Max(meanHeight, word.Height);
 
-            if (Math.Abs(center - curTop) <= tolerance)
+            if (Math.Abs(center - meanCenter) <= tolerance)
             {
                 band.Add(word);
-                lineCenter += center;
-                lineHeight += word.Height;
+                centerSum += center;
+                heightSum += word.Height;
             }
             else
             {
                 bands.Add(band);
                 band = new List<OcrWord> { word };
-                lineCenter = center;
-                lineHeight = word.Height;
+                centerSum = center;
+                heightSum = word.Height;
             }
         }
         bands.Add(band);

@@ -16,11 +16,10 @@ internal static class WordBoxMapper
     public static List<MappedWord> MapWords(IReadOnlyList<OcrWord> words, RasterizedPage page)
     {
         var mapped = new List<MappedWord>(words.Count);
-        // These are points per pixel; Max guards against a zero DPI. At 300 DPI the factor is
-        // 0.24.
-        double dpiX = 72.0 / Math.Max(1, page.DpiX);
-        double dpiY = 72.0 / Math.Max(1, page.DpiY);
-        double pageHeightUser = page.Height * dpiY;
+        // Max guards against a zero DPI. At 300 DPI the factor is 0.24.
+        double pointsPerPixelX = 72.0 / Math.Max(1, page.DpiX);
+        double pointsPerPixelY = 72.0 / Math.Max(1, page.DpiY);
+        double pageHeightUser = page.Height * pointsPerPixelY;
 
         foreach (var w in words)
         {
@@ -28,10 +27,10 @@ internal static class WordBoxMapper
             mapped.Add(new MappedWord
             {
                 Text = w.Text,
-                X = w.X * dpiX,
-                Y = pageHeightUser - (w.Y + w.Height) * dpiY,
-                Width = w.Width * dpiX,
-                Height = w.Height * dpiY,
+                X = w.X * pointsPerPixelX,
+                Y = pageHeightUser - (w.Y + w.Height) * pointsPerPixelY,
+                Width = w.Width * pointsPerPixelX,
+                Height = w.Height * pointsPerPixelY,
                 Confidence = w.Confidence
             });
         }
@@ -54,20 +53,19 @@ internal static class WordBoxMapper
             .ToList();
 
         var line = new List<MappedWord> { ordered[0] };
-        double lineCenter = ordered[0].Y + ordered[0].Height / 2.0;
-        double lineHeight = ordered[0].Height;
+        double centerSum = ordered[0].Y + ordered[0].Height / 2.0;
+        double heightSum = ordered[0].Height;
 
         for (int i = 1; i < ordered.Count; i++)
         {
             var word = ordered[i];
             double center = word.Y + word.Height / 2.0;
-            // These are running means of the line's centres and heights, as in
-            // RedactionMatcher.GroupLines.
-            double curTop = lineCenter / line.Count;
-            double curHeight = lineHeight / line.Count;
-            double tolerance = 0.6 * Math.Max(curHeight, word.Height);
+            // As in RedactionMatcher.GroupLines.
+            double meanCenter = centerSum / line.Count;
+            double meanHeight = heightSum / line.Count;
+            double tolerance = 0.6 * Math.Max(meanHeight, word.Height);
 
-            bool sameLine = Math.Abs(center - curTop) <= tolerance;
+            bool sameLine = Math.Abs(center - meanCenter) <= tolerance;
 
             // Also split on a large horizontal gap within a nominally matching
             // line. Without this, column-separated OCR words read across lines
@@ -78,21 +76,21 @@ internal static class WordBoxMapper
             {
                 var prev = line[line.Count - 1];
                 double gap = word.X - (prev.X + prev.Width);
-                contiguous = gap <= 1.8 * Math.Max(curHeight, word.Height);
+                contiguous = gap <= 1.8 * Math.Max(meanHeight, word.Height);
             }
 
             if (sameLine && contiguous)
             {
                 line.Add(word);
-                lineCenter += center;
-                lineHeight += word.Height;
+                centerSum += center;
+                heightSum += word.Height;
             }
             else
             {
                 runs.Add(BuildRun(line));
                 line = new List<MappedWord> { word };
-                lineCenter = center;
-                lineHeight = word.Height;
+                centerSum = center;
+                heightSum = word.Height;
             }
         }
 
