@@ -676,10 +676,10 @@ public partial class FindReplaceService
                 // Inspection reads the original input, not any temp, because it runs before any
                 // rewrite.
                 var inspection = await Task.Run(() => PdfInspector.AnalyzePages(inputPath), ct);
-                var handled = NeedsImagePath(inspection, forceOcr);
+                var needsImagePath = NeedsImagePath(inspection, forceOcr);
                 autoOutlined = AutoOutlinedProvider(inspection, pairs, fileName, outlinedTextProvider);
                 if (autoOutlined is not null) outlinedTextProvider = autoOutlined;
-                if (handled)
+                if (needsImagePath)
                 {
                     _messages.AddInfo(!forceOcr || inspection.Any(p => p.Kind is PageContentKind.Scanned or PageContentKind.AlreadyOcrd)
                         ? $"{fileName}: scanned or OCR'd page image detected — burning matched text out of the page image (redaction)"
@@ -739,7 +739,7 @@ public partial class FindReplaceService
                 // The watermark is stamped onto the temp before it is copied, so the output never
                 // exists unwatermarked.
                 if (applyWatermark && !string.IsNullOrEmpty(watermarkText))
-                    await ApplyWatermarkToTempAsync(currentInput, watermarkText);
+                    await ApplyWatermarkInPlaceAsync(currentInput, watermarkText);
 
                 if (_backupService.RemovePriorRevisions)
                 {
@@ -772,7 +772,7 @@ public partial class FindReplaceService
             {
                 File.Copy(inputPath, outputPath, overwrite: true);
                 if (applyWatermark && !string.IsNullOrEmpty(watermarkText))
-                    await ApplyWatermarkToTempAsync(outputPath, watermarkText);
+                    await ApplyWatermarkInPlaceAsync(outputPath, watermarkText);
             }
 
             fileResult.Success = true;
@@ -1758,7 +1758,7 @@ public partial class FindReplaceService
 
                     // Apply watermark on top if requested
                     if (applyWatermark && !string.IsNullOrEmpty(watermarkText) && currentInput != inputPath)
-                        await ApplyWatermarkToTempAsync(currentInput, watermarkText);
+                        await ApplyWatermarkInPlaceAsync(currentInput, watermarkText);
 
                     // Copy final result to output path
                     if (currentInput != inputPath)
@@ -1861,9 +1861,9 @@ public partial class FindReplaceService
                 var inspection = await Task.Run(() => PdfInspector.AnalyzePages(inputPath), ct);
                 // The outlined flag serves as the force-OCR input here, matching what ExecuteAsync
                 // passes.
-                var handled = NeedsImagePath(inspection, includeOutlinedText);
+                var needsImagePath = NeedsImagePath(inspection, includeOutlinedText);
                 outlinedProvider ??= AutoOutlinedProvider(inspection, pairs, fileName, null);
-                if (handled)
+                if (needsImagePath)
                 {
                     _messages.AddInfo($"{fileName}: scanned or OCR'd page image detected — burning matched text out of the page image (redaction)");
                     // Only the path is used. The occurrence count is reported by the redaction
@@ -2193,7 +2193,7 @@ public partial class FindReplaceService
     /// (via a temp file, since the engine reads and writes whole-document
     /// PDFs).
     /// </summary>
-    private static async Task ApplyWatermarkToTempAsync(string filePath, string watermarkText)
+    private static async Task ApplyWatermarkInPlaceAsync(string filePath, string watermarkText)
     {
         // Size 10 at 30% opacity, centered at the bottom, is applied identically to every file.
         var options = new PdfWatermarkOptions { FontSize = 10, Opacity = 0.3, Position = WatermarkPosition.Bottom };

@@ -1288,8 +1288,8 @@ public class OperationLogService
         // Spaces and slashes are removed so the name is usable in a file name. For example, "Page
         // Numbers/Labels" becomes "PageNumbersLabels". Underscores are kept, so a name containing
         // one is cut at the first underscore when the log is listed.
-        var fileSuffix = operationName.Replace(" ", "").Replace("/", "");
-        var logPath = GenerateLogPath(fileSuffix);
+        var operationType = operationName.Replace(" ", "").Replace("/", "");
+        var logPath = GenerateLogPath(operationType);
 
         using var writer = new StreamWriter(logPath, false, System.Text.Encoding.UTF8);
 

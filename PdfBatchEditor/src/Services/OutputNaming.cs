@@ -56,13 +56,13 @@ internal static class OutputNaming
     }
 
     /// <summary>
-    /// HasCorpus is true only when {row} appears or some column token gives a non-blank value, so a
+    /// HasRowData is true only when {row} appears or some column token gives a non-blank value, so a
     /// name made only of literals can be told apart.
     /// </summary>
-    internal static (string Name, bool HasCorpus) BuildNameFromPlan(List<NameSegment> plan, string[] cols, int rowNumber)
+    internal static (string Name, bool HasRowData) BuildNameFromPlan(List<NameSegment> plan, string[] cols, int rowNumber)
     {
         var sb = new System.Text.StringBuilder();
-        bool hasCorpus = false;
+        bool hasRowData = false;
         foreach (var seg in plan)
         {
             if (!seg.IsToken)
@@ -73,16 +73,16 @@ internal static class OutputNaming
             if (seg.IsRow)
             {
                 sb.Append(rowNumber);
-                hasCorpus = true;
+                hasRowData = true;
             }
             else if (seg.ColIdx >= 0 && seg.ColIdx < cols.Length)
             {
                 string v = cols[seg.ColIdx].Trim();
                 sb.Append(v);
-                if (!string.IsNullOrEmpty(v)) hasCorpus = true;
+                if (!string.IsNullOrEmpty(v)) hasRowData = true;
             }
         }
-        return (sb.ToString(), hasCorpus);
+        return (sb.ToString(), hasRowData);
     }
 
     /// <summary>

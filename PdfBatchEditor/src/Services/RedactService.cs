@@ -151,9 +151,9 @@ public class RedactService
                 // The whole file is redacted in memory, and the result is written to the output
                 // path before any watermark is added.
                 using var redactedStream = new MemoryStream();
-                var redaction = PdfRedactor.Redact(new MemoryStream(fileBytes), redactedStream, redactions);
-                if (redaction.Warnings.Find(w => w.Contains("invalid regex")) is { } invalidPattern)
-                    throw new ArgumentException(invalidPattern);
+                var redactionResult = PdfRedactor.Redact(new MemoryStream(fileBytes), redactedStream, redactions);
+                if (redactionResult.Warnings.Find(w => w.Contains("invalid regex")) is { } invalidRegexWarning)
+                    throw new ArgumentException(invalidRegexWarning);
                 byte[] redacted = redactedStream.ToArray();
                 // The redaction is an incremental update: the rewrite drops the earlier revision
                 // that still holds the redacted text. If it fails, the plain output goes out with

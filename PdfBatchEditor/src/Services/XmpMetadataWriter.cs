@@ -73,14 +73,14 @@ public static class XmpMetadataWriter
         {
             try
             {
-                var stream = XDocument.Parse(existingXmp!, LoadOptions.None).Root;
+                var root = XDocument.Parse(existingXmp!, LoadOptions.None).Root;
                 // Three shapes are accepted: xmpmeta as the root, xmpmeta nested inside it, or a
                 // bare RDF that gets wrapped. Anything else, or XML that fails to parse, yields a
                 // fresh packet.
-                var meta = stream?.Name == X + "xmpmeta" ? stream : stream?.Descendants(X + "xmpmeta").FirstOrDefault();
+                var meta = root?.Name == X + "xmpmeta" ? root : root?.Descendants(X + "xmpmeta").FirstOrDefault();
                 if (meta?.Element(Rdf + "RDF") != null)
                     return new XElement(meta); // deep copy preserving namespaces/structure
-                var rdf = stream?.Name == Rdf + "RDF" ? stream : stream?.Descendants(Rdf + "RDF").FirstOrDefault();
+                var rdf = root?.Name == Rdf + "RDF" ? root : root?.Descendants(Rdf + "RDF").FirstOrDefault();
                 if (rdf != null)
                     return new XElement(X + "xmpmeta", new XAttribute(XNamespace.Xmlns + "x", X.NamespaceName), new XElement(rdf));
             }
