@@ -202,14 +202,14 @@ public class FindReplaceFormFillTests : IDisposable
     /// <summary>One page with a text field and a checkbox (classic xref, objects numbered from 1).</summary>
     private static byte[] Form()
     {
-        const string w = "/Type /Annot /Subtype /Widget /P 3 0 R /DA (/Helv 10 Tf 0 g)";
+        const string widget = "/Type /Annot /Subtype /Widget /P 3 0 R /DA (/Helv 10 Tf 0 g)";
         string[] objs =
         [
             "<< /Type /Catalog /Pages 2 0 R /AcroForm << /Fields [4 0 R 5 0 R] /DA (/Helv 10 Tf 0 g) /DR << /Font << /Helv 6 0 R >> >> >> >>",
             "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
             "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Annots [4 0 R 5 0 R] /Resources << >> >>",
-            $"<< /FT /Tx /T (Name) /Rect [72 700 272 720] {w} >>",
-            $"<< /FT /Btn /T (Agree) /V /Off /AS /Off /Rect [72 660 86 674] {w} >>",
+            $"<< /FT /Tx /T (Name) /Rect [72 700 272 720] {widget} >>",
+            $"<< /FT /Btn /T (Agree) /V /Off /AS /Off /Rect [72 660 86 674] {widget} >>",
             "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>",
         ];
         var sb = new StringBuilder("%PDF-1.7\n");

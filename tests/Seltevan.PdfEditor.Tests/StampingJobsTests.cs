@@ -105,23 +105,23 @@ public class StampingJobsTests
 
         // A radio group on a page that inherits its /Resources: picking B turns the kids' /AS to Off and B,
         // and flattening keeps the inherited /F1 beside the painted widgets.
-        const string k = "/Type /Annot /Subtype /Widget /Parent 4 0 R /P 3 0 R";
+        const string kidWidget = "/Type /Annot /Subtype /Widget /Parent 4 0 R /P 3 0 R";
         byte[] radio = Doc(
             "<< /Type /Catalog /Pages 2 0 R /AcroForm << /Fields [4 0 R] >> >>",
             "<< /Type /Pages /Kids [3 0 R] /Count 1 /Resources << /Font << /F1 8 0 R >> >> >>",
             "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Annots [5 0 R 6 0 R] /Contents 9 0 R >>",
             "<< /FT /Btn /Ff 49152 /T (Pick) /V /A /Kids [5 0 R 6 0 R] >>",
-            $"<< {k} /Rect [72 700 86 714] /AS /A /AP << /N << /A 7 0 R /Off 7 0 R >> >> >>",
-            $"<< {k} /Rect [72 680 86 694] /AS /Off /AP << /N << /B 7 0 R /Off 7 0 R >> >> >>",
+            $"<< {kidWidget} /Rect [72 700 86 714] /AS /A /AP << /N << /A 7 0 R /Off 7 0 R >> >> >>",
+            $"<< {kidWidget} /Rect [72 680 86 694] /AS /Off /AP << /N << /B 7 0 R /Off 7 0 R >> >> >>",
             "<< /Type /XObject /Subtype /Form /BBox [0 0 14 14] /Length 3 >>\nstream\n0 g\nendstream",
             "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>",
             "<< /Length 33 >>\nstream\nBT /F1 12 Tf 72 600 Td (Hi) Tj ET\nendstream");
         byte[] picked = PdfFormFiller.Fill(radio, new Dictionary<string, string> { ["Pick"] = "B" });
-        var pd = PdfDocument.Load(picked);
-        Assert.Equal(new[] { "Off", "B" }, new[] { 5, 6 }.Select(n => ((PdfDict)pd.ResolveObject(new PdfRef(n, 0))).GetName("AS")));
-        var fd = PdfDocument.Load(PdfFormFiller.Flatten(picked));
-        var res = (PdfDict)fd.GetInheritedAttribute(fd.Pages[0].PageDict, "Resources");
-        Assert.Equal(new[] { "F1" }, ((PdfDict)fd.ResolveIfRef(res.Get("Font")!)!).Entries.Keys);
+        var pickedDoc = PdfDocument.Load(picked);
+        Assert.Equal(new[] { "Off", "B" }, new[] { 5, 6 }.Select(n => ((PdfDict)pickedDoc.ResolveObject(new PdfRef(n, 0))).GetName("AS")));
+        var flattenedDoc = PdfDocument.Load(PdfFormFiller.Flatten(picked));
+        var res = (PdfDict)flattenedDoc.GetInheritedAttribute(flattenedDoc.Pages[0].PageDict, "Resources");
+        Assert.Equal(new[] { "F1" }, ((PdfDict)flattenedDoc.ResolveIfRef(res.Get("Font")!)!).Entries.Keys);
     }
 
     [Fact]
@@ -171,9 +171,9 @@ public class StampingJobsTests
             Assert.True(n < 5000);
             byte[] s = PdfSigner.Sign(page, new PdfSignOptions { Certificate = ecCert });
             string raw = Raw(s);
-            int hex = raw.IndexOf("/Contents <") + 11;
-            byte[] head = Convert.FromHexString(raw.Substring(hex, 8));   // 30 82 hi lo
-            if (raw.Substring(hex + 2 * (4 + (head[2] << 8 | head[3])) - 2, 2) != "00") continue;
+            int hexStart = raw.IndexOf("/Contents <") + 11;
+            byte[] head = Convert.FromHexString(raw.Substring(hexStart, 8));   // 30 82 hi lo
+            if (raw.Substring(hexStart + 2 * (4 + (head[2] << 8 | head[3])) - 2, 2) != "00") continue;
             Assert.StartsWith("Signature is cryptographically valid", PdfSigner.Verify(s).ValidationMessage);
             break;
         }
@@ -245,10 +245,10 @@ public class StampingJobsTests
             "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Contents 7 0 R /Resources << /XObject << /Im1 4 0 R >> /ColorSpace << /C0 [/ICCBased 5 0 R] >> >> >>",
             $"<< /Type /XObject /Subtype /Image /Width 600 /Height 600 /BitsPerComponent 8 /ColorSpace [/ICCBased 6 0 R] /Filter /DCTDecode /Length {jpeg.Length} >>\nstream\n{Encoding.Latin1.GetString(jpeg)}\nendstream",
             icc, icc, "<< /Length 31 >>\nstream\nq 72 0 0 72 72 500 cm /Im1 Do Q\nendstream");
-        var opt = PdfDocument.Load(PdfOptimizer.Optimize(withIcc, new PdfOptimizeOptions { DownsampleImages = true, MaxImageDpi = 150 }, out result));
+        var optimizedDoc = PdfDocument.Load(PdfOptimizer.Optimize(withIcc, new PdfOptimizeOptions { DownsampleImages = true, MaxImageDpi = 150 }, out result));
         Assert.Equal(1, result.ImagesDownsampled);
-        var img = (PdfStream)opt.ResolveObject(new PdfRef(4, 0));
-        Assert.IsType<PdfStream>(opt.ResolveIfRef(((PdfArray)img.Dict.Get("ColorSpace")!)[1]));
+        var img = (PdfStream)optimizedDoc.ResolveObject(new PdfRef(4, 0));
+        Assert.IsType<PdfStream>(optimizedDoc.ResolveIfRef(((PdfArray)img.Dict.Get("ColorSpace")!)[1]));
     }
 
     [Fact]
@@ -288,15 +288,15 @@ public class StampingJobsTests
     /// <summary>One page with a text field, a checkbox, a choice field and a signature field.</summary>
     private static byte[] Form()
     {
-        const string w = "/Type /Annot /Subtype /Widget /P 3 0 R /DA (/Helv 10 Tf 0 g)";
+        const string widget = "/Type /Annot /Subtype /Widget /P 3 0 R /DA (/Helv 10 Tf 0 g)";
         return Doc(
             "<< /Type /Catalog /Pages 2 0 R /AcroForm << /Fields [4 0 R 5 0 R 6 0 R 7 0 R] /DA (/Helv 10 Tf 0 g) /DR << /Font << /Helv 8 0 R >> >> >> >>",
             "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
             "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Annots [4 0 R 5 0 R 6 0 R 7 0 R] /Resources << >> >>",
-            $"<< /FT /Tx /T (Name) /Rect [72 700 272 720] {w} >>",
-            $"<< /FT /Btn /T (Agree) /V /Off /AS /Off /Rect [72 660 86 674] {w} >>",
-            $"<< /FT /Ch /Ff 131072 /T (Colour) /Opt [(Red) (Green)] /Rect [72 620 272 640] {w} >>",
-            $"<< /FT /Sig /T (Sign) /Rect [300 100 500 160] {w} >>",
+            $"<< /FT /Tx /T (Name) /Rect [72 700 272 720] {widget} >>",
+            $"<< /FT /Btn /T (Agree) /V /Off /AS /Off /Rect [72 660 86 674] {widget} >>",
+            $"<< /FT /Ch /Ff 131072 /T (Colour) /Opt [(Red) (Green)] /Rect [72 620 272 640] {widget} >>",
+            $"<< /FT /Sig /T (Sign) /Rect [300 100 500 160] {widget} >>",
             "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>");
     }
 
