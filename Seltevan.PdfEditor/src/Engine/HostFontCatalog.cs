@@ -6,7 +6,7 @@ using System.IO;
 namespace Seltevan.PdfEditor.Engine;
 
 /// <summary>
-/// Host font inventory for <see cref="CjkFontProvider.Catalog"/>.
+/// Host font inventory for <see cref="CjkFontProvider"/>, <see cref="FontMatcher"/> and <see cref="VectorTextReplacer"/>.
 /// Always includes embedded Arimo/Tinos/Cousine;
 /// then bounded system-directory scan (TTF/TTC/OTF) with byte-light prefix probes
 /// and face hydration on demand.
