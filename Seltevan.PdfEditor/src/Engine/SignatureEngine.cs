@@ -209,16 +209,16 @@ internal static class SignatureEngine
             .Append(">\n");
 
         trailingSig
-            .Append("/Name (").Append(EncodePdfTextString(signerName)).Append(")\n")
+            .Append("/Name ").Append(PdfStr.CreateText(signerName).ToPdfString()).Append("\n")
             .Append("/M (").Append(signDate).Append(")\n");
 
         if (!string.IsNullOrEmpty(signParams.Reason))
-            trailingSig.Append("/Reason (").Append(EncodePdfTextString(signParams.Reason)).Append(")\n");
+            trailingSig.Append("/Reason ").Append(PdfStr.CreateText(signParams.Reason).ToPdfString()).Append("\n");
         if (!string.IsNullOrEmpty(signParams.Location))
-            trailingSig.Append("/Location (").Append(EncodePdfTextString(signParams.Location)).Append(")\n");
+            trailingSig.Append("/Location ").Append(PdfStr.CreateText(signParams.Location).ToPdfString()).Append("\n");
 
         if (!string.IsNullOrEmpty(signParams.ContactInfo))
-            trailingSig.Append("/ContactInfo (").Append(EncodePdfTextString(signParams.ContactInfo)).Append(")\n");
+            trailingSig.Append("/ContactInfo ").Append(PdfStr.CreateText(signParams.ContactInfo).ToPdfString()).Append("\n");
 
         trailingSig.Append(">>\n");
         trailingSig.Append("endobj\n");
@@ -1092,30 +1092,6 @@ internal static class SignatureEngine
             if (c == '(' || c == ')' || c == '\\')
                 sb.Append('\\');
             sb.Append(c);
-        }
-        return sb.ToString();
-    }
-
-    private static string EncodePdfTextString(string s)
-    {
-        bool ascii = true;
-        foreach (char c in s)
-        {
-            if (c > 0x7F) { ascii = false; break; }
-        }
-        if (ascii) return EscapePdfString(s);
-
-        byte[] utf16 = Encoding.BigEndianUnicode.GetBytes(s);
-        var sb = new StringBuilder(utf16.Length + 8);
-        sb.Append((char)0xFE).Append((char)0xFF);
-        foreach (byte b in utf16)
-        {
-            if (b == (byte)'(' || b == (byte)')' || b == (byte)'\\')
-                sb.Append('\\').Append((char)b);
-            else if (b == 0x0D)
-                sb.Append("\\r");
-            else
-                sb.Append((char)b);
         }
         return sb.ToString();
     }
