@@ -93,6 +93,25 @@ public class EditingJobsTests
         Assert.DoesNotContain("6789", Content(output));
         Assert.Contains("60.0 590.0 300.0 25.0 re", Content(output));
         Assert.Equal(168.048, X(output, " on file"), 3);   // stays put: 72 + (2334 + 5670) / 1000 x 12
+
+        // Two pages draw one Form XObject; page 1 also holds a text field with two sensitive terms.
+        const string page = "/Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Resources << /Font << /F1 8 0 R >> /XObject << /X1 7 0 R >> >>";
+        const string xobj = "BT /F1 12 Tf 72 650 Td (Card 4111) Tj ET";
+        var shared = Doc("<< /Type /Catalog /Pages 2 0 R /AcroForm << /Fields [6 0 R] >> >>", "<< /Type /Pages /Kids [3 0 R 4 0 R] /Count 2 >>",
+            $"<< {page} /Annots [6 0 R] /Contents 5 0 R >>", $"<< {page} /Contents 5 0 R >>", "<< /Length 6 >>\nstream\n/X1 Do\nendstream",
+            "<< /Type /Annot /Subtype /Widget /FT /Tx /T (Name) /V (Ann Lee 123-45-6789) /Rect [72 500 272 520] >>",
+            $"<< /Type /XObject /Subtype /Form /BBox [0 0 612 792] /Resources << /Font << /F1 8 0 R >> >> /Length {xobj.Length} >>\nstream\n{xobj}\nendstream",
+            "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>");
+        // Both terms leave the field value.
+        var field = PdfRedactor.Redact(shared, [new PdfRedaction { Text = "Ann" }, new PdfRedaction { Text = "6789" }]);
+        Assert.Equal(" Lee 123-45-", Assert.Single(PdfFormFiller.GetFields(field)).Value);
+        // A term limited to page 2 reaches the XObject page 1 drew first, also after page 1's own term changed it.
+        Assert.DoesNotContain("4111", Text(PdfRedactor.Redact(shared, [new PdfRedaction { Text = "4111", PageNumber = 2 }])));
+        Assert.DoesNotContain("4111", Text(PdfRedactor.Redact(shared, [new PdfRedaction { Text = "Card", PageNumber = 1 },
+            new PdfRedaction { Text = "4111", PageNumber = 2 }])));
+        // An area box on a page whose XObject was redacted goes into the page's own content.
+        Assert.Contains("60.0 590.0 300.0 25.0 re", Content(PdfRedactor.Redact(shared, [new PdfRedaction { Text = "4111", PageNumber = 1 },
+            new PdfRedaction { Area = new PdfRect(60, 590, 300, 25), PageNumber = 1 }])));
     }
 
     [Fact]
@@ -295,6 +314,12 @@ public class EditingJobsTests
             $"<< /Length {content.Length} >>\nstream\n{content}\nendstream",
             $"<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding {encoding} >>",
         ];
+        return Doc(objs);
+    }
+
+    /// <summary>A classic-xref PDF of the given objects, numbered from 1; object 1 is the catalog.</summary>
+    private static byte[] Doc(params string[] objs)
+    {
         var sb = new StringBuilder("%PDF-1.4\n");
         var offsets = objs.Select((o, i) => { int at = sb.Length; sb.Append($"{i + 1} 0 obj\n{o}\nendobj\n"); return at; }).ToList();
         int xref = sb.Length;

@@ -242,14 +242,14 @@ internal static class RedactionEngine
             // alone.
             if (field.FieldRef.ObjNum == 0) continue;
 
+            // Each redaction works on the value left by the ones before it, so every matching term
+            // leaves /V.
+            string currentValue = field.CurrentValue;
+            PdfDict? clonedField = null;
             foreach (var redaction in redactions)
             {
-                // Once a field's object has been replaced, the remaining redactions are not tried
-                // on it. Only the first redaction that matches a field changes its /V.
-                if (modifiedObjNums.Contains(field.FieldRef.ObjNum)) break;
-
                 bool match = false;
-                string newValue = field.CurrentValue;
+                string newValue = currentValue;
 
                 if (redaction.IsRegex)
                 {
@@ -258,10 +258,10 @@ internal static class RedactionEngine
                     try
                     {
                         var regex = new System.Text.RegularExpressions.Regex(redaction.Text, options);
-                        if (regex.IsMatch(field.CurrentValue))
+                        if (regex.IsMatch(currentValue))
                         {
                             match = true;
-                            newValue = regex.Replace(field.CurrentValue, redaction.ReplaceWith ?? string.Empty);
+                            newValue = regex.Replace(currentValue, redaction.ReplaceWith ?? string.Empty);
                         }
                     }
                     catch (ArgumentException)
@@ -277,13 +277,13 @@ internal static class RedactionEngine
                         ? StringComparison.Ordinal
                         : StringComparison.OrdinalIgnoreCase;
 
-                    if (field.CurrentValue.IndexOf(redaction.Text, comparison) >= 0)
+                    if (currentValue.IndexOf(redaction.Text, comparison) >= 0)
                     {
                         match = true;
                         string replaceWith = redaction.ReplaceWith ?? string.Empty;
                         int start = 0;
                         var sb = new System.Text.StringBuilder();
-                        var original = field.CurrentValue;
+                        var original = currentValue;
                         int idx;
                         // The search text is never empty here, because Redact only sends
                         // redactions with non-empty Text, so start always advances. Example:
@@ -300,9 +300,18 @@ internal static class RedactionEngine
                 }
 
                 if (!match) continue;
+                currentValue = newValue;
+
+                // A later match on a field already replaced only updates /V on the same clone.
+                if (clonedField != null)
+                {
+                    clonedField.Set("V", PdfStr.CreateText(newValue));
+                    result.RedactionsApplied++;
+                    continue;
+                }
 
                 // 1) Patch /V on the field's merged dict.
-                var clonedField = CloneDict(field.FieldDict);
+                clonedField = CloneDict(field.FieldDict);
                 // /V is written with PdfStr.CreateText, so values outside Latin-1 can still be
                 // stored.
                 clonedField.Set("V", PdfStr.CreateText(newValue));
