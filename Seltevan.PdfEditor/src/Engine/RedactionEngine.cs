@@ -42,9 +42,8 @@ internal static class RedactionEngine
 
     private static void ProcessTextRedactions(PdfDocument doc, List<PdfRedaction> redactions, RedactionResult result)
     {
-        // This set is shared by every page and by nested levels, so a Form XObject drawn on
-        // several pages is rewritten only once, by the first page that reaches it, using that
-        // page's redaction list. It also stops the recursion below from looping when XObjects
+        // This set is cleared for every page and shared by nested levels, so a Form XObject is
+        // visited once per page. It also stops the recursion below from looping when XObjects
         // reference each other in a cycle.
         var processedXObjects = new HashSet<int>();
 
@@ -62,6 +61,7 @@ internal static class RedactionEngine
             if (pageRedactions.Count == 0) continue;
 
             // 1) Redact text in Form XObjects referenced by this page
+            processedXObjects.Clear();
             RedactTextInFormXObjects(doc, page, pageRedactions, result, processedXObjects);
 
             byte[] contentData;
@@ -151,9 +151,8 @@ internal static class RedactionEngine
         foreach (var entry in xobjectDict.Entries)
         {
             if (entry.Value is not PdfRef xRef) continue;
-            // HashSet.Add returns false for an object number already seen, so each XObject stream
-            // gets at most one StreamModification, and a self-referencing resource tree ends the
-            // recursion here.
+            // HashSet.Add returns false for an object number already seen on this page, so a
+            // self-referencing resource tree ends the recursion here.
             if (!processedXObjects.Add(xRef.ObjNum)) continue; // already processed (dedup)
 
             var obj = doc.ResolveObject(xRef);
@@ -162,8 +161,11 @@ internal static class RedactionEngine
             var subtype = stream.Dict.GetName("Subtype");
             if (subtype != "Form") continue;
 
+            // A form already rewritten for an earlier page is read back from that modification, and
+            // only this page's own redactions run on it; the ones for every page already have.
+            var earlierMod = result.Modifications.Find(m => m.OriginalStreamDict != null && m.ContentStreamRef.ObjNum == xRef.ObjNum);
             byte[] formData;
-            try { formData = stream.GetDecodedData(); }
+            try { formData = earlierMod?.NewStreamData ?? stream.GetDecodedData(); }
             catch (NotSupportedException ex)
             {
                 result.Warnings.Add($"Page {page.PageNumber}: XObject /{entry.Key} has an unsupported filter " +
@@ -183,6 +185,7 @@ internal static class RedactionEngine
             bool modified = false;
             foreach (var redaction in pageRedactions)
             {
+                if (earlierMod != null && !redaction.PageNumber.HasValue) continue;
                 if (RedactTextInOperators(operators, formFonts, redaction, page.PageNumber, result))
                     modified = true;
             }
@@ -190,7 +193,8 @@ internal static class RedactionEngine
             if (modified)
             {
                 var newFormData = TextReplacer.RebuildContentStream(operators, formData);
-                result.Modifications.Add(new StreamModification
+                if (earlierMod != null) earlierMod.NewStreamData = newFormData;
+                else result.Modifications.Add(new StreamModification
                 {
                     PageNumber = page.PageNumber,
                     ContentStreamRef = xRef,
