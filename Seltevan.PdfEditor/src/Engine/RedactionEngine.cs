@@ -944,12 +944,13 @@ internal static class RedactionEngine
 
             // Check if we already modified this page's content stream
             StreamModification? existingMod = null;
-            // Takes the first modification recorded for this page number. Boxes are appended to
-            // that modification's data instead of to a freshly read stream, so earlier text edits
-            // are kept.
+            // Takes the first modification of this page's own content; a Form XObject's (which has
+            // OriginalStreamDict) is skipped, as its stream is drawn in form space. Boxes are
+            // appended to that modification's data instead of to a freshly read stream, so earlier
+            // text edits are kept.
             foreach (var mod in result.Modifications)
             {
-                if (mod.PageNumber == page.PageNumber)
+                if (mod.PageNumber == page.PageNumber && mod.OriginalStreamDict == null)
                 {
                     existingMod = mod;
                     break;
