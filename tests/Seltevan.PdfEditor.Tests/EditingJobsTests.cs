@@ -106,7 +106,7 @@ public class EditingJobsTests
         var field = PdfRedactor.Redact(shared, [new PdfRedaction { Text = "Ann" }, new PdfRedaction { Text = "6789" }]);
         Assert.Equal(" Lee 123-45-", Assert.Single(PdfFormFiller.GetFields(field)).Value);
         // A term limited to page 2 reaches the XObject page 1 drew first, also after page 1's own term changed it.
-        Assert.DoesNotContain("4111", Text(PdfRedactor.Redact(shared, [new PdfRedaction { Text = "4111", PageNumber = 2 }])));
+        Assert.DoesNotContain("4111", Text(PdfRedactor.Redact(shared, [new PdfRedaction { Text = "Ann" }, new PdfRedaction { Text = "4111", PageNumber = 2 }])));
         Assert.DoesNotContain("4111", Text(PdfRedactor.Redact(shared, [new PdfRedaction { Text = "Card", PageNumber = 1 },
             new PdfRedaction { Text = "4111", PageNumber = 2 }])));
         // An area box on a page whose XObject was redacted goes into the page's own content.
