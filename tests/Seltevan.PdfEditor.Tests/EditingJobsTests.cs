@@ -112,6 +112,14 @@ public class EditingJobsTests
         // An area box on a page whose XObject was redacted goes into the page's own content.
         Assert.Contains("60.0 590.0 300.0 25.0 re", Content(PdfRedactor.Redact(shared, [new PdfRedaction { Text = "4111", PageNumber = 1 },
             new PdfRedaction { Area = new PdfRect(60, 590, 300, 25), PageNumber = 1 }])));
+
+        // A part of a next-line show (' and ") still moves to the next line, with " spacing kept.
+        foreach (var (show, x) in new[] { ("(SSN 123 end) '", 120.024), ("5 0 (SSN 123 end) \"", 125.024) })
+        {
+            var next = PdfRedactor.Redact(Raw($"BT /F1 12 Tf 14 TL 72 700 Td (Top) Tj {show} ET"), [new PdfRedaction { Text = "123" }]);
+            Assert.Equal("Top\nSSN  end", Text(next));
+            Assert.Equal(x, X(next, " end"), 3);   // 72 + 4002 / 1000 x 12, plus the " word spacing of 5
+        }
     }
 
     [Fact]

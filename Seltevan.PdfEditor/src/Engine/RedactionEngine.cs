@@ -690,6 +690,14 @@ internal static class RedactionEngine
                         // Partial match — split Tj at every matched char range,
                         // replacing each chunk independently.
                         var splitOps = SplitTjAtMatches(currentFont, strOperand, decoded, matchRanges, redactReplaceWith, currentFontSize);
+                        // ' and " stay in front with an empty string, so the move to the next
+                        // line and the " spacing still happen before the split ops.
+                        if (op.Operator != "Tj")
+                        {
+                            op.Operands[op.Operands.Count - 1] = new PdfStr("", strOperand.IsHex);
+                            op.Modified = true;
+                            splitOps.Insert(0, op);
+                        }
                         operators.RemoveAt(i);
                         for (int s = 0; s < splitOps.Count; s++)
                             operators.Insert(i + s, splitOps[s]);
