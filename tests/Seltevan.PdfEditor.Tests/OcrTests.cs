@@ -66,6 +66,12 @@ public class OcrTests : IDisposable
             new FixedWordsProvider(Word("Invoice", 23, invoiceTop, 103), Word("for", 138, forTop, 40), Word("ACME", 188, acmeTop, 84)),
             new FillingRedactor());
         Assert.Equal(1, result.OccurrencesRedacted);
+
+        // A term that the OCR split into two touching tokens, with no space between them, still matches.
+        result = await PdfRedaction.RedactScannedAsync(ScanPdf(), Temp(), new RedactionOptions { Terms = ["ACME"] }, null,
+            new FixedWordsProvider(Word("for", 138, forTop, 40), Word("AC", 188, acmeTop, 42), Word("ME", 230, acmeTop, 42)),
+            new FillingRedactor());
+        Assert.Equal(1, result.OccurrencesRedacted);
     }
 
     [Fact]

@@ -227,9 +227,9 @@ internal static class RedactionMatcher
     }
 
     /// <summary>
-    /// Concatenates a line's words (separated by a single space) while recording
-    /// which word spans which character range, so a match offset can be mapped
-    /// back to its words.
+    /// Concatenates a line's words (separated by a single space unless their boxes
+    /// touch) while recording which word spans which character range, so a match
+    /// offset can be mapped back to its words.
     /// </summary>
     private static (string text, List<(int Start, int End, OcrWord Word)> spans)
         JoinLine(List<OcrWord> line)
@@ -240,8 +240,9 @@ internal static class RedactionMatcher
         for (int i = 0; i < line.Count; i++)
         {
             // With a single space as separator, a term that contains a space can match across
-            // adjacent words.
-            if (i > 0) sb.Append(' ');
+            // adjacent words. Tokens whose boxes touch or overlap are joined without it, so an
+            // unspaced term split by the OCR still matches.
+            if (i > 0 && line[i].X > line[i - 1].X + line[i - 1].Width) sb.Append(' ');
             int start = sb.Length;
             sb.Append(line[i].Text);
             spans.Add((start, sb.Length, line[i]));
