@@ -154,6 +154,15 @@ public class StampingJobsTests
         Assert.Single(PdfSigner.VerifyAll(signed));
         Assert.Contains("contract", Text(signed));
 
+        // Bytes added after signing are not covered by the signature, so it no longer counts as
+        // valid; a second signature covers them, the first one then covers only its revision.
+        byte[] appended = [.. signed, .. "% added later\n"u8];
+        Assert.StartsWith("Signature byte range does not cover the whole document", PdfSigner.Verify(appended).ValidationMessage);
+        var twice = PdfSigner.VerifyAll(PdfSigner.Sign(signed, new PdfSignOptions { Certificate = cert }));
+        Assert.Equal(2, twice.Count);
+        Assert.StartsWith("Signature byte range does not cover the whole document", twice[0].ValidationMessage);
+        Assert.StartsWith("Signature is cryptographically valid", twice[1].ValidationMessage);
+
         int at = Raw(signed).IndexOf("Approval");
         signed[at] = (byte)'a';
         Assert.StartsWith("Signature verification failed", PdfSigner.Verify(signed).ValidationMessage);

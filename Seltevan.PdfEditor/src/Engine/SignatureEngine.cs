@@ -140,6 +140,13 @@ internal static class SignatureEngine
         // Verify PKCS#7
         VerifyPkcs7Signature(signatureBytes, dataToVerify, result);
 
+        // Bytes after the signed range were added after signing and are not covered by it.
+        if (off2 + len2 != pdfData.Length)
+        {
+            result.IsValid = false;
+            result.ValidationMessage = "Signature byte range does not cover the whole document; it was changed after signing. " + result.ValidationMessage;
+        }
+
         return result;
     }
 
@@ -902,6 +909,11 @@ internal static class SignatureEngine
             byte[] dataToVerify = ExtractByteRangeContent(pdfData, off1, len1, off2, len2);
 
             VerifyPkcs7Signature(signatureBytes, dataToVerify, r);
+            if (off2 + len2 != pdfData.Length)
+            {
+                r.IsValid = false;
+                r.ValidationMessage = "Signature byte range does not cover the whole document; it was changed after signing. " + r.ValidationMessage;
+            }
             results.Add(r);
         }
 
