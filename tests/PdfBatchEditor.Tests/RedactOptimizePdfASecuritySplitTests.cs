@@ -89,7 +89,10 @@ public class RedactOptimizePdfASecuritySplitTests : IDisposable
 
         Assert.Equal("Fail", before.FileResults[0].Status);
         Assert.Contains(before.FileResults[0].Issues, i => i.Code == "NO_XMP" && i.Fixable);
-        Assert.Equal(1, convert.PassCount);
+        // The copy is written, but reported as failing with the issue it keeps, not as a pass.
+        Assert.Equal((0, 1, 1), (convert.PassCount, convert.FailCount, convert.FilesProcessed));
+        Assert.Equal("Fail", convert.FileResults[0].Status);
+        Assert.Equal("UNEMBEDDED_FONT", Assert.Single(convert.FileResults[0].Issues).Code);
         Assert.Equal(1, after.FilesProcessed);
         Assert.Equal("UNEMBEDDED_FONT", Assert.Single(after.FileResults[0].Issues).Code);
     }

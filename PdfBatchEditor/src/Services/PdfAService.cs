@@ -113,7 +113,8 @@ public class PdfAService
     }
 
     /// <summary>
-    /// Each successful write counts toward PassCount. The converted output is not validated here.
+    /// Each written output is validated: a compliant one counts toward PassCount, one with
+    /// violations the converter could not fix toward FailCount, with those violations as issues.
     /// </summary>
     public async Task<PdfAResult> ConvertAsync(
         List<PdfFileItem> files,
@@ -159,13 +160,20 @@ public class PdfAService
 
                 await File.WriteAllBytesAsync(outputPath, convertedBytes, ct);
 
-                result.FileResults.Add(new PdfAFileResult
+                // Violations the converter cannot fix (e.g. unembedded fonts) remain in the output.
+                var remaining = PdfAConverter.Validate(convertedBytes, libLevel);
+                var fileResult = new PdfAFileResult
                 {
                     Name = file.Name,
-                    Status = "Converted",
+                    Status = remaining.IsCompliant ? "Converted" : "Fail",
                     DetectedLevel = level.ToString()
-                });
-                result.PassCount++;
+                };
+                foreach (var v in remaining.Violations)
+                    fileResult.Issues.Add(new PdfAIssue { Code = v.Code ?? string.Empty, Description = v.Message ?? string.Empty, Severity = "Error", Fixable = v.CanAutoFix });
+
+                result.FileResults.Add(fileResult);
+                if (remaining.IsCompliant) result.PassCount++;
+                else result.FailCount++;
                 result.FilesProcessed++;
             }
             catch (OperationCanceledException) { throw; }
