@@ -201,5 +201,18 @@ public class RenameBatesMetadataPipelineTests : IDisposable
         var invalid = await service.ExecuteAsync([a], [PipelineStepType.Redact], [], [], new PipelineRedactConfig { Patterns = [new RedactPattern { Pattern = "(unclosed" }] },
             null, null, null, null, null, null, null, null, null, null, OutputMode.AddSuffix, "_invalid", "", true, false, Trial, NoProgress<PipelineProgress>(), default);
         Assert.Equal((0, 1), (invalid.FilesProcessed, invalid.FilesFailed));
+
+        // In place, a rename onto another file fails that file and leaves both; one without a clash goes through.
+        var c = Make("c_draft.pdf", 1);
+        var d = Make("d_draft.pdf", 1);
+        Make("c_final.pdf", 1);
+        var renamed = await service.ExecuteAsync([c, d], [PipelineStepType.Redact, PipelineStepType.Rename], [], [], redact,
+            null, null, null, null, new PipelineRenameConfig { Patterns = [new() { FindText = "_draft", ReplaceText = "_final" }] },
+            null, null, null, null, null, OutputMode.Overwrite, "", "", true, false, Trial, NoProgress<PipelineProgress>(), default);
+        Assert.Equal((1, 1), (renamed.FilesProcessed, renamed.FilesFailed));
+        Assert.Contains("c_final.pdf page 1", Text(Path.Combine(_dir, "c_final.pdf")));
+        Assert.Contains("c_draft.pdf page 1", Text(c.FullPath));
+        Assert.False(File.Exists(d.FullPath));
+        Assert.Contains("d_draft.pdf page 1", Text(Path.Combine(_dir, "d_final.pdf")));
     }
 }

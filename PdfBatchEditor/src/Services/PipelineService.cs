@@ -502,6 +502,11 @@ public class PipelineService
                         {
                             var dir = Path.GetDirectoryName(outputPath) ?? ".";
                             outputPath = Path.Combine(dir, renamedName);
+                            // In place, another file already under the new name would be
+                            // overwritten and the original then deleted, so the file fails instead.
+                            if (outputMode == OutputMode.Overwrite && File.Exists(outputPath) &&
+                                !string.Equals(outputPath, file.FullPath, StringComparison.OrdinalIgnoreCase))
+                                throw new IOException($"{renamedName} already exists.");
                             result.StepsExecuted++;
                         }
                     }
