@@ -195,7 +195,7 @@ namespace Seltevan.PdfEditor
             //     pages and soft-mask references. An image whose re-encoding does not shrink
             //     is simply skipped.
             Dictionary<int, ImagePlan> plans = opts.DownsampleImages && opts.MaxImageDpi > 0
-                ? PlanDownsampling(doc, opts.MaxImageDpi, opts.JpegQuality, reachable)
+                ? PlanDownsampling(doc, opts.MaxImageDpi, opts.JpegQuality, reachable, dupMap)
                 : null;
             if (plans != null)
                 foreach (ImagePlan p in plans.Values)
@@ -360,7 +360,7 @@ namespace Seltevan.PdfEditor
         /// so transparency edges stay aligned.
         /// </summary>
         private static Dictionary<int, ImagePlan> PlanDownsampling(PdfDocument doc, int maxDpi,
-            int jpegQuality, SortedSet<int> reachable)
+            int jpegQuality, SortedSet<int> reachable, Dictionary<int, int> dupMap)
         {
             var plans = new Dictionary<int, ImagePlan>();
 
@@ -383,8 +383,11 @@ namespace Seltevan.PdfEditor
                     double sy = Math.Sqrt(m.C * m.C + m.D * m.D);
                     if (sx <= 0 || sy <= 0) continue;
                     double[] cur;
-                    if (!scales.TryGetValue(it.XObjectNum, out cur))
-                        scales[it.XObjectNum] = new[] { sx, sy };
+                    // A merged duplicate's placements count toward its canonical copy, which is
+                    // the one drawn in its place.
+                    int num = Canonical(it.XObjectNum, dupMap);
+                    if (!scales.TryGetValue(num, out cur))
+                        scales[num] = new[] { sx, sy };
                     else
                     {
                         // Each axis keeps its own maximum across every placement. This lets the

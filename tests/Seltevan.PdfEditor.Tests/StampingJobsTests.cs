@@ -248,6 +248,15 @@ public class StampingJobsTests
         Assert.Equal(2, info.PageCount);
         Assert.Contains("second", Text(small));
 
+        // The merged copy is sized for the larger of the two placements: 144 pt at 150 DPI is 300 px.
+        byte[] twoSizes = PdfBuilder.Create()
+            .AddPage(p => p.Size(PdfPageSize.A4).AddImage(jpeg, 72, 500, 72, 72))
+            .AddPage(p => p.Size(PdfPageSize.A4).AddImage(jpeg, 72, 500, 144, 144))
+            .Build();
+        var merged = PdfDocument.Load(PdfOptimizer.Optimize(twoSizes, new PdfOptimizeOptions { DownsampleImages = true, MaxImageDpi = 150 }));
+        Assert.All(merged.Pages, page => Assert.All(((PdfDict)merged.ResolveIfRef(((PdfDict)merged.ResolveIfRef(page.PageDict.Get("Resources"))!).Get("XObject"))!).Entries,
+            kv => Assert.Equal(300, ((PdfStream)merged.ResolveIfRef(kv.Value)!).Dict.GetInt("Width"))));
+
         // A downsampled image whose ICC colour space is a merged duplicate points at the kept copy.
         const string icc = "<< /N 3 /Length 4 >>\nstream\nicc!\nendstream";
         byte[] withIcc = Doc("<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
