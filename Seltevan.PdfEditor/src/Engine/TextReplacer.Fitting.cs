@@ -777,6 +777,7 @@ internal partial class TextReplacer
 	///   blockStart + 1  : RG  (stroke colour)
 	///   blockStart + 2  : Tr=2 (fill + stroke)
 	///   blockStart + 3 + innerBlockSize + 1 : Tr restore after the text op
+	///   then the w and stroke colour from before the block
 	///
 	/// <paramref name="innerBlockSize"/> is the number of operators already inserted
 	/// by the earlier fitting/colour injectors.
@@ -834,11 +835,46 @@ internal partial class TextReplacer
 			Operands = new List<PdfObj> { new PdfInt(originalTr) },
 			Modified = true
 		};
+		// The w and RG stay in force after ET, so the stroke state from before the block is put
+		// back right after the Tr restore; it is read from the operators in front of blockStart.
+		var strokeRestore = StrokeStateBefore(operators, blockStart);
 		// After w, RG and Tr, the text op sits at blockStart + 3 + innerBlockSize. The restore
 		// goes right after it, in front of the fitting and colour restores.
 		operators.Insert(blockStart + 3 + innerBlockSize + 1, trRestore);
+		operators.InsertRange(blockStart + 3 + innerBlockSize + 2, strokeRestore);
 
-		return ops.Length + 1;
+		return ops.Length + 1 + strokeRestore.Count;
+	}
+
+	/// <summary>
+	/// Copies of the line width and stroke colour operators in force at <paramref name="index"/>,
+	/// skipping closed q..Q groups, so the synthetic bold can put them back after its text. Where
+	/// the stream sets none, the initial 1 w and 0 G stand in. SC/SCN come with the colour space
+	/// operator they rely on.
+	/// </summary>
+	private static List<ContentOperator> StrokeStateBefore(List<ContentOperator> operators, int index)
+	{
+		ContentOperator? width = null, space = null, colour = null;
+		int depth = 0;
+		for (int k = index - 1; k >= 0 && (width == null || space == null); k--)
+		{
+			string name = operators[k].Operator;
+			if (name == "Q") depth++;
+			else if (name == "q") depth = System.Math.Max(0, depth - 1);
+			else if (depth > 0) continue;
+			else if (name == "w") width ??= operators[k];
+			else if ((name == "SC" || name == "SCN") && space == null) colour ??= operators[k];
+			else if (name == "CS" || name == "RG" || name == "G" || name == "K") space ??= operators[k];
+		}
+
+		var restore = new List<ContentOperator>
+		{
+			new ContentOperator { Operator = "w", Operands = width != null ? new List<PdfObj>(width.Operands) : new List<PdfObj> { new PdfInt(1) }, Modified = true },
+			new ContentOperator { Operator = space?.Operator ?? "G", Operands = space != null ? new List<PdfObj>(space.Operands) : new List<PdfObj> { new PdfInt(0) }, Modified = true }
+		};
+		if (colour != null)
+			restore.Add(new ContentOperator { Operator = colour.Operator, Operands = new List<PdfObj>(colour.Operands), Modified = true });
+		return restore;
 	}
 
 	/// <summary>
