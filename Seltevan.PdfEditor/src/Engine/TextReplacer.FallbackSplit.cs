@@ -895,7 +895,7 @@ namespace Seltevan.PdfEditor.Engine
                     // The styling operators wrap the Tj: prefix before it, postfix after it.
                     int tjInsertPos = newOps.Count;
                     newOps.Add(new ContentOperator { Operator = "Tj", Operands = new List<PdfObj> { encoded }, Modified = true });
-                    var (prefix, postfix) = BuildStylingOperators(options,
+                    var (prefix, postfix) = BuildStylingOperators(options, operators, opIndex,
                         currentFillR, currentFillG, currentFillB,
                         currentX, highlightY,
                         currentFontSize, tmScaleX, tmScaleY, currentTz, segText.Length, rawWidth, currentTr,

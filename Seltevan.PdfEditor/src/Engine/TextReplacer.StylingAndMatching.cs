@@ -19,7 +19,7 @@ internal partial class TextReplacer
     /// - postOps: decoration ops + color restore to insert AFTER Tj
     /// </summary>
     private static (List<ContentOperator> preOps, List<ContentOperator> postOps) BuildStylingOperators(
-        PdfFindReplaceOptions options,
+        PdfFindReplaceOptions options, List<ContentOperator> operators, int opIndex,
         double currentFillR, double currentFillG, double currentFillB,
         double segX, double highlightY, double currentFontSize,
         double tmScaleX, double tmScaleY, double currentTz, int textLength,
@@ -137,6 +137,9 @@ internal partial class TextReplacer
                 Operands = [new PdfInt(currentTr)],
                 Modified = true,
             });
+            // The w and RG outlast the text object, so the stroke state in force before the
+            // replaced operator follows the Tr restore.
+            postOps.AddRange(StrokeStateBefore(operators, opIndex));
         }
 
         // Text color: set fill color before Tj + restore to original fill after Tj
