@@ -51,6 +51,12 @@ public class EditingJobsTests
         Assert.Single(Regex.Matches(Content(Fr(split, "Hello", "Howdy", new() { ReplacementUnderline = true }, out _)), @"\sre\s"));
         Assert.Single(Regex.Matches(Content(Fr(split, "Hello", "Hello there friend",
             new() { ReplacementUnderline = true, TextFitting = TextFittingMode.Adaptive }, out _)), @"\sre\s"));
+
+        // Synthetic bold puts the page's stroke width and colour back after the text, so the rule
+        // stroked after it keeps them, for a whole show and for a word inside one.
+        var stroked = Raw("3 w 0 0 1 RG BT /F1 12 Tf 72 700 Td (Name: Bob) Tj ET 72 690 m 300 690 l S");
+        foreach (var find in new[] { "Name: Bob", "Bob" })
+            Assert.Matches(@"0 Tr\s+3 w\s+0 0 1 RG\s+ET", Content(Fr(stroked, find, "Bobby", new() { ReplacementBold = true }, out _)));
     }
 
     [Fact]
