@@ -100,6 +100,14 @@ public class CoreJobsTests
         Assert.Equal(new double[] { 700, 686, 672, 658, 618 },
             PdfTextExtractor.ExtractStructured(new MemoryStream(quoted)).Pages[0].TextBlocks.Select(b => b.Y));
         Assert.Equal("a\nb\nc\nd\ne", PdfTextExtractor.ExtractText(new MemoryStream(quoted)).Pages[0].Text);
+
+        // Lines each moved on by the same 0 -14 Td, after a first Td or a Tm, get their own lines
+        // too; words placed by Tm and Td on one line stay together.
+        byte[] stepped = Engine.PdfRewriter.WriteIncremental(doc, [new Engine.StreamModification { ContentStreamRef = doc.GetPageContentStreamRef(doc.Pages[0])!,
+            NewStreamData = Encoding.Latin1.GetBytes("BT /F0 12 Tf 72 700 Td (a) Tj 0 -14 Td (b) Tj 0 -14 Td (c) Tj ET " +
+                "BT 1 0 0 1 72 600 Tm (d) Tj 0 -14 Td (e) Tj 0 -14 Td (f) Tj ET " +
+                "BT 1 0 0 1 0 0 Tm 72 500 Td (g) Tj 1 0 0 1 0 0 Tm 90 500 Td (h) Tj ET") }]);
+        Assert.Equal("a\nb\nc\nd\ne\nf\ngh", PdfTextExtractor.ExtractText(new MemoryStream(stepped)).Pages[0].Text);
     }
 
     [Fact]

@@ -522,7 +522,7 @@ internal partial class TextReplacer
         // lastY NaN marks "no text yet", so no newline is forced before the first text run. A page
         // without Tm keeps textRunY at 0, so its Td line moves are still compared.
         double textRunY = 0;                // y of the current text run (Tm operand 5)
-        double lineShiftY = double.NaN;     // vertical shift of the last Td/TD
+        double lineShiftY = double.NaN;     // summed vertical Td/TD moves since BT or Tm
         double lastY = double.NaN;
         double lastLineShiftY = double.NaN;
 
@@ -567,10 +567,8 @@ internal partial class TextReplacer
                     if (!shouldAddNewline && !double.IsNaN(lineShiftY) && !double.IsNaN(lastLineShiftY))
                     {
                         // This catches line breaks made by relative Td moves under an unchanged
-                        // Tm: both shifts must be real moves and must differ by more than 1 unit.
+                        // Tm: the summed moves must differ by more than 1 unit.
                         bool lineShifted = Math.Abs(textRunY - lastY) < 0.01 &&
-                                           Math.Abs(lineShiftY) > 0.5 &&
-                                           Math.Abs(lastLineShiftY) > 0.5 &&
                                            Math.Abs(lineShiftY - lastLineShiftY) > 1.0;
                         if (lineShifted)
                         {
@@ -600,13 +598,18 @@ internal partial class TextReplacer
                     textRunY = r.Value;
                 else if (op.Operands[5] is PdfInt i)
                     textRunY = i.Value;
+                // Tm sets the line matrix, so the Td moves after it count from 0 again.
+                lineShiftY = 0;
             }
             else if ((op.Operator == "Td" || op.Operator == "TD") && op.Operands != null && op.Operands.Count >= 2)
             {
+                // Each Td moves from the previous line start, so the moves add up; equal steps
+                // down still give each line its own offset.
+                if (double.IsNaN(lineShiftY)) lineShiftY = 0;
                 if (op.Operands[1] is PdfReal r)
-                    lineShiftY = r.Value;
+                    lineShiftY += r.Value;
                 else if (op.Operands[1] is PdfInt i)
-                    lineShiftY = i.Value;
+                    lineShiftY += i.Value;
             }
             else if (op.Operator == "BT")
             {
